@@ -1,0 +1,7 @@
+namespace Brinovo;
+
+public enum AskDialogType
+{
+    String = 0,
+    Number = 1,
+};

@@ -1,0 +1,8 @@
+using Xamarin.Forms;
+
+namespace Common
+{
+    public class LPLabel : Xamarin.Forms.Label
+    {
+    }
+}

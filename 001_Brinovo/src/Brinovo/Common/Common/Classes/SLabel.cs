@@ -1,0 +1,7 @@
+namespace Common;
+
+public enum SLabelType
+{
+    Ellipce = 1,
+    RoundRect = 2,
+};

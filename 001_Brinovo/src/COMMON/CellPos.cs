@@ -1,0 +1,19 @@
+namespace Common
+{
+    public class CellPos
+    {
+
+        public int section;
+        public int row;
+
+
+
+        public CellPos(int sect,int ro)
+        {
+            section = sect;
+            row = ro;
+        }
+    }
+
+
+}

@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace Common
+{
+    public class RLabel : Label
+    {
+        public RLabel()
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Common
+{
+    public enum AskDialogType
+    {
+        String,
+        Number
+    }
+}

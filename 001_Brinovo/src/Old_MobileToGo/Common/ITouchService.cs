@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace Common
+{
+    public interface ITouchService
+    {
+        TouchHandler Subscribe(VisualElement element);
+    }
+}

@@ -1,0 +1,10 @@
+namespace Common
+{
+    public enum MessageDialogType
+    {
+        Error,
+        Warning,
+        Info,
+        Question
+    }
+}

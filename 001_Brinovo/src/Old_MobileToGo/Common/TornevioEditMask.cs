@@ -1,0 +1,12 @@
+namespace Common
+{
+    public enum TornevioEditMask
+    {
+        None,
+        Upper,
+        Phone,
+        Number,
+        Date,
+        Time
+    }
+}

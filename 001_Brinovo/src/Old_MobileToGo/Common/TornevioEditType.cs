@@ -1,0 +1,11 @@
+namespace Common
+{
+    public enum TornevioEditType
+    {
+        Edit,
+        EditWithClose,
+        Combo,
+        ComboWithClose,
+        Counter = 5
+    }
+}
