@@ -26,7 +26,7 @@ namespace Brinovo.Droid
 
 		void AndroidLogString(string st, bool rewr)
 		{
-			if (!App.AndroidLog) return;
+			if (!Common.Tools.AndroidLog) return;
 			try
 			{
 				string pN = global::Android.OS.Environment.ExternalStorageDirectory.AbsolutePath;

@@ -25,11 +25,14 @@ using Android.Speech;
 using Android.Speech.Tts;
 using Android.Telephony;
 using Android.Print;
+using Android.Gms.Maps;
+using Android.Gms.Maps.Model;
+using Android.Views.InputMethods;
 
 [assembly: Xamarin.Forms.Dependency(typeof(AService))]
 namespace Brinovo.Droid
 {
-    public class AService : Java.Lang.Object, Common.Platform, ILocationListener, TextToSpeech.IOnInitListener
+    public class AService : Java.Lang.Object, Common.Platform, ILocationListener, TextToSpeech.IOnInitListener, IOnMapReadyCallback
     {
         private TextToSpeech speaker;
         public List<Dictionary<string, object>> mlist;
@@ -39,6 +42,19 @@ namespace Brinovo.Droid
         public Action<string, string, byte[]> PicReady;
 
         public VINRecognizer gVINRecognizer;
+
+        private int gflag = 0;
+        private Action<Dictionary<string, object>> gMapAction;
+        private Dictionary<string, object> gMarkerList = null;
+        private MapFragment _mapFragment;
+        private GoogleMap Gmap;
+        private Dictionary<string, Marker> Datalist;
+        private Dictionary<string, object> gMapDic;
+        private Marker marker;
+        private Android.Widget.FrameLayout frl;
+        private bool f = true;
+        private Marker gCursor;
+        private Dictionary<Marker, Dictionary<string, object>> gPoints = new Dictionary<Marker, Dictionary<string, object>>();
 
         public HttpClientHandler GetInsecureHandler()
         {
@@ -580,6 +596,41 @@ namespace Brinovo.Droid
         {
             return (int)(StringSize("999p", "", Tools.FontSmall, 1000).Height + 25);
         }
+
+        public void HideKeyboard()
+        {
+            try
+            {
+                Activity activity = App.AndroidMainActivity as Activity;
+                Android.Widget.EditText vw = activity.CurrentFocus as Android.Widget.EditText;
+                gOldInputType = (int)vw.InputType;
+                vw.InputType = Android.Text.InputTypes.Null;
+                Android.OS.IBinder inputToken = activity.CurrentFocus == null ? null : activity.CurrentFocus.WindowToken;
+                InputMethodManager inputMethodManager = Android.App.Application.Context.GetSystemService(Context.InputMethodService) as InputMethodManager;
+                inputMethodManager.HideSoftInputFromWindow(inputToken, HideSoftInputFlags.None);
+            }
+            catch
+            {
+            }
+        }
+
+        public void ShowKeyboard(Xamarin.Forms.Keyboard tp)
+        {
+            try
+            {
+                Activity activity = App.AndroidMainActivity as Activity;
+                Android.Widget.EditText vw = activity.CurrentFocus as Android.Widget.EditText;
+                if (gOldInputType != -1)
+                {
+                    vw.InputType = (Android.Text.InputTypes)gOldInputType;
+                }
+                InputMethodManager inputMethodManager = Android.App.Application.Context.GetSystemService(Context.InputMethodService) as InputMethodManager;
+                inputMethodManager.ShowSoftInput(vw, ShowFlags.Implicit);
+            }
+            catch
+            {
+            }
+        }
         public async Task<List<Dictionary<string, object>>> ListFiles()
         {
             return null;
@@ -678,7 +729,7 @@ namespace Brinovo.Droid
                 {
                     System.IO.File.AppendAllText(f, st);
                 }
-                if (!App.AndroidLog)
+                if (!Tools.AndroidLog)
                 {
                     return;
                 }
@@ -1099,6 +1150,204 @@ namespace Brinovo.Droid
 
         public void MapAdd(int flag, Xamarin.Forms.AbsoluteLayout al, Action<Dictionary<string, object>> ac, Dictionary<string, object> dic)
         {
+            Activity activity = (Activity)App.AndroidMainActivity;
+            gflag = flag;
+            gMapAction = ac;
+            if (flag == 2 && dic != null)
+                gMarkerList = new Dictionary<string, object>(dic);
+
+            if (Gmap != null)
+                Gmap.Clear();
+
+            Android.Util.DisplayMetrics displayMetrics = new Android.Util.DisplayMetrics();
+            activity.WindowManager.DefaultDisplay.GetMetrics(displayMetrics);
+            int dHeight = displayMetrics.HeightPixels;
+            int width = displayMetrics.WidthPixels;
+            if (frl == null)
+            {
+                frl = new Android.Widget.FrameLayout(Android.App.Application.Context);
+                frl.LayoutParameters = new ViewGroup.LayoutParams(width, dHeight / 2);
+                frl.Id = 347253784;
+                al.Children.Add(frl);
+            }
+            else
+                al.Children.Add(frl);
+
+            Android.App.FragmentManager fragmentManager = activity.FragmentManager;
+            _mapFragment = fragmentManager.FindFragmentByTag("map") as MapFragment;
+            if (_mapFragment == null)
+            {
+                GoogleMapOptions mapOptions = new GoogleMapOptions()
+                .InvokeMapType(Android.Gms.Maps.GoogleMap.MapTypeSatellite)
+                .InvokeZoomControlsEnabled(false)
+                .InvokeCompassEnabled(true);
+
+                Android.App.FragmentTransaction fragmentTx = fragmentManager.BeginTransaction();
+                _mapFragment = MapFragment.NewInstance(mapOptions);
+
+                fragmentTx.Add(frl.Id, _mapFragment, "map");
+                fragmentTx.Commit();
+            }
+            _mapFragment.GetMapAsync(this);
+        }
+
+        public void OnMapReady(GoogleMap map)
+        {
+            Gmap = map;
+            Gmap.UiSettings.ZoomControlsEnabled = true;
+            Gmap.UiSettings.CompassEnabled = true;
+            Gmap.MyLocationEnabled = true;
+            f = true;
+            Gmap.MyLocationChange += (s, e) =>
+            {
+                if (f)
+                {
+                    if (gMapDic == null || Tools.DicValueString(gMapDic, "LatitudeOpen") == "" || Tools.DicValueString(gMapDic, "LongitudeOpen") == "")
+                    {
+                        CameraUpdate cameraUpdate = CameraUpdateFactory.NewLatLng(new LatLng(e.Location.Latitude, e.Location.Longitude));
+                        CameraUpdate cameraZoom = CameraUpdateFactory.ZoomTo(13);
+                        Gmap.MoveCamera(cameraUpdate);
+                        Gmap.AnimateCamera(cameraZoom);
+                        f = false;
+                    }
+                }
+            };
+            if (gMapDic != null && Tools.DicValueString(gMapDic, "LatitudeOpen") != "" && Tools.DicValueString(gMapDic, "LongitudeOpen") != "")
+            {
+                CameraUpdate cameraUpdate = CameraUpdateFactory.NewLatLngZoom(new LatLng(Tools.ToDouble(Tools.DicValueString(gMapDic, "LatitudeOpen")), Tools.ToDouble(Tools.DicValueString(gMapDic, "LongitudeOpen"))), 15);
+                Gmap.AnimateCamera(cameraUpdate);
+            }
+
+            Datalist = new Dictionary<string, Marker>();
+            Gmap.MapType = GoogleMap.MapTypeHybrid;
+
+            Gmap.MapClick += Gmap_MapClick;
+            Gmap.MarkerClick += Gmap_MarkerClick;
+            if (gflag == 2)
+            {
+                MapPoints(gMarkerList);
+            }
+        }
+
+        private void Gmap_MapClick(object sender, GoogleMap.MapClickEventArgs e)
+        {
+            if (gflag == 1)
+            {
+                if (Datalist.ContainsKey("User Click"))
+                {
+                    marker = Datalist["User Click"];
+                    marker.Remove();
+                }
+                Datalist.Remove("User Click");
+
+                MarkerOptions markerOpt1 = new MarkerOptions().SetPosition(e.Point).SetTitle(e.Point.Latitude.ToString() + "   " + e.Point.Longitude.ToString());
+                marker = Gmap.AddMarker(markerOpt1);
+                Datalist.Add("User Click", marker);
+                gMapAction(new Dictionary<string, object> { { "latitude", e.Point.Latitude.ToString() }, { "longitude", e.Point.Longitude.ToString() } });
+            }
+        }
+
+        private void Gmap_MarkerClick(object sender, GoogleMap.MarkerClickEventArgs e)
+        {
+            e.Marker.ShowInfoWindow();
+            if (gPoints.ContainsKey(e.Marker))
+            {
+                gMapAction(new Dictionary<string, object>(gPoints[e.Marker]));
+                return;
+            }
+            if (gflag == 2)
+            {//Передать 
+                foreach (Dictionary<string, object> dic in (List<Dictionary<string, object>>)gMapDic["Data"])
+                {
+                    if (e.Marker.Title == Tools.DicValueString(dic, "Point"))
+                    {
+                        gMapAction(new Dictionary<string, object>(dic));
+                        return;
+                    }
+                }
+            }
+        }
+
+        public void MapPoints(Dictionary<string, object> dic)
+        {
+            List<Dictionary<string, object>> li = (List<Dictionary<string, object>>)dic["Data"];
+            gMapDic = new Dictionary<string, object>(dic);
+            LatLng pos = new LatLng(55.7956963226037, 37.6560553908348);
+            MarkerOptions markerOpt1 = new MarkerOptions();
+            for (int i = 1; i <= li.Count; i++)
+            {
+                string lat = Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Latitude")).Replace(",", ".");
+                string lng = Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Longitude")).Replace(",", ".");
+                if (lat != "" && lng != "")
+                {
+                    double dLat = Tools.ToDouble(lat);
+                    double dLng = Tools.ToDouble(lng);
+                    pos = new LatLng(dLat, dLng);
+                    markerOpt1 = new MarkerOptions().SetPosition(pos).SetTitle(Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "ListField")));
+                    if (Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Type")) == "1")
+                        markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueRed));
+                    if (Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Type")) == "2")
+                        markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueBlue));
+                    if (Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Type")) == "3")
+                        markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueMagenta));
+                    if (Tools.DicValueString(li[i - 1], Tools.DicValueString(dic, "Type")) == "4")
+                        markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueGreen));
+
+                    marker = Gmap.AddMarker(markerOpt1);
+                    li[i - 1]["Point"] = marker.Title;
+                }
+            }
+        }
+
+        public void MapSetCenter(double lat, double lon, int mash)
+        {
+            if (Gmap == null) return;
+            Gmap.AnimateCamera(CameraUpdateFactory.NewLatLngZoom(new LatLng(lat, lon), mash));
+        }
+
+        public void MapAddPoint(int type, double lat, double lon, string label, Dictionary<string, object> dic)
+        {
+            if (Gmap == null) return;
+            MarkerOptions markerOpt1 = new MarkerOptions().SetPosition(new LatLng(lat, lon)).SetTitle(label);
+            if (type == 1)
+                markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueRed));
+            if (type == 2)
+                markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueBlue));
+            if (type == 3)
+                markerOpt1.SetIcon(BitmapDescriptorFactory.DefaultMarker(BitmapDescriptorFactory.HueGreen));
+            gPoints[Gmap.AddMarker(markerOpt1)] = new Dictionary<string, object>(dic);
+        }
+
+        public void MapClearPoints()
+        {
+            if (Gmap == null) return;
+            Gmap.Clear();
+            gPoints.Clear();
+            gCursor = null;
+        }
+
+        public void MapMoveCursor(double lat, double lon)
+        {
+            if (Gmap == null) return;
+            if (gCursor == null)
+            {
+                gCursor = Gmap.AddMarker(new MarkerOptions().SetPosition(new LatLng(lat, lon)).SetTitle(""));
+                return;
+            }
+            gCursor.Position = new LatLng(lat, lon);
+        }
+
+        public void MapPoligonAdd(List<Dictionary<string, object>> points, System.Drawing.Color stroke, System.Drawing.Color fill)
+        {
+            if (Gmap == null) return;
+            PolygonOptions polygon = new PolygonOptions();
+            foreach (Dictionary<string, object> item in points)
+            {
+                polygon.Add(new LatLng(Tools.ToDouble(Tools.DicValueString(item, "Latitude")), Tools.ToDouble(Tools.DicValueString(item, "Longitude"))));
+            }
+            polygon.InvokeStrokeColor(stroke.ToArgb());
+            polygon.InvokeFillColor(fill.ToArgb());
+            Gmap.AddPolygon(polygon);
         }
 
         public void SetBadge(int b)

@@ -11,9 +11,10 @@ using Brinovo;
 using Java.Interop;
 using Java.Lang;
 
+[assembly: Xamarin.Forms.Dependency(typeof(Brinovo.Droid.KeyboardService))]
 namespace Brinovo.Droid
 {
-    public class KeyboardService : Java.Lang.Object, IKeyboardService, ViewTreeObserver.IOnGlobalLayoutListener
+    public class KeyboardService : Java.Lang.Object, Common.IKeyboardService, ViewTreeObserver.IOnGlobalLayoutListener
     {
         InputMethodManager inputMethodManager;
         bool wasShown = false;
