@@ -1,0 +1,272 @@
+// Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
+// the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
+// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, back, answer text, wait ms, show, quit.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Runtime.ExceptionServices;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Xamarin.Forms
+{
+	// An alert or action sheet waiting for the screen's answer.
+	class Dialog
+	{
+		static readonly List<Dialog> open = new List<Dialog>();
+		readonly TaskCompletionSource<string> answer = new TaskCompletionSource<string>();
+		public string Title, Message, Cancel;
+		public string[] Buttons;
+
+		internal static Dialog Current { get { lock (open) return open.LastOrDefault(); } }
+
+		internal static Task<string> Open(string title, string message, string cancel, string[] buttons)
+		{
+			var d = new Dialog { Title = title, Message = message, Cancel = cancel, Buttons = buttons };
+			lock (open) open.Add(d);
+			return d.answer.Task;
+		}
+
+		internal IEnumerable<string> Choices => Buttons.Concat(Cancel == null ? new string[0] : new[] { Cancel });
+
+		internal void Answer(string text)
+		{
+			lock (open) open.Remove(this);
+			answer.SetResult(text);
+		}
+	}
+
+	public static class Screen
+	{
+		public const int Width = 400;
+		public const int Height = 800;
+		static readonly TimeSpan horizon = TimeSpan.FromMilliseconds(2100);
+		static readonly TimeSpan idleTimeout = TimeSpan.FromSeconds(5);
+		static readonly List<object> targets = new List<object>();
+		static readonly List<Element> shown = new List<Element>();
+
+		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
+		public static Action BackPressed { get; set; } = GoBack;
+
+		// Runs the action on the UI thread and waits for it; its exception is thrown here.
+		public static void OnUiThread(Action action)
+		{
+			try { UiThread.Invoke(action); }
+			catch (System.Reflection.TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+		}
+
+		public static T OnUiThread<T>(Func<T> func)
+		{
+			T result = default(T);
+			OnUiThread(() => { result = func(); });
+			return result;
+		}
+
+		// Waits until the UI thread has nothing left to do soon (at most 5 s), then throws what the app threw there.
+		public static void WaitIdle()
+		{
+			DateTime limit = UiThread.IsUiThread ? DateTime.MinValue : DateTime.UtcNow + idleTimeout;
+			int calm = 0;
+			while (calm < 2 && DateTime.UtcNow < limit)
+			{
+				calm = UiThread.IsIdle(horizon) ? calm + 1 : 0;
+				Thread.Sleep(10);
+			}
+			var errors = new List<Exception>();
+			while (UiThread.Errors.TryDequeue(out Exception e)) errors.Add(e);
+			if (errors.Count > 0) throw new AggregateException("The app failed on the UI thread", errors);
+		}
+
+		public static string Show()
+		{
+			WaitIdle();
+			return OnUiThread(Render);
+		}
+
+		// Runs one command on the UI thread, waits until it is idle and returns the display.
+		public static string Execute(string command)
+		{
+			string[] words = (command ?? "").Trim().Split(new[] { ' ' }, 2, StringSplitOptions.RemoveEmptyEntries);
+			string verb = words.Length > 0 ? words[0] : "show";
+			string rest = words.Length > 1 ? words[1] : "";
+			string note = null;
+			switch (verb)
+			{
+				case "show":
+				case "quit":
+					break;
+				case "wait":
+					Thread.Sleep(int.Parse(rest, CultureInfo.InvariantCulture));
+					break;
+				case "tap":
+					note = OnUiThread(() => Tap(Find(rest)));
+					break;
+				case "type":
+					string[] args = rest.Split(new[] { ' ' }, 2);
+					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
+					break;
+				case "back":
+					OnUiThread(() =>
+					{
+						Dialog d = Dialog.Current;
+						if (d != null) d.Answer(d.Cancel);
+						else BackPressed();
+					});
+					break;
+				case "answer":
+					OnUiThread(() =>
+					{
+						Dialog d = Dialog.Current ?? throw new InvalidOperationException("no alert is open");
+						if (!d.Choices.Contains(rest)) throw new ArgumentException("the alert has no button \"" + rest + "\"");
+						d.Answer(rest);
+					});
+					break;
+				default:
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, back, answer, wait, show, quit)");
+			}
+			return (note == null ? "" : note + "\n") + Show();
+		}
+
+		// The console: prints the display, then runs each command line and prints the display after it.
+		public static void Run(TextReader input, TextWriter output)
+		{
+			output.Write(Report(() => Show()));
+			for (string line; (line = input.ReadLine()) != null;)
+			{
+				if (line.Trim() == "quit") break;
+				if (line.Trim().Length == 0) continue;
+				output.Write(Report(() => Execute(line)));
+				output.Flush();
+			}
+		}
+
+		static string Report(Func<string> f)
+		{
+			try { return f(); }
+			catch (AggregateException e) { return string.Concat(e.InnerExceptions.Select(x => "! " + x + "\n")) + Report(() => OnUiThread(Render)); }
+			catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is FormatException) { return "? " + e.Message + "\n"; }
+		}
+
+		// The default hardware back: the top modal page, else the top page of the navigation stack.
+		public static void GoBack()
+		{
+			Application app = Application.Current;
+			if (app == null) return;
+			if (app.ModalStack.Count > 0) app.ModalStack[app.ModalStack.Count - 1].Navigation.PopModalAsync();
+			else if (app.MainPage is NavigationPage n && n.Stack.Count > 1) n.Navigation.PopAsync();
+		}
+
+		static object Find(string which)
+		{
+			if (targets.Count == 0) Render();
+			if (int.TryParse(which, out int n))
+				return n >= 1 && n <= targets.Count ? targets[n - 1] : throw new ArgumentException("no element numbered " + which);
+			return targets.FirstOrDefault(t => (t as Element)?.ClassId == which) ?? shown.FirstOrDefault(e => e.ClassId == which)
+				?? throw new ArgumentException("no element with ClassId " + which + " is shown");
+		}
+
+		static bool Enabled(Element e)
+		{
+			for (; e != null; e = e.Parent)
+				if (e is VisualElement v && !v.IsEnabled) return false;
+			return true;
+		}
+
+		static string Tap(object target)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			if (target is MenuItem m) { m.Activate(); return null; }
+			if (!Enabled(target as Element)) return "! the element is disabled: nothing happens";
+			for (Element e = (Element)target; e != null; e = e.Parent)
+			{
+				if (e is Button b) { b.SendClicked(); return null; }
+				if (e is InputView i) { i.Focus(); return null; }
+				if (e is Cell c && c.CanTap) { c.SendTapped(); return null; }
+				if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
+				{
+					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) g.SendTapped(v);
+					return null;
+				}
+			}
+			return "! nothing there reacts to a tap";
+		}
+
+		static void Type(object target, string text)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			if (target is WebView w) { w.NavigateTo(text); return; }
+			if (!(target is InputView input)) throw new ArgumentException("one can type only into an entry");
+			if (!Enabled(input)) throw new InvalidOperationException("the entry is disabled");
+			input.Focus();
+			input.Text = text;
+			(input as Entry)?.SendCompleted();
+			input.Unfocus();
+		}
+
+		static bool Tappable(Element e) =>
+			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+
+		static string Render()
+		{
+			targets.Clear();
+			shown.Clear();
+			var sb = new StringBuilder();
+			Page root = PageHost.Root;
+			Page page = PageHost.Top(root);
+			if (page == null) return "(no page)\n";
+			string where = Application.Current.ModalStack.Count > 0 ? "modal" : "";
+			if (page.Parent is NavigationPage n) where += (where == "" ? "" : ", ") + "stack: " + string.Join(" > ", n.Stack.Select(p => p.GetType().Name));
+			sb.Append(page.GetType().Name + (where == "" ? "" : " (" + where + ")") + "\n");
+			foreach (Element c in page.VisualChildren) Draw(sb, c, 1, 0, false);
+			Dialog d = Dialog.Current;
+			if (d != null)
+			{
+				sb.Append("[alert] " + d.Title + "\n");
+				if (!string.IsNullOrEmpty(d.Message)) sb.Append("  " + d.Message + "\n");
+				sb.Append("  answer: " + string.Join(" | ", d.Choices) + "\n");
+			}
+			return sb.ToString();
+		}
+
+		static void Draw(StringBuilder sb, Element e, int depth, double x, bool scrolled)
+		{
+			if (e is VisualElement v)
+			{
+				if (!v.IsVisible || v.Opacity <= 0) return;
+				x += v.X + v.TranslationX;
+				if (!scrolled && v.Width > 0 && (x >= Width || x + v.Width <= 0)) return;
+				if (e is ScrollView s) { x -= s.ScrollX; scrolled = true; }
+			}
+			shown.Add(e);
+			sb.Append(new string(' ', depth * 2));
+			if (Tappable(e))
+			{
+				targets.Add(e);
+				sb.Append("[" + targets.Count + "] ");
+			}
+			sb.Append(e.GetType().Name);
+			if (!string.IsNullOrEmpty(e.ClassId)) sb.Append(" #" + e.ClassId);
+			string what = e switch
+			{
+				Label l => Quote(l.Text ?? l.FormattedText?.ToString()),
+				Button b => Quote(b.Text),
+				InputView i => Quote(i.Text) + (string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? " placeholder " + Quote(i.Placeholder) : ""),
+				Image im => im.Source is FileImageSource f ? f.File : im.Source != null ? "(picture)" : null,
+				WebView w => w.Url,
+				MenuItem m => Quote(m.Text),
+				ActivityIndicator a => a.IsRunning ? "(running)" : null,
+				_ => null,
+			};
+			if (what != null) sb.Append(" " + what);
+			if (e is VisualElement ve && !ve.IsEnabled) sb.Append(" (disabled)");
+			sb.Append("\n");
+			foreach (Element c in e.VisualChildren.ToList()) Draw(sb, c, depth + 1, x, scrolled);
+		}
+
+		static string Quote(string s) => s == null ? null : "\"" + s.Replace("\n", "\\n") + "\"";
+	}
+}
