@@ -14,13 +14,13 @@ namespace Android.Util
         Sp = 2
     }
 
-    // The phone's display: 400 x 800 dp at a density of 1 (one pixel a dp).
+    // The phone's display: the screen's size in dp, at a density of 1 (one pixel a dp).
     public class DisplayMetrics : Java.Lang.Object
     {
         public float Density { get; set; } = 1;
         public float ScaledDensity { get; set; } = 1;
-        public int WidthPixels { get; set; } = 400;
-        public int HeightPixels { get; set; } = 800;
+        public int WidthPixels { get; set; } = Xamarin.Forms.Screen.Width;
+        public int HeightPixels { get; set; } = Xamarin.Forms.Screen.Height;
     }
 
     public static class TypedValue
