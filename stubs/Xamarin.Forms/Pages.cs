@@ -35,7 +35,7 @@ namespace Xamarin.Forms
 		}
 
 		// Kept in a file of the user's home folder, as the phone keeps them in the app's storage.
-		internal static string PropertiesFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), ".brinovo", "PropertyStore.forms");
+		internal static string PropertiesFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile, Environment.SpecialFolderOption.DoNotVerify), ".brinovo", "PropertyStore.forms");
 
 		public IDictionary<string, object> Properties => properties ??= LoadProperties();
 
@@ -187,7 +187,7 @@ namespace Xamarin.Forms
 			}
 		}
 
-		NavigationPage HostOrFail => Host ?? throw new InvalidOperationException("PushAsync is not supported globally on Android, please use a NavigationPage.");
+		NavigationPage HostOr(string what) => Host ?? throw new InvalidOperationException(what + " is not supported globally on Android, please use a NavigationPage.");
 
 		static List<Page> Modals => Application.Current.ModalStack;
 
@@ -197,14 +197,14 @@ namespace Xamarin.Forms
 		public Task PushAsync(Page page) => PushAsync(page, true);
 		public Task PushAsync(Page page, bool animated)
 		{
-			HostOrFail.Push(page);
+			HostOr("PushAsync").Push(page);
 			return PageHost.Changed();
 		}
 
 		public Task<Page> PopAsync() => PopAsync(true);
 		public async Task<Page> PopAsync(bool animated)
 		{
-			var host = HostOrFail;
+			var host = HostOr("PopAsync");
 			if (host.Stack.Count < 2) return null;
 			Page p = host.Pop(host.Stack.Count - 1);
 			await PageHost.Changed();
@@ -214,7 +214,7 @@ namespace Xamarin.Forms
 		public Task PopToRootAsync() => PopToRootAsync(true);
 		public Task PopToRootAsync(bool animated)
 		{
-			HostOrFail.Pop(1);
+			HostOr("PopToRootAsync").Pop(1);
 			return PageHost.Changed();
 		}
 

@@ -113,7 +113,7 @@ namespace Xamarin.Forms
 					{
 						Dialog d = Dialog.Current;
 						if (d != null) d.Answer(d.Cancel);
-						else BackPressed();
+						else AppCode(BackPressed);
 					});
 					break;
 				case "answer":
@@ -121,7 +121,7 @@ namespace Xamarin.Forms
 					{
 						Dialog d = Dialog.Current ?? throw new InvalidOperationException("no alert is open");
 						if (!d.Choices.Contains(rest)) throw new ArgumentException("the alert has no button \"" + rest + "\"");
-						d.Answer(rest);
+						AppCode(() => d.Answer(rest));
 					});
 					break;
 				default:
@@ -147,7 +147,14 @@ namespace Xamarin.Forms
 		{
 			try { return f(); }
 			catch (AggregateException e) { return string.Concat(e.InnerExceptions.Select(x => "! " + x + "\n")) + Report(() => OnUiThread(Render)); }
-			catch (Exception e) when (e is ArgumentException || e is InvalidOperationException || e is FormatException) { return "? " + e.Message + "\n"; }
+			catch (Exception e) { return "? " + e.Message + "\n"; }
+		}
+
+		// What the app throws from a command's events is reported as it is from the UI thread.
+		static void AppCode(Action action)
+		{
+			try { action(); }
+			catch (Exception e) { UiThread.Errors.Enqueue(e); }
 		}
 
 		// The default hardware back: the top modal page, else the top page of the navigation stack.
@@ -178,16 +185,16 @@ namespace Xamarin.Forms
 		static string Tap(object target)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
-			if (target is MenuItem m) { m.Activate(); return null; }
+			if (target is MenuItem m) { AppCode(m.Activate); return null; }
 			if (!Enabled(target as Element)) return "! the element is disabled: nothing happens";
 			for (Element e = (Element)target; e != null; e = e.Parent)
 			{
-				if (e is Button b) { b.SendClicked(); return null; }
-				if (e is InputView i) { i.Focus(); return null; }
-				if (e is Cell c && c.CanTap) { c.SendTapped(); return null; }
+				if (e is Button b) { AppCode(b.SendClicked); return null; }
+				if (e is InputView i) { AppCode(() => i.Focus()); return null; }
+				if (e is Cell c && c.CanTap) { AppCode(c.SendTapped); return null; }
 				if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
 				{
-					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) g.SendTapped(v);
+					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
 					return null;
 				}
 			}
@@ -197,13 +204,16 @@ namespace Xamarin.Forms
 		static void Type(object target, string text)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
-			if (target is WebView w) { w.NavigateTo(text); return; }
+			if (target is WebView w) { AppCode(() => w.NavigateTo(text)); return; }
 			if (!(target is InputView input)) throw new ArgumentException("one can type only into an entry");
 			if (!Enabled(input)) throw new InvalidOperationException("the entry is disabled");
-			input.Focus();
-			input.Text = text;
-			(input as Entry)?.SendCompleted();
-			input.Unfocus();
+			AppCode(() =>
+			{
+				input.Focus();
+				input.Text = text;
+				(input as Entry)?.SendCompleted();
+				input.Unfocus();
+			});
 		}
 
 		static bool Tappable(Element e) =>
@@ -254,7 +264,7 @@ namespace Xamarin.Forms
 			{
 				Label l => Quote(l.Text ?? l.FormattedText?.ToString()),
 				Button b => Quote(b.Text),
-				InputView i => Quote(i.Text) + (string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? " placeholder " + Quote(i.Placeholder) : ""),
+				InputView i => string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? "placeholder " + Quote(i.Placeholder) : Quote(i.Text),
 				Image im => im.Source is FileImageSource f ? f.File : im.Source != null ? "(picture)" : null,
 				WebView w => w.Url,
 				MenuItem m => Quote(m.Text),
