@@ -133,12 +133,12 @@ namespace Xamarin.Forms
 		// The console: prints the display, then runs each command line and prints the display after it.
 		public static void Run(TextReader input, TextWriter output)
 		{
-			output.Write(Report(() => Show()));
+			output.WriteLine(Report(() => Show()));
 			for (string line; (line = input.ReadLine()) != null;)
 			{
 				if (line.Trim() == "quit") break;
 				if (line.Trim().Length == 0) continue;
-				output.Write(Report(() => Execute(line)));
+				output.WriteLine(Report(() => Execute(line)));
 				output.Flush();
 			}
 		}
@@ -230,7 +230,7 @@ namespace Xamarin.Forms
 			if (page == null) return "(no page)\n";
 			string where = Application.Current.ModalStack.Count > 0 ? "modal" : "";
 			if (page.Parent is NavigationPage n) where += (where == "" ? "" : ", ") + "stack: " + string.Join(" > ", n.Stack.Select(p => p.GetType().Name));
-			sb.Append(page.GetType().Name + (where == "" ? "" : " (" + where + ")") + "\n");
+			sb.Append(page.GetType().Name + (where == "" ? "" : " (" + where + ")") + (Enabled(page) ? "" : " (disabled)") + "\n");
 			foreach (Element c in page.VisualChildren) Draw(sb, c, 1, 0, false);
 			Dialog d = Dialog.Current;
 			if (d != null)
