@@ -14,8 +14,6 @@ namespace Android.App
 
     public enum Result
     {
-        Canceled = 0,
-        Ok = -1
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -36,7 +34,6 @@ namespace Android.App
         public Android.Views.IWindowManager WindowManager { get; } = new Android.Views.WindowManager();
         public FragmentManager FragmentManager { get; } = new FragmentManager();
         public Android.Views.View CurrentFocus => null;
-        public bool IsFinishing { get; private set; }
 
         // Raised when the activity finishes (FinishAffinity): the host then closes the program.
         public event EventHandler Finished;
@@ -72,7 +69,6 @@ namespace Android.App
 
         public void FinishAffinity()
         {
-            IsFinishing = true;
             Finished?.Invoke(this, EventArgs.Empty);
         }
     }

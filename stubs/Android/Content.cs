@@ -89,17 +89,14 @@ namespace Android.Content
 
         public string Action { get; }
         public Android.Net.Uri Data { get; }
-        public string Type { get; private set; }
-        public Dictionary<string, object> Extras { get; } = new Dictionary<string, object>();
 
-        public Intent PutExtra(string name, string value) { Extras[name] = value; return this; }
-        public Intent PutExtra(string name, string[] value) { Extras[name] = value; return this; }
-        public Intent PutExtra(string name, int value) { Extras[name] = value; return this; }
-        public Intent PutExtra(string name, bool value) { Extras[name] = value; return this; }
+        public Intent PutExtra(string name, string value) { return this; }
+        public Intent PutExtra(string name, string[] value) { return this; }
+        public Intent PutExtra(string name, int value) { return this; }
+        public Intent PutExtra(string name, bool value) { return this; }
 
         public Intent SetType(string type)
         {
-            Type = type;
             return this;
         }
     }
@@ -270,7 +267,6 @@ namespace Android.OS
 {
     public enum BuildVersionCodes
     {
-        Froyo = 8,
         Kitkat = 19,
         Q = 29
     }

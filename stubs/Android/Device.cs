@@ -10,7 +10,6 @@ namespace Android.Speech
 {
     public enum SpeechRecognizerError
     {
-        NoMatch = 7
     }
 
     public interface IRecognitionListener
@@ -78,7 +77,6 @@ namespace Android.Speech.Tts
 {
     public enum OperationResult
     {
-        Error = -1,
         Success = 0
     }
 
@@ -128,8 +126,6 @@ namespace Android.Locations
 {
     public enum Availability
     {
-        OutOfService = 0,
-        Available = 2
     }
 
     public class Location : Java.Lang.Object
@@ -264,10 +260,10 @@ namespace Android.Gms.Maps
         public const int MapTypeSatellite = 2;
         public const int MapTypeHybrid = 4;
 
-        public List<Marker> Markers { get; } = new List<Marker>();
-        public List<Polygon> Polygons { get; } = new List<Polygon>();
-        public LatLng CameraTarget { get; private set; }
-        public float CameraZoom { get; private set; }
+        internal List<Marker> Markers { get; } = new List<Marker>();
+        internal List<Polygon> Polygons { get; } = new List<Polygon>();
+        internal LatLng CameraTarget { get; private set; }
+        internal float CameraZoom { get; private set; }
         public UiSettings UiSettings { get; } = new UiSettings();
         public bool MyLocationEnabled { get; set; }
         public int MapType { get; set; }
@@ -407,6 +403,6 @@ namespace Android.Gms.Maps.Model
             Points = options.Points.ToList();
         }
 
-        public IList<LatLng> Points { get; }
+        internal IList<LatLng> Points { get; }
     }
 }

@@ -16,8 +16,6 @@ namespace Android.Graphics
             this.argb = argb;
         }
 
-        public byte A => (byte)(argb >> 24);
-
         public static Color Argb(int alpha, int red, int green, int blue)
         {
             return new Color((alpha & 0xff) << 24 | (red & 0xff) << 16 | (green & 0xff) << 8 | (blue & 0xff));
@@ -46,7 +44,7 @@ namespace Android.Graphics
             Style = style;
         }
 
-        public TypefaceStyle Style { get; }
+        internal TypefaceStyle Style { get; }
 
         public static Typeface Default { get; } = new Typeface(TypefaceStyle.Normal);
 

@@ -9,9 +9,7 @@ namespace Android.Util
 {
     public enum ComplexUnitType
     {
-        Px = 0,
-        Dip = 1,
-        Sp = 2
+        Dip = 1
     }
 
     // The phone's display: the screen's size in dp, at a density of 1 (one pixel a dp).
@@ -27,12 +25,7 @@ namespace Android.Util
     {
         public static float ApplyDimension(ComplexUnitType unit, float value, DisplayMetrics metrics)
         {
-            return unit switch
-            {
-                ComplexUnitType.Dip => value * metrics.Density,
-                ComplexUnitType.Sp => value * metrics.ScaledDensity,
-                _ => value
-            };
+            return unit == ComplexUnitType.Dip ? value * metrics.Density : value;
         }
     }
 }
@@ -50,7 +43,7 @@ namespace Android.Text
     public class TextPaint : Android.Graphics.Paint
     {
         public float TextSize { get; set; } = 12;
-        public Android.Graphics.Typeface Typeface { get; private set; } = Android.Graphics.Typeface.Default;
+        internal Android.Graphics.Typeface Typeface { get; private set; } = Android.Graphics.Typeface.Default;
 
         public Android.Graphics.Typeface SetTypeface(Android.Graphics.Typeface typeface)
         {
