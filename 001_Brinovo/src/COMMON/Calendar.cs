@@ -96,7 +96,7 @@ namespace Common
 
             DateTime cdate = new DateTime(curMonth.Year, curMonth.Month, 1);
 
-            cdate = cdate.AddDays(-(int)cdate.DayOfWeek);
+            cdate = cdate.AddDays(-(((int)cdate.DayOfWeek + 6) % 7) - 1);
 
 
             for (int i = 2; i <= 8; i++)

@@ -97,7 +97,7 @@ namespace Common
 
 					if (mn.Count == 0)
 					{
-						Tools.MessageDialog(Tools.MessageDialogType.Error, "Фотография", "Ваше устройство не умеет работать с фотографиями", "OK", "", null);
+						Tools.MessageDialog(MessageDialogType.Error, "Фотография", "Ваше устройство не умеет работать с фотографиями", "OK", "", null);
 						return;
 					}
 
@@ -130,7 +130,7 @@ namespace Common
 				}
 				else
 				{
-					Tools.MessageDialog(Tools.MessageDialogType.Error, "Камера", "Не удалось получить разрешение на работу с камерой. Проверьте разрешения в программе Настройка!", "OK", "", null);
+					Tools.MessageDialog(MessageDialogType.Error, "Камера", "Не удалось получить разрешение на работу с камерой. Проверьте разрешения в программе Настройка!", "OK", "", null);
 				}
 			});
 		}
@@ -175,7 +175,7 @@ namespace Common
 			}
 			catch (Exception ex)
 			{
-				Tools.MessageDialog(Tools.MessageDialogType.Error, "Фотография", ex.Message, "", "", (b) =>
+				Tools.MessageDialog(MessageDialogType.Error, "Фотография", ex.Message, "", "", (b) =>
 				{
 					fin(null);
 				});

@@ -6,8 +6,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Common;
-using Brinovo.Core;
-using Class = Brinovo.Core.Class;
 using Xamarin.Forms.Internals;
 using Plugin.Media;
 using Plugin.Media.Abstractions;

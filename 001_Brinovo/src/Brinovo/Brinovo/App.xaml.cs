@@ -4,11 +4,9 @@ using Xamarin.Forms.Xaml;
 using System.Net.Http;
 using System.Collections.Generic;
 using Common;
-using Brinovo.Api;
 using ZXing.Mobile;
 using Plugin.Fingerprint.Abstractions;
 using Plugin.Fingerprint;
-using Common.Api;
 using Xamarin.Essentials;
 using Dictionary = System.Collections.Generic.Dictionary<string, object>;
 

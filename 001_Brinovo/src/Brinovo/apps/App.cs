@@ -14,7 +14,6 @@ using static Common.Utils;
 using Xamarin.Forms.PlatformConfiguration;
 using System.Net.Http;
 using ZXing;
-using h2o;
 using IdentityModel.Client;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;

@@ -4,7 +4,6 @@ using System.Linq;
 using Xamarin.Forms;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using BrireMex;
 
 namespace Common
 {

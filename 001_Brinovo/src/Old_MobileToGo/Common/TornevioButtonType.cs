@@ -13,6 +13,7 @@ namespace Common
         BlueSmall,
         GraySmall,
         GrayBlueSmall,
-        DisabledSmall
+        DisabledSmall,
+        Orange
     }
 }

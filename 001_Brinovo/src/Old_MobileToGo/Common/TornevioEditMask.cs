@@ -7,6 +7,7 @@ namespace Common
         Phone,
         Number,
         Date,
-        Time
+        Time,
+        NumberAndString
     }
 }

@@ -6,6 +6,7 @@ namespace Common
         EditWithClose,
         Combo,
         ComboWithClose,
-        Counter = 5
+        Counter = 5,
+        Date
     }
 }

@@ -11,7 +11,7 @@ using Xamarin.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Http.Headers;
-using static Brinovo.Utils;
+using static Common.Utils;
 using System.Threading;
 using ZXing.Net.Mobile.Forms;
 using Xamarin.Forms.Xaml;
@@ -19,12 +19,14 @@ using System.Dynamic;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
-using static Brinovo.PlatformApp;
+using static Common.PlatformApp;
+using Brinovo;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
 
-namespace Brinovo
+namespace Common
 {
+#if BRINOVO_SECOND_COPIES // second copies of Common.PlatformApp, TouchHandler, ITouchService, ILocationEventArgs, IKeyboardService: out of the build (README)
     public class PlatformApp
     {
         static Platform dservice;
@@ -142,6 +144,7 @@ namespace Brinovo
         event EventHandler KeyboardIsHidden;
         int KeyboardHeight();
     }
+#endif
 
     public class Utils
     {

@@ -7,7 +7,6 @@ using System.Globalization;
 using ZXing;
 using Newtonsoft.Json;
 using Stream = System.IO.Stream;
-using TornevioBox;
 
 namespace Common
 {
