@@ -34,7 +34,11 @@ namespace Brinovo.Tests
             Assert.True(many.Height >= 3 * one.Height, many.Height + " vs " + one.Height);
             Assert.True(service.StringSize("Масло", "Arial-Bold", 16, 300).Width > one.Width);
         }
+    }
 
+    [Collection("Screen")]
+    public class AndroidStartTests
+    {
         [Fact]
         public void TheLauncherStartsMainActivityOnTheLoginPage()
         {
