@@ -18,6 +18,8 @@ namespace Launcher
         public static Activity Start()
         {
             Type type = FindMainLauncher();
+            // The app's own folder (SpecialFolder.Personal) always exists on a phone; here it is under HOME.
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.DoNotVerify));
             Activity activity = Screen.OnUiThread(() =>
             {
                 Activity a = (Activity)Activator.CreateInstance(type);
