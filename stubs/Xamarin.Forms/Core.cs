@@ -36,8 +36,10 @@ namespace Xamarin.Forms
 		}
 	}
 
-	public abstract class BindableObject
+	public abstract class BindableObject : System.ComponentModel.INotifyPropertyChanged
 	{
+		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
 		readonly Dictionary<BindableProperty, object> values = new Dictionary<BindableProperty, object>();
 		List<KeyValuePair<BindableProperty, string>> bindings;
 		object bindingContext;
@@ -51,7 +53,9 @@ namespace Xamarin.Forms
 		{
 			object old = GetValue(property);
 			values[property] = value;
-			if (!Equals(old, value)) property.Changed?.Invoke(this, old, value);
+			if (Equals(old, value)) return;
+			property.Changed?.Invoke(this, old, value);
+			PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(property.PropertyName));
 		}
 
 		internal void AddBinding(BindableProperty property, string path)
