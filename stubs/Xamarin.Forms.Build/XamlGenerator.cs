@@ -1,4 +1,4 @@
-// Stand-in of the Xamarin.Forms XAML build step (XamlC): for each Xamarin.Forms .xaml given as AdditionalFiles whose
+// Stand-in of the Xamarin.Forms XAML build step (XamlC): for each Xamarin.Forms (or MAUI) .xaml given as AdditionalFiles whose
 // x:Class is declared in the code, it makes the partial class's x:Name fields and InitializeComponent(), which loads
 // the embedded .xaml at run time (Xamarin.Forms.Xaml.Extensions.LoadFromXaml) and takes each field from the name scope.
 using System.Collections.Generic;
@@ -15,6 +15,7 @@ namespace Xamarin.Forms.Build
 	public sealed class XamlGenerator : IIncrementalGenerator
 	{
 		const string FormsNs = "http://xamarin.com/schemas/2014/forms";
+		const string MauiNs = "http://schemas.microsoft.com/dotnet/2021/maui";   // the MAUI-generation pages: the same types
 		const string XNs = "http://schemas.microsoft.com/winfx/2009/xaml";
 
 		public void Initialize(IncrementalGeneratorInitializationContext context)
@@ -60,7 +61,7 @@ namespace Xamarin.Forms.Build
 			catch (System.Xml.XmlException) { return null; }
 			XElement root = doc.Root;
 			string cls = (string)root.Attribute(XName.Get("Class", XNs));
-			if (root.Name.NamespaceName != FormsNs || cls == null || !cls.Contains(".")) return null;
+			if (root.Name.NamespaceName != FormsNs && root.Name.NamespaceName != MauiNs || cls == null || !cls.Contains(".")) return null;
 			var page = new Page { Class = cls };
 			foreach (XElement e in root.Descendants())
 			{
@@ -68,7 +69,7 @@ namespace Xamarin.Forms.Build
 				if (name == null) continue;
 				string ns = e.Name.NamespaceName;
 				string type;
-				if (ns == FormsNs) type = "global::Xamarin.Forms." + e.Name.LocalName;
+				if (ns == FormsNs || ns == MauiNs) type = "global::Xamarin.Forms." + e.Name.LocalName;
 				else if (ns.StartsWith("clr-namespace:")) type = "global::" + ns.Substring("clr-namespace:".Length).Split(';')[0] + "." + e.Name.LocalName;
 				else continue;
 				page.Fields.Add(new KeyValuePair<string, string>(name, type));

@@ -137,7 +137,7 @@ namespace Xamarin.Forms
 		public bool IsFocused { get; }
 	}
 
-	public class VisualElement : NavigableElement
+	public partial class VisualElement : NavigableElement
 	{
 		double widthRequest = -1, heightRequest = -1;
 		internal Rectangle? LayoutBounds;
@@ -236,7 +236,7 @@ namespace Xamarin.Forms
 		}
 	}
 
-	public abstract class Layout<T> : Layout where T : View
+	public abstract partial class Layout<T> : Layout where T : View
 	{
 		public IList<T> Children { get; }
 		protected Layout() { Children = CreateChildren(); }
@@ -337,6 +337,7 @@ namespace Xamarin.Forms
 		public ScrollOrientation Orientation { get; set; }
 		public double ScrollX { get; private set; }
 		public double ScrollY { get; private set; }
+		public Size ContentSize => content == null ? new Size(0, 0) : new Size(content.Width, content.Height);
 		public event EventHandler<ScrolledEventArgs> Scrolled;
 
 		public System.Threading.Tasks.Task ScrollToAsync(double x, double y, bool animated)
@@ -375,7 +376,7 @@ namespace Xamarin.Forms
 		internal override IEnumerable<Element> VisualChildren => content == null ? Enumerable.Empty<Element>() : new Element[] { content };
 	}
 
-	public struct Color
+	public partial struct Color
 	{
 		readonly bool isDefault;
 		Color(double r, double g, double b, double a, bool isDefault) { R = r; G = g; B = b; A = a; this.isDefault = isDefault; }
@@ -423,7 +424,7 @@ namespace Xamarin.Forms
 			color.isDefault ? System.Drawing.Color.Empty : System.Drawing.Color.FromArgb((int)(color.A * 255), (int)(color.R * 255), (int)(color.G * 255), (int)(color.B * 255));
 	}
 
-	public struct Point
+	public partial struct Point
 	{
 		public Point(double x, double y) { X = x; Y = y; }
 		public double X { get; set; }
@@ -431,7 +432,7 @@ namespace Xamarin.Forms
 		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{X={0} Y={1}}}", X, Y);
 	}
 
-	public struct Size
+	public partial struct Size
 	{
 		public Size(double width, double height) { Width = width; Height = height; }
 		public double Width { get; set; }
@@ -439,7 +440,7 @@ namespace Xamarin.Forms
 		public override string ToString() => string.Format(CultureInfo.InvariantCulture, "{{Width={0} Height={1}}}", Width, Height);
 	}
 
-	public struct Rectangle
+	public partial struct Rectangle
 	{
 		public Rectangle(double x, double y, double width, double height) { X = x; Y = y; Width = width; Height = height; }
 		public Rectangle(Point loc, Size sz) : this(loc.X, loc.Y, sz.Width, sz.Height) { }

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace Xamarin.Forms
 {
-	public class Application : Element
+	public partial class Application : Element
 	{
 		Page mainPage;
 		IDictionary<string, object> properties;
@@ -126,6 +126,8 @@ namespace Xamarin.Forms
 		internal readonly List<Page> Stack = new List<Page>();
 
 		public NavigationPage(Page root) { Push(root); }
+
+		public static readonly BindableProperty HasNavigationBarProperty = BindableProperty.Create("HasNavigationBar", typeof(bool), typeof(Page), true);
 
 		public static void SetHasNavigationBar(BindableObject page, bool value) { }
 

@@ -34,7 +34,7 @@ namespace Xamarin.Forms
 		public override string ToString() => string.Concat(Spans.Select(s => s.Text));
 	}
 
-	public class Label : View
+	public partial class Label : View
 	{
 		public string Text { get; set; }
 		public Color TextColor { get; set; } = Color.Default;
@@ -383,6 +383,7 @@ namespace Xamarin.Forms
 	public class PinchGestureUpdatedEventArgs : EventArgs
 	{
 		public double Scale { get; } = 1;
+		public Point ScaleOrigin { get; }
 	}
 
 	public sealed class PinchGestureRecognizer : GestureRecognizer

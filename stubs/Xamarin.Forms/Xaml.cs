@@ -35,6 +35,7 @@ namespace Xamarin.Forms.Xaml
 	static class XamlLoader
 	{
 		const string FormsNs = "http://xamarin.com/schemas/2014/forms";
+		const string MauiNs = "http://schemas.microsoft.com/dotnet/2021/maui";   // the MAUI-generation pages: the same types
 		const string XNs = "http://schemas.microsoft.com/winfx/2009/xaml";
 		static readonly Dictionary<Assembly, Dictionary<string, string>> byClass = new Dictionary<Assembly, Dictionary<string, string>>();
 
@@ -133,7 +134,7 @@ namespace Xamarin.Forms.Xaml
 		static Type ResolveType(string ns, string name, Assembly asm)
 		{
 			Type t = null;
-			if (ns == FormsNs) t = typeof(Element).Assembly.GetType("Xamarin.Forms." + name);
+			if (ns == FormsNs || ns == MauiNs) t = typeof(Element).Assembly.GetType("Xamarin.Forms." + name);
 			else if (ns.StartsWith("clr-namespace:"))
 			{
 				string[] parts = ns.Substring("clr-namespace:".Length).Split(';');

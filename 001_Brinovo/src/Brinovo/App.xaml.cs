@@ -45,6 +45,7 @@ public partial class App : Application
         public static string Pushtoken;
         public static object AndroidMainActivity = null;
         public static object AndroidBundle;
+        public static string urlroot2 { get { return Common.Tools.urlroot2; } }
         static Action gAuthAfter = null;
         static ContentPage gAuthPage = null;
         static AbsoluteLayout gAuthMain = null;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls.PlatformConfiguration;
 using Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific;
@@ -10,7 +9,6 @@ using static Common.SScrollView;
 using static Common.Tools;
 using static Common.Utils;
 using static Common.PlatformApp;
-using static Common.PlatformHttp;
 
 namespace Brinovo;
 
@@ -399,7 +397,7 @@ public partial class TornevioSpend : ContentPage
 	}
 
 	private static async void Error(string e) {
-		Microsoft.Maui.Controls.Page p = Tools.CurrentPage();
+		Xamarin.Forms.Page p = Tools.CurrentPage();
 		Waiting((ContentPage)p, false);
 
 		if (await App.CheckAuthorize((AbsoluteLayout)((ContentPage)p).Content, (ContentPage)p)) return;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Controls;
+using Point = Microsoft.Maui.Graphics.Point;
+using Size = Microsoft.Maui.Graphics.Size;
 namespace Common
 {
     public class SImageMap : AbsoluteLayout
@@ -24,11 +26,11 @@ namespace Common
 
             PanGestureRecognizer pangesture = new PanGestureRecognizer();
             pangesture.PanUpdated += (sender, e) => {
-                if (e.StatusType == Microsoft.Maui.GestureStatus.Started)
+                if (e.StatusType == Xamarin.Forms.GestureStatus.Started)
                 {
                     ((SImageMapDraw)body.Drawable).startMovePoint = new Point(((SImageMapDraw)body.Drawable).left, ((SImageMapDraw)body.Drawable).top);
                 }
-                if (e.StatusType == Microsoft.Maui.GestureStatus.Running)
+                if (e.StatusType == Xamarin.Forms.GestureStatus.Running)
                 {
                     ((SImageMapDraw)body.Drawable).Move(e.TotalX, e.TotalY);
                     if(((SImageMapDraw)body.Drawable).gMoveRect>0)

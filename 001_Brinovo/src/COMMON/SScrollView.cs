@@ -601,7 +601,7 @@ public class SScrollView : ScrollView
 
     //<frame
     private SFrame gFrame;
-    private Microsoft.Maui.Controls.Frame gFrameS;
+    private Xamarin.Forms.Frame gFrameS;
     private double gFrameTop = 0;
 
     public void FrameStart(string color = null, bool onframe = false)
@@ -617,7 +617,7 @@ public class SScrollView : ScrollView
         }
         else
         {
-            gFrameS = new Microsoft.Maui.Controls.Frame();
+            gFrameS = new Xamarin.Forms.Frame();
             gFrameS.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(color);
             gFrameS.BorderColor = Microsoft.Maui.Graphics.Color.FromArgb(color);
             gFrameS.HasShadow = false;
@@ -637,14 +637,14 @@ public class SScrollView : ScrollView
     
     public void FrameStatus(string status, string statuscolor)
     {
-        int lFontSmall = PlatformApp.StringSize(status, "", Tools.FontSmall, 1000).Width + 40;
+        int lFontSmall = ((System.Drawing.Size)PlatformApp.StringSize(status, "", Tools.FontSmall, 1000)).Width + 40;
 
         Microsoft.Maui.Graphics.Rect trz2 = new Microsoft.Maui.Graphics.Rect(Tools.Width - 5 - lFontSmall, gFrameTop - 5, lFontSmall, 40);
 
         AbsoluteLayout lay = new AbsoluteLayout();
         AbsoluteLayout.SetLayoutBounds(lay, trz2);
 
-        Microsoft.Maui.Controls.Frame fr = new Microsoft.Maui.Controls.Frame();
+        Xamarin.Forms.Frame fr = new Xamarin.Forms.Frame();
         fr.CornerRadius = 20;
         {
             fr.BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb(statuscolor);
@@ -655,7 +655,7 @@ public class SScrollView : ScrollView
         lay.Children.Add(fr);
         AbsoluteLayout.SetLayoutBounds(fr, new Microsoft.Maui.Graphics.Rect(0, 0, trz2.Width, trz2.Height));
 
-        Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label();
+        Xamarin.Forms.Label label = new Xamarin.Forms.Label();
         label.FontAutoScalingEnabled = false;
         label.TextColor = Microsoft.Maui.Graphics.Color.FromArgb("000000");
         label.Text = status;
@@ -813,7 +813,7 @@ public class SScrollView : ScrollView
             if (firstShown < 0) firstShown = gList.Count - 1;
             if (lastShown < gList.Count - 1) lastShown = gList.Count - 1;
 
-            if (vi is Microsoft.Maui.Controls.Frame)
+            if (vi is Xamarin.Forms.Frame)
             {
                 gFrameLayer.Children.Add(vi);
             }
@@ -891,7 +891,7 @@ public class SScrollView : ScrollView
         if (keycolor == "") keycolor = Tools.ColorRenlevexText;
         if (valuecolor == "") valuecolor = Tools.ColorRenlevexText;
 
-        Microsoft.Maui.Controls.Label lb1 = new Microsoft.Maui.Controls.Label();
+        Xamarin.Forms.Label lb1 = new Xamarin.Forms.Label();
         lb1.FontAutoScalingEnabled = false;
         lb1.Text = key;
         lb1.FontSize = Tools.FontSizeFromStyle(style);
@@ -915,7 +915,7 @@ public class SScrollView : ScrollView
 
         lay4.Children.Add(lb1);
 
-        Microsoft.Maui.Controls.Label lb2 = new Microsoft.Maui.Controls.Label();
+        Xamarin.Forms.Label lb2 = new Xamarin.Forms.Label();
         lb2.FontAutoScalingEnabled = false;
         lb2.Text = value;
         lb2.FontSize = Tools.FontSizeFromStyle(style);
@@ -949,12 +949,12 @@ public class SScrollView : ScrollView
         ChildAdd(lay4);  
     }
 
-    public Microsoft.Maui.Controls.Label ChildAddLabel(string caption, string style, string color, TextAlignment align,
+    public Xamarin.Forms.Label ChildAddLabel(string caption, string style, string color, TextAlignment align,
                                                           string rightimage = null, Action imageclick = null)
     {
         AbsoluteLayout lay3 = new AbsoluteLayout();
 
-        Microsoft.Maui.Controls.Label label = new Microsoft.Maui.Controls.Label();
+        Xamarin.Forms.Label label = new Xamarin.Forms.Label();
         label.FontAutoScalingEnabled = false;
         label.Text = caption;
         label.FontSize = Tools.FontSizeFromStyle(style);
@@ -966,7 +966,7 @@ public class SScrollView : ScrollView
 
         if (imageclick != null)
         {
-            Microsoft.Maui.Controls.TapGestureRecognizer gTapped = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            Xamarin.Forms.TapGestureRecognizer gTapped = new Xamarin.Forms.TapGestureRecognizer();
             gTapped.Tapped += (o, e) =>
             {
                 imageclick();
@@ -1031,7 +1031,7 @@ public class SScrollView : ScrollView
         //Вставим картинку
         if ((rightimage != null) && (rightimage != ""))
         {
-            Microsoft.Maui.Controls.TapGestureRecognizer gTapped = new Microsoft.Maui.Controls.TapGestureRecognizer();
+            Xamarin.Forms.TapGestureRecognizer gTapped = new Xamarin.Forms.TapGestureRecognizer();
             gTapped.Tapped += (o, e) =>
             {
                 if (imageclick != null)
@@ -1040,7 +1040,7 @@ public class SScrollView : ScrollView
                 }
             };
 
-            Microsoft.Maui.Controls.Image im = new Microsoft.Maui.Controls.Image();
+            Xamarin.Forms.Image im = new Xamarin.Forms.Image();
             im.Source = rightimage;
             im.GestureRecognizers.Add(gTapped);
 
@@ -1058,11 +1058,11 @@ public class SScrollView : ScrollView
         return label;
     }
 
-    public Microsoft.Maui.Controls.Image ChildAddImage(string source, string size, TextAlignment align)
+    public Xamarin.Forms.Image ChildAddImage(string source, string size, TextAlignment align)
     {
         AbsoluteLayout lay3 = new AbsoluteLayout();
 
-        Microsoft.Maui.Controls.Image im = new Microsoft.Maui.Controls.Image();
+        Xamarin.Forms.Image im = new Xamarin.Forms.Image();
 
         im.Source = source;
             
@@ -1136,9 +1136,9 @@ public class SScrollView : ScrollView
         {
             for (int q = gMainLayer.Children.Count; q >= 1; q--)
             {
-                Microsoft.Maui.Controls.View vie;
+                Xamarin.Forms.View vie;
 
-                vie = (Microsoft.Maui.Controls.View)gMainLayer.Children[q - 1];
+                vie = (Xamarin.Forms.View)gMainLayer.Children[q - 1];
 
                 if (topmenu || (vie.ClassId != "ExMenu"))
                 {
@@ -1169,7 +1169,7 @@ public class SScrollView : ScrollView
         {
             for (int q = gList.Count; q >= 1; q--)
             {
-                Microsoft.Maui.Controls.View vie;
+                Xamarin.Forms.View vie;
 
                 vie = gList[q - 1].view;
 

@@ -76,6 +76,33 @@ namespace Common
 
 		public static string[] MyColor = { "C0392B", "9B59B6", "F1C40F", "3498DB", "D35400", "27AE60", "E74C3C" };
 
+		// The MAUI generation's names for what stands here already: a chart's i-th colour goes round MyColor,
+		// popups are as wide as the screen, the timer and the main thread are the Device's, debug lines the platform's.
+		public static string NextColor(int i)
+		{
+			return MyColor[i % MyColor.Length];
+		}
+
+		public static int PopupWidth()
+		{
+			return Width;
+		}
+
+		public static void StartTimer(TimeSpan interval, Func<bool> callback)
+		{
+			Device.StartTimer(interval, callback);
+		}
+
+		public static void InMainThread(Action action)
+		{
+			Device.BeginInvokeOnMainThread(action);
+		}
+
+		public static void DebugWriteLine(string st)
+		{
+			PlatformApp.OutputDebugString(st);
+		}
+
 		public static int SpeechRegim = 0;
 
 		public static void TakePhoto(AbsoluteLayout main, Action<byte[]> fin)

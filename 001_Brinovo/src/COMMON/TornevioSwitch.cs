@@ -483,7 +483,7 @@ internal class TornevioToolbar : AbsoluteLayout {
     /// <param name="text">Текст</param>
     /// <param name="align">Выравнивание</param>
     /// <param name="width">Ширина, 0 - длина равна ширине страницы</param>
-    public Label AddLabel(String classname, String text, TornevioToolbarAlign align, Double width = 0, String textcolor = "", FontAttributes fattr = FontAttributes.None, Microsoft.Maui.TextAlignment ta = Microsoft.Maui.TextAlignment.Start, EventHandler click = null) {
+    public Label AddLabel(String classname, String text, TornevioToolbarAlign align, Double width = 0, String textcolor = "", FontAttributes fattr = FontAttributes.None, Xamarin.Forms.TextAlignment ta = Xamarin.Forms.TextAlignment.Start, EventHandler click = null) {
 
         TapGestureRecognizer tgrw = new TapGestureRecognizer();
         tgrw.Tapped += (object o, TappedEventArgs e) => {

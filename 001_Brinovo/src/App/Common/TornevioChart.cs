@@ -1,7 +1,7 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Storage;
+using Point = Microsoft.Maui.Graphics.Point;
 using System;
 using System.Collections.Generic;
 using Size = System.Drawing.Size;

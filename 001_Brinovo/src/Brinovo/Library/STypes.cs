@@ -1,5 +1,3 @@
-using Microsoft.Maui.Layouts;
-using Microsoft.Maui.Controls.Shapes;
 
 namespace Common;
 

@@ -1,9 +1,8 @@
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Shapes;
+using Point = Microsoft.Maui.Graphics.Point;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Graphics.Platform;
-using Plugin.Maui.Audio;
 using System;
 using System.IO;
 using System.Linq;
@@ -382,7 +381,7 @@ internal class TornevioButtonDraw : IDrawable
         if (gbackcolor != "")  backcolor = gbackcolor;
         if (gforecolor != "") forecolor = gforecolor;
 
-        var strsize = PlatformApp.StringSize(gcaption, fontstyle, fontsize, 1000);
+        System.Drawing.Size strsize = PlatformApp.StringSize(gcaption, fontstyle, fontsize, 1000);
 
         int imagewidth = 0;
         int rightimagewidth = 0;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Xaml;
+using Xamarin.Forms.Xaml;
 using Common;
 using Tools = Common.Tools;
 using Utils = Common.Utils;

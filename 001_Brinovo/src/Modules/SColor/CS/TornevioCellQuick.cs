@@ -5,7 +5,6 @@ using Microsoft.Maui.Controls;
 using System.Collections.Generic;
 using Size = System.Drawing.Size;
 
-using Microsoft.Maui.Storage;
 using System;
 
 
