@@ -299,7 +299,27 @@ namespace Common
 		public void SetCaption(string cap)
 		{
 			gLabel.Text = cap;
+			gcaption = cap;
 			SetType(Type);
+		}
+
+		public void Change(string cap, string backcolor = "", string forecolor = "")
+		{
+			SetCaption(cap);
+			if (backcolor != "" && backcolor != null)
+			{
+				if (gFrame != null)
+					gFrame.BackgroundColor = Color.FromHex(backcolor);
+				if (gFrameDot != null)
+					gFrameDot.BackgroundColor = Color.FromHex(backcolor);
+			}
+			if (forecolor != "" && forecolor != null)
+				gLabel.TextColor = Color.FromHex(forecolor);
+		}
+
+		public void SetEnabled(bool enabled)
+		{
+			IsEnabled = enabled;
 		}
 	}
 }

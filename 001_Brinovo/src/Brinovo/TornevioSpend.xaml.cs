@@ -42,8 +42,8 @@ public partial class TornevioSpend : ContentPage
 		scrlG.BackgroundColor = Color.FromArgb(Tools.ColorRenlevexBackground);
 		BackgroundColor = Color.FromArgb(Tools.ColorRenlevexBackground);
 
-		_ = TornevioTools.BottomMenu(main, null, null);
-		_ = TornevioTools.TornevioCaption(main, "ЖУРНАЛ РАСХОДОВ", Tools.ColorRenlevexScheme + "renlevex_popup_back.png", null, (cap) => {
+		TornevioTools.BottomMenu(main, null, null);
+		TornevioTools.TornevioCaption(main, "ЖУРНАЛ РАСХОДОВ", Tools.ColorRenlevexScheme + "renlevex_popup_back.png", null, (cap) => {
 			if (cap == "left") {
 				Navigation.PopAsync();
 			}
@@ -83,7 +83,7 @@ public partial class TornevioSpend : ContentPage
 	}
 
 	private void ReloadTopMenu(Action fin) {
-		_ = Utils.GetUrlContent(urlroot2 + "Blog/Types/Car/" + Utils.DicValueString(App.Car, "CarId") + "?showUserId=" + Utils.DicValueString(App.UserDic, "UserId"), (st) => {
+		Utils.GetUrlContent(urlroot2 + "Blog/Types/Car/" + Utils.DicValueString(App.Car, "CarId") + "?showUserId=" + Utils.DicValueString(App.UserDic, "UserId"), (st) => {
 			gTopMenuList = DatasetFromString(Utils.DicValueString(DictFromString(st), "Types"));
 			fin();
 		}, Error, App.Maintoken); ;
@@ -94,7 +94,7 @@ public partial class TornevioSpend : ContentPage
 		if (dlFilter > 0) url += "?eventTypeId=" + dlFilter;
 
 		gLastSend = DateTime.Now;
-		_ = Utils.GetUrlContent(url, (st) => {
+		Utils.GetUrlContent(url, (st) => {
 			Dictionary<string, object> d1;
 			d1 = DictFromString(st);
 
@@ -188,7 +188,7 @@ public partial class TornevioSpend : ContentPage
 		string url = App.urlroot2 + "AutoPoint/" + pointid;
 
 		Waiting(this, true);
-		_ = Utils.GetUrlContent(url, (st) => {
+		Utils.GetUrlContent(url, (st) => {
 			Waiting(this, false);
 
 			Dictionary<string, object> d1;
@@ -203,7 +203,7 @@ public partial class TornevioSpend : ContentPage
 		string url = App.urlroot2 + "Blog/Event/Parts/" + eventid + "/" + Utils.DicValueString(App.Car, "CarId");
 		Waiting(parent, true);
 
-		_ = Utils.GetUrlContent(url, (st) => {
+		Utils.GetUrlContent(url, (st) => {
 			Waiting(parent, false);
 
 			List<Dictionary<string, object>> ds;
@@ -254,7 +254,7 @@ public partial class TornevioSpend : ContentPage
 				string url = App.urlroot2 + "Blog/Event/" + Utils.DicValueString(d, "eventId") + "/" + Utils.DicValueString(App.Car, "CarId");
 				Waiting(this, true);
 
-				_ = DeleteUrlContent(url, (st) => {
+				DeleteUrlContent(url, (st) => {
 					Waiting(this, false);
 
 					foreach (Dictionary<string, object> di in gSpendList) {
@@ -409,7 +409,7 @@ public partial class TornevioSpend : ContentPage
 		string url = App.urlroot2 + "Blog/Units/" + Utils.DicValueString(App.Car, "CarId");
 
 		Waiting(parent, true);
-		_ = Utils.GetUrlContent(url, (st) => {
+		Utils.GetUrlContent(url, (st) => {
 			Waiting(parent, false);
 
 			Dictionary<string, object> da;
@@ -497,7 +497,7 @@ public partial class TornevioSpend : ContentPage
 				["IsAddToFavourites"] = true
 			});
 		
-			_ = Utils.PostUrlContent(url, (st) => {
+			Utils.PostUrlContent(url, (st) => {
 				Dictionary<string, object> d = DictFromString(st);
 
 				lpp.Close();
@@ -704,7 +704,7 @@ public partial class TornevioSpend : ContentPage
 			string url = App.urlroot2 + "Order/1/50";
 
 			Waiting(parent, true);
-			_ = Utils.PostUrlContent(url, (st) => {
+			Utils.PostUrlContent(url, (st) => {
 				Waiting(parent, false);
 				fin(st);
 			}, Error, Utils.JsonFromObject(d2), App.Maintoken);
@@ -718,7 +718,7 @@ public partial class TornevioSpend : ContentPage
 		string url = App.urlroot2 + "Blog/Favorite/" + type;
 
 		Waiting(parent, true);
-		_ = Utils.GetUrlContent(url, (st) => {
+		Utils.GetUrlContent(url, (st) => {
 			Waiting(parent, false);
 
 			List<Dictionary<string, object>> l2;
@@ -1005,7 +1005,7 @@ public partial class TornevioSpend : ContentPage
 
 			string url = App.urlroot2 + "Blog/Event";
 			string data = Utils.JsonFromObject(d);
-			_ = Utils.PostUrlContent(url, (st) => {
+			Utils.PostUrlContent(url, (st) => {
 				App.ToEvent("Tornevio_AddSpend", null);
 
 				lpp.Close();

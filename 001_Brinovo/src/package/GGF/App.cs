@@ -146,7 +146,7 @@ namespace Common
     }
 #endif
 
-    public class Utils
+    public class Utils : Tools
     {
         static List<CancellationTokenSource> HttpQueries;
         static bool gCancel;
@@ -706,6 +706,10 @@ namespace Common
             }
             return new Xamarin.Forms.Point(x, y);
         }
+
+        // The MAUI generation's Utils also checks a typed date and places a view.
+        public static bool IsValidDate(string st) { return DateTime.TryParseExact(st, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _); }
+        public static void SetLayoutBounds(BindableObject view, Rectangle bounds) { AbsoluteLayout.SetLayoutBounds(view, bounds); }
 
     }
 }

@@ -96,6 +96,13 @@ namespace Common
         Edit3.Text = value;
     }
 
+    public void SetButtonName(string name)
+    {
+      gRightButton = name;
+      if (RightButton != null)
+        RightButton.SetCaption(name);
+    }
+
     public void SetPrefix(string value)
     {
       Prefix1.Text = value;
