@@ -104,7 +104,7 @@ namespace Brinovo.Server
             r["VIN"] = car["Vin"];
             r["ProducerID"] = car["ProducerId"];
             r["ImageUri"] = r["ImageLargeUri"] = "img/car" + Json.V(car, "ModelId") + ".png";
-            r["OriginalCatApi"] = false;
+            r["OriginalCatApi"] = OemVehicle(Json.V(car, "ProducerId"), Json.V(car, "Vin")).cat is JObject c && Json.B(c, "ElCats");
             return r;
         }
 

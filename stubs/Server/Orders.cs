@@ -61,6 +61,13 @@ namespace Brinovo.Server
                 var (orders, paid) = office == null ? (0, 0) : Sums(q.U, office);
                 return PaymentUrl(q, q.R("contract"), q.R("payment"), orders - paid);
             });
+            On(api, "GET", "Balance/Payment/App/{contract}/{payment}", q =>
+            {
+                if (ContractOffice(q.U, q.R("contract")) == null) return Error(404, "Договор не найден");
+                JObject m = S.Find("PaymentMethods", "PaymentId", q.R("payment"));
+                if (m == null || Json.V(m, "PaymentType") != "4") return Error(404, "Способ оплаты не найден");
+                return new JObject { ["AuthKey"] = S.D["PayMerchantId"] };
+            });
             On(api, "GET", "Balance/Bindings/{contract}", q => ContractOffice(q.U, q.R("contract")) == null ? Error(404, "Договор не найден") :
                 new JObject { ["Items"] = new JArray(S.All("Bindings").Where(b => Json.V(b, "ContractId") == q.R("contract")).Select(b => Json.Pick(b, "CardId", "CardTitle", "Expirity"))) });
             On(api, "DELETE", "Balance/Bindings", q =>
@@ -138,7 +145,7 @@ namespace Brinovo.Server
             {
                 ["OrderId"] = o["OrderId"], ["OrderDate"] = o["OrderDate"], ["OfficeID"] = o["OfficeId"], ["OrderFlags"] = flags,
                 ["Price"] = Json.Rub(Json.D(l, "Total")), ["BonusValue"] = l == o["Lines"].First ? Json.D(o, "Bonus") : 0,
-                ["CatalogName"] = Brand(p), ["PartNumber"] = p["PartNumber"], ["ProductId"] = p["ProductId"], ["CatalogId"] = p["CatalogId"], ["Description"] = p["Description"],
+                ["CatalogName"] = Brand(p), ["PartNumber"] = p["PartNumber"], ["PartName"] = p["PartNumber"], ["PriceValue"] = Json.D(l, "Total"), ["ProductId"] = p["ProductId"], ["CatalogId"] = p["CatalogId"], ["Description"] = p["Description"],
                 ["Action"] = a["ActionName"], ["ActionId"] = a["ActionId"], ["Color"] = a["Color"], ["ActionComments"] = l["ActionComments"] ?? "",
                 ["ExpectedDelivery"] = Json.Date(o, "OrderDate").AddDays(Json.D(l, "DeliveryDays")).ToString("dd.MM.yyyy"), ["DeliveryType"] = o["DeliveryName"],
                 ["Count"] = l["Count"], ["RowID"] = l["RowID"], ["Point"] = o["Address"], ["Barcode"] = p["Barcode"] ?? "", ["SourceId"] = "", ["LaxCat"] = ""

@@ -1,5 +1,5 @@
 // Stand-in of the shop's image and barcode service: a plain PNG writer for the customer's barcode (Profile/BarCode)
-// and the blank placeholder served for every product, car and banner image.
+// the blank placeholder served for every product, car and banner image, and the schemes of the OEM catalogues.
 using System.IO.Compression;
 using ZXing;
 using ZXing.Common;
@@ -16,6 +16,10 @@ namespace Brinovo.Server
         }).ToArray();
 
         public static byte[] Blank() => Write(1, 1, (x, y) => false);
+
+        // A unit's scheme for the OEM catalogues: a white page with a frame and the frame of each numbered place [x1, y1, x2, y2].
+        public static byte[] Scheme(int w, int h, List<int[]> rects) => Write(w, h, (x, y) => x < 2 || y < 2 || x >= w - 2 || y >= h - 2 || rects.Any(r =>
+            (x >= r[0] && x <= r[2] && (Math.Abs(y - r[1]) < 2 || Math.Abs(y - r[3]) < 2)) || (y >= r[1] && y <= r[3] && (Math.Abs(x - r[0]) < 2 || Math.Abs(x - r[2]) < 2))));
 
         public static byte[] Barcode(string text)
         {

@@ -63,7 +63,7 @@ namespace Brinovo.Server
                 r["ThumbUri"] = new JArray(p["Image"]);
                 r["Volume"] = new JArray(S.All("Products").Where(x => Json.V(p, "VolumeGroup") != "" && Json.V(x, "VolumeGroup") == Json.V(p, "VolumeGroup"))
                     .Select(x => Json.Pick(x, "Volume", "ProductId")));
-                r["HasApplicability"] = false;
+                r["HasApplicability"] = FitModels(p).Any();
                 return r;
             });
             On(api, "GET", "Catalog/Supplier/{id}", q => (object)Json.Pick(S.Find("Suppliers", "Id", q.R("id")), "Description") ?? Error(404, "Поставщик не найден"));

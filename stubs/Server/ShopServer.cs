@@ -1,5 +1,6 @@
-// Stand-in of the shop's server: the API under /Mobile/v232/, its sign-in/SMS service (/connect/*) and the static
-// version file (/mobile/*), all served by this one program on 127.0.0.1. A small working replacement: every answer is
+// Stand-in of the shop's server: the API under /Mobile/v232/, its sign-in/SMS service (/connect/*), the static
+// version file (/mobile/*), the OEM catalogues (/api/*, Laximo's SOAP endpoint) and the geocoder (/geocode), all served
+// by this one program on 127.0.0.1. A small working replacement: every answer is
 // computed from the in-memory store (seeded from data.json) and from what the app sent. Sign-in and SMS are a plain
 // stand-in: the SMS code is printed on the console (see Sms) and is exchanged for a bearer token at /connect/token.
 using System.Text;
@@ -29,6 +30,7 @@ namespace Brinovo.Server
     {
         static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         static readonly Regex Anonymous = new Regex(@"^/Mobile/v232/(Login/Phone|Registration(/.*)?|Office(/.*)?|Laximo\.json|map\.axd/.*|Telemetry/.*)$", RegexOptions.IgnoreCase);
+        static readonly Regex ElCats = new Regex(@"^/api/(GroupsTree|Units|Unit|PartDescription)/", RegexOptions.IgnoreCase);
         static Store S;
 
         public static WebApplication Build(string[] args)
@@ -46,7 +48,7 @@ namespace Brinovo.Server
                 {
                     string path = c.Request.Path.Value;
                     JObject user = S.UserOfToken(Bearer(c));
-                    if (user == null && path.StartsWith("/Mobile/v232/", StringComparison.OrdinalIgnoreCase) && !Anonymous.IsMatch(path))
+                    if (user == null && (path.StartsWith("/Mobile/v232/", StringComparison.OrdinalIgnoreCase) ? !Anonymous.IsMatch(path) : ElCats.IsMatch(path)))
                     {
                         await Error(401, "Требуется авторизация").ExecuteAsync(c);
                         return;
@@ -64,6 +66,11 @@ namespace Brinovo.Server
             MapPrices(api);
             MapBasket(api);
             MapOrders(api);
+            MapCatalogs(api);
+            MapVin(api);
+            MapBlog(api);
+            MapOem(app);
+            MapGeocoder(app);
             return app;
         }
 
