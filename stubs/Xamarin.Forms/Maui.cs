@@ -119,20 +119,11 @@ namespace Microsoft.Maui.Dispatching
 
 namespace Microsoft.Maui.ApplicationModel
 {
-	public interface IAppInfo
-	{
-		string Name { get; }
-	}
-
 	// The app's name is its assembly's, the prefix of the resources embedded in it.
-	public static class AppInfo
+	public sealed class AppInfo
 	{
-		class Info : IAppInfo
-		{
-			public string Name => Xamarin.Forms.Application.Current?.GetType().Assembly.GetName().Name;
-		}
-
-		public static IAppInfo Current { get; } = new Info();
+		public static AppInfo Current { get; } = new AppInfo();
+		public string Name => Xamarin.Forms.Application.Current?.GetType().Assembly.GetName().Name;
 	}
 
 	public static class MainThread
@@ -148,7 +139,7 @@ namespace Microsoft.Maui.Controls.PlatformConfiguration
 
 namespace Microsoft.Maui.Controls.PlatformConfiguration.iOSSpecific
 {
-	public enum UIModalPresentationStyle { FullScreen, FormSheet, Automatic, OverFullScreen, PageSheet }
+	public enum UIModalPresentationStyle { FullScreen }
 
 	public static class Page
 	{
