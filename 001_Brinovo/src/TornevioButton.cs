@@ -27,7 +27,7 @@ namespace Common
 		public TornevioButtonType Type;
 		public Dictionary<string, object> UserData;
 
-		public TornevioButton(TornevioButtonType type, string caption, double width, EventHandler click, string image = null, string rightimage = null, bool imagebig = false)
+		public TornevioButton(TornevioButtonType type, string caption, double width, EventHandler click = null, string image = null, string rightimage = null, bool imagebig = false)
 		{
 			gimage = image;
 			gimagebig = imagebig;
@@ -161,6 +161,16 @@ namespace Common
 			HeightRequest = height;
 
 			SetType(Type);
+		}
+
+		// свой цвет кнопки и текста
+		public void SetColor(string color, string fcolor)
+		{
+			if (gFrame != null)
+				gFrame.BackgroundColor = Color.FromHex(color);
+			if (gFrameDot != null)
+				gFrameDot.BackgroundColor = Color.FromHex(color);
+			gLabel.TextColor = Color.FromHex(fcolor);
 		}
 
 		public void SetType(TornevioButtonType type)

@@ -214,7 +214,7 @@ namespace Brinovo
                 scrlG.ChildAddSpace(10);
                 scrlG.ChildAdd(new TornevioButton(TornevioButtonType.Gray, "Открыть блокнот", Tools.Width - 40, (object o, EventArgs e) =>
                     {
-                        if (TornevioTools.TornevioPopupExists("Notebook", main))
+                        if (Tools.TornevioPopupCheck(main, "Notebook"))
                             return;
 
                         var tornevio = new TornevioPopup("Notebook", main, "Блокнот");
@@ -270,7 +270,7 @@ namespace Brinovo
                     { "backgroundcolor", Tools.ColorRenlevexFrame }
                 }, true, (string s1, object o1, string s2 ) =>
                 {
-                    if (TornevioTools.TornevioPopupExists("CarDetail", main))
+                    if (Tools.TornevioPopupCheck(main, "CarDetail"))
                         return;
                         
                     TornevioTools.CarCard(App.Car, null, this);

@@ -28,7 +28,7 @@ namespace Brinovo
         RScrollView gLayoutPopup;
         object oview;
 
-        public TornevioSearch(int flag, Dictionary<string, object> dic)
+        public TornevioSearch(int flag, Dictionary<string, object> dic = null)
         {
             InitializeComponent();
 

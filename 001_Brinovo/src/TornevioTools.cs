@@ -290,7 +290,7 @@ namespace Brinovo
             gPage = page;
             AbsoluteLayout main = (AbsoluteLayout)page.Content;
 
-            if (TornevioPopupExists("NewRecord", main)) { return; }
+            if (Tools.TornevioPopupCheck(main, "NewRecord")) { return; }
 
             if (gDic == null) { gDic = new Dictionary<string, object>(); }
 

@@ -424,7 +424,7 @@ namespace Brinovo
 											gDic["NewCarTypeName"] = Tools.DicValueString(d, "name");
 											gDic["NewCarTypeName"] = Tools.DicValueString(d, "name");
 											Tools.TornevioPopupClose(parent.Content, s);
-											NewCarUpdate(parent, exp, ac);
+											NewCarUpdate2(parent, exp, ac);
 										}
 									)
 								);
@@ -468,7 +468,7 @@ namespace Brinovo
 											gDic["NewCarKuzovName"] = Tools.DicValueString(d, "name");
 											gDic["NewCarKuzovName"] = Tools.DicValueString(d, "name");
 											Tools.TornevioPopupClose(parent.Content, s);
-											NewCarUpdate(parent, exp, ac);
+											NewCarUpdate2(parent, exp, ac);
 										}
 									)
 								);
@@ -512,7 +512,7 @@ namespace Brinovo
 											gDic["NewCarFuelName"] = Tools.DicValueString(d, "name");
 											gDic["NewCarFuelName"] = Tools.DicValueString(d, "name");
 											Tools.TornevioPopupClose(parent.Content, s);
-											NewCarUpdate(parent, exp, ac);
+											NewCarUpdate2(parent, exp, ac);
 										}
 									)
 								);
@@ -556,7 +556,7 @@ namespace Brinovo
 											gDic["NewCarPrivodName"] = Tools.DicValueString(d, "name");
 											gDic["NewCarPrivodName"] = Tools.DicValueString(d, "name");
 											Tools.TornevioPopupClose(parent.Content, s);
-											NewCarUpdate(parent, exp, ac);
+											NewCarUpdate2(parent, exp, ac);
 										}
 									)
 								);
@@ -669,7 +669,7 @@ namespace Brinovo
 									gDic["NewCarModelId"] = "";
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
-									NewCarUpdate(parent, exp, ac);
+									NewCarUpdate2(parent, exp, ac);
 								}
 							);
 					exp.MainScroll.ChildAdd(EYear, 20);
@@ -685,7 +685,7 @@ namespace Brinovo
 									gDic["NewCarModelId"] = "";
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
-									NewCarUpdate(parent, exp, ac);
+									NewCarUpdate2(parent, exp, ac);
 								}
 							);
 					exp.MainScroll.ChildAdd(EProducer, 20);
@@ -700,7 +700,7 @@ namespace Brinovo
 									gDic["NewCarModelId"] = "";
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
-									NewCarUpdate(parent, exp, ac);
+									NewCarUpdate2(parent, exp, ac);
 								}
 							);
 					exp.MainScroll.ChildAdd(EModel, 20);
@@ -714,7 +714,7 @@ namespace Brinovo
 								{
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
-									NewCarUpdate(parent, exp, ac);
+									NewCarUpdate2(parent, exp, ac);
 								}
 							);
 					exp.MainScroll.ChildAdd(EType, 20);
@@ -727,7 +727,7 @@ namespace Brinovo
 								(i, s, e) =>
 								{
 									gDic["NewCarEngineId"] = "";
-									NewCarUpdate(parent, exp, ac);
+									NewCarUpdate2(parent, exp, ac);
 								}
 							);
 					exp.MainScroll.ChildAdd(EEngine, 20);
@@ -818,7 +818,7 @@ namespace Brinovo
 														f["NewCarValueName"] = Tools.DicValueString(d, "valueid");
 														gDic["NewCarFields"] = Utils.JsonFromObject(fields);
 														Tools.TornevioPopupClose(parent.Content, s);
-														NewCarUpdate(parent, exp, ac);
+														NewCarUpdate2(parent, exp, ac);
 													}
 												)
 											);
@@ -838,7 +838,7 @@ namespace Brinovo
 														f["NewCarValueName"] = Tools.DicValueString(d, "valuename");
 														gDic["NewCarFields"] = Utils.JsonFromObject(fields);
 														Tools.TornevioPopupClose(parent.Content, s);
-														NewCarUpdate(parent, exp, ac);
+														NewCarUpdate2(parent, exp, ac);
 													}
 												)
 											);
@@ -945,7 +945,7 @@ namespace Brinovo
 														f["NewCarValueName"] = Tools.DicValueString(d, "valuename");
 														gDic["NewCarFields"] = Utils.JsonFromObject(fields);
 														Tools.TornevioPopupClose(parent.Content, s);
-														NewCarUpdate(parent, exp, ac);
+														NewCarUpdate2(parent, exp, ac);
 													}
 												)
 											);

@@ -61,6 +61,46 @@ public partial class App : Application
         public static List<LPClass> gLongPressList;
         public static Action<List<Dictionary<string, object>>> OnRequestPermission;
 
+        // состояние приложения
+        public static string Maintoken = null;  // токен авторизации (Properties["token"])
+        public static bool isAuth = false;
+        public static int gMenutype = 0;        // 1..6, Properties["menutype"]
+        public static int gMenuScheme = 0;      // 1 - список, 2 - вкладки
+        public static int PageToStart = 0;      // раздел меню для открытия после старта
+        public static int UpdateMainMenu = 0;   // 1 - обновить меню, 2 - после авторизации
+        public static int[] gOrder = { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 };  // порядок пунктов menu
+        public static bool FirstNewDesign = false;
+        public static bool ColorStatusBar = false;
+        public static int BadgeCount = 0;
+        public static bool PushtokenNeedSend = false;
+        static bool gPreloadCar, gPreloadOffice, gPreloadUser, gPreloadBasket, gPreloadPush, gPreloadLaximo;
+        static bool gMainActionStart = false;
+        static bool gMainMenuInited = false;
+        static bool glocationstart = false;
+        public static bool StopSleep = false;
+        public static int BottomTabBar = 0;     // высота нижнего меню
+        public static string gFinishUrl = "oob://autoparts";  // redirect_uri авторизации
+        public static string gFinishPayUrl = "oob://autoparts/profile/balance";  // конец оплаты
+        public static string gFinishPayUrl2 = "http://www.autoparts.example/profile/balance/?methodtype=1";
+        public static string gLaximoUrl = "https://ws.laximo.example/ec.Kito.WebCatalog/";
+        public static bool fYandexMap = false;
+        public static string StartColor = "FFFFFF";
+        public static string Cash = "руб.";
+        public static bool SwitchDesign = true; // можно переключить дизайн, пока сервер его не задал
+        public static bool UpdateCarList = false;
+        public static string LaximoBrand = "";
+        public static string ElCatsBrand = "";
+        public static bool gNeedReview = false;
+        public static bool gPayServiceEnabled = false;
+
+        public static CellPos CellPosition(RTableView grid, string key)
+        {
+            for (int s = 0; s < grid.Root.Count; s++)
+                for (int r = 0; r < grid.Root[s].Count; r++)
+                    if (Tools.CellKey(grid.Root[s][r]) == key) return new CellPos(s + 1, r + 1);
+            return null;
+        }
+
         public static void ReloadCars(ContentPage pg, Action ac, Action er, bool force)
         {
             if (!force && CarList != null) {
@@ -343,5 +383,13 @@ public partial class App : Application
         {
             return ((Entry)Common.Utils.FindByClassName(Common.Utils.FindByClassName(mn, "searchpan"), "edit"));
         }
+    }
+    // строка с долгим нажатием (gLongPressList): кто, удалить, другое действие
+    public class LPClass
+    {
+        public object sender;
+        public EventHandler del;
+        public Action<object, string> other;
+        public string othercaption;
     }
 }

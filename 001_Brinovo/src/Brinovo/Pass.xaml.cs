@@ -87,7 +87,7 @@ namespace Brinovo
             Tools.ToLogString("Sleep Pass End OK");
         }
 
-        public void Prepare(int flag, Dictionary<string, object> dic, Action after)
+        public void Prepare(int flag, Dictionary<string, object> dic, Action after = null)
         {
             PlatformApp.OutputDebugString($"****PASS:{flag}");
             gFlag = flag;
@@ -1267,10 +1267,10 @@ namespace Brinovo
         void RegisterPopupLocation(Action<Dictionary<string, object>> fin)
         {
 
-            if(App.gLatitude!=null && App.gLongitude!=null)
+            if(Tools.gLatitude!=null && Tools.gLongitude!=null)
             {
                 Tools.Waiting(this, true);
-                App.MapAddress(App.gLongitude, App.gLatitude, (string st) =>
+                App.MapAddress(Tools.gLongitude, Tools.gLatitude, (string st) =>
                 {
                     Tools.Waiting(this, false);
                     var dd = Utils.DatasetFromString(st, "", "");

@@ -90,7 +90,7 @@ namespace Brinovo
                         process.TranslationY = 0;
                     up.RotateTo(30, 200);
                     Device.StartTimer(TimeSpan.FromMilliseconds(350), () => {
-                        App.animationcompleted = true;
+                        Common.Tools.animationcompleted = true;
                         App.CloseWindow(this, "start", true);
                         return false;
                     });

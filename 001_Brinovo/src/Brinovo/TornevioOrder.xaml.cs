@@ -329,7 +329,7 @@ namespace Brinovo
             TornevioTools.TornevioCaption(main, "ЗАКАЗЫ");
             SizeChanged += (sender, e) =>
             {
-                var top = Common.Tools.TopGrid;
+                double top = Common.Tools.TopGrid;
                 AbsoluteLayout.SetLayoutBounds(butFilter, new Rectangle(Common.Tools.Width / 2, top, Common.Tools.Width / 2, butFilter.HeightRequest)); ;
                 top += butFilter.HeightRequest + 5;
                 AbsoluteLayout.SetLayoutBounds(scrlG, new Rectangle(0, top, Common.Tools.Width, Common.Tools.Height - App.BottomTabBar - top - Common.Tools.BottomWindow));

@@ -63,8 +63,8 @@ namespace Brinovo
 
             if (Tools.DicValueString(gMapDic, "LatitudeOpen") == "")
             {
-                gMapDic["LatitudeOpen"] = App.gLatitude;
-                gMapDic["LongitudeOpen"] = App.gLongitude;
+                gMapDic["LatitudeOpen"] = Tools.gLatitude;
+                gMapDic["LongitudeOpen"] = Tools.gLongitude;
             }
 
             gMapAction = ac;
@@ -102,8 +102,8 @@ namespace Brinovo
         }
         private void MapInit()
         {
-            double Latitude = Tools.ToDouble(App.gLatitude);
-            double Longitude = Tools.ToDouble(App.gLongitude);
+            double Latitude = Tools.ToDouble(Tools.gLatitude);
+            double Longitude = Tools.ToDouble(Tools.gLongitude);
             if (gMapDic != null && Tools.DicValueString(gMapDic,"LatitudeOpen") != "" && Tools.DicValueString(gMapDic, "LongitudeOpen") != "")
             {
                 Latitude = Tools.ToDouble(Tools.DicValueString(gMapDic, "LatitudeOpen"));
@@ -335,7 +335,7 @@ namespace Brinovo
                         Device.StartTimer(TimeSpan.FromMilliseconds(300), () =>
                         {
                         List<Dictionary<string, object>> Offices = (List<Dictionary<string, object>>)gMapDic["Data"];
-                            if (App.gLatitude != null && App.gLongitude != null)
+                            if (Tools.gLatitude != null && Tools.gLongitude != null)
                             {
                                 for (int i = 1; i <= Offices.Count; i++)
                                 {
@@ -343,7 +343,7 @@ namespace Brinovo
                                     string olongitude = Tools.DicValueString(Offices[i - 1], Tools.DicValueString(gMapDic, "Longitude")).Replace(",", ".");
                                     if (olatitude!="" && olongitude!="")
                                     {
-                                        Offices[i - 1]["distance"] = Distance(App.gLatitude, App.gLongitude, olatitude, olongitude);
+                                        Offices[i - 1]["distance"] = Distance(Tools.gLatitude, Tools.gLongitude, olatitude, olongitude);
                                     }
                                 }
                                 Offices.Sort(delegate (Dictionary<string, object> a, Dictionary<string, object> b)

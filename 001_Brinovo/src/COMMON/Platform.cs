@@ -133,7 +133,7 @@ namespace Common
 			GetService().ShowKeyboard(tp);
 		}
 
-		public static Xamarin.Forms.Size StringSize(string text, string fontname, double fontsize, double maxwidth)
+		public static Xamarin.Forms.Size StringSize(string text, string fontname, double fontsize, double maxwidth = 1000)
         {
             if (text == null) text="";
             text = Regex.Replace(text, "<.*?>", String.Empty);

@@ -17,7 +17,7 @@ namespace Common
 		public static bool isHuawei = false;
 		public static bool isIphoneX = false;
 		public static bool isWindows = false;
-		static bool animationcompleted = true;
+		public static bool animationcompleted = true;
 
 		public static bool ColorThemeDark = false;
 		public static string ColorBackground = "";
@@ -71,6 +71,8 @@ namespace Common
 		public static string ColorRenlevexAlert = "";
 		public static string ColorRenlevexMessage = "";
 		public static string ColorRenlevexMessageUnreaded = "";
+		public static string ColorLebedevFrame { get { return ColorRenlevexFrame; } }  // прежнее имя дизайна Renlevex
+		public static string ColorLebedevBackground { get { return ColorRenlevexBackground; } }
 		
 		public static string ImageScheme = "http:";
 
@@ -208,6 +210,21 @@ namespace Common
 			return (false);
 		}
 
+		/// <summary>
+		/// Закрывает popup по имени класса (фон и сам popup, добавленный за ним)
+		/// </summary>
+		public static void TornevioPopupClose(View parent, string classid)
+		{
+			var p = (AbsoluteLayout)parent;
+			View back = Utils.FindByClassName(p, "ExPopup_back_" + classid);
+			if (back == null)
+				return;
+			int i = p.Children.IndexOf(back);
+			p.Children.Remove(back);
+			if (i < p.Children.Count && (p.Children[i].ClassId == "ExPopup_main" || p.Children[i].ClassId == "ExPopup_main_nojump"))
+				p.Children.RemoveAt(i);
+		}
+
 		/****************************************************************************/
 		/// <summary>
 		/// Определяет изменение высоты клавиатуры и подьезжает вверх
@@ -238,7 +255,7 @@ namespace Common
 		/// </summary>
 		/// <param name="cpage">страница</param>
 		/// <param name="show">true - вывести полупрозрачный экран с анимацией</param>
-		public static void Waiting(ContentPage cpage, bool show)
+		public static void Waiting(ContentPage cpage, bool show = true)
 		{
 			try
 			{

@@ -53,7 +53,7 @@ namespace Brinovo
 
         private void OrderInfo(string id)
         {
-            if (TornevioTools.TornevioPopupExists("OrderInfo", main)) return;
+            if (Tools.TornevioPopupCheck(main, "OrderInfo")) return;
             Dictionary<string, Object> dic = new Dictionary<string, object>();
             foreach (Dictionary<string, Object> d1 in Utils.DatasetFromString(Tools.DicValueString(NotificationDic, "NotificationGroups"), "", ""))
                 foreach (Dictionary<string, Object> d2 in Utils.DatasetFromString(Tools.DicValueString(d1, "Items"), "", ""))

@@ -277,10 +277,10 @@ namespace Brinovo
 
         private void CurrentLocation(Boolean starting)
         {
-            if (App.gLatitude != null && App.gLongitude != null && starting)
+            if (Tools.gLatitude != null && Tools.gLongitude != null && starting)
             {
                 Tools.Waiting(this, true);
-                App.MapAddress(App.gLongitude, App.gLatitude, YandexOk, Error);
+                App.MapAddress(Tools.gLongitude, Tools.gLatitude, YandexOk, Error);
             }
         }
 

@@ -102,7 +102,7 @@ namespace Brinovo
         }
 
         // Инициализация системной кнопки меню
-        static public void TopMenuInit(AbsoluteLayout main, Page page, Label caption, bool appear)
+        static public void TopMenuInit(AbsoluteLayout main, Page page, Label caption, bool appear = false)
         {
             if (gMenuScheme == 2)
                 return;
@@ -217,7 +217,7 @@ namespace Brinovo
         }
 
         // Выравнивание заголовка в соответствии с положением кнопки в главном меню
-        public static void AlignCaption(Image back, Label cap, Image add)
+        public static void AlignCaption(Image back, Label cap, Image add = null)
         {
             if (back != null)
                 AbsoluteLayout.SetLayoutBounds(back, new Rectangle(10, Tools.TopWindow, 40, 40));
@@ -246,13 +246,13 @@ namespace Brinovo
             PlatformApp.GetService().locationObtained += (sender, e) =>
             {
                 double studlat = e.lat, studlng = e.lng;
-                gLatitude = studlat.ToString().Replace(",", ".");
-                gLongitude = studlng.ToString().Replace(",", ".");
+                Tools.gLatitude = studlat.ToString().Replace(",", ".");
+                Tools.gLongitude = studlng.ToString().Replace(",", ".");
             };
             PlatformApp.LocationObtain();
         }
 
-        static public async void CloseWindow(Page pg, string root, bool animate)
+        static public async void CloseWindow(Page pg, string root = "", bool animate = true)
         {
             if (root == "animation")
             {
@@ -330,7 +330,7 @@ namespace Brinovo
         }
 
         // Проверка, не нужно ли ввести пароль
-        static public async Task<bool> CheckAuthorize(AbsoluteLayout main, ContentPage pg, Action after, bool old = false)
+        static public async Task<bool> CheckAuthorize(AbsoluteLayout main, ContentPage pg, Action after = null, bool old = false)
         {
             Common.Tools.ToLogString("CheckAuthorize Start", false);
             if (Utils.LastHttpStatus == 401 || Utils.LastHttpStatus <= 0)
@@ -357,7 +357,7 @@ namespace Brinovo
             return false;
         }
 
-        public static void ImageButton(Layout<View> parent, string key, string caption, double fontsize, Rectangle rc, EventHandler ac, bool show)
+        public static void ImageButton(Layout<View> parent, string key, string caption, double fontsize, Rectangle rc, EventHandler ac, bool show = true)
         {
             Frame fr = new Frame { ClassId = "ImageButtonFrame_" + key, BackgroundColor = Color.FromHex(Tools.ColorBigButton), BorderColor = Color.FromHex(Tools.ColorBigButton), HasShadow = false, CornerRadius = (float)(rc.Height / 2), IsVisible = show };
 

@@ -11,6 +11,8 @@ using ZXing;
 using ZXing.Common;
 using Plugin.Media;
 using Common;
+using LPImage = Xamarin.Forms.Image;
+using LPElement = Xamarin.Forms.View;
 
 namespace Brinovo
 {
@@ -134,7 +136,7 @@ namespace Brinovo
             }
             if (((Button)sender).ClassId == "order") {
                 if (Tools.ToInt(Tools.DicValueString(warn, "order")) > 0) {
-                    MainMenuClick(pg, main, "sect7", "warning");
+                    MainMenuClick((ContentPage)pg, main, "sect7", "warning");
                     return;
                 }
 
@@ -143,7 +145,7 @@ namespace Brinovo
                 Application.Current.MainPage = new NavigationPage(ol);
             }
             if (((Button)sender).ClassId == "basket") {
-                MainMenuClick(pg, main, "sect8", "row");
+                MainMenuClick((ContentPage)pg, main, "sect8", "row");
             }
             if (((Button)sender).ClassId == "profil") {
                 pg.IsEnabled = false;

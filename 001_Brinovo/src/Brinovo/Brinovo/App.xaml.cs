@@ -221,7 +221,7 @@ namespace Brinovo
                 return false;
             });
         }
-        public static ViewCell NewCell(int flag, string key, Dictionary field, bool next, bool autoheight, EventHandler clc, EventHandler del, EventHandler cnta, Action<object, string> other)
+        public static ViewCell NewCell(int flag, string key, Dictionary field, bool next = false, bool autoheight = true, EventHandler clc = null, EventHandler del = null, EventHandler cnta = null, Action<object, string> other = null)
         {
             Tools.ExCellConvert(flag, ref field);
             return Tools.ExCell(key, field, next, clc, del, cnta, other);

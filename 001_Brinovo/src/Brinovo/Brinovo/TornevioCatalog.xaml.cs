@@ -29,7 +29,7 @@ namespace Brinovo
         TornevioLaximo gLaximo;
         TornevioElcats gElcats;
 
-        public TornevioCatalog (int flag, Dictionary<string, object> dic)
+        public TornevioCatalog (int flag, Dictionary<string, object> dic = null)
 		{
 			InitializeComponent ();
             gflag = flag;

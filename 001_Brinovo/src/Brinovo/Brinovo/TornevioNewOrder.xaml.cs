@@ -174,7 +174,7 @@ namespace Brinovo
 
         private void BonusUsePopup(double count, double bonus, Action<double> fin)
         {
-            if (TornevioTools.TornevioPopupExists("Bonuce", main))
+            if (Common.Tools.TornevioPopupCheck(main, "Bonuce"))
             {
                 return;
             }
@@ -401,7 +401,7 @@ namespace Brinovo
                     {
                         ReloadAddress(Common.Tools.DicValueString(gDic, "DeliveryType"), Common.Tools.DicValueString(gDic, "DeliveryID"), () =>
                         {
-                            if (TornevioTools.TornevioPopupExists("VarDelivery", main))
+                            if (Common.Tools.TornevioPopupCheck(main, "VarDelivery"))
                             {
                                 return;
                             }
@@ -412,7 +412,7 @@ namespace Brinovo
                     }
                     else
                     {
-                        if (TornevioTools.TornevioPopupExists("VarDelivery", main))
+                        if (Common.Tools.TornevioPopupCheck(main, "VarDelivery"))
                         {
                             return;
                         }

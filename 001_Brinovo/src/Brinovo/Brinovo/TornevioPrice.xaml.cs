@@ -395,7 +395,7 @@ namespace Brinovo
                 }
                 return;
             }
-            if (TornevioTools.TornevioPopupExists("CaseSelect", main)) {
+            if (Tools.TornevioPopupCheck(main, "CaseSelect")) {
                 return;
             }
             TornevioPopup tornevio = new TornevioPopup("CaseSelect", main, "Уточните Ваш выбор", Tools.ColorRenlevexFrame, true, true, false);
@@ -821,7 +821,7 @@ namespace Brinovo
                                         AddToBasket(tornevio, d2);
                                     });
                                 }
-                            }, Tools.ToDouble(App.gLatitude), Tools.ToDouble(App.gLongitude));
+                            }, Tools.ToDouble(Tools.gLatitude), Tools.ToDouble(Tools.gLongitude));
                             map.IsVisible = false;
                             map.ClassId = "mapBody";
                             lpp.Body.Children.Add(map);

@@ -306,7 +306,7 @@ namespace Brinovo
 			ag = new TornevioPopup("FilterPopup", main, "Фильтры", Tools.ColorRenlevexFrame, true, true, false);
 
 			foreach (Dictionary<string, object> d in gFilter) {
-				d["FilterName"] = Utils.RemoveHtml(Tools.DicValueString(d, "FilterName"));
+				d["FilterName"] = Tools.TrimHtml(Tools.DicValueString(d, "FilterName"));
 				string oldvalue = "";
 				foreach (Dictionary<string, object> d2 in filterOn)
 				{
@@ -326,7 +326,7 @@ namespace Brinovo
 							List<Dictionary<string, object>> listValue = Utils.DatasetFromString(Tools.DicValueString(d, "Values"));
 							foreach (Dictionary<string, object> d3 in listValue)
 							{
-								d3["Name"] = Utils.RemoveHtml(Tools.DicValueString(d3, "Name"));
+								d3["Name"] = Tools.TrimHtml(Tools.DicValueString(d3, "Name"));
 							}
 							TornevioTools.TornevioPopupList(this, Tools.DicValueString(d, "FilterName"), listValue, "Value", "Name", "", (Dictionary<string, object> d1) => {
 								e.SetValue(TornevioEdit.EditLable, Tools.DicValueString(d1, "Name"));

@@ -75,7 +75,7 @@ namespace Brinovo
 
 		public void AppearAfterSpeep(bool resume)
 		{
-			((TableSection)orderG.Root).Clear();
+			orderG.Root.Clear();
 			DownLoad(1, 1);
 		}
 
@@ -112,7 +112,7 @@ namespace Brinovo
 			}
 
 			sect = new TableSection();
-			((TableSection)orderG.Root).Add(sect);
+			orderG.Root.Add(sect);
 			orderid = "";
 			for (int d = 1; d <= listData.Count; d++)
 			{
@@ -169,21 +169,21 @@ namespace Brinovo
 			}
 
 
-			if (((TableSection)orderG.Root).Count == 0)
+			if (orderG.Root.Count == 0)
 			{
 				sect = new TableSection();
 				if (Common.Tools.isAndroid)
 					sect.Add(Common.Tools.EmptyCell(1));
 				sect.Add(App.NewCell(1, "empty", new Dictionary<string, object> { { "detail", "Список выших заказов пуст. Вы не оформили еще ни один заказ." } }, false, true, null, null, null, null));
-				((TableSection)orderG.Root).Add(sect);
+				orderG.Root.Add(sect);
 			}
 		}
 
 		void DownLoad(int regim, int page)
 		{
-			if (((TableSection)orderG.Root).Count > 0)
+			if (orderG.Root.Count > 0)
 			{
-				((TableSection)orderG.Root)[((TableSection)orderG.Root).Count - 1].Remove(((TableSection)orderG.Root)[((TableSection)orderG.Root).Count - 1][((TableSection)orderG.Root)[((TableSection)orderG.Root).Count - 1].Count - 1]);
+				orderG.Root[orderG.Root.Count - 1].Remove(orderG.Root[orderG.Root.Count - 1][orderG.Root[orderG.Root.Count - 1].Count - 1]);
 			}
 
 			string url2 = Common.Tools.urlroot2 + "Order/" + page.ToString() + "/20";
@@ -210,7 +210,7 @@ namespace Brinovo
 			Common.Tools.Waiting(this, true);
 			Device.StartTimer(TimeSpan.FromSeconds(3), () => {
 				Common.Tools.Waiting(this, false);
-				((TableSection)orderG.Root).Clear();
+				orderG.Root.Clear();
 				DownLoad(1, 1);
 				return false;
 			});

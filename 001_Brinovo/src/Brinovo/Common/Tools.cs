@@ -17,6 +17,11 @@ namespace Common
     {
         private sealed partial class RowHandlers
         {
+            public Action<object, string> other;
+            public EventHandler clc, del;
+            public Dictionary<string, object> field;
+            public string key;
+
             internal void OnCheck(object o, EventArgs e)
             {
                 if (other != null)

@@ -106,6 +106,12 @@ namespace Common
       UpdateContent(field);
     }
 
+    public void Check(bool value)
+    {
+      Content["checked"] = value;
+      UpdateContent(Content);
+    }
+
     public void UpdateContent(Dictionary<string,object> field)
     {
       Content = new Dictionary<string, object>(field);

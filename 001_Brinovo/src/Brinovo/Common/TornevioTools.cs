@@ -524,7 +524,7 @@ namespace Brinovo
         /// <summary>
         /// Шапка с картинками и заголовком
         /// </summary>
-        public static void TornevioCaption(AbsoluteLayout al, string cap, string leftimage, string rightimage, Action<string> act)
+        public static void TornevioCaption(AbsoluteLayout al, string cap, string leftimage = null, string rightimage = null, Action<string> act = null)
         {
             TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
 
@@ -599,8 +599,8 @@ namespace Brinovo
                 {
                     if (lat == 0)
                     {
-                        lat = Tools.ToDouble(App.gLatitude);
-                        lon = Tools.ToDouble(App.gLongitude);
+                        lat = Tools.ToDouble(Tools.gLatitude);
+                        lon = Tools.ToDouble(Tools.gLongitude);
                     }
               
 
@@ -609,7 +609,7 @@ namespace Brinovo
                         map.PinAdd(1, lat, lon, caption, new Dictionary<string, object>());
                     }
 
-                    if (flag == 2 && App.gLatitude != "")
+                    if (flag == 2 && Tools.gLatitude != "")
                     {
                         int i = 0;
                         foreach (Dictionary<string, object> dd in poligons)

@@ -27,6 +27,12 @@ namespace Brinovo
 		static string gFilter;
 		public static List<string> gUCatOilList;
 
+		// список автомобилей гаража (App.CarList)
+		public static void ReloadCars(Action ok, Action<string> err, bool force = false)
+		{
+			App.ReloadCars(null, ok, () => err("Ошибка загрузки списка автомобилей. Повторите операцию еще раз."), force);
+		}
+
 		#region Product Card
 
 		static void ReloadProduct(ContentPage page, string prodid, string partnumber, string caid, bool forceprice, Action fin)
@@ -87,7 +93,7 @@ namespace Brinovo
 
 		public static void ProductCard(ContentPage page, Dictionary<string, object> mdic, bool analogs, Action fin)
 		{
-			if (TornevioPopupExists("ProductCard", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "ProductCard"))
 				return;
 
 			gPage = page;
@@ -362,7 +368,7 @@ namespace Brinovo
 
 		public static void OfficeCard(ContentPage page, Dictionary<string, object> mdic, Action fin = null, bool showonmap = true, string btnname = "Сделать офис основным")
 		{
-			if (TornevioPopupExists("OfficeCard", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "OfficeCard"))
 				return;
 
 			gPage = page;
@@ -580,7 +586,7 @@ namespace Brinovo
 
 		public static void PointCard(ContentPage page, Dictionary<string, object> mdic, Action fin = null, bool showonmap = true)
 		{
-			if (TornevioPopupExists("PointCard", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "PointCard"))
 				return;
 
 			gPage = page;

@@ -381,7 +381,7 @@ namespace Brinovo
                 { "caption", "Подойдет ли к VIN?" },
                 { "image", "pop_applic.png" }
             });
-            PopupMenu(main, lst, new Action<string>((mu) =>
+            Tools.PopupMenu(main, lst, new Action<string>((mu) =>
             {
                 if (mu == "Показать описание")
                 {
@@ -595,5 +595,10 @@ namespace Brinovo
             pg.Navigation.PushAsync(nc2);
 
         }
+    }
+
+    // настройки сервера: ServerCarSelect, SaveToUserSettings, RenderCarData, RenderStrings
+    public static partial class config
+    {
     }
 }

@@ -321,7 +321,7 @@ namespace Common
 			return FontAttributes.None;
 		}
 
-		public static ViewCell EditCell (int flag, string key, Dictionary<string,object>dic, EventHandler rclc, EventHandler<TextChangedEventArgs> change, EventHandler complete)
+		public static ViewCell EditCell (int flag, string key, Dictionary<string,object>dic, EventHandler rclc = null, EventHandler<TextChangedEventArgs> change = null, EventHandler complete = null)
 		{
 			double h = 0;
 			AbsoluteLayout layout = Tools.EditCellSource (flag, key, dic, rclc, change, complete, out h);

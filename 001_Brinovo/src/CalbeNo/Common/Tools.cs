@@ -12,7 +12,7 @@ namespace Common
     public partial class Tools
     {
         //--------------------------------------------------------
-        public static void ToLogString(string st, bool rewrite)
+        public static void ToLogString(string st, bool rewrite = false)
         {
             if (rewrite)
                 if (PlatformApp.FileExists("Document", "log.tmp"))
@@ -124,7 +124,7 @@ namespace Common
             Tools.PopupMessage(main, new Dictionary<string, object>() { { "caption", caption }, { "image", image }, { "text", li }, { "cancel", cancel }, { "ok", ok } }, (st2) => fin?.Invoke(st2==ok));
         }
         //------------------------------------------------------------------
-        public static void PopupMessage(AbsoluteLayout main, Dictionary<string, object> dic, Action<string> fin)
+        public static void PopupMessage(AbsoluteLayout main, Dictionary<string, object> dic, Action<string> fin = null)
         {
             if (DicValueString(dic, "ok") == "" && DicValueString(dic, "cancel") == "")
                 dic["cancel"] = "OK";

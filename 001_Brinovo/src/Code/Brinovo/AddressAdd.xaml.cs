@@ -65,9 +65,9 @@ namespace Brinovo
 
             gAction = ac;
 
-            if (App.gLatitude != null && App.gLongitude != null)
+            if (Tools.gLatitude != null && Tools.gLongitude != null)
             {
-                App.MapAddress(App.gLongitude, App.gLatitude, (x) =>
+                App.MapAddress(Tools.gLongitude, Tools.gLatitude, (x) =>
                 {
                     YandexPrepare(x);
                 }, Error);

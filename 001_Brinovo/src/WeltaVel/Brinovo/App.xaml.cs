@@ -277,9 +277,9 @@ namespace Brinovo
 
             if (key == "Lebedev")
             {
-                Application.Current.Properties["LebedevDesign"] = true;
+                Application.Current.Properties["RenlevexDesign"] = true;
                 Application.Current.SavePropertiesAsync();
-                Tools.isLebedev = true;
+                Tools.isRenlevex = true;
                 CloseWindow(pg, "start_tornevio", true);
             }
 

@@ -146,11 +146,13 @@ namespace Common
     }
 #endif
 
-    public class Utils
+    public static class Utils
     {
         static List<CancellationTokenSource> HttpQueries;
         static bool gCancel;
         public static int gTimeout;
+        public static int LastHttpStatus;
+        public static string LastHttpRequest;
 
         public static String IsNull(Object vr, String vrif) { if (vr == null) return vrif; return vr.ToString(); }
 
@@ -180,7 +182,7 @@ namespace Common
             return false;
         }
 
-        public static Image AddImage(AbsoluteLayout par, String classid, String source, int op, System.EventHandler ea)
+        public static Image AddImage(AbsoluteLayout par, String classid, String source, int op, System.EventHandler ea = null)
         {
             Image im = new Image();
             im.ClassId = classid;
@@ -197,7 +199,7 @@ namespace Common
             return im;
         }
 
-        public static LPLabel AddLabel(AbsoluteLayout par, string classid, String color, Double fs, FontAttributes fa)
+        public static LPLabel AddLabel(AbsoluteLayout par, string classid, String color, Double fs, FontAttributes fa = FontAttributes.None)
         {
             LPLabel lb = new LPLabel();
             lb.ClassId = classid;
@@ -208,7 +210,7 @@ namespace Common
             return lb;
         }
 
-        public static View FindByClassName(View vs, string classid)
+        public static View FindByClassName(this View vs, string classid)
         {
             if (vs == null) return null;
 
@@ -216,6 +218,11 @@ namespace Common
                 if (el.ClassId == classid)
                     return el;
             return null;
+        }
+
+        public static T FindByClassName<T>(View vs, string classid) where T : View
+        {
+            return (T)FindByClassName(vs, classid);
         }
 
         public static void PushTest(String API_KEY, String MESSAGE)
@@ -291,7 +298,22 @@ namespace Common
             }
             return true;
         }
-        public static string JustSignes(string st,string sgn)
+        public static bool CharIsNumber(char c)
+        {
+            return c >= '0' && c <= '9';
+        }
+
+        // цвет "RRGGBB" (или "AARRGGBB") темнее на percent процентов
+        public static string ColorDarker(string color, int percent)
+        {
+            string hex = color.TrimStart('#');
+            string res = hex.Length == 8 ? hex.Substring(0, 2) : "";
+            for (int i = hex.Length - 6; i < hex.Length; i += 2)
+                res += (Convert.ToInt32(hex.Substring(i, 2), 16) * (100 - percent) / 100).ToString("X2");
+            return res;
+        }
+
+        public static string JustSignes(string st,string sgn = "0123456789.,")
         {
             String result = "";
             for (int i = 1; i <= st.Length; i++)
@@ -305,7 +327,7 @@ namespace Common
             return result;
         }
 
-        public static String JsonFromObject(Object obj, bool array)
+        public static String JsonFromObject(Object obj, bool array = false)
         {
             if (array) return JArray.FromObject(obj).ToString();
             return JObject.FromObject(obj).ToString();
@@ -360,7 +382,7 @@ namespace Common
                         String[] parts = val.Split('-');
                         if (parts.Count() <= 1)
                             parts = val.Split('+');
-                        long ms = App.ToInt(parts[0]);
+                        long ms = Tools.ToInt(parts[0]);
                         DateTime dt = new DateTime(1970, 1, 1);
                         dt = dt.AddMilliseconds(ms);
                         dt = dt.ToLocalTime();
@@ -373,7 +395,7 @@ namespace Common
             }
         }
 
-        public static Dictionary<string, Object> DictFromString(string cont, string datestr, string frm)
+        public static Dictionary<string, Object> DictFromString(string cont, string datestr = "", string frm = "")
         {
             if (cont == "" || !JsonDicIs(cont)) return new Dictionary<string, Object>();
             JObject obj = null;
@@ -392,7 +414,7 @@ namespace Common
             return dic;
         }
 
-        public static List<Dictionary<string, Object>> DatasetFromString(string cont, string datestr, string frm)
+        public static List<Dictionary<string, Object>> DatasetFromString(string cont, string datestr = "", string frm = "")
         {
             List<Dictionary<string, Object>> result = new List<Dictionary<string, Object>>();
             if (cont == "" || !JsonIs(cont)) return result;
@@ -462,7 +484,7 @@ namespace Common
             return client;
         }
 
-        public static void PostUrlContent(string url, Action<String> ok, Action<String> err, string cont, string cook)
+        public static void PostUrlContent(string url, Action<String> ok, Action<String> err, string cont, string cook = "")
         {
             PostUrlContent2(url, ok, err, cont, cook, "POST");
         }
@@ -477,7 +499,7 @@ namespace Common
             PostUrlContent2(url, ok, err, cont, cook, "PUT");
         }
 
-        public static void GetUrlContent(string url, Action<String> ok, Action<String> err, string cook)
+        public static void GetUrlContent(string url, Action<String> ok, Action<String> err, string cook = "")
         {
             PostUrlContent2(url, ok, err, null, cook, "GET");
         }
@@ -503,12 +525,12 @@ namespace Common
                 try
                 {
                     if (content.Substring(0, 2) == "<?" || content.Substring(0, 2) == "<!")
-                        errst = "Некорректный ответ сервера (" + App.LastHttpStatus.ToString() + "). Повторите операцию через пару минут.";
+                        errst = "Некорректный ответ сервера (" + LastHttpStatus.ToString() + "). Повторите операцию через пару минут.";
                     else
                     {
                         Dictionary<string, Object> dic = DictFromString(content, "", "");
-                        errst = App.DicValueString(dic, "message");
-                        App.ErrorCode = App.ToInt(App.DicValueString(dic, "ErrorCode"));
+                        errst = Tools.DicValueString(dic, "message");
+                        App.ErrorCode = Tools.ToInt(Tools.DicValueString(dic, "ErrorCode"));
                         if (errst != "")
                             report = false;
                     }
@@ -534,22 +556,22 @@ namespace Common
             if (cont.Length > 200) cont = cont.Substring(0, 200);
             if (url != null && !url.ToLower().Contains("telemetry") && report)
             {
-                App.ToEventBrinovo(new Dictionary<string, Object>() {
+                Tools.ToEventBrinovo(new Dictionary<string, Object>() {
                     { "type", "HttpError" },
                     { "url", url },
-                    { "respstatus", App.LastHttpStatus.ToString() },
+                    { "respstatus", LastHttpStatus.ToString() },
                     { "method", method },
                     { "content", cont },
                     { "resp", content },
                     { "message", errst } });
             }
-            App.ToLog(start, DateTime.Now, url + " content=" + cont, "Post error: " + content + " Errst=" + errst);
+            Tools.ToLog(start, DateTime.Now, url + " content=" + cont, "Post error: " + content + " Errst=" + errst);
             return errst;
         }
 
         public static async void PostUrlContent2(string url, Action<String> ok, Action<String> err, string cont, string cook, string method)
         {
-            App.LastHttpRequest = url;
+            LastHttpRequest = url;
             DateTime start = DateTime.Now;
             String content = null;
             CancellationTokenSource cts = new CancellationTokenSource();
@@ -569,10 +591,10 @@ namespace Common
                     request.Content = new StringContent(cont, Encoding.UTF8, "application/json");
                 request.RequestUri = new Uri(url);
                 HttpResponseMessage response = await client.SendAsync(request, cts.Token);
-                App.LastHttpStatus = (int)response.StatusCode;
+                LastHttpStatus = (int)response.StatusCode;
                 content = await response.Content.ReadAsStringAsync();
                 response.EnsureSuccessStatusCode();
-                App.ToLog(start, DateTime.Now, url + " content=" + cont, "Post ok: " + content);
+                Tools.ToLog(start, DateTime.Now, url + " content=" + cont, "Post ok: " + content);
                 ok(content);
             }
             catch (Exception e)
@@ -594,9 +616,9 @@ namespace Common
             }
         }
 
-        public static async void GetBinaryUrlContent(string url, Action<byte[]> ok, Action<String> err)
+        public static async void GetBinaryUrlContent(string url, Action<byte[]> ok, Action<String> err, string cook = "")
         {
-            App.LastHttpRequest = url;
+            LastHttpRequest = url;
             DateTime start = DateTime.Now;
             byte[] data = null;
             CancellationTokenSource cts = new CancellationTokenSource();
@@ -605,12 +627,12 @@ namespace Common
             HttpQueries.Add(cts);
             try
             {
-                HttpClient client = PrepareHttpClient(url, "");
+                HttpClient client = PrepareHttpClient(url, cook);
                 HttpRequestMessage request = new HttpRequestMessage();
                 request.Method = HttpMethod.Get;
                 request.RequestUri = new Uri(url);
                 HttpResponseMessage response = await client.SendAsync(request, cts.Token);
-                App.LastHttpStatus = (int)response.StatusCode;
+                LastHttpStatus = (int)response.StatusCode;
                 data = await response.Content.ReadAsByteArrayAsync();
                 response.EnsureSuccessStatusCode();
                 ok(data);
@@ -640,9 +662,9 @@ namespace Common
             {
                 if (HttpQueries == null)
                 {
-                    Page page = App.CurrentPage();
+                    Page page = Tools.CurrentPage();
                     if (page != null)
-                        App.Waiting((ContentPage)page, false);
+                        Tools.Waiting((ContentPage)page, false);
                     return;
                 }
                 gCancel = true;

@@ -13,6 +13,8 @@ namespace Common
         private AbsoluteLayout gpopup;
         public AbsoluteLayout Body;
         private AbsoluteLayout gParent;
+        public AbsoluteLayout Parent { get { return gParent; } }
+        public double Width { get { return Tools.Width; } }  // popup во всю ширину экрана
         private RScrollView gDropList;
         private TornevioMenu gTopMenu;
         private TornevioEdit gTopEdit;
@@ -21,7 +23,7 @@ namespace Common
         public Action OnClose;
         public Action OnCancel;
 
-        public TornevioPopup(string classid, AbsoluteLayout parent, string caption, string background, bool closebtn = true, bool swipe = true, bool jumpifkeyboard = false)
+        public TornevioPopup(string classid, AbsoluteLayout parent, string caption, string background = null, bool closebtn = true, bool swipe = true, bool jumpifkeyboard = false)
         {
             // проверка popup уже есть
             View gpar = Utils.FindByClassName(parent, "ExPopup_back_" + classid);

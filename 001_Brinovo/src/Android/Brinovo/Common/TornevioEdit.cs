@@ -8,6 +8,7 @@ namespace Common
 {
   public class TornevioEdit : AbsoluteLayout
   {
+    public const int EditLable = 1; // позиция значения для SetValue/GetValue
     public int CountMin = 0;
     public int CountMax = 100;
     int CountValue = 0;

@@ -251,7 +251,7 @@ namespace Common
 		}
 
 		//дополянем наименование сервера для ссылок на картинки (если нет http://)
-		public static string CorrectUrl(string url, bool image)
+		public static string CorrectUrl(string url, bool image = true)
 		{
 			if (url.Length > 2 && url.Substring(0, 2) == "//")
 			{

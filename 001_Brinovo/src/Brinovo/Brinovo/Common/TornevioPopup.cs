@@ -78,7 +78,7 @@ namespace Brinovo
             }
         }
 
-        public static void BottomMenu(AbsoluteLayout main, string active, string reclama)
+        public static void BottomMenu(AbsoluteLayout main, string active, string reclama = null)
         {
             AbsoluteLayout menu = (AbsoluteLayout)Common.Utils.FindByClassName(main, "bottommenu");
             if (menu == null)

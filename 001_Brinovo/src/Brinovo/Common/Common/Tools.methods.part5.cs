@@ -422,7 +422,7 @@ namespace Common
             {
                 // расчитываем количество по 3 иконки и высоту
 
-                AbsoluteLayout main = PlatformApp.App.HomePage.FindByName<AbsoluteLayout>("hLayout");
+                AbsoluteLayout main = Tools.CurrentPage().FindByName<AbsoluteLayout>("hLayout");
 
                 AbsoluteLayout ma = new AbsoluteLayout
                 {

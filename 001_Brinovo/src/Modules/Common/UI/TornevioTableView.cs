@@ -27,7 +27,7 @@ namespace Common
 		}
 		public void InitChildScroll() {}
 
-		public Label ChildAddLabel(string caption,string style,string color,TextAlignment align,string rightimage=null,Action imageclick=null)
+		public Label ChildAddLabel(string caption,string style,string color,TextAlignment align=TextAlignment.Start,string rightimage=null,Action imageclick=null)
 		{
 			var caell = new AbsoluteLayout ();				
 			var lb = new RLabel () { 
@@ -53,11 +53,11 @@ namespace Common
 			var ctw=0.0;
 			var imh=0.0;
 			if (rightimage!=null && rightimage!="") {
-				imh=Tools.StringSize ("999",style,lb.FontSize,w).Height*1.4;
+				imh=PlatformApp.StringSize("999",style,lb.FontSize,w).Height*1.4;
 				imw=imh;
 				ctw=5;
 			}
-			var capsize=Tools.StringSize (caption,style,lb.FontSize,w-imw-ctw);
+			var capsize=PlatformApp.StringSize(caption,style,lb.FontSize,w-imw-ctw);
 			var h=capsize.Height+8;
 			if (rightimage!=null && rightimage!="" && h<imh) { h=imh; }
 
@@ -189,7 +189,7 @@ namespace Common
 					frm.BackgroundColor=Color.FromHex(needStatusColor);
 					frm.HasShadow=false;
 					ccell.Children.Add(frm);
-					double frmwidth=Tools.StringSize(needStatus,"",Tools.FontSmall,1000).Width+40;
+					double frmwidth=PlatformApp.StringSize(needStatus,"",Tools.FontSmall,1000).Width+40;
 					AbsoluteLayout.SetLayoutBounds(frm,new Rectangle(Tools.Width-5-frmwidth,0,frmwidth,40));
 					var frmlb=new RLabel(){ 
 						Text=needStatus,
@@ -227,7 +227,7 @@ namespace Common
 			ChildAdd (null);
 		}
 
-		public void ChildAddSpace(double space) 
+		public void ChildAddSpace(double space = 10) 
 		{ 
 			gSpaceDevider.Add(new Dictionary<string,object>(){{"type","Space"},{"size",(int)space},{"frameStatus",frameStatus}});
 		}

@@ -316,7 +316,7 @@ namespace Common
         /// ChildAddSpace
         /// </summary>
         /// <param name="space"></param>
-        public void ChildAddSpace(double space)
+        public void ChildAddSpace(double space = 10)
         {
             ChildInit();
 
@@ -421,7 +421,7 @@ namespace Common
         /// <param name="align"></param>
         /// <param name="rightimage"></param>
         /// <param name="imageclick"></param>
-        public Label ChildAddLabel(string caption, string style, string color, TextAlignment align, string rightimage = null, Action imageclick = null)
+        public Label ChildAddLabel(string caption, string style, string color, TextAlignment align = TextAlignment.Start, string rightimage = null, Action imageclick = null)
         {
             var lLay = new AbsoluteLayout();
             var lLabel = new RLabel
@@ -634,7 +634,7 @@ namespace Common
         /// </summary>
         /// <param name="ce"></param>
         /// <param name="onchange"></param>
-        public void ChildSelectRadio(object ce, Action<TornevioCell, bool> onchange)
+        public void ChildSelectRadio(object ce, Action<TornevioCell, bool> onchange = null)
         {
             int iradiogroup = Tools.DicValueInt(Utils.DictFromString(((TornevioCell)ce).ClassId), "radiogroup");
             foreach (View lItem in gMainLayer.Children)

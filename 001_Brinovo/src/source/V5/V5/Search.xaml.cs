@@ -65,7 +65,7 @@ namespace Brinovo
             }
         }
 
-        public void Prepare(int flag, Dictionary<string, object> dic, Action<Dictionary<string, object>> ac, byte[] pshot)
+        public void Prepare(int flag, Dictionary<string, object> dic, Action<Dictionary<string, object>> ac, byte[] pshot = null)
         {
             searchG.RowDeviderHide = true;
             searchG.HeaderHide = true;

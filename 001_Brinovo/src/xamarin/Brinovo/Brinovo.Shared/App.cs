@@ -260,7 +260,7 @@ namespace Brinovo
    }
   }
 
-  public static void UpdateColor(AbsoluteLayout main, string lbtn, string rbtn)
+  public static void UpdateColor(AbsoluteLayout main, string lbtn = null, string rbtn = null)
   {
    main.BackgroundColor = Color.FromHex(Tools.ColorBackground);
    View vleft = main.FindByClassName("left");

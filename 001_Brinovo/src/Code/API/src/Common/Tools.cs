@@ -14,7 +14,7 @@ namespace Common
         // del - событие на удаление, если оно передано, то в строке выводится кнопка удаления. Также поддерживается свайп на удаление в ios
         // cnt - событие на отрисовку картинки. Если оно не передано, выводится composit.key. next выводит стрелку справа (когда это false, то clc можно не передавать)
         // other - событие на вызов контекстного меню othercaption в ios. Если оно не передано, контекстное меню не отображается
-        public static ViewCell ExCell(string key, Dictionary<string, object> field, bool next, EventHandler clc, EventHandler del, EventHandler cnt, Action<object, string> other)
+        public static ViewCell ExCell(string key, Dictionary<string, object> field, bool next = false, EventHandler clc = null, EventHandler del = null, EventHandler cnt = null, Action<object, string> other = null)
         {
             double h = 0;
             AbsoluteLayout al = ExCellSource(key, field, next, clc, del, cnt, other, out h);
@@ -353,7 +353,7 @@ namespace Common
             return vi;
         }
 
-        public static void ToEvent(string st, Dictionary<string, string> dic)
+        public static void ToEvent(string st, Dictionary<string, string> dic = null)
         {
             ACenter.AddEvent(st, dic);
         }
