@@ -319,7 +319,7 @@ namespace Common
             for (int i = 1; i <= st.Length; i++)
             {
                 String gs = st.Substring(i - 1, 1);
-                foreach (char gs2 in sgn)
+                foreach (char gs2 in sgn.Distinct())
                     if (gs2 == gs[0])
                         result += gs;
 
