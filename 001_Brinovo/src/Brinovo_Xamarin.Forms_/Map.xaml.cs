@@ -300,7 +300,7 @@ namespace Brinovo
             return result;
         }
 
-        private string Distance(string x1, string y1, string x2, string y2)
+        internal static string Distance(string x1, string y1, string x2, string y2)
         {
             double R = 6371; // радиус Земли
 

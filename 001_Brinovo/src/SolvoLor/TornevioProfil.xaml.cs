@@ -501,7 +501,7 @@ namespace Brinovo
             }, true, (i1, o1, s) =>
             {
                 List<Dictionary<string, object>> ld1 = App.LoadMessages();
-                Navigation.PushAsync(new TornevioMessage(ld1));
+                App.StartSubPage(this, main, "сообщения");
 
                 FillProfile();
             }));

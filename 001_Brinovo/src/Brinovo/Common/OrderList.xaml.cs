@@ -411,8 +411,7 @@ namespace Brinovo
 						{
 							if (App.UpdateMainMenu != 2)
 								App.UpdateMainMenu = 3;
-							Basket page3 = new Basket();
-							page3.Prepare(1, null, null, Common.PlatformApp.ScreenShot());
+							TornevioBasket page3 = new TornevioBasket(1, null);
 							pg.Navigation.PushAsync(page3);
 						}
 					}, Error);

@@ -440,7 +440,7 @@ namespace Brinovo
                                 }
                             }
 
-                            ServerCarSelect((dc, flg, rez) =>
+                            ServerCarSelect(dc, (dc, flg, rez) =>
                             {
                                 if (flg)
                                 {

@@ -165,8 +165,7 @@ namespace Brinovo
                     if (pos == 8)
                     {
                         pg.IsEnabled = false;
-                        Basket w = new Basket();
-                        w.Prepare(1, null, null, MScreenShot(main));
+                        TornevioBasket w = new TornevioBasket(1, null);
                         pg.Navigation.PushAsync(w);
                     }
 

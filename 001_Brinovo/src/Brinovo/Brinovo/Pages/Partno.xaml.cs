@@ -1114,8 +1114,7 @@ namespace Brinovo
             }
             if (sender == basketI || sender == basketL || sender == basketO)
             {
-                var bk = new Basket();
-                bk.Prepare(1, null, null, PlatformApp.ScreenShot());
+                var bk = new TornevioBasket(1, null);
                 this.Navigation.PushAsync(bk);
             }
         }

@@ -634,8 +634,7 @@ namespace Brinovo
                 tp = ((View)sender).ClassId;
             if (tp == "right" || tp == "basketL" || tp == "basketO")
             {
-                Basket bb = new Basket();
-                bb.Prepare(1, null, null, Common.PlatformApp.ScreenShot());
+                TornevioBasket bb = new TornevioBasket(1, null);
                 Navigation.PushAsync(bb);
             }
 
