@@ -1293,6 +1293,7 @@ namespace Brinovo
 
                 }, Error);
             }
+            else fin(null);
         }
         
         void RegisterPopupEx(Dictionary<string, object> yadic, Action fin)

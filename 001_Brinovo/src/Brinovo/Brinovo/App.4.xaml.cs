@@ -48,7 +48,7 @@ namespace Brinovo
         // Адрес точки на карте (обратное геокодирование): в ok - список адресов (country, region, city, street, house, index, pos, adrs)
         public static void MapAddress(string lon, string lat, Action<string> ok, Action<string> err)
         {
-            Utils.GetUrlContent("https://geocoder.shopco.example/address?lon=" + lon + "&lat=" + lat, ok, err, "");
+            Utils.GetUrlContent("https://geocoder.shopco.example/geocode?lon=" + lon + "&lat=" + lat, ok, err, "");
         }
 
         public static void MapAddress(ContentPage page, string lon, string lat, Action<string> ok, Action<string> err)
