@@ -104,7 +104,7 @@ namespace Brinovo.Tests
 			Tap("OK");
 			Screen.Execute("type 1 " + code);
 			Tap("Дальше");
-			Until(() => !Screen.Show().StartsWith("Pass"));
+			Until(() => Screen.Show().StartsWith("TornevioStart"));
 			string token = (string)Application.Current.Properties["token"];
 			Assert.False(string.IsNullOrEmpty(token));
 			Assert.Equal(token, App.Maintoken);

@@ -55,7 +55,7 @@ namespace Brinovo
 		// выбор автомобиля из гаража; clear - пункт "Не выбран" (в ac приходит null), askvin - ввод VIN вручную (MODE = ARMINPUT)
 		public static void SelectCarCard(ContentPage page, Action<Dictionary<string, object>> ac, bool clear = false, bool askvin = false)
 		{
-			if (TornevioPopupExists("SelectCar", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "SelectCar"))
 				return;
 			ReloadCars(() =>
 			{
@@ -103,7 +103,7 @@ namespace Brinovo
 		// ввод VIN вручную (латинские буквы и цифры, от 5 знаков)
 		public static void InputVinPopup(ContentPage page, Action<string> fin)
 		{
-			if (TornevioPopupExists("InputVin", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "InputVin"))
 				return;
 			gDic = new Dictionary<string, object>();
 			qf q = new qf { parent = page, vin = fin };
@@ -119,7 +119,7 @@ namespace Brinovo
 		// новый автомобиль: поиск по VIN, затем выбор года, марки, модели... (Car/Create2)
 		private static void NewCarCard2(ContentPage parent, Action<Dictionary<string, object>> ac)
 		{
-			if (TornevioPopupExists("NewCar", (AbsoluteLayout)parent.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)parent.Content, "NewCar"))
 				return;
 			gDic = new Dictionary<string, object>();
 			qf q = new qf { parent = parent, ac = ac };
@@ -254,7 +254,7 @@ namespace Brinovo
 		// 4 - точка из param["Points"] (журнал расходов; нажатие на карту - новая точка с latitude/longitude). В fin - Id и Caption выбранного
 		public static void ChangeOfficeCard(int flag, ContentPage page, Dictionary<string, object> current, Action<Dictionary<string, object>> fin, Dictionary<string, object> param = null)
 		{
-			if (TornevioPopupExists("ChangeOfficeCard", (AbsoluteLayout)page.Content))
+			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "ChangeOfficeCard"))
 				return;
 			if (flag == 4)
 			{
@@ -354,7 +354,7 @@ namespace Brinovo
 		public static void NewPartnoCard(ContentPage page, Action<Dictionary<string, object>> fin)
 		{
 			AbsoluteLayout main = (AbsoluteLayout)page.Content;
-			if (TornevioPopupExists("NewPartno", main))
+			if (Tools.TornevioPopupCheck(main, "NewPartno"))
 				return;
 			Dictionary<string, object> d = new Dictionary<string, object>() { { "PartNumber", "" }, { "CatalogName", "" }, { "ProductId", "" }, { "Description", "" }, { "Comments", "" }, { "Count", 1 }, { "Price", "" } };
 			List<Dictionary<string, object>> brands = new List<Dictionary<string, object>>();
