@@ -10,6 +10,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using Brinovo.Server;
 using Xamarin.Forms;
 using Xunit;
@@ -89,7 +90,7 @@ namespace Brinovo.Tests
 		static string Tap(string text) { return Screen.Execute("tap " + Number(text)); }
 
 		[Fact]
-		public void SignInBySmsCodeKeepsTheTokenOfTheServiceAndRefusesAWrongCode()
+		public async Task SignInBySmsCodeKeepsTheTokenOfTheServiceAndRefusesAWrongCode()
 		{
 			StartApp();
 			Screen.Execute("type 2 9991234567");
@@ -111,7 +112,7 @@ namespace Brinovo.Tests
 			using (HttpClient http = new HttpClient())
 			{
 				http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-				Assert.True(http.GetAsync(server + "/Mobile/v232/Profile/User/1.0/").Result.IsSuccessStatusCode);
+				Assert.True((await http.GetAsync(server + "/Mobile/v232/Profile/User/1.0/")).IsSuccessStatusCode);
 			}
 		}
 
@@ -155,7 +156,7 @@ namespace Brinovo.Tests
 		}
 
 		[Fact]
-		public void NewCarCardFindsTheCarByVinAndAddsItOnceTheRequiredFieldsAreFilled()
+		public async Task NewCarCardFindsTheCarByVinAndAddsItOnceTheRequiredFieldsAreFilled()
 		{
 			StartApp();
 			SignIn();
@@ -175,7 +176,7 @@ namespace Brinovo.Tests
 			using (HttpClient http = new HttpClient())
 			{
 				http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", App.Maintoken);
-				Assert.Contains("XTAGFL110HY012345", http.GetStringAsync(server + "/Mobile/v232/Car/1/99").Result);
+				Assert.Contains("XTAGFL110HY012345", await http.GetStringAsync(server + "/Mobile/v232/Car/1/99"));
 			}
 		}
 	}
