@@ -101,8 +101,6 @@ namespace Brinovo.Server
                 Json.V(S.Find("ModelTypes", "ModelTypeId", Json.V(car, "ModelTypeId")), "Name"), Json.V(car, "Year") }.Where(s => s != ""));
             var r = Json.Pick(car, "CarId", "Year", "Vin", "CarType", "ProducerId", "ModelId", "ModelTypeId", "EngineId");
             r["Title"] = title;
-            r["VIN"] = car["Vin"];
-            r["ProducerID"] = car["ProducerId"];
             r["ImageUri"] = r["ImageLargeUri"] = "img/car" + Json.V(car, "ModelId") + ".png";
             r["OriginalCatApi"] = OemVehicle(Json.V(car, "ProducerId"), Json.V(car, "Vin")).cat is JObject c && Json.B(c, "ElCats");
             return r;

@@ -81,7 +81,6 @@ namespace Brinovo.Server
         static JObject Part(JObject p, string group, JObject user)
         {
             var r = Json.Pick(p, "ProductId", "PartNumber", "Description", "AbsoluteRating", "IsOriginal", "Image");
-            r["ProductID"] = p["ProductId"];
             r["ProductGroupID"] = group == "Аналоги" ? 2 : 1;
             r["ProductGroupName"] = group;
             r["CatalogName"] = Brand(p);
