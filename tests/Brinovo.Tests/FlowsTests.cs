@@ -36,7 +36,6 @@ namespace Brinovo.Tests
 			Environment.SetEnvironmentVariable("HOME", home);
 			Launcher.Launcher.Start();
 			Until(() => Screen.Show().StartsWith("Pass"));
-			Common.Tools.urlroot2 = server + "/Mobile/v232/";
 		}
 
 		// The app's process ends with the test: nobody stays signed in for the next start.

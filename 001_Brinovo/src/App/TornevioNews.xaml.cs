@@ -30,7 +30,7 @@ namespace Brinovo
             string ns = "_ios";
             if (Tools.isAndroid) ns = "_android";
             if (Tools.isAndroid && Tools.isHuawei) ns = "_huawei";
-            Utils.GetUrlContent($"https://static.example/mobile/{PlatformApp.GetVersion().Replace('.', '_')}{ns}.txt", (st) =>
+            Utils.GetUrlContent(Tools.ServerUrl($"https://static.example/mobile/{PlatformApp.GetVersion().Replace('.', '_')}{ns}.txt"), (st) =>
             {
                 var dc = Utils.DictFromString(st);
                 if (Tools.DicValueInt(dc, "Mode") == 1)
@@ -115,7 +115,7 @@ namespace Brinovo
                     AbsoluteLayout.SetLayoutBounds(page, new Rectangle(0, 0, Tools.Width, Tools.Height));
                     if (Tools.DicValueString(md, "Color") != "") page.BackgroundColor = Color.FromHex(Tools.DicValueString(md, "Color")); 
                     Image im = new Image();
-                    im.Source = "https://static.example/mobile/12_8/" + Tools.DicValueString(md, "image");
+                    im.Source = Tools.ServerUrl("https://static.example/mobile/12_8/") + Tools.DicValueString(md, "image");
                     AbsoluteLayout.SetLayoutBounds(im, new Rectangle(0, 0, Tools.Width, Tools.Width));
                     page.Children.Add(im);
                     if (i > 1) page.TranslationX = Tools.Width;

@@ -82,7 +82,7 @@ public partial class App : Application
         public static string gFinishUrl = "oob://autoparts";  // redirect_uri авторизации
         public static string gFinishPayUrl = "oob://autoparts/profile/balance";  // конец оплаты
         public static string gFinishPayUrl2 = "http://www.autoparts.example/profile/balance/?methodtype=1";
-        public static string gLaximoUrl = "https://ws.laximo.example/ec.Kito.WebCatalog/services/Catalog.CatalogHttpSoap11Endpoint";  // SOAP каталога Laximo
+        public static string gLaximoUrl = Tools.ServerUrl("https://ws.laximo.example/ec.Kito.WebCatalog/services/Catalog.CatalogHttpSoap11Endpoint");  // SOAP каталога Laximo
         public static bool fYandexMap = false;
         public static string StartColor = "FFFFFF";
         public static string Cash = "руб.";

@@ -704,7 +704,7 @@ namespace Brinovo
         void InitWebPage(AbsoluteLayout wwa)
         {
 
-            gAuthorizeUri = "https://auth.shopco.example/connect/authorize?";
+            gAuthorizeUri = Tools.ServerUrl("https://auth.shopco.example/connect/authorize?");
             Dictionary<string, string> dic = new Dictionary<string, string>();
             if (Tools.isIOS || Tools.isHuawei)
             {

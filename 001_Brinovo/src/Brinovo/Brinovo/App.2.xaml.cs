@@ -17,7 +17,7 @@ namespace Brinovo
     {
         public App()
         {
-            Common.Tools.urlroot2 = "https://api.parts-shop.example/Mobile/v232/";
+            Common.Tools.urlroot2 = Tools.ServerUrl("https://api.parts-shop.example/Mobile/v232/");
             Common.Tools.isAndroid = Xamarin.Forms.Device.RuntimePlatform == "Android";
             Common.Tools.isIOS = Xamarin.Forms.Device.RuntimePlatform == "iOS";
 

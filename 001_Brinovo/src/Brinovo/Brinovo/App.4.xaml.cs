@@ -15,7 +15,7 @@ namespace Brinovo
         {
             TokenRequest request = new TokenRequest
             {
-                Address = (Environment.GetEnvironmentVariable("BRINOVO_SERVER") ?? "https://auth.shopco.example") + "/connect/token",
+                Address = Tools.ServerUrl("https://auth.shopco.example/connect/token"),
                 GrantType = "phone_number_token",
                 ClientId = Tools.isIOS || Tools.isHuawei ? "YOUR_IOS_CLIENT_ID" : "YOUR_ANDROID_CLIENT_ID"
             };
@@ -48,7 +48,7 @@ namespace Brinovo
         // Адрес точки на карте (обратное геокодирование): в ok - список адресов (country, region, city, street, house, index, pos, adrs)
         public static void MapAddress(string lon, string lat, Action<string> ok, Action<string> err)
         {
-            Utils.GetUrlContent((Environment.GetEnvironmentVariable("BRINOVO_SERVER") ?? "https://geocoder.shopco.example") + "/geocode?lon=" + lon + "&lat=" + lat, ok, err, "");
+            Utils.GetUrlContent(Tools.ServerUrl("https://geocoder.shopco.example/geocode?lon=") + lon + "&lat=" + lat, ok, err, "");
         }
 
         public static void MapAddress(ContentPage page, string lon, string lat, Action<string> ok, Action<string> err)

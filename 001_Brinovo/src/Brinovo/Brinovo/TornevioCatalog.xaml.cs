@@ -136,7 +136,7 @@ namespace Brinovo
                 gOriginLaximo = false;
                 if (Tools.DicValueBoolean(App.Car, "OriginalCatApi"))
                 {
-                    url = "http://api.elcats.ru/api/GroupsTree/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "Vin"));
+                    url = Tools.ServerUrl("http://api.elcats.ru/api/GroupsTree/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "Vin"));
                 } else
                 {
                     gOriginLaximo = true; fin?.Invoke(null, null); return;

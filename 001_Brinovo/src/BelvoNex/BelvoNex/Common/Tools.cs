@@ -57,6 +57,15 @@ namespace Common
 
 		public static string urlroot2;
 
+		// Настройка BRINOVO_SERVER (например http://127.0.0.1:5080) заменяет хост адреса, путь сохраняется
+		public static string ServerUrl(string url)
+		{
+			string server = Environment.GetEnvironmentVariable("BRINOVO_SERVER");
+			if (string.IsNullOrEmpty(server)) return url;
+			int path = url.IndexOf('/', url.IndexOf("://") + 3);
+			return server.TrimEnd('/') + (path < 0 ? "" : url.Substring(path));
+		}
+
 		public static void RemoveDicValue(Dictionary<string, object> dic, string key)
 		{
 			if (dic != null)

@@ -206,10 +206,10 @@ namespace Brinovo
 			gScrl = scrl;
 			gDic = new Dictionary<string, object>(dic);
 			Tools.Waiting(page, true);
-			var url = "https://api.elcats.ru/api/Units/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "nodeid"));
+			var url = Tools.ServerUrl("https://api.elcats.ru/api/Units/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "nodeid"));
 			if (code != null)
 			{
-				url = "https://api.elcats.ru/api/Unit/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "vin")) + "/" + Utils.EncodeUrl(code);
+				url = Tools.ServerUrl("https://api.elcats.ru/api/Unit/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "vin")) + "/" + Utils.EncodeUrl(code);
 			}
 			Utils.GetUrlContent(url,
 				delegate (string st)
@@ -217,7 +217,7 @@ namespace Brinovo
 					Tools.Waiting(page, false);
 					foreach (var d in Utils.DatasetFromString(st))
 					{
-						var image = "https://api.elcats.ru/api/Image/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Tools.DicValueString(d, "imageId") + "/small";
+						var image = Tools.ServerUrl("https://api.elcats.ru/api/Image/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Tools.DicValueString(d, "imageId") + "/small";
 						scrl.FrameStart(null);
 
 						scrl.ChildAdd(new TornevioCell(
@@ -236,7 +236,7 @@ namespace Brinovo
 							false,
 							delegate (string s1, object o1, string s2)
 							{
-								d["largeimageurl"] = "https://api.elcats.ru/api/Image/" + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(d, "imageId") + "/full";
+								d["largeimageurl"] = Tools.ServerUrl("https://api.elcats.ru/api/Image/") + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(d, "imageId") + "/full";
 								d["ProducerId"] = Tools.DicValueString(App.Car, "ProducerId");
 								d["SourceId"] = Tools.DicValueString(gDic, "srcId");
 								d["Vin"] = Tools.DicValueString(App.Car, "Vin");
@@ -272,12 +272,12 @@ namespace Brinovo
 			
 			ImageZoomInit();
 			Tools.Waiting(page, true);
-			var url = "https://api.elcats.ru/api/PartDescription/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "Vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(dic, "unitid"));
+			var url = Tools.ServerUrl("https://api.elcats.ru/api/PartDescription/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Utils.EncodeUrl(Tools.DicValueString(App.Car, "Vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(dic, "unitid"));
 			Utils.GetUrlContent(url,
 				delegate (string st)
 				{
 					var all = Utils.DictFromString(st);
-					gDic["largeimageurl"] = "https://api.elcats.ru/api/Image/" + Tools.DicValueString(App.Car, "ProducerId") + "/" + Tools.DicValueString(Utils.DictFromString(Tools.DicValueString(all, "image")), "ImageId") + "/full";
+					gDic["largeimageurl"] = Tools.ServerUrl("https://api.elcats.ru/api/Image/") + Tools.DicValueString(App.Car, "ProducerId") + "/" + Tools.DicValueString(Utils.DictFromString(Tools.DicValueString(all, "image")), "ImageId") + "/full";
 					pList = Utils.DatasetFromString(Tools.DicValueString(all, "rects"));
 					gList = Utils.DatasetFromString(Tools.DicValueString(all, "parts"));
 					foreach (var d in pList)

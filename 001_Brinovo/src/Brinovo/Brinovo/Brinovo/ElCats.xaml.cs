@@ -1041,7 +1041,7 @@ namespace Brinovo
                     { "detail", Tools.DicValueString(App.Car,"Year")+"\n"+Tools.DicValueString(App.Car,"Vin") }, { "image", Tools.CorrectUrl(Tools.DicValueString(App.Car,"ImageLargeUri"), true) } }, true, true, OnCarChange));
             tableG.Root.Add(s0);
             Tools.Waiting(this);
-            Utils.GetUrlContent("http://api.elcats.ru/api/GroupsTree/" + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")), (string st) =>
+            Utils.GetUrlContent(Tools.ServerUrl("http://api.elcats.ru/api/GroupsTree/") + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")), (string st) =>
             {
                 Tools.Waiting(this, false);
                 gList = Utils.DatasetFromString(st);
@@ -1413,10 +1413,10 @@ namespace Brinovo
         {
             tableG.Root.Clear();
             Tools.Waiting(this);
-            string url = "http://api.elcats.ru/api/Units/" + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "nodeid"));
+            string url = Tools.ServerUrl("http://api.elcats.ru/api/Units/") + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "nodeid"));
             if (code != null)
             {       // переход по единице
-                url = "http://api.elcats.ru/api/Unit/" + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(code);
+                url = Tools.ServerUrl("http://api.elcats.ru/api/Unit/") + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(code);
             }
             Utils.GetUrlContent(url, (string st) =>
             {
@@ -1426,7 +1426,7 @@ namespace Brinovo
                 var s2 = new TableSection();
                 foreach (Dictionary<string, object> dic in li)
                 {
-                    string imurl = "http://api.elcats.ru/api/Image/" + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(dic, "imageId") + "/small";
+                    string imurl = Tools.ServerUrl("http://api.elcats.ru/api/Image/") + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(dic, "imageId") + "/small";
                     bool splitter = !InsDetail(s2, dic, true, 0);
 
                     s2.Add(App.NewCell(1, Utils.JsonFromObject(dic, false), new Dictionary<string, object>() { { "caption", Tools.DicValueString(dic, "description") }, { "mainimage", imurl }, { "mainimagestyle", "midle" }, { "splitter", splitter } }, false, true, OnRowClick));
@@ -1609,10 +1609,10 @@ namespace Brinovo
             // два набора
             // https://api.elcats.ru/api/PartDescription/{ProduserId}/{VIN}/{unitid}  // rects, parts описание детали
 
-            Utils.GetUrlContent("http://api.elcats.ru/api/PartDescription/" + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "unitid")), (s) =>
+            Utils.GetUrlContent(Tools.ServerUrl("http://api.elcats.ru/api/PartDescription/") + Tools.DicValueString(gDic, "producerid") + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "vin")) + "/" + Utils.EncodeUrl(Tools.DicValueString(gDic, "unitid")), (s) =>
             {
                 var dic = Utils.DictFromString(s);
-                gDic["largeimageurl"] = "http://api.elcats.ru/api/Image/" + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(Utils.DictFromString(Tools.DicValueString(dic, "image")), "ImageId") + "/full";
+                gDic["largeimageurl"] = Tools.ServerUrl("http://api.elcats.ru/api/Image/") + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(Utils.DictFromString(Tools.DicValueString(dic, "image")), "ImageId") + "/full";
                 pList = Utils.DatasetFromString(Tools.DicValueString(dic, "rects"));
                 gList = Utils.DatasetFromString(Tools.DicValueString(dic, "parts"));
                 foreach (Dictionary<string, object> pd in pList)
@@ -1877,7 +1877,7 @@ namespace Brinovo
             if (gflag == 5)
             {
                 Dictionary<string, object> dic = Utils.DictFromString(key, "", "");
-                dic["largeimageurl"] = "http://api.elcats.ru/api/Image/" + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(dic, "imageId") + "/full";
+                dic["largeimageurl"] = Tools.ServerUrl("http://api.elcats.ru/api/Image/") + Tools.DicValueString(gDic, "producerid") + "/" + Tools.DicValueString(dic, "imageId") + "/full";
                 dic["producerid"] = Tools.DicValueString(gDic, "producerid");
                 dic["sourceid"] = Tools.DicValueString(gDic, "sourceid");
                 dic["vin"] = Tools.DicValueString(gDic, "vin");
