@@ -41,6 +41,8 @@ namespace Android.App
         // What the system does to start an activity (the launcher calls it).
         public void PerformCreate(Bundle savedInstanceState)
         {
+            // The phone's language: the shop's customers use Russian phones.
+            System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("ru-RU");
             OnCreate(savedInstanceState);
         }
 
