@@ -259,7 +259,7 @@ namespace Xamarin.Forms
 				sb.Append("[" + targets.Count + "] ");
 			}
 			sb.Append(e.GetType().Name);
-			if (!string.IsNullOrEmpty(e.ClassId)) sb.Append(" #" + e.ClassId);
+			if (!string.IsNullOrEmpty(e.ClassId)) sb.Append(" #" + System.Text.RegularExpressions.Regex.Replace(e.ClassId, @"\s+", " "));
 			string what = e switch
 			{
 				Label l => Quote(l.Text ?? l.FormattedText?.ToString()),
