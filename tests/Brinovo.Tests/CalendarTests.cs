@@ -25,6 +25,7 @@ namespace Brinovo.Tests
 				new Application().MainPage = new ContentPage { Content = new AbsoluteLayout { Children = { c } } };
 				return c;
 			});
+			Screen.Show();
 			for (int i = 0; i < taps; i++) Screen.Execute("tap nextmonth");
 
 			List<string> days = Screen.OnUiThread(() => cal.Children.OfType<AbsoluteLayout>().Single(l => l.TranslationX == 0)
