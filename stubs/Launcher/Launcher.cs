@@ -35,8 +35,16 @@ namespace Launcher
             string android = typeof(Activity).Assembly.GetName().Name;
             foreach (string file in Directory.GetFiles(AppContext.BaseDirectory, "*.dll").Where(f => References(f, android)))
             {
-                Type type = Assembly.Load(AssemblyName.GetAssemblyName(file)).GetTypes()
-                    .FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+                Type type;
+                try
+                {
+                    type = Assembly.Load(AssemblyName.GetAssemblyName(file)).GetTypes()
+                        .FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+                }
+                catch (FileNotFoundException)
+                {
+                    continue; // beside the program but not one of its assemblies (a test assembly, say)
+                }
                 if (type != null)
                 {
                     return type;
@@ -63,13 +71,17 @@ namespace Launcher
 
         public static void Main()
         {
+            // What the app itself writes to the console goes to the log (stderr), as Android sends it to logcat.
+            TextWriter display = Console.Out;
+            Console.SetOut(Console.Error);
             Activity activity = Start();
             activity.Finished += (s, e) =>
             {
-                Console.WriteLine("(the app has closed)");
+                display.WriteLine("(the app has closed)");
+                display.Flush();
                 Environment.Exit(0);
             };
-            Screen.Run(Console.In, Console.Out);
+            Screen.Run(Console.In, display);
         }
     }
 }

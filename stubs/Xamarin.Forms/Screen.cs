@@ -1,6 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
-// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, back, answer text, wait ms, show, quit.
+// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, scroll [N|ClassId], back, answer text,
+// wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -108,6 +109,9 @@ namespace Xamarin.Forms
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
 					break;
+				case "scroll":
+					OnUiThread(() => Scroll(rest));
+					break;
 				case "back":
 					OnUiThread(() =>
 					{
@@ -125,7 +129,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -155,6 +159,21 @@ namespace Xamarin.Forms
 		{
 			try { action(); }
 			catch (Exception e) { UiThread.Errors.Enqueue(e); }
+		}
+
+		// A swipe: one screen further down (or right) in the scroll view holding the element, else in the page's first
+		// vertical one; the view raises Scrolled as on the phone.
+		static void Scroll(string which)
+		{
+			if (targets.Count == 0) Render();
+			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) : (Element)Find(which);
+			while (e != null && !(e is ScrollView)) e = e.Parent;
+			ScrollView s = e as ScrollView ?? throw new ArgumentException("nothing to scroll there");
+			View c = s.Content;
+			if (s.Orientation == ScrollOrientation.Horizontal)
+				AppCode(() => s.ScrollToAsync(Math.Max(0, Math.Min(s.ScrollX + s.Width, (c?.Width ?? 0) - s.Width)), s.ScrollY, false));
+			else
+				AppCode(() => s.ScrollToAsync(s.ScrollX, Math.Max(0, Math.Min(s.ScrollY + s.Height, (c?.Height ?? 0) - s.Height)), false));
 		}
 
 		// The default hardware back: the top modal page, else the top page of the navigation stack.
@@ -269,6 +288,8 @@ namespace Xamarin.Forms
 				WebView w => w.Url,
 				MenuItem m => Quote(m.Text),
 				ActivityIndicator a => a.IsRunning ? "(running)" : null,
+				ScrollView sv when sv.Orientation != ScrollOrientation.Horizontal && sv.Content != null && sv.Content.Height > sv.Height && sv.Height > 0 =>
+					"(scrolled " + sv.ScrollY.ToString("0", CultureInfo.InvariantCulture) + " of " + (sv.Content.Height - sv.Height).ToString("0", CultureInfo.InvariantCulture) + ")",
 				_ => null,
 			};
 			if (what != null) sb.Append(" " + what);

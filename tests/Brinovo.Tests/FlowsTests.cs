@@ -93,17 +93,20 @@ namespace Brinovo.Tests
 		{
 			StartApp();
 			Screen.Execute("type 2 9991234567");
-			Screen.Execute("tap BTN1");
-			string code = Sms.Last(Phone);
-			Assert.NotNull(code);
+			lock (Tests.Phone.SignInLock)
+			{
+				Screen.Execute("tap BTN1");
+				string code = Sms.Last(Phone);
+				Assert.NotNull(code);
 
-			Screen.Execute("type 1 " + (code == "1111" ? "2222" : "1111"));
-			Assert.Contains("\"Неверный код\"", Tap("Дальше"));
-			Assert.False(Application.Current.Properties.ContainsKey("token"));
+				Screen.Execute("type 1 " + (code == "1111" ? "2222" : "1111"));
+				Assert.Contains("\"Неверный код\"", Tap("Дальше"));
+				Assert.False(Application.Current.Properties.ContainsKey("token"));
 
-			Tap("OK");
-			Screen.Execute("type 1 " + code);
-			Tap("Дальше");
+				Tap("OK");
+				Screen.Execute("type 1 " + code);
+				Tap("Дальше");
+			}
 			Until(() => Screen.Show().StartsWith("TornevioStart"));
 			string token = (string)Application.Current.Properties["token"];
 			Assert.False(string.IsNullOrEmpty(token));
@@ -111,7 +114,14 @@ namespace Brinovo.Tests
 			using (HttpClient http = new HttpClient())
 			{
 				http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-				Assert.True((await http.GetAsync(server + "/Mobile/v232/Profile/User/1.0/")).IsSuccessStatusCode);
+				// the home page shows the tiles the server's Home returned
+				var tiles = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync(server + "/Mobile/v232/Home")).RootElement.GetProperty("Tiles");
+				foreach (var tile in tiles.EnumerateArray())
+				{
+					string text = "\"" + tile.GetProperty("Text").GetString().ToUpper() + "\"";
+					for (int i = 0; i < 10 && !Screen.Show().Contains(text); i++) Screen.Execute("scroll");
+					Assert.Contains(text, Screen.Show());
+				}
 			}
 		}
 
@@ -133,9 +143,12 @@ namespace Brinovo.Tests
 
 		static void SignIn()
 		{
-			string code = SmsCode();
-			ContentPage page = Screen.OnUiThread(() => (ContentPage)Common.Tools.CurrentPage());
-			Assert.True(Screen.OnUiThread(() => App.AuthToken(page, Phone, code)).Result);
+			lock (Tests.Phone.SignInLock)
+			{
+				string code = SmsCode();
+				ContentPage page = Screen.OnUiThread(() => (ContentPage)Common.Tools.CurrentPage());
+				Assert.True(Screen.OnUiThread(() => App.AuthToken(page, Phone, code)).Result);
+			}
 		}
 
 		[Fact]

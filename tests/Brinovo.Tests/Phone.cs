@@ -1,0 +1,147 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Brinovo.Server;
+using Xunit;
+
+namespace Brinovo.Tests
+{
+	// The app as its user has it: the Launcher in a process of its own (one phone), with its own HOME, against a shop's
+	// server of its own started here on a free loopback port. Commands go in as the screen reads them; displays come back.
+	public sealed class Phone : IDisposable
+	{
+		public const string User = "+79991234567";
+		// The SMS of every server started in this process is one list: one sign-in at a time.
+		public static readonly object SignInLock = new object();
+
+		readonly Microsoft.AspNetCore.Builder.WebApplication shop = ShopServer.Start("http://127.0.0.1:0");
+		public string Server => shop.Urls.First();
+		readonly Process process;
+		readonly StringBuilder log = new StringBuilder();
+		public readonly string Home = Path.Combine(Path.GetTempPath(), "brinovo-" + Guid.NewGuid().ToString("N"));
+		public string Display { get; private set; }
+
+		// signedIn: the user logged in on this phone before, so the app keeps the token the sign-in service gave.
+		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null)
+		{
+			properties = new Dictionary<string, object>(properties ?? new Dictionary<string, object>());
+			if (signedIn) properties["token"] = Token(Server, phone);
+			if (properties.Count > 0)
+			{
+				Directory.CreateDirectory(Path.Combine(Home, ".brinovo"));
+				File.WriteAllText(Path.Combine(Home, ".brinovo", "PropertyStore.forms"),
+					JsonSerializer.Serialize(properties.Select(p => new[] { p.Key, p.Value.GetType().Name, Convert.ToString(p.Value, System.Globalization.CultureInfo.InvariantCulture) })));
+			}
+			var start = new ProcessStartInfo("dotnet", "exec \"" + Path.Combine(AppContext.BaseDirectory, "Launcher.dll") + "\"")
+			{
+				RedirectStandardInput = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true,
+				StandardOutputEncoding = Encoding.UTF8,
+				WorkingDirectory = AppContext.BaseDirectory,
+			};
+			start.Environment["HOME"] = Home;
+			start.Environment["BRINOVO_SERVER"] = Server;
+			process = Process.Start(start);
+			process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
+			process.BeginErrorReadLine();
+			Display = Read();
+		}
+
+		// The token the sign-in service gives for the SMS code sent to the phone.
+		public static string Token(string server, string phone)
+		{
+			lock (SignInLock)
+			using (HttpClient http = new HttpClient())
+			{
+				http.PostAsync(server + "/Mobile/v232/Login/Phone", new StringContent("{\"PhoneMobile\":\"" + phone + "\"}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+				var form = new FormUrlEncodedContent(new Dictionary<string, string>
+				{
+					["grant_type"] = "phone_number_token", ["client_id"] = "test", ["phone_number"] = phone, ["verification_token"] = Sms.Last(phone)
+				});
+				string answer = http.PostAsync(server + "/connect/token", form).Result.Content.ReadAsStringAsync().Result;
+				return JsonDocument.Parse(answer).RootElement.GetProperty("access_token").GetString();
+			}
+		}
+
+		// One command of the screen (tap, type, back, answer, wait, show); the display it leaves.
+		public string Do(string command)
+		{
+			process.StandardInput.WriteLine(command);
+			process.StandardInput.Flush();
+			Display = Read();
+			Assert.False(Display.StartsWith("? ") || Display.StartsWith("! "), command + ":\n" + Display + Log);
+			return Display;
+		}
+
+		string Read()
+		{
+			var text = new StringBuilder();
+			for (string line; (line = process.StandardOutput.ReadLine()) != null;)
+			{
+				if (line.Length == 0 && text.Length > 0) break;
+				if (line.Length > 0) text.AppendLine(line);
+			}
+			return text.ToString();
+		}
+
+		public string Log { get { lock (log) return "\n--- log:\n" + log; } }
+
+		// Lets the app run until the display shows the text (a page that loads from the server).
+		public string Until(string text, int seconds = 30)
+		{
+			Stopwatch clock = Stopwatch.StartNew();
+			while (!Display.Contains(text) && clock.Elapsed < TimeSpan.FromSeconds(seconds)) Do("wait 300");
+			Assert.True(Display.Contains(text), "no \"" + text + "\" on the display:\n" + Display + Log);
+			return Display;
+		}
+
+		// Scrolls the page (or the scroll view holding the element shown as "within") until the text is on the display.
+		public string ScrollTo(string text, string within = null)
+		{
+			for (int i = 0; i < 20 && !Display.Contains(text); i++)
+				Do(within == null ? "scroll" : "scroll " + NumberOf(within));
+			Assert.True(Display.Contains(text), "no \"" + text + "\" after scrolling:\n" + Display + Log);
+			return Display;
+		}
+
+		// The number of the tappable element that shows this text (or this ClassId), the nearest one above it.
+		public int NumberOf(string text)
+		{
+			string[] lines = Display.Split('\n');
+			for (int i = 0; i < lines.Length; i++)
+			{
+				if (!lines[i].Contains("\"" + text + "\"") && !lines[i].Contains("#" + text + " ") && !lines[i].EndsWith("#" + text)) continue;
+				int depth = lines[i].Length - lines[i].TrimStart().Length;
+				for (int j = i; j >= 0; j--)
+				{
+					int d = lines[j].Length - lines[j].TrimStart().Length;
+					if (j < i && d >= depth) continue;
+					Match m = Regex.Match(lines[j], @"^\s*\[(\d+)\]");
+					if (m.Success) return int.Parse(m.Groups[1].Value);
+					depth = d;
+				}
+			}
+			Assert.Fail("nothing to tap shows \"" + text + "\":\n" + Display);
+			return 0;
+		}
+
+		public string Tap(string text) => Do("tap " + NumberOf(text));
+
+		public string Type(string field, string value) => Do("type " + NumberOf(field) + " " + value);
+
+		public void Dispose()
+		{
+			if (!process.HasExited) process.Kill(true);
+			process.Dispose();
+			shop.StopAsync().Wait();
+			try { Directory.Delete(Home, true); } catch (IOException) { }
+		}
+	}
+}
