@@ -211,6 +211,7 @@ namespace Xamarin.Forms
 				if (e is Button b) { AppCode(b.SendClicked); return null; }
 				if (e is InputView i) { AppCode(() => i.Focus()); return null; }
 				if (e is Cell c && c.CanTap) { AppCode(c.SendTapped); return null; }
+				if (LabelTap(e) is EventHandler h) { AppCode(() => h(e, EventArgs.Empty)); return null; }
 				if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
 				{
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
@@ -237,7 +238,12 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || LabelTap(e) != null;
+
+		// A label that takes taps itself (Tap set, OnTap handed in: the app's Common.LPLabel): the Android head's renderer
+		// sends the native view's click to OnTap; here the screen does.
+		static EventHandler LabelTap(Element e) =>
+			e is Label && e.GetType().GetProperty("Tap")?.GetValue(e) is true ? e.GetType().GetField("OnTap")?.GetValue(e) as EventHandler : null;
 
 		static string Render()
 		{

@@ -15,7 +15,11 @@ namespace Brinovo
                 {
                     if (Tools.DicValueString(d, "CarId") == Tools.DicValueString(car, "CarId"))
                     {
-                        fin(car, true, new Dictionary<string, object>() { { "Car", d } });
+                        // запись с сервера поверх выбранной: отметки страницы (needappear) остаются
+                        Dictionary<string, object> c = new Dictionary<string, object>(car);
+                        foreach (KeyValuePair<string, object> kv in d)
+                            c[kv.Key] = kv.Value;
+                        fin(car, true, new Dictionary<string, object>() { { "Car", c } });
                         return;
                     }
                 }

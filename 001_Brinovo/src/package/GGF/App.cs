@@ -329,7 +329,7 @@ namespace Common
 
         public static String JsonFromObject(Object obj, bool array = false)
         {
-            if (array) return JArray.FromObject(obj).ToString();
+            if (array || obj is System.Collections.IList && !(obj is JObject)) return JArray.FromObject(obj).ToString();
             return JObject.FromObject(obj).ToString();
         }
 
