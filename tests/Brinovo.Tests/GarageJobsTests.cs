@@ -94,6 +94,30 @@ namespace Brinovo.Tests
 			}
 		}
 
+		// J29 step by step: a VIN the shop doesn't know; the year and the make are picked from lists, the rest follows.
+		[Fact]
+		public void NewCarOfAnUnknownVinIsPickedStepByStep()
+		{
+			using (var phone = new Phone(properties: Polo))
+			{
+				OpenGarage(phone, "Новая");
+				phone.Tap("Новая");
+				phone.Until("Новый автомобиль");
+				phone.Do("type " + (phone.NumberOf("Vin №") + 1) + " JTDKB20U503012345");
+				phone.Tap("Найти");
+				phone.Until("Модель двигателя");
+				phone.Do("tap " + (phone.NumberOf("Год выпуска") + 1));
+				phone.Tap("2018");
+				phone.Do("tap " + (phone.NumberOf("Марка") + 1));
+				phone.Tap("Toyota");
+				phone.Until("A25A-FKS 2.5 181 л.с.");
+				phone.Do("type " + (phone.NumberOf("Пробег (км)") + 1) + " 12000");
+				phone.Tap("Добавить");
+				phone.Until("VIN (кузов №) JTDKB20U503012345");
+				Assert.Contains("RLabel \"Toyota Camry (XV70) 2.5 2018\"", phone.Display);
+			}
+		}
+
 		// J29 in the old design: CarAdd's checks, then POST Car/Create.
 		[Fact]
 		public void OldDesignCarAddWantsTheVinAndAWholePower()
