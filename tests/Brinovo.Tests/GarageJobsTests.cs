@@ -120,7 +120,7 @@ namespace Brinovo.Tests
 
 		// J29 in the old design: CarAdd's checks, then POST Car/Create.
 		[Fact]
-		public void OldDesignCarAddWantsTheVinAndAWholePower()
+		public void OldDesignCarAddWantsAValidVinAndAWholePower()
 		{
 			using (var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } }))
 			{
@@ -132,7 +132,9 @@ namespace Brinovo.Tests
 				phone.Until("Добавить автомобиль");
 				Assert.Contains("Вы не указали VIN транспортного средства", phone.Tap("Добавить автомобиль"));
 				phone.Do("answer OK");
-				phone.Type("00000000000000000", "XTAGFL110HY012345");
+				Assert.Contains("Вы указали некорректный VIN", phone.Type("00000000000000000", "№-№"));
+				phone.Do("answer OK");
+				phone.Type("№-№", "XTAGFL110HY012345");
 				phone.Until("ВАЗ-21129 1.6 106 л.с.");
 				phone.Type("106", "106.5");
 				Assert.Contains("должно содержать ЦЕЛОЕ ЧИСЛО лошадиных сил", phone.Tap("Добавить автомобиль"));
@@ -224,6 +226,28 @@ namespace Brinovo.Tests
 				Assert.DoesNotMatch(SaveDisabled, phone.Do("type " + field + " 90000"));
 				phone.Tap("Сохранить");
 				phone.Until("90 000 км");
+			}
+		}
+
+		// J33 in the old design: the calendar of the maintenance catalogue, its car row asks the mileage (not zero).
+		[Fact]
+		public void OldDesignServiceCalendarTakesTheMileageButNotZero()
+		{
+			using (var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } }))
+			{
+				phone.Tap("catalog");
+				phone.Until("Запчасти для ТО");
+				phone.Tap("Запчасти для ТО");
+				phone.Until("Дополнительный каталог");
+				phone.Tap("right");
+				phone.Until("ТО-7: 105 000 км");
+				phone.Tap("Volkswagen Polo седан 1.6 MPI МКПП 2014");
+				phone.Until("Пробег в км.");
+				int field = phone.NumberOf("Пробег в км.");
+				Assert.Contains("Вы не указали пробег автомобиля", phone.Do("type " + field + " 0"));
+				phone.Do("answer OK");
+				phone.Do("type " + field + " 95000");
+				phone.Until("95 000 км");
 			}
 		}
 
