@@ -1,5 +1,5 @@
 // Stand-in of the shop's server, search and prices: the offers of a part number (or the makers to pick from when
-// several make it), analogues, offers in other shops, product cards, price groups and the user's search history.
+// several or none make it), analogues, offers in other shops, product cards, price groups and the user's search history.
 using Microsoft.AspNetCore.Routing;
 using Newtonsoft.Json.Linq;
 
@@ -19,7 +19,7 @@ namespace Brinovo.Server
                     string pn = PartNo(q["PartNumber"]);
                     if (pn == "") return Error(400, "Укажите артикул");
                     var found = S.All("Products").Where(x => PartNo(Json.V(x, "PartNumber")) == pn).ToList();
-                    if (found.Count > 1)
+                    if (found.Count != 1)
                         return new JObject { ["Catalogs"] = new JArray(found.Select(x => new JObject { ["Id"] = x["CatalogId"], ["Name"] = Brand(x), ["PartNumber"] = x["PartNumber"], ["ProductId"] = x["ProductId"], ["Description"] = x["Description"] })) };
                     p = found.FirstOrDefault();
                 }
@@ -41,7 +41,7 @@ namespace Brinovo.Server
                     r["Point"] = Json.Pick(shop, "Id", "Name", "Address", "Latitude", "Longitude", "WorkHours", "Rating", "Network");
                     r["Price"] = Json.Rub(Json.D(d, "Price"));
                     r["WorkTime"] = shop["WorkTime"];
-                    r["BasketProductID"] = "";
+                    r["BasketProductID"] = d["BasketProductID"] ?? "";
                     return r;
                 }));
             });
