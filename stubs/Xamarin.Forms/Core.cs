@@ -217,7 +217,8 @@ namespace Xamarin.Forms
 	{
 		readonly Element owner;
 		public ElementList(Element owner) { this.owner = owner; }
-		protected override void InsertItem(int index, T item) { base.InsertItem(index, item); Adopt(item); }
+		// As in Xamarin.Forms, a child that is there already is not added again.
+		protected override void InsertItem(int index, T item) { if (Contains(item)) return; base.InsertItem(index, item); Adopt(item); }
 		protected override void SetItem(int index, T item) { Disown(this[index]); base.SetItem(index, item); Adopt(item); }
 		protected override void RemoveItem(int index) { Disown(this[index]); base.RemoveItem(index); }
 		protected override void ClearItems() { foreach (var i in this) Disown(i); base.ClearItems(); }
