@@ -1,0 +1,275 @@
+// Tests of the jobs of home, search and prices (jobs.md §3 J8–J16): the app started by the Launcher against a shop's
+// server of its own, signed in as +7 999 123-45-67, driven through the screen as its user does.
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Brinovo.Tests
+{
+	public class SearchJobsTests
+	{
+		// The number of a tappable picture (a button drawn as an image); the last one shown, that of the popup on top.
+		static int Picture(Phone phone, string image)
+		{
+			MatchCollection m = Regex.Matches(phone.Display, @"\[(\d+)\] Image " + Regex.Escape(image));
+			Assert.True(m.Count > 0, "no picture " + image + " to tap:\n" + phone.Display);
+			return int.Parse(m[m.Count - 1].Groups[1].Value);
+		}
+
+		// The new design's search page, from the search icon of the home page's "ВСЕ КАТЕГОРИИ" row.
+		static void OpenSearch(Phone phone)
+		{
+			phone.Until("ВСЕ КАТЕГОРИИ");
+			phone.Do("tap " + Picture(phone, "b_renlevex_search.png"));
+			phone.Until("Искали ранее");
+		}
+
+		// The prices of a part number, as TornevioSearch finds them ("Искать").
+		static void Search(Phone phone, string partno)
+		{
+			OpenSearch(phone);
+			phone.Type("Артикул товара ...", partno);
+			phone.Tap("Искать");
+		}
+
+		// The display without the data the app keeps in its cells' ClassIds (JSON), as the user sees it.
+		static string Seen(string display) => string.Join("\n", Array.FindAll(display.Split('\n'), l => !l.Contains("#{")));
+
+		static void Before(string display, params string[] texts)
+		{
+			string seen = Seen(display);
+			for (int i = 1; i < texts.Length; i++)
+			{
+				int a = seen.IndexOf("\"" + texts[i - 1] + "\""), b = seen.IndexOf("\"" + texts[i] + "\"", Math.Max(a, 0));
+				Assert.True(a >= 0 && b > a, "\"" + texts[i - 1] + "\" is not shown before \"" + texts[i] + "\":\n" + seen);
+			}
+		}
+
+		// The number of the last element that shows the text: in the popup on top.
+		static int Last(Phone phone, string text)
+		{
+			MatchCollection m = Regex.Matches(phone.Display, @"\[(\d+)\].*""" + Regex.Escape(text) + "\"");
+			Assert.True(m.Count > 0, "nothing to tap shows \"" + text + "\":\n" + phone.Display);
+			return int.Parse(m[m.Count - 1].Groups[1].Value);
+		}
+
+		// J8: the home page shows the server's banners, tiles and selections; a banner opens its catalogue, a selection's
+		// product its popup and, from there, its prices.
+		[Fact]
+		public void HomeShowsTheServersBannersTilesAndSelectionsAndOpensThem()
+		{
+			using (var phone = new Phone())
+			{
+				phone.Until("ЗАПЧАСТИ ДЛЯ ТО");
+				Assert.Contains("\"Поможем подобрать артикул по вашему запросу\"", phone.Display);
+				phone.Do("tap " + Picture(phone, phone.Server + "/img/banner_oil.png"));
+				Assert.StartsWith("TornevioCatalog", phone.Until("Моторные масла"));
+
+				phone.Do("back");
+				phone.ScrollTo("KNECHT OC90");
+				phone.Tap("KNECHT OC90");
+				phone.Until("Перейти к товару");
+				phone.Tap("Перейти к товару");
+				Assert.StartsWith("TornevioPrice", phone.Until("450 руб."));
+			}
+		}
+
+		// J8: "ВСЕ КАТЕГОРИИ" opens the server's category tree; a section unfolds its groups, a group opens its goods.
+		[Fact]
+		public void AllCategoriesOpenTheTreeOfSectionsDownToAGroup()
+		{
+			using (var phone = new Phone())
+			{
+				phone.Until("ВСЕ КАТЕГОРИИ");
+				phone.Tap("ВСЕ КАТЕГОРИИ");
+				phone.Until("ТОРМОЗНАЯ СИСТЕМА");
+				Assert.DoesNotContain("\"Тормозные колодки\"", Seen(phone.Display));
+				phone.Tap("ТОРМОЗНАЯ СИСТЕМА");
+				phone.Tap("Тормозные колодки");
+				Assert.StartsWith("TornevioUcat", phone.Until("TRW"));
+			}
+		}
+
+		// J10: a part number's prices, found from the search page; the search is then in the history ("Искали ранее"),
+		// which typing filters.
+		[Fact]
+		public void PartNumberSearchShowsItsPricesAndStaysInTheHistory()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "GDB1550");
+				Assert.StartsWith("TornevioPrice", phone.Until("TRW GDB1550"));
+				Assert.Contains("\"2300 руб.\"", phone.Display);
+
+				phone.Do("back");
+				phone.Do("back");
+				OpenSearch(phone);
+				phone.Until("GDB1550");
+				Assert.Contains("\"" + DateTime.Today.ToString("MM.yyyy") + "\"", phone.Display);
+				phone.Type("Артикул товара ...", "gdb");
+				Assert.Contains("RLabel \"G\"", phone.Display);
+				phone.Do("tap " + Last(phone, "GDB1550"));
+				Assert.StartsWith("TornevioPrice", phone.Until("TRW GDB1550"));
+			}
+		}
+
+		// J10: fewer than three characters are refused before the server is asked; a number nobody makes finds nothing.
+		[Fact]
+		public void ShortOrUnknownPartNumbersFindNothing()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC");
+				Assert.Contains("\"Необходимо указать название или артикул запчасти\"", phone.Display);
+				Assert.StartsWith("TornevioSearch", phone.Display);
+
+				phone.Tap("ОК");
+				phone.Type("OC", "ZZ999");
+				phone.Tap("Искать");
+				Assert.StartsWith("TornevioPrice", phone.Until("Этого товара в продаже сейчас нет"));
+			}
+		}
+
+		// J12: OC90 is made by two makers: the user picks one ("Уточните Ваш выбор"), and its prices come first.
+		[Fact]
+		public void AnAmbiguousPartNumberAsksWhichMakersPartIsMeant()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC90");
+				phone.Until("Уточните Ваш выбор");
+				Before(phone.Display, "KNECHT OC90", "MAHLE OC90", "Выбрать");
+				phone.Tap("MAHLE OC90");
+				phone.Tap("Выбрать");
+				Before(phone.Until("Аналоги"), "Запрошенный артикул", "MAHLE OC90", "Аналоги", "KNECHT OC90");
+			}
+		}
+
+		// J13: a part's prices with their delivery terms, the analogues under them, and the shops' offers.
+		[Fact]
+		public void PricesShowDeliveryTermsAnaloguesAndOtherShops()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC90");
+				phone.Until("Выбрать");
+				phone.Tap("Выбрать");
+				Before(phone.Until("Аналоги"), "Запрошенный артикул", "KNECHT OC90", "Под заказ, " + DateTime.Today.AddDays(3).ToString("dd.MM.yyyy"),
+					"410 руб.", "В наличии, сегодня", "450 руб.", "В других магазинах", "от 350 руб.", "Аналоги", "MAHLE OC90", "480 руб.");
+			}
+		}
+
+		// J13: the prices follow the sort chosen ("Сортировка"), which is kept for the next search; "Фильтры" keeps the
+		// chosen makers only.
+		[Fact]
+		public void PricesFollowTheChosenSortAndTheMakersFilter()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC90");
+				phone.Until("Выбрать");
+				phone.Tap("Выбрать");
+				Before(phone.Until("Аналоги"), "410 руб.", "450 руб.", "MAHLE OC90", "MANN-FILTER W712/73", "VAG 03C115561H");
+				phone.Tap("Сортировка");
+				phone.Tap("По цене, по убыванию");
+				phone.Tap("Сортировать");
+				Before(phone.Display, "450 руб.", "410 руб.", "от 350 руб.", "VAG 03C115561H", "MANN-FILTER W712/73", "MAHLE OC90");
+
+				phone.Tap("Фильтры");
+				phone.Do("tap " + (phone.NumberOf("Производитель") + 1));
+				phone.Tap("KNECHT");
+				phone.Tap("MAHLE");
+				phone.Do("tap " + Picture(phone, "b_renlevex_popup_close.png"));
+				phone.Tap("Фильтровать");
+				Assert.DoesNotContain("\"KNECHT OC90\"", phone.Display);
+				Assert.DoesNotContain("\"MAHLE OC90\"", phone.Display);
+				Before(phone.Display, "VAG 03C115561H", "MANN-FILTER W712/73");
+
+				phone.Do("back");
+				phone.Type("OC90", "GDB1550");
+				phone.Tap("Искать");
+				Before(phone.Until("TRW GDB1550"), "2300 руб.", "1990 руб.");
+			}
+		}
+
+		// The offers of other shops for KNECHT OC90: the basket button of its "В других магазинах" row.
+		static void OtherShops(Phone phone)
+		{
+			Search(phone, "OC90");
+			phone.Until("Выбрать");
+			phone.Tap("Выбрать");
+			phone.Until("от 350 руб.");
+			phone.Do("tap " + (phone.NumberOf("от 350 руб.") + 1));
+			phone.Until("В ДРУГИХ ОФИСАХ");
+		}
+
+		// J14: the offers of other shops list their points; a point of the shop's own network sells through the basket.
+		[Fact]
+		public void OtherShopsOffersListThePointsAndTheShopsOwnPointSellsThroughTheBasket()
+		{
+			using (var phone = new Phone())
+			{
+				OtherShops(phone);
+				Before(phone.Display, "Автомагазин «Колесо»", "520 руб.", "Автодеталь, Невский проспект", "460 руб.", "Частное лицо", "350 руб.");
+				phone.Tap("Автодеталь, Невский проспект");
+				phone.Until("Пн-Вс 9:00-21:00");
+				phone.Tap("В корзину");
+				phone.Tap("basket");
+				Before(phone.Until("KNECHT OC90"), "Заказ обрабатывает Санкт-Петербург, Невский проспект", "KNECHT OC90");
+			}
+		}
+
+		// J14: a private person's offer shows how to reach them; a cheaper shop's offer opens that shop's site.
+		[Fact]
+		public void APrivateOfferShowsItsContactsAndACheaperShopOpensItsSite()
+		{
+			using (var phone = new Phone())
+			{
+				OtherShops(phone);
+				phone.Tap("Частное лицо");
+				phone.Until("Телефон: +7 (916) 555-12-34");
+				phone.Do("tap " + Picture(phone, "b_renlevex_popup_close.png"));
+				phone.Tap("Автомагазин «Колесо»");
+				Assert.Contains("https://koleso.example/catalog/oc90", phone.Log);
+			}
+		}
+
+		// J15: the product card of a part on its price page: name, parameters ("Доп. информация"), the prices to
+		// choose from and the way to the other offices' offers.
+		[Fact]
+		public void ProductCardShowsTheProductItsParametersAndItsPrices()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC90");
+				phone.Until("Выбрать");
+				phone.Tap("Выбрать");
+				phone.Until("Аналоги");
+				phone.Tap("KNECHT OC90");
+				Before(phone.Until("Фильтр масляный KNECHT OC90"), "Фильтр масляный KNECHT OC90",
+					"Доп. информация", "410 руб.", "450 руб.", "В других офисах", "В корзину");
+				phone.Tap("Доп. информация");
+				Before(phone.Until("Дополнительная информация"), "Высота, мм", "80", "Диаметр, мм", "76");
+			}
+		}
+
+		// J16: whether an original part fits the car: the car is chosen from the garage and its VIN is looked up in the
+		// original catalogue, which refuses the app (its credentials can't be decoded, README), so the job ends in the error.
+		[Fact]
+		public void CheckingAnOriginalPartAgainstTheCarsVinAsksTheOriginalCatalogue()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "03C115561H");
+				phone.Until("VAG 03C115561H");
+				phone.Tap("VAG 03C115561H");
+				phone.Until("Подходит ли к VIN?");
+				phone.Tap("Подходит ли к VIN?");
+				phone.Until("Выбор автомобиля");
+				phone.Tap("XW8ZZZ61ZEG012345");
+				phone.Until("Некорректный ответ сервера (500). Повторите операцию через пару минут.");
+			}
+		}
+	}
+}
