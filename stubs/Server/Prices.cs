@@ -39,6 +39,7 @@ namespace Brinovo.Server
                     JObject shop = S.Find("Shops", "Id", Json.V(d, "ContactId"));
                     var r = Json.Pick(d, "PriceFlags", "Description", "OrderUrl", "ContactId", "RowId", "ProductId");
                     r["Point"] = Json.Pick(shop, "Id", "Name", "Address", "Latitude", "Longitude", "WorkHours", "Rating", "Network");
+                    if (r["Point"]["Network"] is JObject n) n["LogoUrl"] = q.Base.Substring(q.Base.IndexOf("//")) + "/" + n["LogoUrl"]; // the app puts "http:" before it
                     r["Price"] = Json.Rub(Json.D(d, "Price"));
                     r["WorkTime"] = shop["WorkTime"];
                     r["BasketProductID"] = d["BasketProductID"] ?? "";
