@@ -119,10 +119,12 @@ namespace Brinovo.Server
                 JObject d = S.Find("Deliveries", "DeliveryID", q.R("delivery"));
                 if (d == null) return Error(404, "Способ доставки не найден");
                 string sel = SelectedAddress(q.U, q.R("office"));
+                // The kind of delivery whose places the user opens is the one chosen for the office; a pickup there has the office as its only place.
+                ((JObject)(q.U["Delivery"] ??= new JObject()))[q.R("office")] = d["DeliveryID"];
                 return new JArray(Addresses(q.U, q.R("office")).Where(a => Json.V(a, "Type") == Json.V(d, "Type")).Select(a => new JObject
                 {
                     ["UserAddressId"] = a["UserAddressId"], ["Address"] = a["Address"], ["PointId"] = a["PointId"] ?? "", ["Comments"] = a["Comments"] ?? "",
-                    ["IsSelected"] = Json.V(a, "UserAddressId") == sel, ["IsNeedAddressCoordinates"] = false
+                    ["IsSelected"] = Json.V(a, "UserAddressId") == sel || Json.V(a, "Type") == "1", ["IsNeedAddressCoordinates"] = false
                 }));
             });
             On(api, "POST", "Delivery/UserAddress", q =>
@@ -149,6 +151,7 @@ namespace Brinovo.Server
                 }
                 S.A("Addresses").Add(a);
                 ((JObject)(q.U["SelectedAddress"] ??= new JObject()))[q["OfficeId"]] = a["UserAddressId"];
+                (q.U["Delivery"] as JObject)?.Remove(q["OfficeId"]);
                 return new JObject { ["AddressId"] = a["UserAddressId"] };
             });
             On(api, "PUT", "Delivery/UserAddress", q =>
@@ -156,6 +159,7 @@ namespace Brinovo.Server
                 JObject a = AddressOf(q.U, q["AddressId"]);
                 if (a == null) return Error(404, "Адрес не найден");
                 ((JObject)(q.U["SelectedAddress"] ??= new JObject()))[Json.V(a, "OfficeId")] = a["UserAddressId"];
+                (q.U["Delivery"] as JObject)?.Remove(Json.V(a, "OfficeId"));
                 return null;
             });
             On(api, "DELETE", "Delivery/UserAddress", q =>
@@ -251,7 +255,7 @@ namespace Brinovo.Server
         static JObject DeliveryOf(JObject u, string office)
         {
             JObject a = AddressOf(u, SelectedAddress(u, office));
-            return S.All("Deliveries").FirstOrDefault(d => Json.V(d, "Type") == (a == null ? "1" : Json.V(a, "Type")));
+            return S.Find("Deliveries", "DeliveryID", Json.V(u["Delivery"], office)) ?? S.All("Deliveries").FirstOrDefault(d => Json.V(d, "Type") == (a == null ? "1" : Json.V(a, "Type")));
         }
 
         static string SelectedAddress(JObject u, string office) => Json.V(u["SelectedAddress"], office) is string s && s != "" ? s : "O" + office;
