@@ -1,7 +1,7 @@
 // Stand-in of the device's hardware services in Mono.Android and Google Play services (Android.Speech,
 // Android.Speech.Tts, Android.Telephony, Android.Locations, Android.Media, Android.Gms.Common, Android.Gms.Maps):
 // the members the Android head calls. There is no microphone, speaker, radio, GPS or Play services here: they do
-// nothing and never throw. A Google map keeps its markers and camera, and nothing touches it.
+// nothing and never throw (the position is a setting). A Google map keeps its markers and camera, and nothing touches it.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -142,13 +142,17 @@ namespace Android.Locations
         void OnStatusChanged(string provider, Availability status, Android.OS.Bundle extras);
     }
 
-    // No positioning here: a listener never gets a fix.
+    // No positioning here: a listener gets a fix only where the setting BRINOVO_LOCATION ("latitude,longitude") tells
+    // where the phone is.
     public class LocationManager : Java.Lang.Object
     {
         public const string NetworkProvider = "network";
 
         public void RequestLocationUpdates(string provider, long minTime, float minDistance, ILocationListener listener)
         {
+            string[] at = (Environment.GetEnvironmentVariable("BRINOVO_LOCATION") ?? "").Split(',');
+            if (at.Length == 2)
+                listener.OnLocationChanged(new Location { Latitude = double.Parse(at[0], System.Globalization.CultureInfo.InvariantCulture), Longitude = double.Parse(at[1], System.Globalization.CultureInfo.InvariantCulture) });
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in of Xamarin.Forms.GoogleMaps (not served here). Google's map renderer and tiles are not on this machine:
-// the Map is a plain View that holds its pins, polygons and camera region; nothing draws it.
+// the Map is a plain View that holds its pins, polygons and camera region; nothing draws it. A tap on it is at its middle.
 using System;
 using System.Collections.Generic;
 
@@ -16,6 +16,14 @@ namespace Xamarin.Forms.GoogleMaps
 
         public event EventHandler<PinClickedEventArgs> PinClicked;
         public event EventHandler<MapClickedEventArgs> MapClicked;
+
+        // The screen's tap on the map is a tap at the middle of the region it shows.
+        public Map()
+        {
+            var tap = new TapGestureRecognizer();
+            tap.Tapped += (s, e) => MapClicked?.Invoke(this, new MapClickedEventArgs(VisibleRegion?.Center ?? new Position(0, 0)));
+            GestureRecognizers.Add(tap);
+        }
 
         public void MoveToRegion(MapSpan region, bool animate = true) => VisibleRegion = region;
     }

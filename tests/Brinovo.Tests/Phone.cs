@@ -28,7 +28,8 @@ namespace Brinovo.Tests
 		public string Display { get; private set; }
 
 		// signedIn: the user logged in on this phone before, so the app keeps the token the sign-in service gave.
-		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null)
+		// location: where the phone is ("latitude,longitude"), else it has no fix.
+		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null, string location = null)
 		{
 			properties = new Dictionary<string, object>(properties ?? new Dictionary<string, object>());
 			if (signedIn) properties["token"] = Token(Server, phone);
@@ -48,6 +49,7 @@ namespace Brinovo.Tests
 			};
 			start.Environment["HOME"] = Home;
 			start.Environment["BRINOVO_SERVER"] = Server;
+			if (location != null) start.Environment["BRINOVO_LOCATION"] = location;
 			process = Process.Start(start);
 			process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
 			process.BeginErrorReadLine();
