@@ -583,7 +583,7 @@ namespace Brinovo
                                 string msg = "Заказ " + Common.Tools.DicValueString(order, "OrderID") + " успешно создан. ";
                                 List<Dictionary<string, object>> reserv = Common.Utils.DatasetFromString(Common.Tools.DicValueString(order, "Reserves"), "", "");
                                 string mm = "";
-                                DateTime etime = DateTime.Now;
+                                DateTime etime = DateTime.MaxValue;
                                 foreach (Dictionary<string, object> r in reserv)
                                 {
                                     DateTime ed = Common.Tools.DicValueDate(r, "ExpiredDate");
