@@ -1,0 +1,295 @@
+// Tests of the basket and checkout jobs (jobs.md §3 J17-J20, J27): the app started by the Launcher, driven through the
+// screen against a server of its own, and the rules these jobs rest on (the totals, the checks before ordering, the
+// coupon errors).
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace Brinovo.Tests
+{
+	public class BasketJobsTests
+	{
+		// Offers of office 1 (stubs/Server/data.json): NGK BKR6E at 320 руб., sold by 4; KNECHT OC90 at 450 руб.
+		const string Bkr6e = "5011", Oc90 = "5001";
+
+		// J17: the basket icon of a price adds one pack and a second tap takes it out; the product card adds its count.
+		[Fact]
+		public void AddToBasket_FromThePricesAndTheProductCard_ByPacks()
+		{
+			using (var phone = new Phone())
+			{
+				phone.Until("b_renlevex_search.png");
+				Press(phone, "b_renlevex_search.png");
+				phone.Until("Артикул товара ...");
+				phone.Type("Артикул товара ...", "BKR6E");
+				phone.Tap("Искать");
+				phone.Until("b_renlevex_basket_gray.png");
+				Press(phone, "b_renlevex_basket_gray.png");
+				phone.Until("b_renlevex_basket_blue.png");
+				Press(phone, "b_renlevex_basket_blue.png");
+				phone.Until("b_renlevex_basket_gray.png");
+				Press(phone, "b_renlevex_basket_gray.png");
+				phone.Until("b_renlevex_basket_blue.png");
+				phone.Tap("NGK BKR6E");
+				phone.Until("В корзину");
+				Press(phone, "В корзину");
+				phone.Tap("basket");
+				phone.Until("Сумма заказа");
+				Assert.Contains("#VALUE \"8\"", phone.Display);
+				Assert.Contains("\"2 560 руб.\"", phone.Display);
+			}
+		}
+
+		// J18: the count goes by packs, an unchecked line leaves the total, and "К заказу" takes only the checked lines.
+		[Fact]
+		public void ReviewTheBasket_CountsAndChecks_ThenOrderTheCheckedLines()
+		{
+			using (var phone = new Phone())
+			{
+				Basket(phone, Bkr6e, Oc90);
+				phone.Tap("basket");
+				phone.Until("\"1 730 руб.\"");
+				phone.Tap("PLUS");
+				phone.Until("\"3 010 руб.\"");
+				Assert.Contains("#VALUE \"8\"", phone.Display);
+				phone.Do("tap " + Next(phone, "KNECHT OC90", "b_renlevex_check_on.png"));
+				phone.Until("\"2 560 руб.\"");
+				Press(phone, "К заказу");
+				phone.Until("Оформить заказ");
+				Assert.Contains("NGK BKR6E", phone.Display);
+				Assert.DoesNotContain("KNECHT OC90", phone.Display);
+			}
+		}
+
+		// A line whose price has changed is left out of the total and of the order until its price is updated.
+		[Fact]
+		public void ReviewTheBasket_AStalePrice_CountsOnlyOnceUpdated()
+		{
+			using (var phone = new Phone(phone: "+79997654321"))
+			{
+				phone.Tap("basket");
+				phone.Until("Цена на товар изменилась");
+				Assert.Contains("\"2290 руб.\"", phone.Display);
+				Assert.Contains("\" 0 \"", phone.Display);
+				Press(phone, "Обновить цену");
+				phone.Until("\"2 350 руб.\"");
+				Assert.DoesNotContain("Цена на товар изменилась", phone.Display);
+			}
+		}
+
+		// Deleting several lines asks first; one "Да" takes them all out.
+		[Fact]
+		public void ReviewTheBasket_DeletingSeveralLines_AsksFirst()
+		{
+			using (var phone = new Phone())
+			{
+				Basket(phone, Bkr6e, Oc90);
+				phone.Tap("basket");
+				phone.Until("\"1 730 руб.\"");
+				Press(phone, "b_renlevex_delete.png");
+				phone.Until("Вы действительно хотите удалить выделенные позиции?");
+				phone.Tap("Да");
+				phone.Until("Ваша корзина пуста");
+			}
+		}
+
+		// J19: a car to check the order for, bonuses and a comment; the order is placed and the orders page opens.
+		[Fact]
+		public void PlaceAnOrder_WithACarBonusesAndAComment()
+		{
+			using (var phone = new Phone())
+			{
+				Basket(phone, Bkr6e);
+				OpenCheckout(phone);
+				phone.Tap("Не выбрано");
+				phone.Until("Выбор автомобиля");
+				phone.Tap("Volkswagen Polo седан 1.6 MPI МКПП 2014");
+				phone.Do("wait 300");
+				Press(phone, "Использовать бонусы");
+				phone.Until("максимум 256");
+				Press(phone, "Применить");
+				phone.Until("\"1 024 руб.\"");
+				Press(phone, "Добавить комментарий к заказу");
+				phone.Until("Укажите комментарий к заказу");
+				phone.Do("type " + Next(phone, "Укажите комментарий к заказу", "REntry") + " Позвоните заранее");
+				Press(phone, "Сохранить");
+				phone.Until("\"Позвоните заранее\"");
+				Press(phone, "Оформить заказ");
+				phone.Until("успешно создан");
+				Assert.Matches("Заказ \\d+ успешно создан\\. Заказ необходимо оплатить до \\d\\d\\.\\d\\d\\.\\d{4}", phone.Display);
+				phone.Tap("OK");
+				phone.Until("TornevioOrder (stack: TornevioOrder)");
+				phone.Until("NGK BKR6E");
+			}
+		}
+
+		// The checks before ordering: a courier delivery without an address is not sent; a new address needs its street.
+		[Fact]
+		public void PlaceAnOrder_Checks_APlaceToReceiveItAndTheStreet()
+		{
+			using (var phone = new Phone(location: "55.7065,37.5932"))
+			{
+				Basket(phone, Bkr6e);
+				OpenCheckout(phone);
+				Delivery(phone, "Курьерская доставка");
+				Press(phone, "Выбрать");
+				phone.Until("Адрес не указан");
+				Press(phone, "Оформить заказ");
+				phone.Until("Необходимо указать место получения заказа.");
+				phone.Tap("OK");
+				Delivery(phone, "Курьерская доставка");
+				Press(phone, "Добавить новый адрес");
+				phone.Until("ExPopup_back_mapCard");
+				Press(phone, "Map");
+				phone.Until("Сохранить адрес");
+				phone.Type("ул. Вавилова", "");
+				Press(phone, "Сохранить адрес");
+				phone.Until("Улица не указана");
+			}
+		}
+
+		// J20: a new address from the map (its price from the delivery zone), then a pickup point in its place, then the
+		// address deleted.
+		[Fact]
+		public void DeliveryPlaces_ANewAddressFromTheMap_APickupPoint_Delete()
+		{
+			using (var phone = new Phone(location: "55.7065,37.5932"))
+			{
+				Basket(phone, Bkr6e);
+				OpenCheckout(phone);
+				Delivery(phone, "Курьерская доставка");
+				Press(phone, "Добавить новый адрес");
+				phone.Until("ExPopup_back_mapCard");
+				Press(phone, "Map");
+				phone.Until("Сохранить адрес");
+				Assert.Contains("\"350\"", phone.Display);
+				phone.Do("type " + Next(phone, "кв", "REntry") + " 15");
+				Press(phone, "Сохранить адрес");
+				phone.Until("101000, Москва, ул. Вавилова, д. 3, кв. 15");
+				Press(phone, "Выбрать");
+				phone.Until("\"1 630 руб.\"");
+				Delivery(phone, "Пункт выдачи заказов");
+				phone.Tap("Не выбран");
+				phone.Until("ПВЗ Boxberry");
+				phone.Tap("ПВЗ Boxberry");
+				phone.Until("\"1 480 руб.\"");
+				Delivery(phone, "Курьерская доставка");
+				phone.Tap("101000, Москва, ул. Вавилова, д. 3, кв. 15");
+				phone.Until("Удалить адрес");
+				Press(phone, "Удалить адрес");
+				for (int i = 0; i < 30 && phone.Display.Contains("кв. 15"); i++) phone.Do("wait 300");
+				Assert.DoesNotContain("кв. 15", phone.Display);
+			}
+		}
+
+		// J27: the coupon SALE10 added in checkout and applied: its discount comes off the order.
+		[Fact]
+		public void Coupons_AddSale10AndApplyIt()
+		{
+			using (var phone = new Phone())
+			{
+				Basket(phone, Bkr6e);
+				OpenCheckout(phone);
+				AddCoupon(phone, "SALE10");
+				phone.Until("Купон Купон на 10%");
+				phone.Tap("Купон Купон на 10%");
+				Press(phone, "Сохранить");
+				phone.Until("\"- 128 руб.\"");
+				Assert.Contains("\"1 152 руб.\"", phone.Display);
+			}
+		}
+
+		// The coupon errors: an unknown code, and a code added twice.
+		[Fact]
+		public void Coupons_UnknownAndRepeatedCodes_AreRefused()
+		{
+			using (var phone = new Phone())
+			{
+				Basket(phone, Bkr6e);
+				OpenCheckout(phone);
+				AddCoupon(phone, "NOSUCH");
+				phone.Until("Купон не найден");
+				phone.Tap("OK");
+				phone.Type("NOSUCH", "sale10");
+				Press(phone, "Добавить");
+				phone.Until("Купон Купон на 10%");
+				AddCoupon(phone, "SALE10");
+				phone.Until("Этот купон уже добавлен");
+			}
+		}
+
+		// Lines the user put in the basket before, at the offers' ids.
+		static void Basket(Phone phone, params string[] offers)
+		{
+			using (var http = new HttpClient())
+			{
+				http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Phone.Token(phone.Server, Phone.User));
+				foreach (string offer in offers)
+					http.PostAsync(phone.Server + "/Mobile/v232/Basket/AddPrice", new StringContent("{\"BasketProductId\":\"" + offer + "\",\"Count\":1}", Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+			}
+		}
+
+		static void OpenCheckout(Phone phone)
+		{
+			phone.Tap("basket");
+			phone.Until("К заказу");
+			Press(phone, "К заказу");
+			phone.Until("Оформить заказ");
+		}
+
+		// The delivery variants of the checkout, with the kind chosen.
+		static void Delivery(Phone phone, string kind)
+		{
+			Press(phone, phone.Display.Contains("\"Выбрать другой вариант доставки\"") ? "Выбрать другой вариант доставки" : "Выбрать вариант доставки");
+			phone.Until("Варианты доставки");
+			phone.Tap(kind);
+			phone.Do("wait 300");
+		}
+
+		static void AddCoupon(Phone phone, string code)
+		{
+			if (!phone.Display.Contains("#ExPopup_back_CuponCard"))
+			{
+				Press(phone, "Применить скидочный купон");
+				phone.Until("Добавить купон");
+			}
+			Press(phone, "Добавить купон");
+			phone.Until("новый промокод");
+			phone.Type("новый промокод", code);
+			Press(phone, "Добавить");
+		}
+
+		// Taps the last element that shows the text itself (a caption, or an image's name), not one that holds it only in
+		// its ClassId; or the nearest tappable element holding it.
+		static string Press(Phone phone, string text)
+		{
+			string[] lines = phone.Display.Split('\n');
+			int at = Array.FindLastIndex(lines, l => !l.Contains("#{") && Regex.IsMatch(l, "[ \"]" + Regex.Escape(text) + "\"?( \\(disabled\\))?$"));
+			Assert.True(at >= 0, "nothing shows \"" + text + "\":\n" + phone.Display);
+			for (int j = at, depth = int.MaxValue; j >= 0; j--)
+			{
+				int d = lines[j].Length - lines[j].TrimStart().Length;
+				if (d >= depth) continue;
+				Match m = Regex.Match(lines[j], @"^\s*\[(\d+)\]");
+				if (m.Success) return phone.Do("tap " + m.Groups[1].Value);
+				depth = d;
+			}
+			Assert.Fail("nothing to tap shows \"" + text + "\":\n" + phone.Display);
+			return null;
+		}
+
+		// The number of the first element that can be tapped or typed into (and shows what) after the one showing the text.
+		static int Next(Phone phone, string text, string what)
+		{
+			string[] lines = phone.Display.Split('\n');
+			int at = Array.FindLastIndex(lines, l => l.Contains("\"" + text + "\"") && !l.Contains("#{"));
+			Match m = lines.Skip(at + 1).Where(l => l.Contains(what)).Select(l => Regex.Match(l, @"^\s*\[(\d+)\]")).FirstOrDefault(x => at >= 0 && x.Success);
+			Assert.True(m != null, "nothing to tap after \"" + text + "\":\n" + phone.Display);
+			return int.Parse(m.Groups[1].Value);
+		}
+	}
+}
