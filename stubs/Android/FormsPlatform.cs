@@ -4,6 +4,9 @@
 // is wrapped in a NativeViewWrapper.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
@@ -14,8 +17,26 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
+        // The renderers the app exports stand for their views: a tap on the screen is a click on the renderer's native view.
         public static void Init(Context activity, Bundle bundle)
         {
+            var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
+            var renderers = new ConditionalWeakTable<Element, Platform.Android.IVisualElementRenderer>();
+            Screen.NativeClick = e =>
+            {
+                ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
+                if (x == null) return null;
+                AView view = Clickable(renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity)).View);
+                return view != null ? () => view.PerformClick() : null;
+            };
+        }
+
+        // The view a tap on it reaches that listens to clicks: the innermost one.
+        static AView Clickable(AView v)
+        {
+            var g = v as global::Android.Views.ViewGroup;
+            AView inner = g == null ? null : Enumerable.Range(0, g.ChildCount).Select(i => Clickable(g.GetChildAt(i))).FirstOrDefault(c => c != null);
+            return inner ?? (v.HasOnClickListeners ? v : null);
         }
     }
 }
@@ -24,10 +45,12 @@ namespace Xamarin.Forms.Platform.Android
 {
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
-        // The app's pages are what the screen shows from now on.
+        // The app's pages are what the screen shows from now on. Leaving the app (the activity finishing) sends it to
+        // sleep: Forms then keeps its Properties.
         protected void LoadApplication(Application application)
         {
             Application.Current = application;
+            Finished += (s, e) => application.SavePropertiesAsync();
         }
 
         // Back goes down the modal and navigation stacks; at the first page the activity finishes.
@@ -65,6 +88,7 @@ namespace Xamarin.Forms.Platform.Android
     public interface IVisualElementRenderer
     {
         AView View { get; }
+        void SetElement(VisualElement element);
     }
 
     public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
@@ -76,6 +100,12 @@ namespace Xamarin.Forms.Platform.Android
         public TElement Element { get; private set; }
         public AView View => this;
         protected bool AutoPackage { get; set; }
+
+        public void SetElement(VisualElement element)
+        {
+            Element = (TElement)element;
+            OnElementChanged(new ElementChangedEventArgs<TElement>(null, Element));
+        }
 
         protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
         {
@@ -89,6 +119,12 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public TNativeView Control { get; private set; }
+
+        protected void SetNativeControl(TNativeView control)
+        {
+            Control = control;
+            AddView(control);
+        }
     }
 
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
@@ -102,6 +138,11 @@ namespace Xamarin.Forms.Platform.Android
     {
         public LabelRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
+        {
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.TextView(Context));
         }
     }
 
@@ -135,6 +176,12 @@ namespace Xamarin.Forms.Platform.Android
         public VisualElement Element { get; private set; }
         public AView View => this;
 
+        public void SetElement(VisualElement element)
+        {
+            Element = element;
+            OnElementChanged(new VisualElementChangedEventArgs(null, element));
+        }
+
         protected virtual void OnElementChanged(VisualElementChangedEventArgs e)
         {
         }
@@ -145,6 +192,14 @@ namespace Xamarin.Forms.Platform.Android
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
         {
             return new DefaultRenderer(context);
+        }
+
+        // The exported renderer of the element, attached to it.
+        internal static IVisualElementRenderer CreateRenderer(VisualElement element, System.Type renderer, Context context)
+        {
+            var r = (IVisualElementRenderer)System.Activator.CreateInstance(renderer, context);
+            r.SetElement(element);
+            return r;
         }
 
         class DefaultRenderer : VisualElementRenderer<VisualElement>

@@ -54,6 +54,14 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
+        public bool HasOnClickListeners => Click != null;
+
+        // A tap on the view, as the system gives it: its click listeners run.
+        public bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
 
         public void Draw(Canvas canvas)
         {
@@ -111,6 +119,11 @@ namespace Android.Views
         public View GetChildAt(int index)
         {
             return children[index];
+        }
+
+        public void AddView(View child)
+        {
+            children.Add(child);
         }
 
         public class LayoutParams : Java.Lang.Object

@@ -52,6 +52,9 @@ namespace Xamarin.Forms
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
 
+		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
+		public static Func<Element, Action> NativeClick { get; set; }
+
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
 		{
@@ -216,6 +219,8 @@ namespace Xamarin.Forms
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
 					return null;
 				}
+				Action click = NativeClick?.Invoke(e);
+				if (click != null) { AppCode(click); return null; }
 			}
 			return "! nothing there reacts to a tap";
 		}
@@ -223,7 +228,7 @@ namespace Xamarin.Forms
 		static void Type(object target, string text)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
-			if (target is WebView w) { AppCode(() => w.NavigateTo(text)); return; }
+			if (target is WebView w) { AppCode(() => { if (text.Contains("://")) w.NavigateTo(text); else w.Submit(text); }); return; }
 			if (!(target is InputView input)) throw new ArgumentException("one can type only into an entry");
 			if (!Enabled(input)) throw new InvalidOperationException("the entry is disabled");
 			AppCode(() =>
@@ -237,7 +242,7 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || NativeClick?.Invoke(e) != null;
 
 		static string Render()
 		{
@@ -285,7 +290,7 @@ namespace Xamarin.Forms
 				Button b => Quote(b.Text),
 				InputView i => string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? "placeholder " + Quote(i.Placeholder) : Quote(i.Text),
 				Image im => im.Source is FileImageSource f ? f.File : im.Source != null ? "(picture)" : null,
-				WebView w => w.Url,
+				WebView w => w.Url + (w.Text == null ? "" : " " + Quote(w.Text)),
 				MenuItem m => Quote(m.Text),
 				ActivityIndicator a => a.IsRunning ? "(running)" : null,
 				ScrollView sv when sv.Orientation != ScrollOrientation.Horizontal && sv.Content != null && sv.Content.Height > sv.Height && sv.Height > 0 =>

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -185,7 +186,10 @@ namespace Xamarin.Forms
 	}
 
 	// No page is fetched or drawn: a source set (or an address the screen types in) is announced by Navigating
-	// and, unless cancelled, Navigated, as a browser does when it loads it.
+	// and, unless cancelled, Navigated, as a browser does when it loads it. Only a form the user fills in and sends
+	// (the screen's "type N name=value&...") is fetched: the page's first form (of the page the last sending answered
+	// with, else of the address shown) gets the values and is sent; a redirect is then navigated to, any other answer
+	// is the page shown at the form's address, its text on the screen.
 	public class WebView : View
 	{
 		WebViewSource source;
@@ -193,6 +197,8 @@ namespace Xamarin.Forms
 		public event EventHandler<WebNavigatingEventArgs> Navigating;
 		public event EventHandler<WebNavigatedEventArgs> Navigated;
 		internal string Url { get; private set; }
+		internal string Text { get; private set; }
+		string page;
 
 		public Task<string> EvaluateJavaScriptAsync(string script) => Task.FromResult<string>(null);
 
@@ -203,7 +209,37 @@ namespace Xamarin.Forms
 			Navigating?.Invoke(this, ing);
 			if (ing.Cancel) return;
 			Url = url ?? "(html)";
+			page = Text = null;
 			Navigated?.Invoke(this, new WebNavigatedEventArgs(WebNavigationEvent.NewPage, to, url, WebNavigationResult.Success));
+		}
+
+		internal async void Submit(string values)
+		{
+			using (var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }))
+			{
+				Uri at = new Uri(Url);
+				string html = page ?? await http.GetStringAsync(at);
+				Func<string, string, string> attr = (tag, name) =>
+					System.Net.WebUtility.HtmlDecode(Regex.Match(tag, "\\b" + name + "=\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value);
+				Match form = Regex.Match(html, "(<form[^>]*>)(.*?)</form>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+				var fields = new Dictionary<string, string>();
+				foreach (Match input in Regex.Matches(form.Groups[2].Value, "<input[^>]*>", RegexOptions.IgnoreCase))
+					fields[attr(input.Value, "name")] = attr(input.Value, "value");
+				foreach (string[] v in values.Split('&').Select(v => v.Split(new[] { '=' }, 2)))
+					fields[v[0]] = Uri.UnescapeDataString(v.Length > 1 ? v[1] : "");
+				Uri action = new Uri(at, attr(form.Groups[1].Value, "action"));
+				var answer = await http.PostAsync(action, new System.Net.Http.FormUrlEncodedContent(fields));
+				string location = answer.Headers.Location?.OriginalString;
+				if (location != null)
+				{
+					NavigateTo(Uri.IsWellFormedUriString(location, UriKind.Absolute) ? location : new Uri(action, location).ToString());
+					return;
+				}
+				page = await answer.Content.ReadAsStringAsync();
+				Url = action.ToString();
+				Text = Regex.Replace(System.Net.WebUtility.HtmlDecode(Regex.Replace(Regex.Replace(page, "<(head|script|style).*?</\\1>", "", RegexOptions.Singleline), "<[^>]*>", " ")), "\\s+", " ").Trim();
+				Navigated?.Invoke(this, new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = Url }, Url, WebNavigationResult.Success));
+			}
 		}
 	}
 

@@ -274,7 +274,7 @@ namespace Brinovo
                 }
             }
 
-            if (key == "Lebedev")
+            if (key == "Renlevex")
             {
                 Application.Current.Properties["RenlevexDesign"] = true;
                 Application.Current.SavePropertiesAsync();
