@@ -123,7 +123,7 @@ namespace Brinovo.Tests
 		}
 
 		[Fact]
-		public void ARedirectOfAnotherSignInIsRefused()
+		public void ARedirectOfAnotherSignInIsRefusedAndTheHeaderReloadsTheSignInPage()
 		{
 			using (var phone = new Phone(signedIn: false))
 			{
@@ -132,6 +132,7 @@ namespace Brinovo.Tests
 				Assert.Contains("\"Не удалось авторизоваться (1)\"", phone.Display);
 				Assert.StartsWith("Pass", phone.Display);
 				Assert.DoesNotContain("\"token\"", Properties(phone));
+				Assert.Contains("/connect/authorize?client_id=", Tap(phone, "AuthWebHeader"));
 			}
 		}
 

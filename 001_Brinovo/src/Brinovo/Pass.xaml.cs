@@ -791,7 +791,7 @@ namespace Brinovo
                         TapGestureRecognizer tapGestureRecognizer = new TapGestureRecognizer();
                         tapGestureRecognizer.Tapped += (se, e2) =>
                         {
-                            gWeb.Source = App.AuthorizeUri;
+                            gWeb.Source = gAuthorizeUri;
                             Tools.Waiting(this, true);
                         };
                         Image imh2 = new Image();
