@@ -22,13 +22,23 @@ namespace Xamarin.Forms
         {
             var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
             var renderers = new ConditionalWeakTable<Element, Platform.Android.IVisualElementRenderer>();
-            Screen.NativeClick = e =>
+            System.Func<Element, Platform.Android.IVisualElementRenderer> renderer = e =>
             {
                 ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
-                if (x == null) return null;
-                AView view = Clickable(renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity)).View);
+                return x == null ? null : renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity));
+            };
+            Screen.NativeClick = e =>
+            {
+                AView view = renderer(e) == null ? null : Clickable(renderer(e).View);
                 return view != null ? () => view.PerformClick() : null;
             };
+            // A view's renderer is made as the page lays the view out, once the code that added it has run; the views of a
+            // list's cell get theirs when the list shows the cell.
+            Screen.ViewAdded = e => Device.BeginInvokeOnMainThread(() =>
+            {
+                for (Element p = e; p != null; p = p.Parent) if (p is Cell) return;
+                renderer(e);
+            });
         }
 
         // The view a tap on it reaches that listens to clicks: the innermost one.
@@ -157,6 +167,11 @@ namespace Xamarin.Forms.Platform.Android
     {
         public TableViewRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<TableView> e)
+        {
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.ListView(Context));
         }
     }
 

@@ -222,7 +222,7 @@ namespace Xamarin.Forms
 		protected override void SetItem(int index, T item) { Disown(this[index]); base.SetItem(index, item); Adopt(item); }
 		protected override void RemoveItem(int index) { Disown(this[index]); base.RemoveItem(index); }
 		protected override void ClearItems() { foreach (var i in this) Disown(i); base.ClearItems(); }
-		protected virtual void Adopt(T item) { item.Parent = owner; (item as VisualElement)?.ApplyLayoutBounds(); item.ApplyBindings(); }
+		protected virtual void Adopt(T item) { item.Parent = owner; (item as VisualElement)?.ApplyLayoutBounds(); item.ApplyBindings(); Screen.ViewAdded?.Invoke(item); }
 		void Disown(T item) { if (item.Parent == owner) item.Parent = null; }
 	}
 

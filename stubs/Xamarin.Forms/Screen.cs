@@ -55,6 +55,9 @@ namespace Xamarin.Forms
 		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
 		public static Func<Element, Action> NativeClick { get; set; }
 
+		// The platform's part when a view is added to a layout (its renderer).
+		public static Action<Element> ViewAdded { get; set; }
+
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
 		{
