@@ -2,6 +2,8 @@
 // server of its own, signed in as +7 999 123-45-67, driven through the screen as its user does.
 using System;
 using System.Collections.Generic;
+using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -15,6 +17,13 @@ namespace Brinovo.Tests
 			MatchCollection m = Regex.Matches(phone.Display, @"\[(\d+)\] Image " + Regex.Escape(image));
 			Assert.True(m.Count > 0, "no picture " + image + " to tap:\n" + phone.Display);
 			return int.Parse(m[m.Count - 1].Groups[1].Value);
+		}
+
+		// Lets the app run until the text shows, then taps it.
+		static string TapWhenShown(Phone phone, string text)
+		{
+			phone.Until(text);
+			return phone.Tap(text);
 		}
 
 		// The new design's search page, from the search icon of the home page's "ВСЕ КАТЕГОРИИ" row.
@@ -69,8 +78,7 @@ namespace Brinovo.Tests
 				phone.Do("back");
 				phone.ScrollTo("KNECHT OC90");
 				phone.Tap("KNECHT OC90");
-				phone.Until("Перейти к товару");
-				phone.Tap("Перейти к товару");
+				TapWhenShown(phone, "Перейти к товару");
 				Assert.StartsWith("TornevioPrice", phone.Until("450 руб."));
 			}
 		}
@@ -81,8 +89,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone())
 			{
-				phone.Until("ВСЕ КАТЕГОРИИ");
-				phone.Tap("ВСЕ КАТЕГОРИИ");
+				TapWhenShown(phone, "ВСЕ КАТЕГОРИИ");
 				phone.Until("ТОРМОЗНАЯ СИСТЕМА");
 				Assert.DoesNotContain("\"Тормозные колодки\"", Seen(phone.Display));
 				phone.Tap("ТОРМОЗНАЯ СИСТЕМА");
@@ -153,8 +160,7 @@ namespace Brinovo.Tests
 			using (var phone = new Phone())
 			{
 				Search(phone, "OC90");
-				phone.Until("Выбрать");
-				phone.Tap("Выбрать");
+				TapWhenShown(phone, "Выбрать");
 				Before(phone.Until("Аналоги"), "Запрошенный артикул", "KNECHT OC90", "Под заказ, " + DateTime.Today.AddDays(3).ToString("dd.MM.yyyy"),
 					"410 руб.", "В наличии, сегодня", "450 руб.", "В других магазинах", "от 350 руб.", "Аналоги", "MAHLE OC90", "480 руб.");
 			}
@@ -168,8 +174,7 @@ namespace Brinovo.Tests
 			using (var phone = new Phone())
 			{
 				Search(phone, "OC90");
-				phone.Until("Выбрать");
-				phone.Tap("Выбрать");
+				TapWhenShown(phone, "Выбрать");
 				Before(phone.Until("Аналоги"), "410 руб.", "450 руб.", "MAHLE OC90", "MANN-FILTER W712/73", "VAG 03C115561H");
 				phone.Tap("Сортировка");
 				phone.Tap("По цене, по убыванию");
@@ -197,8 +202,7 @@ namespace Brinovo.Tests
 		static void OtherShops(Phone phone)
 		{
 			Search(phone, "OC90");
-			phone.Until("Выбрать");
-			phone.Tap("Выбрать");
+			TapWhenShown(phone, "Выбрать");
 			phone.Until("от 350 руб.");
 			phone.Do("tap " + (phone.NumberOf("от 350 руб.") + 1));
 			phone.Until("В ДРУГИХ ОФИСАХ");
@@ -243,8 +247,7 @@ namespace Brinovo.Tests
 			using (var phone = new Phone())
 			{
 				Search(phone, "OC90");
-				phone.Until("Выбрать");
-				phone.Tap("Выбрать");
+				TapWhenShown(phone, "Выбрать");
 				phone.Until("Аналоги");
 				phone.Tap("KNECHT OC90");
 				Before(phone.Until("Фильтр масляный KNECHT OC90"), "Фильтр масляный KNECHT OC90",
@@ -262,13 +265,129 @@ namespace Brinovo.Tests
 			using (var phone = new Phone())
 			{
 				Search(phone, "03C115561H");
-				phone.Until("VAG 03C115561H");
-				phone.Tap("VAG 03C115561H");
-				phone.Until("Подходит ли к VIN?");
-				phone.Tap("Подходит ли к VIN?");
+				TapWhenShown(phone, "VAG 03C115561H");
+				TapWhenShown(phone, "Подходит ли к VIN?");
 				phone.Until("Выбор автомобиля");
 				phone.Tap("XW8ZZZ61ZEG012345");
 				phone.Until("Некорректный ответ сервера (500). Повторите операцию через пару минут.");
+			}
+		}
+
+		static readonly Dictionary<string, object> OldDesign = new Dictionary<string, object> { { "RenlevexDesign", false } };
+
+		// J8, old design: the home is the search hub (Search(18)) or, in the list scheme (menutype 1-3), the list of
+		// sections after the version's news (StartPage1); a section opens its page.
+		[Fact]
+		public void OldDesignHomeIsTheSearchHubOrTheListOfSectionsByTheUsersScheme()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				Before(phone.Until("Блокнот"), "Помочь подобрать артикул", "Узнать цену артикула", "Блокнот", "Каталоги", "Профиль");
+				phone.Tap("Узнать цену артикула");
+				Assert.StartsWith("Search (stack: Search > Search)", phone.Until("Поиск артикула"));
+			}
+			var scheme = new Dictionary<string, object>(OldDesign) { { "menutype", "3" }, { "newmenuscheme", true }, { "forcescheme", "LIGHT" }, { "startcircle", true } };
+			using (var phone = new Phone(properties: scheme))
+			{
+				TapWhenShown(phone, "Войти в программу");
+				Before(phone.Until("Каталог оригинальных запчастей"), "Узнать цену артикула", "Запчасти для ТО", "Личный кабинет", "Мои заказы", "Баланс");
+				phone.Tap("Баланс");
+				Assert.StartsWith("Balance", phone.Until("К оплате"));
+			}
+		}
+
+		// J9, old design: a command word typed in the search line opens its section ("Enter" takes the first suggestion).
+		[Fact]
+		public void OldDesignCommandWordOpensItsSection()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				phone.Until("Блокнот");
+				phone.Type("Артикул, название запчасти и т.д.", "баланс");
+				Assert.StartsWith("Balance", phone.Until("К оплате"));
+			}
+		}
+
+		// J9, J12 and J13, old design: a text that is not Russian is a part number: its makers to choose from, then the
+		// maker's offers named by what each is best at, the other offices' offer and the analogues.
+		[Fact]
+		public void OldDesignPartNumberInTheSearchLineFindsTheMakersAndTheirOffers()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				phone.Until("Блокнот");
+				phone.Type("Артикул, название запчасти и т.д.", "OC90");
+				Before(phone.Until("Уточните Ваш выбор"), "Уточните Ваш выбор", "KNECHT OC90", "MAHLE OC90");
+				phone.Tap("KNECHT OC90");
+				Before(phone.Until("Аналоги"), "410 руб.", "Минимальная цена", "450 руб.", "Минимальное время доставки", "от 350 руб.", "В других офисах",
+					"Аналоги", "MAHLE OC90");
+			}
+		}
+
+		// J14, old design: the other offices' offers ("В других офисах") on the map and in a list; a point of the shop's own
+		// network sells through the basket.
+		[Fact]
+		public void OldDesignOtherOfficesOffersListThePointsAndTheShopsOwnPointSellsThroughTheBasket()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				phone.Until("Блокнот");
+				phone.Type("Артикул, название запчасти и т.д.", "OC90");
+				TapWhenShown(phone, "KNECHT OC90");
+				phone.Until("В других офисах");
+				phone.Do("tap " + Picture(phone, "home.png"));
+				Assert.StartsWith("Map (modal)", phone.Until("В других офисах"));
+				phone.Do("tap right");
+				Before(phone.Until("Частное лицо"), "Автомагазин «Колесо»", "520 руб.", "Автодеталь, Невский проспект", "460 руб.", "Частное лицо", "350 руб.");
+				Assert.Contains("Image " + phone.Server + "/img/koleso.png", phone.Display);
+				phone.Tap("Автодеталь, Невский проспект");
+				TapWhenShown(phone, "В корзину");
+				using (var http = new HttpClient())
+				{
+					http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", Phone.Token(phone.Server, Phone.User));
+					string basket = http.GetStringAsync(phone.Server + "/Mobile/v232/Basket").Result;
+					Assert.Matches("^\\{\"Items\":\\[\\{\"Office\":\\{\"Id\":\"2\".*\"PartNumber\":\"OC90\",\"ProductId\":\"101\".*\"Total\":\"460 руб.\"", basket);
+				}
+			}
+		}
+
+		// J15, old design: a part's page (Partno) unfolds its prices, parameters, applicability and maker.
+		[Fact]
+		public void OldDesignPartPageShowsPricesParametersApplicabilityAndMaker()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				phone.Until("Блокнот");
+				phone.Type("Артикул, название запчасти и т.д.", "GDB1550");
+				TapWhenShown(phone, "TRW GDB1550");
+				Before(phone.Until("О производителе"), "Колодки тормозные TRW GDB1550", "Цены", "1990 руб.", "2300 руб.", "Параметры", "Применимость");
+				phone.Tap("Параметры");
+				phone.Tap("Применимость");
+				phone.Tap("О производителе");
+				Before(phone.Until("Склад офиса: товар в наличии"), "Параметры", "Ось", "Передняя", "Применимость", "Volkswagen", "О производителе");
+			}
+		}
+
+		// J11, old design: the search line switches to barcodes ("Штрихкод"); the scanner shows its overlay and, with no
+		// camera, comes back with nothing; a barcode typed in finds its part; an empty one is refused.
+		[Fact]
+		public void OldDesignBarcodeSearchScansOrTakesTheTypedBarcode()
+		{
+			using (var phone = new Phone(properties: OldDesign))
+			{
+				TapWhenShown(phone, "Узнать цену артикула");
+				phone.Until("Поиск артикула");
+				phone.Do("tap leftbutton");
+				Assert.Contains("placeholder \"Штрихкод\"", phone.Display);
+				Assert.Contains("[alert] Ошибка\n  Вы не указали штрихкод", phone.Do("tap searchbutton"));
+				phone.Do("answer OK");
+
+				Assert.StartsWith("ZXingScannerPage (modal)", phone.Do("tap rightbutton"));
+				phone.Tap("ОТМЕНИТЬ");
+				Assert.StartsWith("Search (stack: Search > Search)", phone.Display);
+				phone.Type("Штрихкод", "4009026013520");
+				phone.Do("tap searchbutton");
+				Before(phone.Until("KNECHT OC90"), "4009026013520", "KNECHT OC90", "410 руб.");
 			}
 		}
 	}
