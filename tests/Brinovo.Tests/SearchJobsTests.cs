@@ -153,7 +153,8 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J13: a part's prices with their delivery terms, the analogues under them, and the shops' offers.
+		// J13: a part's prices with their delivery terms, the analogues under them, and the shops' offers; a price line
+		// explains its colour.
 		[Fact]
 		public void PricesShowDeliveryTermsAnaloguesAndOtherShops()
 		{
@@ -163,6 +164,8 @@ namespace Brinovo.Tests
 				TapWhenShown(phone, "Выбрать");
 				Before(phone.Until("Аналоги"), "Запрошенный артикул", "KNECHT OC90", "Под заказ, " + DateTime.Today.AddDays(3).ToString("dd.MM.yyyy"),
 					"410 руб.", "В наличии, сегодня", "450 руб.", "В других магазинах", "от 350 руб.", "Аналоги", "MAHLE OC90", "480 руб.");
+				phone.Tap("Под заказ, " + DateTime.Today.AddDays(3).ToString("dd.MM.yyyy"));
+				Before(phone.Until("Подсказка"), "Подсказка", "Выгодная цена со склада поставщика", "Обычное предложение");
 			}
 		}
 
