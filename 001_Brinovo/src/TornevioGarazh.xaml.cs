@@ -54,7 +54,7 @@ namespace Brinovo
 
             if (DicValueString(App.Car, "CarId") == "")
             {
-                gNoteList = new List<Dictionary<string, object>>();
+                gNoteList = null;
                 fin();
                 return;
             }

@@ -1,6 +1,6 @@
 // Stand-in of Xamarin.Essentials (not served here): only Launcher, the one member the shared code calls.
 // A phone hands the URI (tel:, mailto:, whatsapp://...) to another app; here it is written to the log.
-using System.Diagnostics;
+using System;
 using System.Threading.Tasks;
 
 namespace Xamarin.Essentials
@@ -9,7 +9,7 @@ namespace Xamarin.Essentials
     {
         public static Task<bool> TryOpenAsync(string uri)
         {
-            Trace.WriteLine("Launcher: open " + uri);
+            Console.WriteLine("Launcher: open " + uri);
             return Task.FromResult(true);
         }
     }

@@ -31,17 +31,22 @@ namespace Brinovo.Server
         static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         static readonly Regex Anonymous = new Regex(@"^/Mobile/v232/(Login/Phone|Registration(/.*)?|Office(/.*)?|Laximo\.json|map\.axd/.*|Telemetry/.*)$", RegexOptions.IgnoreCase);
         static readonly Regex ElCats = new Regex(@"^/api/(GroupsTree|Units|Unit|PartDescription)/", RegexOptions.IgnoreCase);
-        static Store S;
+        // Each server started in this process (the tests start several at once) has its own store: the one of the request.
+        static readonly AsyncLocal<Store> Current = new AsyncLocal<Store>();
+        static Store S => Current.Value;
 
-        public static WebApplication Build(string[] args)
+        // seed: what a test changes in the data before the app's first call.
+        public static WebApplication Build(string[] args, Action<JObject> seed = null)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
             var app = builder.Build();
-            S = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            var store = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            seed?.Invoke(store.D);
             app.Use(async (c, next) =>
             {
+                Current.Value = store;
                 c.Request.Path = NormalisePath(c.Request.Path.Value ?? "/");
                 await Gate.WaitAsync();
                 try
@@ -74,9 +79,9 @@ namespace Brinovo.Server
             return app;
         }
 
-        public static WebApplication Start(string url)
+        public static WebApplication Start(string url, Action<JObject> seed = null)
         {
-            var app = Build(new[] { "--urls", url });
+            var app = Build(new[] { "--urls", url }, seed);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }

@@ -95,7 +95,12 @@ namespace Brinovo.Server
                     ["Complete"] = new JArray(list.Select(x => new JObject
                     {
                         ["QueryId"] = x["QueryId"], ["QueryDate"] = x["QueryDate"], ["StatusName"] = VinStatus(x).status, ["Color"] = VinStatus(x).color,
-                        ["IsCancelable"] = VinCancelable(x), ["Items"] = new JArray(x["Rows"].OfType<JObject>().Select(VinRow))
+                        ["IsCancelable"] = VinCancelable(x), ["Items"] = new JArray(x["Rows"].OfType<JObject>().Select(r =>
+                        {
+                            var a = VinRow(r);
+                            a["QueryId"] = x["QueryId"];
+                            return a;
+                        }))
                     }))
                 };
             }));

@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Brinovo.Server;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Brinovo.Tests
@@ -20,7 +21,7 @@ namespace Brinovo.Tests
 		// The SMS of every server started in this process is one list: one sign-in at a time.
 		public static readonly object SignInLock = new object();
 
-		readonly Microsoft.AspNetCore.Builder.WebApplication shop = ShopServer.Start("http://127.0.0.1:0");
+		readonly Microsoft.AspNetCore.Builder.WebApplication shop;
 		public string Server => shop.Urls.First();
 		readonly Process process;
 		readonly StringBuilder log = new StringBuilder();
@@ -28,8 +29,10 @@ namespace Brinovo.Tests
 		public string Display { get; private set; }
 
 		// signedIn: the user logged in on this phone before, so the app keeps the token the sign-in service gave.
-		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null)
+		// data: what the shop's server holds beyond data.json before the app starts (a push waiting, the version's news).
+		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null, Action<JObject> data = null)
 		{
+			shop = ShopServer.Start("http://127.0.0.1:0", data);
 			properties = new Dictionary<string, object>(properties ?? new Dictionary<string, object>());
 			if (signedIn) properties["token"] = Token(Server, phone);
 			if (properties.Count > 0)

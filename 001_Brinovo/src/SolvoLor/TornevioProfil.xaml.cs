@@ -309,7 +309,7 @@ namespace Brinovo
                 if (Tools.DicValueString(drr, "Items") != "")
                 {
 
-                    List<Dictionary<string, object>> ld = Utils.DatasetFromString(Tools.DicValueString(drr, "Items"), "AddedDate");
+                    List<Dictionary<string, object>> ld = Utils.DatasetFromString(Tools.DicValueString(drr, "Items"));
 
                     if (ld.Count == 0)
                     {

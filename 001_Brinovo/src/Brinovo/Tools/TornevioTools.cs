@@ -488,9 +488,9 @@ namespace Brinovo
 						{"nextimage", Tools.ColorRenlevexScheme + "renlevex_detail.png"}
 					}, true, (s, o, s3) =>
 					{
-						if (s != "CELLCLICK")
+						if (s != "CLICK")
 							return;
-						Dictionary<string, object> dc = (Dictionary<string, object>)((TornevioCell)o).Content;
+						Dictionary<string, object> dc = d;
 						string s2 = Tools.DicValueString(dc, "Phone");
 						if (ltels.Count == 1)
 						{

@@ -330,7 +330,7 @@ namespace Common
         public static String JsonFromObject(Object obj, bool array = false)
         {
             if (array) return JArray.FromObject(obj).ToString();
-            return JObject.FromObject(obj).ToString();
+            return JToken.FromObject(obj).ToString();
         }
 
         public static List<Dictionary<string, Object>> DatasetFromKeyString(string cont)

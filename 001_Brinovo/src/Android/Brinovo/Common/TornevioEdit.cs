@@ -66,7 +66,7 @@ namespace Common
         {
           return Label1.Text;
         }
-        if (gRightButton == "COUNT")
+        if (gCount != null)
         {
           return gCount.Value;
         }
