@@ -31,7 +31,7 @@ namespace Brinovo.Server
         static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         static readonly Regex Anonymous = new Regex(@"^/Mobile/v232/(Login/Phone|Registration(/.*)?|Office(/.*)?|Laximo\.json|map\.axd/.*|Telemetry/.*)$", RegexOptions.IgnoreCase);
         static readonly Regex ElCats = new Regex(@"^/api/(GroupsTree|Units|Unit|PartDescription)/", RegexOptions.IgnoreCase);
-        // Each server started in this process (the tests start several at once) has its own store: the one of the request.
+        // The store of the server that serves the request (each server started in a process has its own).
         static readonly AsyncLocal<Store> Current = new AsyncLocal<Store>();
         static Store S => Current.Value;
 
