@@ -238,6 +238,8 @@ namespace Brinovo.Tests
 			{
 				OpenProfile(phone, "Личные данные");
 				phone.Until("Сообщения");
+				string cell = phone.Display.Substring(phone.Display.IndexOf("TornevioCell #messages"));
+				Assert.Contains("LPLabel \"1\"", cell.Substring(0, cell.IndexOf("Покажите штрихкод")));
 				phone.Tap("Сообщения");
 				phone.Until("Непрочитанные собщения");
 				Assert.Contains("\"Заказ 5001 готов к выдаче\"", phone.Display);
