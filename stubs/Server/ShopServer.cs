@@ -31,9 +31,9 @@ namespace Brinovo.Server
         static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         static readonly Regex Anonymous = new Regex(@"^/Mobile/v232/(Login/Phone|Registration(/.*)?|Office(/.*)?|Laximo\.json|map\.axd/.*|Telemetry/.*)$", RegexOptions.IgnoreCase);
         static readonly Regex ElCats = new Regex(@"^/api/(GroupsTree|Units|Unit|PartDescription)/", RegexOptions.IgnoreCase);
-        // The store of the server that serves the request (each server started in a process has its own).
-        static readonly AsyncLocal<Store> Current = new AsyncLocal<Store>();
-        static Store S => Current.Value;
+        // The store of the server that serves the request: each server started in a process has its own.
+        static readonly AsyncLocal<Store> current = new AsyncLocal<Store>();
+        static Store S => current.Value;
 
         // seed: what a test changes in the data before the app's first call.
         public static WebApplication Build(string[] args, Action<JObject> seed = null)
@@ -46,7 +46,7 @@ namespace Brinovo.Server
             seed?.Invoke(store.D);
             app.Use(async (c, next) =>
             {
-                Current.Value = store;
+                current.Value = store;
                 c.Request.Path = NormalisePath(c.Request.Path.Value ?? "/");
                 await Gate.WaitAsync();
                 try

@@ -29,8 +29,9 @@ namespace Brinovo.Tests
 		public string Display { get; private set; }
 
 		// signedIn: the user logged in on this phone before, so the app keeps the token the sign-in service gave.
+		// location: where the phone is ("latitude,longitude"), else it has no fix.
 		// data: what the shop's server holds beyond data.json before the app starts (a push waiting, the version's news).
-		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null, Action<JObject> data = null)
+		public Phone(bool signedIn = true, string phone = User, Dictionary<string, object> properties = null, string location = null, Action<JObject> data = null)
 		{
 			shop = ShopServer.Start("http://127.0.0.1:0", data);
 			properties = new Dictionary<string, object>(properties ?? new Dictionary<string, object>());
@@ -51,6 +52,7 @@ namespace Brinovo.Tests
 			};
 			start.Environment["HOME"] = Home;
 			start.Environment["BRINOVO_SERVER"] = Server;
+			if (location != null) start.Environment["BRINOVO_LOCATION"] = location;
 			process = Process.Start(start);
 			process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
 			process.BeginErrorReadLine();
