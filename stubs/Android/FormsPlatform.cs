@@ -17,16 +17,21 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        // The renderers the app exports stand for their views: a tap on the screen is a click on the renderer's native view.
+        // The renderers the app exports stand for their views, made as a page is shown or a view first tapped: a tap on the
+        // screen is a click on the renderer's native view.
         public static void Init(Context activity, Bundle bundle)
         {
             var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
             var renderers = new ConditionalWeakTable<Element, Platform.Android.IVisualElementRenderer>();
-            Screen.NativeClick = e =>
+            System.Func<Element, Platform.Android.IVisualElementRenderer> renderer = e =>
             {
                 ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
-                if (x == null) return null;
-                AView view = Clickable(renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity)).View);
+                return x == null ? null : renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity));
+            };
+            Screen.NativeView = e => renderer(e);
+            Screen.NativeClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Clickable(r.View) : null;
                 return view != null ? () => view.PerformClick() : null;
             };
         }
@@ -157,6 +162,11 @@ namespace Xamarin.Forms.Platform.Android
     {
         public TableViewRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<TableView> e)
+        {
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.ListView(Context));
         }
     }
 

@@ -272,6 +272,7 @@ namespace Xamarin.Forms
 			if (page == null) return;
 			root.Layout(new Rectangle(0, 0, Screen.Width, Screen.Height));
 			page.Layout(new Rectangle(0, 0, Screen.Width, Screen.Height));
+			Screen.MakeNativeViews(page);
 			page.SendAppearing();
 		}
 	}

@@ -55,6 +55,15 @@ namespace Xamarin.Forms
 		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
 		public static Func<Element, Action> NativeClick { get; set; }
 
+		// The platform's part in showing a page: the renderer of each view of it is made before the page appears.
+		public static Action<Element> NativeView { get; set; }
+
+		internal static void MakeNativeViews(Element e)
+		{
+			NativeView?.Invoke(e);
+			foreach (Element c in e.VisualChildren.ToList()) MakeNativeViews(c);
+		}
+
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
 		{

@@ -1,6 +1,7 @@
 // Tests of the jobs of VIN requests, the notepad, offices and the profile (map/jobs.md J39-J48, J52): the app as the
 // Launcher starts it, driven through its screen, against a shop's server of its own (Phone).
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -10,6 +11,9 @@ namespace Brinovo.Tests
 	public class ProfileJobsTests
 	{
 		const string Petrov = "+79997654321";
+
+		// The old design (the menu of Search(18)), with the user's car chosen before.
+		static Phone OldDesign() => new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } });
 
 		// The entry that follows its caption on the display (a TornevioEdit's prefix, then its field).
 		static int Entry(Phone phone, string caption) => phone.NumberOf(caption) + 1;
@@ -305,6 +309,123 @@ namespace Brinovo.Tests
 				phone.Tap("Начать");
 				phone.Until("ВСЕ КАТЕГОРИИ");
 				Assert.StartsWith("TornevioStart", phone.Display);
+			}
+		}
+
+		// J39, old design: QVin lists the requests (GET Vin/{CarId}); the manager's question is answered with a comment
+		// (Detail, POST Vin/Query), which may not be empty. The new design's "Ответить" only reloads the list.
+		[Fact]
+		public void ManagersQuestionIsAnsweredFromTheOldVinRequests()
+		{
+			using (var phone = OldDesign())
+			{
+				phone.Until("Помочь подобрать артикул");
+				phone.Tap("Помочь подобрать артикул");
+				phone.Until("Уточните, пожалуйста: подвеска стандартная или для плохих дорог?");
+				phone.Tap("Уточните, пожалуйста: подвеска стандартная или для плохих дорог?");
+				phone.Until("Отправить комментарий");
+				phone.Tap("Отправить комментарий");
+				phone.Until("Поле \"Комментарий\" не заполнено");
+				phone.Do("answer OK");
+				phone.Type("Комментарий", "Стандартная");
+				phone.Tap("Отправить комментарий");
+				phone.Until("Ваш ответ: Стандартная");
+			}
+		}
+
+		// J40, old design: the notepad Search(9) and its NoteDialog: no entry without a part number; the brand found by it
+		// (GET Price/Catalogs/{art}), the entry kept (PUT Notepad).
+		[Fact]
+		public void OldNotepadTakesAnEntryFoundByItsPartNumber()
+		{
+			using (var phone = OldDesign())
+			{
+				phone.Until("Блокнот");
+				phone.Tap("Блокнот");
+				phone.Until("Записи для этого автомобиля");
+				phone.Tap("right");
+				phone.Until("Новая запись");
+				phone.Tap("Добавить в блокнот");
+				phone.Until("Вы не указали артикул");
+				phone.Do("answer OK");
+				phone.Type("Артикул", "BKR6E");
+				phone.Tap("rightimage");
+				phone.Until("\"NGK\"");
+				phone.Tap("Добавить в блокнот");
+				phone.Until("NGK BKR6E");
+			}
+		}
+
+		// J42 (old design only): "Ваш менеджер" (GET Profile/Manager/{OfficeId}), reached by the search line's keyword; its
+		// e-mail and phone open the mail and the dialer.
+		[Fact]
+		public void ManagerIsWrittenToAndCalled()
+		{
+			using (var phone = OldDesign())
+			{
+				phone.Until("Артикул, название запчасти и т.д.");
+				phone.Type("Артикул, название запчасти и т.д.", "менеджер");
+				phone.Until("Анна Смирнова");
+				phone.Tap("anna@parts-shop.example");
+				LogShows(phone, "Launcher: open mailto:anna@parts-shop.example");
+				phone.Tap("+7 (495) 123-45-68");
+				LogShows(phone, "Launcher: open tel:+74951234568");
+			}
+		}
+
+		// J43, old design: the home region Profile(6): a city is required, then the SMS code (POST Profile/City,
+		// PUT /Profile/Validate/City).
+		[Fact]
+		public void HomeRegionIsChangedWithTheCodeFromTheSms()
+		{
+			using (var phone = OldDesign())
+			{
+				phone.Until("Артикул, название запчасти и т.д.");
+				phone.Tap("profil");
+				phone.Until("Домашний регион");
+				phone.Tap("Домашний регион");
+				phone.Until("Продолжить");
+				phone.Tap("Регион");
+				phone.Until("Регионы");
+				phone.Tap("Санкт-Петербург");
+				phone.Until("Продолжить");
+				phone.Tap("Продолжить");
+				phone.Until("Город не указан");
+				phone.Do("answer OK");
+				phone.Tap("Город");
+				phone.Until("Города");
+				phone.Tap("Санкт-Петербург");
+				phone.Tap("Продолжить");
+				phone.Until("Подтвердить");
+				string code;
+				lock (Phone.SignInLock) code = Brinovo.Server.Sms.Last(Phone.User);
+				phone.Do("type " + phone.NumberOf("Entry") + " " + code);
+				phone.Tap("Подтвердить");
+				phone.Until("Домашний регион изменен");
+				phone.Do("answer OK");
+				phone.Until("\"Санкт-Петербург\"");
+			}
+		}
+
+		// J52 (old design only): the dictation button of the new request's part name (Search(3)) opens the listening popup;
+		// with no speech recognizer here nothing is heard, and a second tap closes it (the name is typed instead).
+		[Fact]
+		public void DictationOfThePartNameListensAndIsClosedAgain()
+		{
+			using (var phone = OldDesign())
+			{
+				phone.Until("Помочь подобрать артикул");
+				phone.Tap("Помочь подобрать артикул");
+				phone.Until("Подбор артикула");
+				phone.Tap("right");
+				phone.Until("Поиск артикула");
+				phone.Tap("rightbutton");
+				Assert.Contains("#rightbutton text_speechoff.png", phone.Display);
+				phone.Do("wait 1000");
+				Assert.Contains("#speechpopup", phone.Display);
+				phone.Tap("rightbutton");
+				Assert.Contains("#rightbutton text_speech.png", phone.Display);
+				Assert.DoesNotContain("#speechpopup", phone.Display);
 			}
 		}
 	}

@@ -5,6 +5,7 @@ using Xamarin.Forms.Platform.Android;
 using Common;
 
 [assembly: ExportRenderer(typeof(LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
+[assembly: ExportRenderer(typeof(RTableView), typeof(Brinovo.Droid.RTableViewRenderer))]
 
 namespace Brinovo.Droid
 {
