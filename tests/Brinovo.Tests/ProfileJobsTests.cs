@@ -41,6 +41,28 @@ namespace Brinovo.Tests
 			Assert.Contains(text, phone.Log);
 		}
 
+		// The home page's tile "Поможем подобрать артикул": TornevioSearch(2) with the car's earlier requests.
+		static void OpenVinRequests(Phone phone)
+		{
+			phone.Until("Подобрать");
+			phone.Tap("Подобрать");
+			phone.Until("Подбирали ранее");
+		}
+
+		// The garage's notepad, a new entry there with the brand found for GDB1550; the number of its part number's entry.
+		static int NewNoteFoundByPartNumber(Phone phone)
+		{
+			phone.Tap("garazh");
+			phone.Until("Открыть блокнот");
+			phone.Tap("Открыть блокнот");
+			phone.Tap("Добавить запись в блокнот");
+			int art = Entry(phone, "артикул");
+			phone.Do("type " + art + " GDB1550");
+			phone.Tap("Найти");
+			phone.Until("\"TRW\"");
+			return art;
+		}
+
 		static void OpenProfile(Phone phone, string tab)
 		{
 			phone.Tap("profil");
@@ -55,9 +77,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone())
 			{
-				phone.Until("Подобрать");
-				phone.Tap("Подобрать");
-				phone.Until("Подбирали ранее");
+				OpenVinRequests(phone);
 				phone.Type("Название детали, аксессуара ...", "Амор");
 				phone.Tap("Амортизатор");
 				phone.Until("Добавить в запрос");
@@ -80,9 +100,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone())
 			{
-				phone.Until("Подобрать");
-				phone.Tap("Подобрать");
-				phone.Until("Подбирали ранее");
+				OpenVinRequests(phone);
 				phone.Type("Название детали, аксессуара ...", "Ам");
 				phone.Tap("Добавить");
 				phone.Until("Необходимо указать название запчасти");
@@ -96,13 +114,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone())
 			{
-				phone.Tap("garazh");
-				phone.Until("Открыть блокнот");
-				phone.Tap("Открыть блокнот");
-				phone.Tap("Добавить запись в блокнот");
-				phone.Do("type " + Entry(phone, "артикул") + " GDB1550");
-				phone.Tap("Найти");
-				phone.Until("\"TRW\"");
+				NewNoteFoundByPartNumber(phone);
 				phone.Tap("PLUS");
 				phone.Tap("Добавить");
 				phone.Until("TRW GDB1550");
@@ -120,14 +132,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone())
 			{
-				phone.Tap("garazh");
-				phone.Until("Открыть блокнот");
-				phone.Tap("Открыть блокнот");
-				phone.Tap("Добавить запись в блокнот");
-				int art = Entry(phone, "артикул");
-				phone.Do("type " + art + " GDB1550");
-				phone.Tap("Найти");
-				phone.Until("\"TRW\"");
+				int art = NewNoteFoundByPartNumber(phone);
 				phone.Do("type " + art);
 				phone.Tap("Добавить");
 				phone.Until("Вы не указали артикул");
