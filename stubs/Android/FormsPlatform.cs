@@ -17,7 +17,8 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        // The renderers the app exports stand for their views: a tap on the screen is a click on the renderer's native view.
+        // The renderers the app exports stand for their views, made as a page is shown or a view first tapped: a tap on the
+        // screen is a click on the renderer's native view.
         public static void Init(Context activity, Bundle bundle)
         {
             var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
@@ -27,18 +28,12 @@ namespace Xamarin.Forms
                 ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
                 return x == null ? null : renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity));
             };
+            Screen.NativeView = e => renderer(e);
             Screen.NativeClick = e =>
             {
-                AView view = renderer(e) == null ? null : Clickable(renderer(e).View);
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Clickable(r.View) : null;
                 return view != null ? () => view.PerformClick() : null;
             };
-            // A view's renderer is made as the page lays the view out, once the code that added it has run; the views of a
-            // list's cell get theirs when the list shows the cell.
-            Screen.ViewAdded = e => Device.BeginInvokeOnMainThread(() =>
-            {
-                for (Element p = e; p != null; p = p.Parent) if (p is Cell) return;
-                renderer(e);
-            });
         }
 
         // The view a tap on it reaches that listens to clicks: the innermost one.

@@ -35,13 +35,15 @@ namespace Brinovo.Server
         static readonly AsyncLocal<Store> current = new AsyncLocal<Store>();
         static Store S => current.Value;
 
-        public static WebApplication Build(string[] args)
+        // seed: what a test changes in the data before the app's first call.
+        public static WebApplication Build(string[] args, Action<JObject> seed = null)
         {
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
             var app = builder.Build();
             var store = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            seed?.Invoke(store.D);
             app.Use(async (c, next) =>
             {
                 current.Value = store;
@@ -77,9 +79,9 @@ namespace Brinovo.Server
             return app;
         }
 
-        public static WebApplication Start(string url)
+        public static WebApplication Start(string url, Action<JObject> seed = null)
         {
-            var app = Build(new[] { "--urls", url });
+            var app = Build(new[] { "--urls", url }, seed);
             app.StartAsync().GetAwaiter().GetResult();
             return app;
         }
