@@ -1,9 +1,12 @@
 // Stand-in of Xamarin.Forms.Platform.Android (Forms.Init, FormsAppCompatActivity, the renderer bases, Platform,
 // ColorExtensions, FileImageSourceHandler, LayoutExtensions): the members the Android head calls. The renderers
-// draw nothing: the screen of the Xamarin.Forms stand-in shows the pages. A native view added to a Forms layout
-// is wrapped in a NativeViewWrapper.
+// draw nothing: the screen of the Xamarin.Forms stand-in shows the pages; the renderer that [assembly: ExportRenderer]
+// names for a view is made when the screen first shows the view, and the screen's taps and long presses go to the
+// native view it listens to. A native view added to a Forms layout is wrapped in a NativeViewWrapper.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
@@ -16,6 +19,7 @@ namespace Xamarin.Forms
     {
         public static void Init(Context activity, Bundle bundle)
         {
+            Screen.Touches = Platform.Android.Platform.Touches;
         }
     }
 }
@@ -67,7 +71,14 @@ namespace Xamarin.Forms.Platform.Android
         AView View { get; }
     }
 
-    public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
+    // What the platform does with a renderer it makes for a view the screen shows.
+    interface IShownRenderer
+    {
+        AView Touched { get; }
+        void SetElement(VisualElement element);
+    }
+
+    public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer, IShownRenderer where TElement : VisualElement
     {
         protected VisualElementRenderer(Context context) : base(context)
         {
@@ -76,6 +87,15 @@ namespace Xamarin.Forms.Platform.Android
         public TElement Element { get; private set; }
         public AView View => this;
         protected bool AutoPackage { get; set; }
+        internal virtual AView TouchedView => this;
+        AView IShownRenderer.Touched => TouchedView;
+
+        void IShownRenderer.SetElement(VisualElement element)
+        {
+            TElement old = Element;
+            Element = (TElement)element;
+            OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
+        }
 
         protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
         {
@@ -89,6 +109,13 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public TNativeView Control { get; private set; }
+        internal override AView TouchedView => Control;
+
+        // The native view is made before the renderer's own OnElementChanged sees it.
+        protected override void OnElementChanged(ElementChangedEventArgs<TView> e)
+        {
+            if (Control == null && e.NewElement != null) Control = (TNativeView)System.Activator.CreateInstance(typeof(TNativeView), Context);
+        }
     }
 
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
@@ -142,6 +169,26 @@ namespace Xamarin.Forms.Platform.Android
 
     public static class Platform
     {
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Element, IShownRenderer> renderers = new System.Runtime.CompilerServices.ConditionalWeakTable<Element, IShownRenderer>();
+        static Dictionary<System.Type, System.Type> exported;
+
+        // The renderer exported for the view's type (or the nearest base type), made and given the view when the screen
+        // first shows it; the touches its native view listens to.
+        internal static (System.Action tap, System.Action press) Touches(Element e)
+        {
+            exported ??= System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToDictionary(x => x.Handler, x => x.Target);
+            if (!renderers.TryGetValue(e, out IShownRenderer r))
+            {
+                System.Type type = e.GetType(), renderer = null;
+                while (type != null && !exported.TryGetValue(type, out renderer)) type = type.BaseType;
+                r = renderer == null ? null : (IShownRenderer)System.Activator.CreateInstance(renderer, global::Android.App.Application.Context);
+                renderers.Add(e, r);
+                r?.SetElement((VisualElement)e);
+            }
+            AView v = r?.Touched;
+            return (v != null && v.HasOnClickListeners ? () => v.PerformClick() : (System.Action)null, v != null && v.ListensToLongClick ? () => v.PerformLongClick() : (System.Action)null);
+        }
+
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
         {
             return new DefaultRenderer(context);

@@ -55,6 +55,22 @@ namespace Android.Views
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
 
+        public bool HasOnClickListeners => Click != null;
+        internal bool ListensToLongClick => LongClick != null;
+
+        // The user's touch, as the screen gives it: false when nothing listens to it.
+        public bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
+
+        public bool PerformLongClick()
+        {
+            LongClick?.Invoke(this, new LongClickEventArgs());
+            return LongClick != null;
+        }
+
         public void Draw(Canvas canvas)
         {
             OnDraw(canvas);

@@ -85,7 +85,7 @@ namespace Brinovo.Server
                 string over = Json.Rub(Math.Max(0, paid - orders));
                 return new JObject
                 {
-                    ["Auto"] = new JObject { ["Available"] = paid > orders, ["AvailableStr"] = over },
+                    ["Auto"] = new JObject { ["Available"] = Math.Max(0, paid - orders), ["AvailableStr"] = over },
                     ["Cashless"] = new JObject { ["AvailableStr"] = over, ["DocumentUrl"] = "img/refund_claim.png" },
                     ["Cash"] = new JObject { ["AvailableStr"] = over, ["DocumentUrl"] = "img/refund_claim.png" }
                 };
@@ -121,7 +121,7 @@ namespace Brinovo.Server
             var f = q.B.GetValue("Filters", StringComparison.OrdinalIgnoreCase) as JObject ?? new JObject();
             var actions = (f.GetValue("ActionIDs", StringComparison.OrdinalIgnoreCase) as JArray)?.Select(x => x.ToString()).ToList();
             DateTime from = Json.Date(f, "OrderStartDate"), to = Json.Date(f, "OrderEndDate");
-            var rows = OrderLines(q.U).Where(x => Final(x.l) == history).Where(x =>
+            var match = OrderLines(q.U).Where(x =>
             {
                 JObject p = S.Find("Products", "ProductId", Json.V(x.l, "ProductId"));
                 DateTime date = Json.Date(x.o, "OrderDate");
@@ -132,6 +132,9 @@ namespace Brinovo.Server
                     && (from == DateTime.MinValue || date >= from.Date) && (to == DateTime.MinValue || date < to.Date.AddDays(1))
                     && (Json.V(f, "Description") == "" || (Json.V(p, "Description") + " " + Json.V(p, "PartNumber")).Contains(Json.V(f, "Description"), StringComparison.OrdinalIgnoreCase));
             }).ToList();
+            // No order at all (active or history) fits: an empty answer, which the app shows as the empty list.
+            if (match.Count == 0) return "";
+            var rows = match.Where(x => Final(x.l) == history).ToList();
             int page = Math.Max(1, int.Parse(q.R("page"))), size = Math.Max(1, int.Parse(q.R("size")));
             return new JObject { ["Items"] = new JArray(rows.Skip((page - 1) * size).Take(size).Select(x => RowView(q.U, x.o, x.l))), ["RowsCount"] = rows.Count };
         }

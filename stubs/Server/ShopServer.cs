@@ -31,7 +31,9 @@ namespace Brinovo.Server
         static readonly SemaphoreSlim Gate = new SemaphoreSlim(1, 1);
         static readonly Regex Anonymous = new Regex(@"^/Mobile/v232/(Login/Phone|Registration(/.*)?|Office(/.*)?|Laximo\.json|map\.axd/.*|Telemetry/.*)$", RegexOptions.IgnoreCase);
         static readonly Regex ElCats = new Regex(@"^/api/(GroupsTree|Units|Unit|PartDescription)/", RegexOptions.IgnoreCase);
-        static Store S;
+        // The store of the server that answers the request: each server started in a process (the tests') has its own.
+        static readonly AsyncLocal<Store> Current = new AsyncLocal<Store>();
+        static Store S => Current.Value;
 
         public static WebApplication Build(string[] args)
         {
@@ -39,9 +41,10 @@ namespace Brinovo.Server
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Logging.AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Information);
             var app = builder.Build();
-            S = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
+            var store = new Store(Path.Combine(AppContext.BaseDirectory, "data.json"));
             app.Use(async (c, next) =>
             {
+                Current.Value = store;
                 c.Request.Path = NormalisePath(c.Request.Path.Value ?? "/");
                 await Gate.WaitAsync();
                 try

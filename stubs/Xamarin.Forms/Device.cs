@@ -179,6 +179,15 @@ namespace Xamarin.Forms
 		internal Type Implementor { get; }
 	}
 
+	// [assembly: ExportRenderer(typeof(view), typeof(renderer))]: the platform makes that renderer for each such view it shows.
+	[AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+	public class ExportRendererAttribute : Attribute
+	{
+		public ExportRendererAttribute(Type handler, Type target) { Handler = handler; Target = target; }
+		public Type Handler { get; }
+		public Type Target { get; }
+	}
+
 	// Finds the classes named by [assembly: Dependency(typeof(X))] in the loaded assemblies.
 	public static class DependencyService
 	{

@@ -1,7 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
-// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, scroll [N|ClassId], back, answer text,
-// wait ms, show, quit.
+// tapped or typed into, and reads commands: tap N|ClassId, press N|ClassId (a long press), type N|ClassId text,
+// scroll [N|ClassId], back, answer text, wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,6 +51,10 @@ namespace Xamarin.Forms
 
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
+
+		// The platform's renderers (Forms.Init sets this): the click and the long click that the native view of a shown
+		// element listens to, each null when it listens to none.
+		public static Func<Element, (Action tap, Action press)> Touches { get; set; } = e => (null, null);
 
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
@@ -105,6 +109,9 @@ namespace Xamarin.Forms
 				case "tap":
 					note = OnUiThread(() => Tap(Find(rest)));
 					break;
+				case "press":
+					note = OnUiThread(() => Press(Find(rest)));
+					break;
 				case "type":
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
@@ -129,7 +136,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, scroll, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -211,6 +218,7 @@ namespace Xamarin.Forms
 				if (e is Button b) { AppCode(b.SendClicked); return null; }
 				if (e is InputView i) { AppCode(() => i.Focus()); return null; }
 				if (e is Cell c && c.CanTap) { AppCode(c.SendTapped); return null; }
+				if (Touches(e).tap is Action click) { AppCode(click); return null; }
 				if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
 				{
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
@@ -218,6 +226,14 @@ namespace Xamarin.Forms
 				}
 			}
 			return "! nothing there reacts to a tap";
+		}
+
+		static string Press(object target)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			for (Element e = (Element)target; e != null; e = e.Parent)
+				if (Touches(e).press is Action press) { AppCode(press); return null; }
+			return "! nothing there reacts to a long press";
 		}
 
 		static void Type(object target, string text)
@@ -237,7 +253,7 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || Touches(e) != (null, null);
 
 		static string Render()
 		{

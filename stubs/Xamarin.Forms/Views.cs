@@ -184,8 +184,9 @@ namespace Xamarin.Forms
 		public WebNavigationResult Result { get; }
 	}
 
-	// No page is fetched or drawn: a source set (or an address the screen types in) is announced by Navigating
-	// and, unless cancelled, Navigated, as a browser does when it loads it.
+	// No page is drawn: a source set (or an address the screen types in) is announced by Navigating and, unless
+	// cancelled, Navigated, as a browser does when it loads it. An http(s) page is fetched only to follow the redirect
+	// it may answer with (a payment page ending at the app's finish address), which is announced in turn.
 	public class WebView : View
 	{
 		WebViewSource source;
@@ -204,6 +205,22 @@ namespace Xamarin.Forms
 			if (ing.Cancel) return;
 			Url = url ?? "(html)";
 			Navigated?.Invoke(this, new WebNavigatedEventArgs(WebNavigationEvent.NewPage, to, url, WebNavigationResult.Success));
+			if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.Scheme.StartsWith("http")) Follow(url, uri);
+		}
+
+		async void Follow(string url, Uri uri)
+		{
+			using (var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(5) })
+			{
+				Uri next;
+				try
+				{
+					var answer = await http.GetAsync(uri, System.Net.Http.HttpCompletionOption.ResponseHeadersRead);
+					next = (int)answer.StatusCode / 100 == 3 && answer.Headers.Location != null ? new Uri(uri, answer.Headers.Location) : null;
+				}
+				catch (Exception e) when (e is System.Net.Http.HttpRequestException || e is TaskCanceledException) { return; }   // the page can't be had: the browser shows its error
+				if (next != null && Url == url) NavigateTo(new UrlWebViewSource { Url = next.AbsoluteUri });
+			}
 		}
 	}
 

@@ -241,6 +241,8 @@ namespace Brinovo
             }), 20);
             tornevio.MainScroll.ChildAdd(new Common.TornevioEdit(Common.TornevioEditType.EditWithClose, "", Common.Tools.DicValueString(gDic, "filterOrder"), Common.Tools.Width - 40, (i, s, e) =>
             {
+                if (s == "TextChanged")
+                    gDic["filterOrder"] = e.Edit1.Text;
                 if (s == "Button")
                 {
                     gDic["filterOrder"] = "";
@@ -284,6 +286,8 @@ namespace Brinovo
                 gFilter = new Dictionary<string, object>();
                 if (Common.Tools.DicValueString(gDic, "filterCarId") != "")
                     gFilter["CarId"] = Common.Tools.DicValueString(gDic, "filterCarId");
+                if (Common.Tools.DicValueString(gDic, "filterOrder") != "")
+                    gFilter["OrderId"] = Common.Tools.DicValueString(gDic, "filterOrder");
                 if (Common.Tools.DicValueString(gDic, "filterDescr") != "")
                     gFilter["Description"] = Common.Tools.DicValueString(gDic, "filterDescr");
                 if (Common.Tools.DicValueString(gDic, "filterActions") != "")

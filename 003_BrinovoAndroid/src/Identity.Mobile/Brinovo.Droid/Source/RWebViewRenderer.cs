@@ -4,6 +4,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Common;
 
+[assembly: ExportRenderer(typeof(LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
+
 namespace Brinovo.Droid
 {
     public class RWebViewRenderer : WebViewRenderer
