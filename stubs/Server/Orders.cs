@@ -151,7 +151,7 @@ namespace Brinovo.Server
                 ["CatalogName"] = Brand(p), ["PartNumber"] = p["PartNumber"], ["PartName"] = p["PartNumber"], ["PriceValue"] = Json.D(l, "Total"), ["ProductId"] = p["ProductId"], ["CatalogId"] = p["CatalogId"], ["Description"] = p["Description"],
                 ["Action"] = a["ActionName"], ["ActionId"] = a["ActionId"], ["Color"] = a["Color"], ["ActionComments"] = l["ActionComments"] ?? "",
                 ["ExpectedDelivery"] = Json.Date(o, "OrderDate").AddDays(Json.D(l, "DeliveryDays")).ToString("dd.MM.yyyy"), ["DeliveryType"] = o["DeliveryName"],
-                ["Count"] = l["Count"], ["RowID"] = l["RowID"], ["Point"] = o["Address"], ["Barcode"] = p["Barcode"] ?? "", ["SourceId"] = "", ["LaxCat"] = ""
+                ["Count"] = l["Count"], ["RowID"] = l["RowID"], ["Point"] = S.Find("Points", "Address", Json.V(o, "Address")) is JObject pt ? new JObject { ["Id"] = pt["PointId"] }.ToString(Newtonsoft.Json.Formatting.None) : "", ["Barcode"] = p["Barcode"] ?? "", ["SourceId"] = "", ["LaxCat"] = ""
             };
         }
 

@@ -47,8 +47,12 @@ namespace Brinovo.Tests
 				Assert.Contains("\"В работе\"", phone.Display);
 				Assert.Contains("\"Выдан\"", phone.Display);
 
-				// The field beside the caption "Статус" opens the statuses; the mark beside a status checks it.
+				// The field beside a caption opens its choice; the mark beside a status checks it.
 				phone.Tap("Фильтры");
+				phone.Do("tap " + (phone.NumberOf("Офис") + 1));
+				phone.Until("Москва, Ленинский проспект");
+				phone.Tap("Москва, Ленинский проспект");
+				Assert.Matches("RLabel \"Офис\"\n.*RLabel \"Москва, Ленинский проспект\"", phone.Display);
 				phone.Do("tap " + (phone.NumberOf("Статус") + 1));
 				phone.Until("Отметьте интересующие вас статусы");
 				phone.Do("tap " + (phone.NumberOf("Выдан") + 1));
