@@ -38,7 +38,7 @@ namespace Brinovo.Tests
 			.Select(l => l.Contains("<b>Заказ </b>") ? l.Split(new[] { "<b>" }, System.StringSplitOptions.None)[2].Substring(0, 4) : l.Trim().Substring(9).TrimEnd('"')));
 
 		[Fact]
-		public void J21_OrdersListActiveThenHistoryAndFilterByStatus()
+		public void J21_OrdersListActiveThenHistoryAndFilterByOfficeAndStatus()
 		{
 			using (var phone = OnOrders())
 			{
