@@ -31,17 +31,22 @@ namespace Xamarin.Forms
             Screen.NativeView = e => renderer(e);
             Screen.NativeClick = e =>
             {
-                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Clickable(r.View) : null;
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.HasOnClickListeners) : null;
                 return view != null ? () => view.PerformClick() : null;
+            };
+            Screen.NativeLongClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToLongClick) : null;
+                return view != null ? () => view.PerformLongClick() : null;
             };
         }
 
-        // The view a tap on it reaches that listens to clicks: the innermost one.
-        static AView Clickable(AView v)
+        // The view a touch on it reaches that listens to it: the innermost one.
+        static AView Listening(AView v, System.Func<AView, bool> listens)
         {
             var g = v as global::Android.Views.ViewGroup;
-            AView inner = g == null ? null : Enumerable.Range(0, g.ChildCount).Select(i => Clickable(g.GetChildAt(i))).FirstOrDefault(c => c != null);
-            return inner ?? (v.HasOnClickListeners ? v : null);
+            AView inner = g == null ? null : Enumerable.Range(0, g.ChildCount).Select(i => Listening(g.GetChildAt(i), listens)).FirstOrDefault(c => c != null);
+            return inner ?? (listens(v) ? v : null);
         }
     }
 }

@@ -55,12 +55,19 @@ namespace Android.Views
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
         public bool HasOnClickListeners => Click != null;
+        internal bool ListensToLongClick => LongClick != null;
 
         // A tap on the view, as the system gives it: its click listeners run.
         public bool PerformClick()
         {
             Click?.Invoke(this, EventArgs.Empty);
             return Click != null;
+        }
+
+        public bool PerformLongClick()
+        {
+            LongClick?.Invoke(this, new LongClickEventArgs());
+            return LongClick != null;
         }
 
         public void Draw(Canvas canvas)
