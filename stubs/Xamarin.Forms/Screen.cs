@@ -1,7 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
-// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, scroll [N|ClassId], back, answer text,
-// wait ms, show, quit.
+// tapped or typed into, and reads commands: tap N|ClassId, press N|ClassId (a long press), type N|ClassId text,
+// scroll [N|ClassId], back, answer text, wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -54,6 +54,8 @@ namespace Xamarin.Forms
 
 		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
 		public static Func<Element, Action> NativeClick { get; set; }
+		// The long click the native view of a shown element listens to, null when none (the platform sets it).
+		public static Func<Element, Action> NativeLongClick { get; set; }
 
 		// The platform's part in showing a page: the renderer of each view of it is made before the page appears.
 		public static Action<Element> NativeView { get; set; }
@@ -117,6 +119,9 @@ namespace Xamarin.Forms
 				case "tap":
 					note = OnUiThread(() => Tap(Find(rest)));
 					break;
+				case "press":
+					note = OnUiThread(() => Press(Find(rest)));
+					break;
 				case "type":
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
@@ -141,7 +146,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, scroll, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -232,6 +237,14 @@ namespace Xamarin.Forms
 				if (click != null) { AppCode(click); return null; }
 			}
 			return "! nothing there reacts to a tap";
+		}
+
+		static string Press(object target)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			for (Element e = (Element)target; e != null; e = e.Parent)
+				if (NativeLongClick?.Invoke(e) is Action press) { AppCode(press); return null; }
+			return "! nothing there reacts to a long press";
 		}
 
 		static void Type(object target, string text)
