@@ -4,6 +4,9 @@
 // is wrapped in a NativeViewWrapper.
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
@@ -14,8 +17,36 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
+        // The renderers the app exports stand for their views, made as a page is shown or a view first tapped: a tap on the
+        // screen is a click on the renderer's native view.
         public static void Init(Context activity, Bundle bundle)
         {
+            var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
+            var renderers = new ConditionalWeakTable<Element, Platform.Android.IVisualElementRenderer>();
+            System.Func<Element, Platform.Android.IVisualElementRenderer> renderer = e =>
+            {
+                ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
+                return x == null ? null : renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity));
+            };
+            Screen.NativeView = e => renderer(e);
+            Screen.NativeClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.HasOnClickListeners) : null;
+                return view != null ? () => view.PerformClick() : null;
+            };
+            Screen.NativeLongClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToLongClick) : null;
+                return view != null ? () => view.PerformLongClick() : null;
+            };
+        }
+
+        // The view a touch on it reaches that listens to it: the innermost one.
+        static AView Listening(AView v, System.Func<AView, bool> listens)
+        {
+            var g = v as global::Android.Views.ViewGroup;
+            AView inner = g == null ? null : Enumerable.Range(0, g.ChildCount).Select(i => Listening(g.GetChildAt(i), listens)).FirstOrDefault(c => c != null);
+            return inner ?? (listens(v) ? v : null);
         }
     }
 }
@@ -24,10 +55,12 @@ namespace Xamarin.Forms.Platform.Android
 {
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
-        // The app's pages are what the screen shows from now on.
+        // The app's pages are what the screen shows from now on. Leaving the app (the activity finishing) sends it to
+        // sleep: Forms then keeps its Properties.
         protected void LoadApplication(Application application)
         {
             Application.Current = application;
+            Finished += (s, e) => application.SavePropertiesAsync();
         }
 
         // Back goes down the modal and navigation stacks; at the first page the activity finishes.
@@ -65,6 +98,7 @@ namespace Xamarin.Forms.Platform.Android
     public interface IVisualElementRenderer
     {
         AView View { get; }
+        void SetElement(VisualElement element);
     }
 
     public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
@@ -76,6 +110,12 @@ namespace Xamarin.Forms.Platform.Android
         public TElement Element { get; private set; }
         public AView View => this;
         protected bool AutoPackage { get; set; }
+
+        public void SetElement(VisualElement element)
+        {
+            Element = (TElement)element;
+            OnElementChanged(new ElementChangedEventArgs<TElement>(null, Element));
+        }
 
         protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
         {
@@ -89,6 +129,12 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public TNativeView Control { get; private set; }
+
+        protected void SetNativeControl(TNativeView control)
+        {
+            Control = control;
+            AddView(control);
+        }
     }
 
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
@@ -103,6 +149,11 @@ namespace Xamarin.Forms.Platform.Android
         public LabelRenderer(Context context) : base(context)
         {
         }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
+        {
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.TextView(Context));
+        }
     }
 
     public class EntryRenderer : ViewRenderer<Entry, global::Android.Widget.EditText>
@@ -116,6 +167,11 @@ namespace Xamarin.Forms.Platform.Android
     {
         public TableViewRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<TableView> e)
+        {
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.ListView(Context));
         }
     }
 
@@ -135,6 +191,12 @@ namespace Xamarin.Forms.Platform.Android
         public VisualElement Element { get; private set; }
         public AView View => this;
 
+        public void SetElement(VisualElement element)
+        {
+            Element = element;
+            OnElementChanged(new VisualElementChangedEventArgs(null, element));
+        }
+
         protected virtual void OnElementChanged(VisualElementChangedEventArgs e)
         {
         }
@@ -145,6 +207,14 @@ namespace Xamarin.Forms.Platform.Android
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
         {
             return new DefaultRenderer(context);
+        }
+
+        // The exported renderer of the element, attached to it.
+        internal static IVisualElementRenderer CreateRenderer(VisualElement element, System.Type renderer, Context context)
+        {
+            var r = (IVisualElementRenderer)System.Activator.CreateInstance(renderer, context);
+            r.SetElement(element);
+            return r;
         }
 
         class DefaultRenderer : VisualElementRenderer<VisualElement>

@@ -54,6 +54,21 @@ namespace Android.Views
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
+        public bool HasOnClickListeners => Click != null;
+        internal bool ListensToLongClick => LongClick != null;
+
+        // A tap on the view, as the system gives it: its click listeners run.
+        public bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
+
+        public bool PerformLongClick()
+        {
+            LongClick?.Invoke(this, new LongClickEventArgs());
+            return LongClick != null;
+        }
 
         public void Draw(Canvas canvas)
         {
@@ -111,6 +126,11 @@ namespace Android.Views
         public View GetChildAt(int index)
         {
             return children[index];
+        }
+
+        public void AddView(View child)
+        {
+            children.Add(child);
         }
 
         public class LayoutParams : Java.Lang.Object

@@ -1,7 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
-// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, scroll [N|ClassId], back, answer text,
-// wait ms, show, quit.
+// tapped or typed into, and reads commands: tap N|ClassId, press N|ClassId (a long press), type N|ClassId text,
+// scroll [N|ClassId], back, answer text, wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -51,6 +51,20 @@ namespace Xamarin.Forms
 
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
+
+		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
+		public static Func<Element, Action> NativeClick { get; set; }
+		// The long click the native view of a shown element listens to, null when none (the platform sets it).
+		public static Func<Element, Action> NativeLongClick { get; set; }
+
+		// The platform's part in showing a page: the renderer of each view of it is made before the page appears.
+		public static Action<Element> NativeView { get; set; }
+
+		internal static void MakeNativeViews(Element e)
+		{
+			NativeView?.Invoke(e);
+			foreach (Element c in e.VisualChildren.ToList()) MakeNativeViews(c);
+		}
 
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
@@ -105,6 +119,9 @@ namespace Xamarin.Forms
 				case "tap":
 					note = OnUiThread(() => Tap(Find(rest)));
 					break;
+				case "press":
+					note = OnUiThread(() => Press(Find(rest)));
+					break;
 				case "type":
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
@@ -129,7 +146,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, scroll, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -211,20 +228,29 @@ namespace Xamarin.Forms
 				if (e is Button b) { AppCode(b.SendClicked); return null; }
 				if (e is InputView i) { AppCode(() => i.Focus()); return null; }
 				if (e is Cell c && c.CanTap) { AppCode(c.SendTapped); return null; }
-				if (LabelTap(e) is EventHandler h) { AppCode(() => h(e, EventArgs.Empty)); return null; }
 				if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any())
 				{
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
 					return null;
 				}
+				Action click = NativeClick?.Invoke(e);
+				if (click != null) { AppCode(click); return null; }
 			}
 			return "! nothing there reacts to a tap";
+		}
+
+		static string Press(object target)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			for (Element e = (Element)target; e != null; e = e.Parent)
+				if (NativeLongClick?.Invoke(e) is Action press) { AppCode(press); return null; }
+			return "! nothing there reacts to a long press";
 		}
 
 		static void Type(object target, string text)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
-			if (target is WebView w) { AppCode(() => w.NavigateTo(text)); return; }
+			if (target is WebView w) { AppCode(() => { if (text.Contains("://")) w.NavigateTo(text); else w.Submit(text); }); return; }
 			if (!(target is InputView input)) throw new ArgumentException("one can type only into an entry");
 			if (!Enabled(input)) throw new InvalidOperationException("the entry is disabled");
 			AppCode(() =>
@@ -238,12 +264,7 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || LabelTap(e) != null;
-
-		// A label that takes taps itself (Tap set, OnTap handed in: the app's Common.LPLabel): the Android head's renderer
-		// sends the native view's click to OnTap; here the screen does.
-		static EventHandler LabelTap(Element e) =>
-			e is Label && e.GetType().GetProperty("Tap")?.GetValue(e) is true ? e.GetType().GetField("OnTap")?.GetValue(e) as EventHandler : null;
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || NativeClick?.Invoke(e) != null;
 
 		static string Render()
 		{
@@ -291,7 +312,7 @@ namespace Xamarin.Forms
 				Button b => Quote(b.Text),
 				InputView i => string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? "placeholder " + Quote(i.Placeholder) : Quote(i.Text),
 				Image im => im.Source is FileImageSource f ? f.File : im.Source != null ? "(picture)" : null,
-				WebView w => w.Url,
+				WebView w => w.Url + (w.Text == null ? "" : " " + Quote(w.Text)),
 				MenuItem m => Quote(m.Text),
 				ActivityIndicator a => a.IsRunning ? "(running)" : null,
 				ScrollView sv when sv.Orientation != ScrollOrientation.Horizontal && sv.Content != null && sv.Content.Height > sv.Height && sv.Height > 0 =>

@@ -329,8 +329,8 @@ namespace Common
 
         public static String JsonFromObject(Object obj, bool array = false)
         {
-            if (array || obj is System.Collections.IList && !(obj is JObject)) return JArray.FromObject(obj).ToString();
-            return JObject.FromObject(obj).ToString();
+            if (array) return JArray.FromObject(obj).ToString();
+            return JToken.FromObject(obj).ToString();
         }
 
         public static List<Dictionary<string, Object>> DatasetFromKeyString(string cont)

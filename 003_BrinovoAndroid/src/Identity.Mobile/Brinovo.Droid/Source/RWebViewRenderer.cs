@@ -4,6 +4,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Common;
 
+[assembly: ExportRenderer(typeof(LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
+[assembly: ExportRenderer(typeof(RTableView), typeof(Brinovo.Droid.RTableViewRenderer))]
+
 namespace Brinovo.Droid
 {
     public class RWebViewRenderer : WebViewRenderer
