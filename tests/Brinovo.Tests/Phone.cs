@@ -146,6 +146,8 @@ namespace Brinovo.Tests
 			if (!process.HasExited) process.Kill(true);
 			process.Dispose();
 			shop.StopAsync().Wait();
+			// its file watchers go too: a user has few inotify instances (128), and each server holds one
+			((IDisposable)shop).Dispose();
 			try { Directory.Delete(Home, true); } catch (IOException) { }
 		}
 	}
