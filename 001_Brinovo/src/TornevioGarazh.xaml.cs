@@ -32,6 +32,22 @@ namespace Brinovo
 
             if (App.Car == null)
             {
+                if (App.CarList == null)
+                {
+                    // гараж еще загружается: календарь - его автомобиля, после загрузки
+                    TornevioTools.ReloadCars(() =>
+                    {
+                        App.CurrentCar(App.CarList);
+                        if (App.Car != null)
+                            ReloadToInterval(fin);
+                        else
+                            fin(null);
+                    }, (string st) =>
+                    {
+                        fin(null);
+                    });
+                    return;
+                }
                 fin(null);
                 return;
             }
@@ -126,8 +142,7 @@ namespace Brinovo
             {
                 ReloadToInterval((Dictionary<string, object> to) =>
                 {
-                    if (to != null)
-                        gToInterval = new Dictionary<string, object>(to);
+                    gToInterval = to == null ? null : new Dictionary<string, object>(to);
                     fincount++;
                     CheckFin();
                 });

@@ -163,6 +163,7 @@ namespace Brinovo.Tests
 				Stopwatch clock = Stopwatch.StartNew();
 				while (phone.Display.Contains("XW8ZZZ61ZEG012345") && clock.ElapsedMilliseconds < 30000) phone.Do("wait 300");
 				Assert.DoesNotContain("Volkswagen", phone.Display);
+				Assert.DoesNotContain("Календарь ТО", phone.Display);
 				Assert.Equal("{\"Items\":[]}", Garage(phone, HttpMethod.Get, "Car/1/99"));
 			}
 		}
@@ -212,11 +213,12 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J33: the mileage; "Сохранить" stays off until the mileage is above zero.
+		// J33: the mileage; "Сохранить" stays off until the mileage is above zero. The phone has no current car yet: the
+		// calendar waits for the garage.
 		[Fact]
 		public void GarageSavesTheMileageOnceItIsAboveZero()
 		{
-			using (var phone = new Phone(properties: Polo))
+			using (var phone = new Phone())
 			{
 				OpenGarage(phone, "Редактировать пробег");
 				phone.Tap("Редактировать пробег");
