@@ -1,8 +1,13 @@
 // Stand-in of Xamarin.Forms.Platform.Android (Forms.Init, FormsAppCompatActivity, the renderer bases, Platform,
 // ColorExtensions, FileImageSourceHandler, LayoutExtensions): the members the Android head calls. The renderers
 // draw nothing: the screen of the Xamarin.Forms stand-in shows the pages. A native view added to a Forms layout
-// is wrapped in a NativeViewWrapper.
+// is wrapped in a NativeViewWrapper. The renderers the head exports ([assembly: ExportRenderer]) are made for their
+// elements as the screen shows them, and a tap there clicks their native view.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.IO;
 using System.Threading.Tasks;
 using Android.Content;
@@ -14,9 +19,27 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
+        // The renderers the app's head exports, by the element type they render.
+        internal static readonly Dictionary<Type, Type> Renderers = new Dictionary<Type, Type>();
+
         public static void Init(Context activity, Bundle bundle)
         {
+            foreach (ExportRendererAttribute a in activity.GetType().Assembly.GetCustomAttributes<ExportRendererAttribute>())
+                Renderers[a.Handler] = a.Target;
         }
+    }
+
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportRendererAttribute : Attribute
+    {
+        public ExportRendererAttribute(Type handler, Type target)
+        {
+            Handler = handler;
+            Target = target;
+        }
+
+        public Type Handler { get; }
+        public Type Target { get; }
     }
 }
 
@@ -28,6 +51,7 @@ namespace Xamarin.Forms.Platform.Android
         protected void LoadApplication(Application application)
         {
             Application.Current = application;
+            Screen.NativeClick = Platform.NativeClick;
         }
 
         // Back goes down the modal and navigation stacks; at the first page the activity finishes.
@@ -65,6 +89,7 @@ namespace Xamarin.Forms.Platform.Android
     public interface IVisualElementRenderer
     {
         AView View { get; }
+        void SetElement(VisualElement element);
     }
 
     public abstract class VisualElementRenderer<TElement> : global::Android.Views.ViewGroup, IVisualElementRenderer where TElement : VisualElement
@@ -80,6 +105,13 @@ namespace Xamarin.Forms.Platform.Android
         protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
         {
         }
+
+        public void SetElement(VisualElement element)
+        {
+            TElement old = Element;
+            Element = (TElement)element;
+            OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
+        }
     }
 
     public abstract class ViewRenderer<TView, TNativeView> : VisualElementRenderer<TView> where TView : View where TNativeView : AView
@@ -89,6 +121,12 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         public TNativeView Control { get; private set; }
+
+        protected void SetNativeControl(TNativeView control)
+        {
+            Control = control;
+            AddView(control);
+        }
     }
 
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
@@ -102,6 +140,12 @@ namespace Xamarin.Forms.Platform.Android
     {
         public LabelRenderer(Context context) : base(context)
         {
+        }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
+        {
+            if (Control == null) SetNativeControl(new global::Android.Widget.TextView(Context));
+            base.OnElementChanged(e);
         }
     }
 
@@ -138,13 +182,35 @@ namespace Xamarin.Forms.Platform.Android
         protected virtual void OnElementChanged(VisualElementChangedEventArgs e)
         {
         }
+
+        public void SetElement(VisualElement element)
+        {
+            VisualElement old = Element;
+            Element = element;
+            OnElementChanged(new VisualElementChangedEventArgs(old, element));
+        }
     }
 
     public static class Platform
     {
+        static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> shown = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
+
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
         {
-            return new DefaultRenderer(context);
+            Type type = element.GetType();
+            while (type != null && !Forms.Renderers.ContainsKey(type)) type = type.BaseType;
+            IVisualElementRenderer r = type == null ? new DefaultRenderer(context) : (IVisualElementRenderer)Activator.CreateInstance(Forms.Renderers[type], context);
+            r.SetElement(element);
+            return r;
+        }
+
+        // A tap on an element with an exported renderer: the click of its native view that listens, if one does.
+        internal static Action NativeClick(Element element)
+        {
+            if (!(element is VisualElement v) || !Forms.Renderers.Keys.Any(t => t.IsInstanceOfType(v))) return null;
+            AView view = shown.GetValue(v, x => CreateRendererWithContext(x, global::Android.App.Application.Context)).View;
+            while (!view.HasOnClickListeners && view is global::Android.Views.ViewGroup g && g.ChildCount > 0) view = g.GetChildAt(0);
+            return view.HasOnClickListeners ? () => view.PerformClick() : (Action)null;
         }
 
         class DefaultRenderer : VisualElementRenderer<VisualElement>

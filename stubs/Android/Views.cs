@@ -51,9 +51,16 @@ namespace Android.Views
         public bool HorizontalFadingEdgeEnabled { get; set; }
 
         public event EventHandler Click;
+        public bool HasOnClickListeners => Click != null;
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
+
+        public bool PerformClick()
+        {
+            Click?.Invoke(this, EventArgs.Empty);
+            return Click != null;
+        }
 
         public void Draw(Canvas canvas)
         {
@@ -111,6 +118,11 @@ namespace Android.Views
         public View GetChildAt(int index)
         {
             return children[index];
+        }
+
+        public void AddView(View child)
+        {
+            children.Add(child);
         }
 
         public class LayoutParams : Java.Lang.Object

@@ -52,6 +52,9 @@ namespace Xamarin.Forms
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
 
+		// The platform's part in a tap: the click of the element's native view, or null where no native view listens.
+		public static Func<Element, Action> NativeClick { get; set; }
+
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
 		{
@@ -216,6 +219,7 @@ namespace Xamarin.Forms
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
 					return null;
 				}
+				if (NativeClick?.Invoke(e) is Action click) { AppCode(click); return null; }
 			}
 			return "! nothing there reacts to a tap";
 		}
@@ -237,7 +241,7 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || NativeClick?.Invoke(e) != null;
 
 		static string Render()
 		{

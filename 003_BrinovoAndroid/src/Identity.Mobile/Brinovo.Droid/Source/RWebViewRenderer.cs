@@ -4,6 +4,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Common;
 
+[assembly: ExportRenderer(typeof(Common.LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
 namespace Brinovo.Droid
 {
     public class RWebViewRenderer : WebViewRenderer
