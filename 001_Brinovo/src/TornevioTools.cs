@@ -242,7 +242,7 @@ namespace Brinovo
                         { "backgroundcolor", Tools.ColorRenlevexFrame }
                     }, false, (val, item, val2) =>
                     {
-                        ac(Utils.DictFromString(val));
+                        ac(Utils.DictFromString((item as TornevioCell).ClassId));
                         lpp.Close();
                     });
                     lpp.MainScroll.ChildAdd(c);

@@ -52,6 +52,7 @@ namespace Xamarin.Forms.Platform.Android
         {
             Application.Current = application;
             Screen.NativeClick = Platform.NativeClick;
+            Screen.NativeScroll = Platform.NativeScroll;
         }
 
         // Back goes down the modal and navigation stacks; at the first page the activity finishes.
@@ -161,6 +162,12 @@ namespace Xamarin.Forms.Platform.Android
         public TableViewRenderer(Context context) : base(context)
         {
         }
+
+        protected override void OnElementChanged(ElementChangedEventArgs<TableView> e)
+        {
+            if (Control == null) SetNativeControl(new global::Android.Widget.ListView(Context));
+            base.OnElementChanged(e);
+        }
     }
 
     public class FrameRenderer : VisualElementRenderer<Frame>
@@ -204,14 +211,21 @@ namespace Xamarin.Forms.Platform.Android
             return r;
         }
 
-        // A tap on an element with an exported renderer: the click of its native view that listens, if one does.
-        internal static Action NativeClick(Element element)
+        // The native view of an element with an exported renderer, made as the element is first shown; else null.
+        static AView NativeView(Element element)
         {
             if (!(element is VisualElement v) || !Forms.Renderers.Keys.Any(t => t.IsInstanceOfType(v))) return null;
             AView view = shown.GetValue(v, x => CreateRendererWithContext(x, global::Android.App.Application.Context)).View;
-            while (!view.HasOnClickListeners && view is global::Android.Views.ViewGroup g && g.ChildCount > 0) view = g.GetChildAt(0);
-            return view.HasOnClickListeners ? () => view.PerformClick() : (Action)null;
+            while (!view.HasOnClickListeners && !(view is global::Android.Widget.ListView) && view is global::Android.Views.ViewGroup g && g.ChildCount > 0) view = g.GetChildAt(0);
+            return view;
         }
+
+        // A tap there: the click of the native view, if it listens.
+        internal static Action NativeClick(Element element) => NativeView(element) is AView view && view.HasOnClickListeners ? () => view.PerformClick() : (Action)null;
+
+        // A swipe there: a native list scrolls one screen further.
+        internal static Action NativeScroll(Element element) =>
+            NativeView(element) is global::Android.Widget.ListView list ? () => list.ScrollListBy(Screen.Height) : (Action)null;
 
         class DefaultRenderer : VisualElementRenderer<VisualElement>
         {

@@ -56,6 +56,11 @@ namespace Android.Views
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
 
+        protected void OnScrollChanged(int l, int t, int oldl, int oldt)
+        {
+            ScrollChange?.Invoke(this, new ScrollChangeEventArgs());
+        }
+
         public bool PerformClick()
         {
             Click?.Invoke(this, EventArgs.Empty);
@@ -275,6 +280,12 @@ namespace Android.Widget
         public void SetSelection(int position)
         {
             SelectedItemPosition = position;
+        }
+
+        // The list shows all its rows here: a scroll reaches its end.
+        public void ScrollListBy(int y)
+        {
+            OnScrollChanged(0, y, 0, 0);
         }
     }
 }

@@ -62,7 +62,9 @@ namespace Brinovo.Server
                         return new JObject
                         {
                             ["GroupName"] = x.g["Name"], ["UCatGroupId"] = x.g["GroupId"],
-                            ["Items"] = new JArray(x.items.Select(p => new JObject
+                            // An oil sold in several packs is one line, the product the packs are of: its volume is chosen after.
+                            ["Items"] = new JArray(x.items.Select(p => S.All("Products").FirstOrDefault(b => Json.V(p, "VolumeGroup") != "" && Json.V(b, "VolumeGroup") == Json.V(p, "VolumeGroup")
+                                && Json.V(b, "Volume") == "") ?? p).Distinct().Select(p => new JObject
                             {
                                 ["CatalogName"] = Brand(p), ["ProductMarking"] = p["PartNumber"], ["ProductId"] = p["ProductId"], ["Description"] = p["Description"],
                                 ["BlockDetails"] = p["Name"], ["Volume"] = mt?["OilVolume"] ?? "", ["Grade"] = p["Grade"] ?? "", ["WorkMode"] = p["WorkMode"] ?? "",
@@ -240,7 +242,8 @@ namespace Brinovo.Server
 
         // The universal catalogue of an office: the group's products on sale there, filtered by the values the user has
         // switched on (POST adds values, DELETE removes them; a page opened anew, pageNumber 0, starts unfiltered), sorted
-        // by Order (1 name, 2 price, 3 rating, 4 delivery days; negative = descending), 50 to a page.
+        // by Order (1 name, 2 price, 3 rating, 4 delivery days; negative = descending), pageSize to a page. pageNumber is the
+        // number of pages the app has already; a request that changes the list (another Order, values switched) starts it again.
         static object UCat(Req q)
         {
             string office = q.R("office"), group = q.R("group"), key = office + "/" + group;
@@ -252,17 +255,19 @@ namespace Brinovo.Server
             foreach (string v in (q.B.GetValue("FiltersValue", StringComparison.OrdinalIgnoreCase) as JArray ?? new JArray()).Select(x => x.ToString()))
                 if (HttpMethods.IsDelete(q.C.Request.Method)) on.Remove(v); else if (!on.Contains(v)) on.Add(v);
             state[key] = new JArray(on);
+            int order = (int)Json.D(q.B, "Order"), page = (int)Json.D(q.B, "pageNumber");
+            if (Json.V(state, key + " Order") != order.ToString() || q.B.GetValue("FiltersValue", StringComparison.OrdinalIgnoreCase) is JArray) page = 0;
+            state[key + " Order"] = order;
             var all = S.All("Products").Where(p => Json.V(p, "UCatGroupId") == group && Offers(Json.V(p, "ProductId"), office).Any()).ToList();
             var facets = new List<(string id, string name, Func<JObject, string> value)> { ("1", "Производитель", p => Brand(p)) };
             foreach (string k in all.SelectMany(p => p["Params"].Select(x => Json.V(x, "Key"))).Distinct().ToList())
                 facets.Add(((facets.Count + 1).ToString(), k, p => Json.V(p["Params"].FirstOrDefault(x => Json.V(x, "Key") == k), "Value")));
             var items = all.Where(p => facets.All(f => !on.Any(v => v.StartsWith(f.id + ":")) || on.Contains(f.id + ":" + f.value(p))));
-            int order = (int)Json.D(q.B, "Order");
             Func<JObject, double> min = p => Offers(Json.V(p, "ProductId"), office).Min(o => Json.D(o, Math.Abs(order) == 4 ? "DeliveryDays" : "Price"));
             var sorted = Math.Abs(order) == 1 ? items.OrderBy(p => Json.V(p, "Name")).ToList()
                 : items.OrderBy(p => Math.Abs(order) == 3 ? Json.D(p, "AbsoluteRating") : min(p)).ToList();
             if (order < 0) sorted.Reverse();
-            int size = Math.Max(1, (int)Json.D(q.B, "pageSize")), page = Math.Max(1, (int)Json.D(q.B, "pageNumber"));
+            int size = Math.Max(1, (int)Json.D(q.B, "pageSize"));
             return new JObject
             {
                 ["Filters"] = new JArray(facets.Select(f => new JObject
@@ -270,7 +275,7 @@ namespace Brinovo.Server
                     ["FilterId"] = f.id, ["FilterName"] = f.name,
                     ["Values"] = new JArray(all.Select(f.value).Where(v => v != "").Distinct().OrderBy(v => v).Select(v => new JObject { ["Value"] = f.id + ":" + v, ["Name"] = v }))
                 })),
-                ["Items"] = new JArray(sorted.Skip((page - 1) * size).Take(size).Select(p => new JObject
+                ["Items"] = new JArray(sorted.Skip(page * size).Take(size).Select(p => new JObject
                 {
                     ["Title"] = p["Name"], ["Description"] = p["Description"], ["ImageUrl"] = p["Image"], ["PriceString"] = PriceFrom(p, office),
                     ["Details"] = string.Join("<br/>", p["Params"].Select(x => Json.V(x, "Key") + ": " + Json.V(x, "Value"))),

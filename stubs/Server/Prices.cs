@@ -61,7 +61,8 @@ namespace Brinovo.Server
                 r["CatalogName"] = Brand(p);
                 r["ImageUri"] = new JArray(p["Image"]);
                 r["ThumbUri"] = new JArray(p["Image"]);
-                r["Volume"] = new JArray(S.All("Products").Where(x => Json.V(p, "VolumeGroup") != "" && Json.V(x, "VolumeGroup") == Json.V(p, "VolumeGroup"))
+                // The packs of the same product (an oil in 1 l and 4 l cans): those with a volume, not the product they are packs of.
+                r["Volume"] = new JArray(S.All("Products").Where(x => Json.V(p, "VolumeGroup") != "" && Json.V(x, "VolumeGroup") == Json.V(p, "VolumeGroup") && Json.V(x, "Volume") != "")
                     .Select(x => Json.Pick(x, "Volume", "ProductId")));
                 r["HasApplicability"] = FitModels(p).Any();
                 return r;

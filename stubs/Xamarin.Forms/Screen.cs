@@ -52,8 +52,9 @@ namespace Xamarin.Forms
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
 
-		// The platform's part in a tap: the click of the element's native view, or null where no native view listens.
+		// The platform's part in a tap (a swipe): the click (scroll) of the element's native view, or null where it has none.
 		public static Func<Element, Action> NativeClick { get; set; }
+		public static Func<Element, Action> NativeScroll { get; set; }
 
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
@@ -169,8 +170,9 @@ namespace Xamarin.Forms
 		static void Scroll(string which)
 		{
 			if (targets.Count == 0) Render();
-			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) : (Element)Find(which);
-			while (e != null && !(e is ScrollView)) e = e.Parent;
+			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) ?? shown.FirstOrDefault(v => NativeScroll?.Invoke(v) != null) : (Element)Find(which);
+			for (; e != null && !(e is ScrollView); e = e.Parent)
+				if (NativeScroll?.Invoke(e) is Action native) { AppCode(native); return; }
 			ScrollView s = e as ScrollView ?? throw new ArgumentException("nothing to scroll there");
 			View c = s.Content;
 			if (s.Orientation == ScrollOrientation.Horizontal)

@@ -5,6 +5,7 @@ using Xamarin.Forms.Platform.Android;
 using Common;
 
 [assembly: ExportRenderer(typeof(Common.LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
+[assembly: ExportRenderer(typeof(Common.TornevioTableView), typeof(Brinovo.Droid.TornevioTableViewRenderer))]
 namespace Brinovo.Droid
 {
     public class RWebViewRenderer : WebViewRenderer
