@@ -1,14 +1,12 @@
 // Stand-in of Xamarin.Forms.Platform.Android (Forms.Init, FormsAppCompatActivity, the renderer bases, Platform,
 // ColorExtensions, FileImageSourceHandler, LayoutExtensions): the members the Android head calls. The renderers
 // draw nothing: the screen of the Xamarin.Forms stand-in shows the pages. A native view added to a Forms layout
-// is wrapped in a NativeViewWrapper. The renderers the head exports ([assembly: ExportRenderer]) are made for their
-// elements as the screen shows them, and a tap there clicks their native view.
-using System;
+// is wrapped in a NativeViewWrapper.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
-using System.IO;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
@@ -19,27 +17,43 @@ namespace Xamarin.Forms
 {
     public static class Forms
     {
-        // The renderers the app's head exports, by the element type they render.
-        internal static readonly Dictionary<Type, Type> Renderers = new Dictionary<Type, Type>();
-
+        // The renderers the app exports stand for their views, made as a page is shown or a view first tapped: a tap on the
+        // screen is a click on the renderer's native view.
         public static void Init(Context activity, Bundle bundle)
         {
-            foreach (ExportRendererAttribute a in activity.GetType().Assembly.GetCustomAttributes<ExportRendererAttribute>())
-                Renderers[a.Handler] = a.Target;
+            var exported = System.AppDomain.CurrentDomain.GetAssemblies().SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToList();
+            var renderers = new ConditionalWeakTable<Element, Platform.Android.IVisualElementRenderer>();
+            System.Func<Element, Platform.Android.IVisualElementRenderer> renderer = e =>
+            {
+                ExportRendererAttribute x = exported.FirstOrDefault(r => r.Handler == e.GetType());
+                return x == null ? null : renderers.GetValue(e, el => Platform.Android.Platform.CreateRenderer((VisualElement)el, x.Target, activity));
+            };
+            Screen.NativeView = e => renderer(e);
+            Screen.NativeClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.HasOnClickListeners) : null;
+                return view != null ? () => view.PerformClick() : null;
+            };
+            Screen.NativeLongClick = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToLongClick) : null;
+                return view != null ? () => view.PerformLongClick() : null;
+            };
+            // A swipe on a native list: it scrolls one screen further.
+            Screen.NativeScroll = e =>
+            {
+                var list = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v is global::Android.Widget.ListView) as global::Android.Widget.ListView : null;
+                return list != null ? () => list.ScrollListBy(Screen.Height) : null;
+            };
         }
-    }
 
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public sealed class ExportRendererAttribute : Attribute
-    {
-        public ExportRendererAttribute(Type handler, Type target)
+        // The view a touch on it reaches that listens to it: the innermost one.
+        static AView Listening(AView v, System.Func<AView, bool> listens)
         {
-            Handler = handler;
-            Target = target;
+            var g = v as global::Android.Views.ViewGroup;
+            AView inner = g == null ? null : Enumerable.Range(0, g.ChildCount).Select(i => Listening(g.GetChildAt(i), listens)).FirstOrDefault(c => c != null);
+            return inner ?? (listens(v) ? v : null);
         }
-
-        public Type Handler { get; }
-        public Type Target { get; }
     }
 }
 
@@ -47,12 +61,12 @@ namespace Xamarin.Forms.Platform.Android
 {
     public class FormsAppCompatActivity : global::Android.App.Activity
     {
-        // The app's pages are what the screen shows from now on.
+        // The app's pages are what the screen shows from now on. Leaving the app (the activity finishing) sends it to
+        // sleep: Forms then keeps its Properties.
         protected void LoadApplication(Application application)
         {
             Application.Current = application;
-            Screen.NativeClick = Platform.NativeClick;
-            Screen.NativeScroll = Platform.NativeScroll;
+            Finished += (s, e) => application.SavePropertiesAsync();
         }
 
         // Back goes down the modal and navigation stacks; at the first page the activity finishes.
@@ -103,15 +117,14 @@ namespace Xamarin.Forms.Platform.Android
         public AView View => this;
         protected bool AutoPackage { get; set; }
 
-        protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
-        {
-        }
-
         public void SetElement(VisualElement element)
         {
-            TElement old = Element;
             Element = (TElement)element;
-            OnElementChanged(new ElementChangedEventArgs<TElement>(old, Element));
+            OnElementChanged(new ElementChangedEventArgs<TElement>(null, Element));
+        }
+
+        protected virtual void OnElementChanged(ElementChangedEventArgs<TElement> e)
+        {
         }
     }
 
@@ -145,8 +158,7 @@ namespace Xamarin.Forms.Platform.Android
 
         protected override void OnElementChanged(ElementChangedEventArgs<Label> e)
         {
-            if (Control == null) SetNativeControl(new global::Android.Widget.TextView(Context));
-            base.OnElementChanged(e);
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.TextView(Context));
         }
     }
 
@@ -165,8 +177,7 @@ namespace Xamarin.Forms.Platform.Android
 
         protected override void OnElementChanged(ElementChangedEventArgs<TableView> e)
         {
-            if (Control == null) SetNativeControl(new global::Android.Widget.ListView(Context));
-            base.OnElementChanged(e);
+            if (Control == null && e.NewElement != null) SetNativeControl(new global::Android.Widget.ListView(Context));
         }
     }
 
@@ -186,46 +197,31 @@ namespace Xamarin.Forms.Platform.Android
         public VisualElement Element { get; private set; }
         public AView View => this;
 
-        protected virtual void OnElementChanged(VisualElementChangedEventArgs e)
-        {
-        }
-
         public void SetElement(VisualElement element)
         {
-            VisualElement old = Element;
             Element = element;
-            OnElementChanged(new VisualElementChangedEventArgs(old, element));
+            OnElementChanged(new VisualElementChangedEventArgs(null, element));
+        }
+
+        protected virtual void OnElementChanged(VisualElementChangedEventArgs e)
+        {
         }
     }
 
     public static class Platform
     {
-        static readonly ConditionalWeakTable<VisualElement, IVisualElementRenderer> shown = new ConditionalWeakTable<VisualElement, IVisualElementRenderer>();
-
         public static IVisualElementRenderer CreateRendererWithContext(VisualElement element, Context context)
         {
-            Type type = element.GetType();
-            while (type != null && !Forms.Renderers.ContainsKey(type)) type = type.BaseType;
-            IVisualElementRenderer r = type == null ? new DefaultRenderer(context) : (IVisualElementRenderer)Activator.CreateInstance(Forms.Renderers[type], context);
+            return new DefaultRenderer(context);
+        }
+
+        // The exported renderer of the element, attached to it.
+        internal static IVisualElementRenderer CreateRenderer(VisualElement element, System.Type renderer, Context context)
+        {
+            var r = (IVisualElementRenderer)System.Activator.CreateInstance(renderer, context);
             r.SetElement(element);
             return r;
         }
-
-        // The native view of an element with an exported renderer, made as the element is first shown; else null.
-        static AView NativeView(Element element)
-        {
-            if (!(element is VisualElement v) || !Forms.Renderers.Keys.Any(t => t.IsInstanceOfType(v))) return null;
-            AView view = shown.GetValue(v, x => CreateRendererWithContext(x, global::Android.App.Application.Context)).View;
-            while (!view.HasOnClickListeners && !(view is global::Android.Widget.ListView) && view is global::Android.Views.ViewGroup g && g.ChildCount > 0) view = g.GetChildAt(0);
-            return view;
-        }
-
-        // A tap there: the click of the native view, if it listens.
-        internal static Action NativeClick(Element element) => NativeView(element) is AView view && view.HasOnClickListeners ? () => view.PerformClick() : (Action)null;
-
-        // A swipe there: a native list scrolls one screen further.
-        internal static Action NativeScroll(Element element) =>
-            NativeView(element) is global::Android.Widget.ListView list ? () => list.ScrollListBy(Screen.Height) : (Action)null;
 
         class DefaultRenderer : VisualElementRenderer<VisualElement>
         {

@@ -51,20 +51,28 @@ namespace Android.Views
         public bool HorizontalFadingEdgeEnabled { get; set; }
 
         public event EventHandler Click;
-        public bool HasOnClickListeners => Click != null;
         public event EventHandler<LongClickEventArgs> LongClick;
         public event EventHandler<TouchEventArgs> Touch;
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
+        public bool HasOnClickListeners => Click != null;
+        internal bool ListensToLongClick => LongClick != null;
 
         protected void OnScrollChanged(int l, int t, int oldl, int oldt)
         {
             ScrollChange?.Invoke(this, new ScrollChangeEventArgs());
         }
 
+        // A tap on the view, as the system gives it: its click listeners run.
         public bool PerformClick()
         {
             Click?.Invoke(this, EventArgs.Empty);
             return Click != null;
+        }
+
+        public bool PerformLongClick()
+        {
+            LongClick?.Invoke(this, new LongClickEventArgs());
+            return LongClick != null;
         }
 
         public void Draw(Canvas canvas)

@@ -1,7 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
-// tapped or typed into, and reads commands: tap N|ClassId, type N|ClassId text, scroll [N|ClassId], back, answer text,
-// wait ms, show, quit.
+// tapped or typed into, and reads commands: tap N|ClassId, press N|ClassId (a long press), type N|ClassId text,
+// scroll [N|ClassId], back, answer text, wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -52,9 +52,21 @@ namespace Xamarin.Forms
 		// The hardware back button; the Android host may point it at its activity's OnBackPressed.
 		public static Action BackPressed { get; set; } = GoBack;
 
-		// The platform's part in a tap (a swipe): the click (scroll) of the element's native view, or null where it has none.
+		// The platform's part in a tap: the click of the native view whose listener the element's renderer set, if any.
 		public static Func<Element, Action> NativeClick { get; set; }
+		// The long click the native view of a shown element listens to, null when none (the platform sets it).
+		public static Func<Element, Action> NativeLongClick { get; set; }
+		// The scroll of the element's native list, null when it is none (the platform sets it).
 		public static Func<Element, Action> NativeScroll { get; set; }
+
+		// The platform's part in showing a page: the renderer of each view of it is made before the page appears.
+		public static Action<Element> NativeView { get; set; }
+
+		internal static void MakeNativeViews(Element e)
+		{
+			NativeView?.Invoke(e);
+			foreach (Element c in e.VisualChildren.ToList()) MakeNativeViews(c);
+		}
 
 		// Runs the action on the UI thread and waits for it; its exception is thrown here.
 		public static void OnUiThread(Action action)
@@ -109,6 +121,9 @@ namespace Xamarin.Forms
 				case "tap":
 					note = OnUiThread(() => Tap(Find(rest)));
 					break;
+				case "press":
+					note = OnUiThread(() => Press(Find(rest)));
+					break;
 				case "type":
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
@@ -133,7 +148,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, type, scroll, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -170,7 +185,7 @@ namespace Xamarin.Forms
 		static void Scroll(string which)
 		{
 			if (targets.Count == 0) Render();
-			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) ?? shown.FirstOrDefault(v => NativeScroll?.Invoke(v) != null) : (Element)Find(which);
+			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) : (Element)Find(which);
 			for (; e != null && !(e is ScrollView); e = e.Parent)
 				if (NativeScroll?.Invoke(e) is Action native) { AppCode(native); return; }
 			ScrollView s = e as ScrollView ?? throw new ArgumentException("nothing to scroll there");
@@ -221,15 +236,24 @@ namespace Xamarin.Forms
 					foreach (var g in v.GestureRecognizers.OfType<TapGestureRecognizer>().ToList()) AppCode(() => g.SendTapped(v));
 					return null;
 				}
-				if (NativeClick?.Invoke(e) is Action click) { AppCode(click); return null; }
+				Action click = NativeClick?.Invoke(e);
+				if (click != null) { AppCode(click); return null; }
 			}
 			return "! nothing there reacts to a tap";
+		}
+
+		static string Press(object target)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			for (Element e = (Element)target; e != null; e = e.Parent)
+				if (NativeLongClick?.Invoke(e) is Action press) { AppCode(press); return null; }
+			return "! nothing there reacts to a long press";
 		}
 
 		static void Type(object target, string text)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
-			if (target is WebView w) { AppCode(() => w.NavigateTo(text)); return; }
+			if (target is WebView w) { AppCode(() => { if (text.Contains("://")) w.NavigateTo(text); else w.Submit(text); }); return; }
 			if (!(target is InputView input)) throw new ArgumentException("one can type only into an entry");
 			if (!Enabled(input)) throw new InvalidOperationException("the entry is disabled");
 			AppCode(() =>
@@ -291,7 +315,7 @@ namespace Xamarin.Forms
 				Button b => Quote(b.Text),
 				InputView i => string.IsNullOrEmpty(i.Text) && !string.IsNullOrEmpty(i.Placeholder) ? "placeholder " + Quote(i.Placeholder) : Quote(i.Text),
 				Image im => im.Source is FileImageSource f ? f.File : im.Source != null ? "(picture)" : null,
-				WebView w => w.Url,
+				WebView w => w.Url + (w.Text == null ? "" : " " + Quote(w.Text)),
 				MenuItem m => Quote(m.Text),
 				ActivityIndicator a => a.IsRunning ? "(running)" : null,
 				ScrollView sv when sv.Orientation != ScrollOrientation.Horizontal && sv.Content != null && sv.Content.Height > sv.Height && sv.Height > 0 =>

@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Brinovo.Tests
@@ -68,7 +69,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void UniversalCatalogLoadsNextPageOnScroll()
 		{
-			using (var phone = new Phone())
+			using (var phone = new Phone(data: Lighting))
 			{
 				OpenLamps(phone);
 				Assert.Equal(50, Lamps(phone, 50).Count);
@@ -81,7 +82,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void UniversalCatalogSortsAndFilters()
 		{
-			using (var phone = new Phone())
+			using (var phone = new Phone(data: Lighting))
 			{
 				OpenLamps(phone);
 				Lamps(phone, 50);
@@ -89,10 +90,12 @@ namespace Brinovo.Tests
 				phone.Tap("По цене, по возрастанию");
 				phone.Tap("Сортировать");
 				phone.Until("RLabel \"99 руб.\"");
-				Assert.Equal("99 руб.", Regex.Match(phone.Display, @"RLabel ""(\d+ руб\.)""").Groups[1].Value);
+				List<int> prices = Regex.Matches(phone.Display, @"RLabel ""(\d+) руб\.""").Select(m => int.Parse(m.Groups[1].Value)).ToList();
+				Assert.Equal(99, prices[0]);
+				Assert.Equal(prices.OrderBy(p => p), prices);
 				phone.Tap("Фильтры");
-				phone.Do("tap " + (phone.NumberOf("Производитель") + 1));
-				phone.Until("PHILIPS");
+				phone.Do("tap " + (phone.NumberOf("Производитель") + 1)); // the value beside the name
+				phone.Until("HELLA");
 				phone.Tap("OSRAM");
 				Assert.Contains("RLabel \"OSRAM\"", phone.Display);
 				phone.Tap("Фильтровать");
@@ -125,7 +128,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void CatalogsSayWhyTheyAreEmpty()
 		{
-			using (var phone = new Phone(phone: "+79997654321"))
+			using (var phone = new Phone(phone: "+79997654321", data: Lighting))
 			{
 				phone.Tap("Запчасти для легковых");
 				phone.Until("Просмотр каталога возможен только для автомобиля в гараже");
@@ -180,6 +183,28 @@ namespace Brinovo.Tests
 			return phone;
 		}
 
+		// A category longer than a page of the universal catalogue (50): 56 lamps of four makers, sold in office 1 only;
+		// the cheapest costs 99 руб.
+		static void Lighting(JObject data)
+		{
+			((JArray)data["Sections"]).Add(JObject.Parse("{ 'SectionId': '6', 'Name': 'Освещение', 'Nodes': [ { 'GroupId': '61', 'Name': 'Лампы' } ] }"));
+			int n = 0;
+			foreach (string maker in new[] { "OSRAM", "PHILIPS", "NARVA", "HELLA" })
+			{
+				((JArray)data["Catalogs"]).Add(new JObject { ["Id"] = maker, ["Name"] = maker });
+				foreach (string type in new[] { "H1", "H3", "H4", "H7", "H8", "H11", "HB3", "HB4", "W5W", "P21W", "PY21W", "P21/5W", "R5W", "C5W" })
+				{
+					n++;
+					((JArray)data["Products"]).Add(new JObject
+					{
+						["ProductId"] = "L" + n, ["UCatGroupId"] = "61", ["CatalogId"] = maker, ["PartNumber"] = maker + "-" + type, ["Name"] = "Лампа " + maker + " " + type,
+						["Description"] = "Автолампа " + type + ", 12 В", ["AbsoluteRating"] = n * 7 % 40, ["Params"] = new JArray(new JObject { ["Key"] = "Цоколь", ["Value"] = type })
+					});
+					((JArray)data["Offers"]).Add(new JObject { ["RowId"] = "L" + n, ["ProductId"] = "L" + n, ["OfficeId"] = "1", ["Type"] = 0, ["Price"] = 90 + n * 53 % 700 });
+				}
+			}
+		}
+
 		static void OpenLamps(Phone phone)
 		{
 			phone.Tap("ВСЕ КАТЕГОРИИ");
@@ -192,7 +217,7 @@ namespace Brinovo.Tests
 		static List<string> Lamps(Phone phone, int count)
 		{
 			List<string> lamps = null;
-			for (int i = 0; i < 50 && (lamps = Regex.Matches(phone.Display, @"RLabel ""(Лампа [A-Z][^""]*)""").Select(m => m.Groups[1].Value).ToList()).Count != count; i++)
+			for (int i = 0; i < 50 && (lamps = Regex.Matches(phone.Display, @"RLabel ""(Лампа [A-Z]+ [^""]*)""").Select(m => m.Groups[1].Value).ToList()).Count != count; i++)
 				phone.Do("wait 300");
 			return lamps;
 		}

@@ -4,8 +4,10 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Common;
 
-[assembly: ExportRenderer(typeof(Common.LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
-[assembly: ExportRenderer(typeof(Common.TornevioTableView), typeof(Brinovo.Droid.TornevioTableViewRenderer))]
+[assembly: ExportRenderer(typeof(LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
+[assembly: ExportRenderer(typeof(RTableView), typeof(Brinovo.Droid.RTableViewRenderer))]
+[assembly: ExportRenderer(typeof(TornevioTableView), typeof(Brinovo.Droid.TornevioTableViewRenderer))]
+
 namespace Brinovo.Droid
 {
     public class RWebViewRenderer : WebViewRenderer
