@@ -146,6 +146,7 @@ namespace Brinovo.Tests
 			if (!process.HasExited) process.Kill(true);
 			process.Dispose();
 			shop.StopAsync().Wait();
+			shop.DisposeAsync().AsTask().Wait(); // its file watchers: the user's inotify instances are few (128)
 			try { Directory.Delete(Home, true); } catch (IOException) { }
 		}
 	}
