@@ -39,6 +39,12 @@ namespace Xamarin.Forms
                 AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToLongClick) : null;
                 return view != null ? () => view.PerformLongClick() : null;
             };
+            // A swipe on a native list: it scrolls one screen further.
+            Screen.NativeScroll = e =>
+            {
+                var list = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v is global::Android.Widget.ListView) as global::Android.Widget.ListView : null;
+                return list != null ? () => list.ScrollListBy(Screen.Height) : null;
+            };
         }
 
         // The view a touch on it reaches that listens to it: the innermost one.

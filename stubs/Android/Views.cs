@@ -57,6 +57,11 @@ namespace Android.Views
         public bool HasOnClickListeners => Click != null;
         internal bool ListensToLongClick => LongClick != null;
 
+        protected void OnScrollChanged(int l, int t, int oldl, int oldt)
+        {
+            ScrollChange?.Invoke(this, new ScrollChangeEventArgs());
+        }
+
         // A tap on the view, as the system gives it: its click listeners run.
         public bool PerformClick()
         {
@@ -283,6 +288,12 @@ namespace Android.Widget
         public void SetSelection(int position)
         {
             SelectedItemPosition = position;
+        }
+
+        // The list shows all its rows here: a scroll reaches its end.
+        public void ScrollListBy(int y)
+        {
+            OnScrollChanged(0, y, 0, 0);
         }
     }
 }

@@ -56,6 +56,8 @@ namespace Xamarin.Forms
 		public static Func<Element, Action> NativeClick { get; set; }
 		// The long click the native view of a shown element listens to, null when none (the platform sets it).
 		public static Func<Element, Action> NativeLongClick { get; set; }
+		// The scroll of the element's native list, null when it is none (the platform sets it).
+		public static Func<Element, Action> NativeScroll { get; set; }
 
 		// The platform's part in showing a page: the renderer of each view of it is made before the page appears.
 		public static Action<Element> NativeView { get; set; }
@@ -184,7 +186,8 @@ namespace Xamarin.Forms
 		{
 			if (targets.Count == 0) Render();
 			Element e = which == "" ? shown.OfType<ScrollView>().FirstOrDefault(v => v.Orientation != ScrollOrientation.Horizontal) : (Element)Find(which);
-			while (e != null && !(e is ScrollView)) e = e.Parent;
+			for (; e != null && !(e is ScrollView); e = e.Parent)
+				if (NativeScroll?.Invoke(e) is Action native) { AppCode(native); return; }
 			ScrollView s = e as ScrollView ?? throw new ArgumentException("nothing to scroll there");
 			View c = s.Content;
 			if (s.Orientation == ScrollOrientation.Horizontal)

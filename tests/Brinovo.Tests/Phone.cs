@@ -146,8 +146,7 @@ namespace Brinovo.Tests
 			if (!process.HasExited) process.Kill(true);
 			process.Dispose();
 			shop.StopAsync().Wait();
-			// its file watchers go too: a user has few inotify instances (128), and each server holds one
-			((IDisposable)shop).Dispose();
+			shop.DisposeAsync().AsTask().Wait(); // its file watchers: the user's inotify instances are few (128)
 			try { Directory.Delete(Home, true); } catch (IOException) { }
 		}
 	}

@@ -6,6 +6,7 @@ using Common;
 
 [assembly: ExportRenderer(typeof(LPLabel), typeof(Brinovo.Droid.LPLabelRenderer))]
 [assembly: ExportRenderer(typeof(RTableView), typeof(Brinovo.Droid.RTableViewRenderer))]
+[assembly: ExportRenderer(typeof(TornevioTableView), typeof(Brinovo.Droid.TornevioTableViewRenderer))]
 
 namespace Brinovo.Droid
 {
