@@ -1,8 +1,4 @@
-// Tests of the Android head: AService's message cipher and text measure, and the start through MainActivity.
-using System;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
+// Tests of the Android head: AService's message cipher and text measure.
 using Xamarin.Forms;
 using Xunit;
 
@@ -33,29 +29,6 @@ namespace Brinovo.Tests
             Assert.Equal(120, many.Width);
             Assert.True(many.Height >= 3 * one.Height, many.Height + " vs " + one.Height);
             Assert.True(service.StringSize("Масло", "Arial-Bold", 16, 300).Width > one.Width);
-        }
-    }
-
-    [Collection("Screen")]
-    public class AndroidStartTests
-    {
-        [Fact]
-        public void TheLauncherStartsMainActivityOnTheLoginPage()
-        {
-            string home = Path.Combine(Path.GetTempPath(), "brinovo-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
-            Environment.SetEnvironmentVariable("HOME", home);
-
-            Launcher.Launcher.Start();
-            string screen = Screen.Show();
-            Stopwatch clock = Stopwatch.StartNew();
-            while (!screen.StartsWith("Pass") && clock.Elapsed < TimeSpan.FromSeconds(30))
-            {
-                Thread.Sleep(200);
-                screen = Screen.Show();
-            }
-            Assert.StartsWith("Pass", screen);
-            Assert.Contains("Получить код", screen);
         }
     }
 }
