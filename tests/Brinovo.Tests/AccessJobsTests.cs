@@ -16,7 +16,6 @@ namespace Brinovo.Tests
 	public class AccessJobsTests
 	{
 		const string NewPhone = "+79995550011";
-		static readonly Dictionary<string, object> OldDesign = new Dictionary<string, object> { { "RenlevexDesign", false } };
 
 		// The number a tap on the text (or ClassId) reaches where it is drawn last (on top): the line's own, else the
 		// first tappable one among the lines it holds and its later siblings (a cell's tap is taken by a label drawn beside
@@ -86,7 +85,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldProfileRemovesThePinLockAndSetsANewOneOnlyWhenEnteredTwiceAlike()
 		{
-			var properties = new Dictionary<string, object>(OldDesign) { { "Passkey", "12345" } };
+			var properties = new Dictionary<string, object>(Phone.OldDesign) { { "Passkey", "12345" } };
 			using (var phone = new Phone(properties: properties))
 			{
 				Pin(phone, "12345");
@@ -242,7 +241,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignStartsOnTheSearchHomeAndItsDesignPageChangesToTheMenuHome()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Search (");
 				phone.Tap("profil");
@@ -259,7 +258,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void CarSelectionModeGarageOpensTheGaragePageForTheCar()
 		{
-			var properties = new Dictionary<string, object>(OldDesign) { { "CarId", "700" } };
+			var properties = new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } };
 			using (var phone = new Phone(properties: properties))
 			{
 				phone.Until("Search (");

@@ -172,7 +172,7 @@ namespace Brinovo.Tests
 		// The old design, its "Каталоги" tab, the catalogue chosen for the car asked for.
 		static Phone OldDesign(string catalog)
 		{
-			var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false } });
+			var phone = new Phone(properties: Phone.OldDesign);
 			phone.Until("Каталоги");
 			phone.Tap("catalog");
 			phone.Tap(catalog);

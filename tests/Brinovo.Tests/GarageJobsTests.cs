@@ -57,7 +57,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignCarDialogSwitchesTheCarOfThePage()
 		{
-			using (var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false } }))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				Garage(phone, HttpMethod.Post, "Car/Create", Lada);
 				phone.Tap("catalog");
@@ -122,7 +122,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignCarAddWantsAValidVinAndAWholePower()
 		{
-			using (var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } }))
+			using (var phone = new Phone(properties: new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } }))
 			{
 				phone.Tap("profil");
 				phone.Until("Гараж");
@@ -235,7 +235,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignServiceCalendarTakesTheMileageButNotZero()
 		{
-			using (var phone = new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } }))
+			using (var phone = new Phone(properties: new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } }))
 			{
 				phone.Tap("catalog");
 				phone.Until("Запчасти для ТО");

@@ -11,7 +11,6 @@ namespace Brinovo.Tests
 	public class OrdersJobsTests
 	{
 		const string Petrov = "+79997654321";
-		static readonly Dictionary<string, object> OldDesign = new Dictionary<string, object> { { "RenlevexDesign", false } };
 
 		static Phone OnOrders(string user = Phone.User)
 		{
@@ -208,7 +207,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignOrderListHistoryAndConfirmByLongPress()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Поиск");
 				phone.Do("tap order");
@@ -226,7 +225,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignPayOnThePaymentPageAndRefundNoMoreThanTheMaximum()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Поиск");
 				phone.Do("tap profil");
@@ -237,7 +236,7 @@ namespace Brinovo.Tests
 				phone.Tap("Баланс");
 				phone.Until("\"0 руб.\"");
 			}
-			using (var phone = new Phone(phone: Petrov, properties: OldDesign))
+			using (var phone = new Phone(phone: Petrov, properties: Phone.OldDesign))
 			{
 				phone.Until("Поиск");
 				phone.Do("tap profil");

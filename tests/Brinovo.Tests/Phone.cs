@@ -18,6 +18,8 @@ namespace Brinovo.Tests
 	public sealed class Phone : IDisposable
 	{
 		public const string User = "+79991234567";
+		// The app's Properties of a user who chose the old design.
+		public static readonly Dictionary<string, object> OldDesign = new Dictionary<string, object> { { "RenlevexDesign", false } };
 		// The SMS of every server started in this process is one list: one sign-in at a time.
 		public static readonly object SignInLock = new object();
 

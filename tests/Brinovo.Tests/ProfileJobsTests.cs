@@ -13,7 +13,7 @@ namespace Brinovo.Tests
 		const string Petrov = "+79997654321";
 
 		// The old design (the menu of Search(18)), with the user's car chosen before.
-		static Phone OldDesign() => new Phone(properties: new Dictionary<string, object> { { "RenlevexDesign", false }, { "CarId", "700" } });
+		static Phone OldDesign() => new Phone(properties: new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } });
 
 		// The entry that follows its caption on the display (a TornevioEdit's prefix, then its field).
 		static int Entry(Phone phone, string caption) => phone.NumberOf(caption) + 1;

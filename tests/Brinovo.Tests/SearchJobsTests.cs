@@ -276,20 +276,19 @@ namespace Brinovo.Tests
 			}
 		}
 
-		static readonly Dictionary<string, object> OldDesign = new Dictionary<string, object> { { "RenlevexDesign", false } };
 
 		// J8, old design: the home is the search hub (Search(18)) or, in the list scheme (menutype 1-3), the list of
 		// sections after the version's news (StartPage1); a section opens its page.
 		[Fact]
 		public void OldDesignHomeIsTheSearchHubOrTheListOfSectionsByTheUsersScheme()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				Before(phone.Until("Блокнот"), "Помочь подобрать артикул", "Узнать цену артикула", "Блокнот", "Каталоги", "Профиль");
 				phone.Tap("Узнать цену артикула");
 				Assert.StartsWith("Search (stack: Search > Search)", phone.Until("Поиск артикула"));
 			}
-			var scheme = new Dictionary<string, object>(OldDesign) { { "menutype", "3" }, { "newmenuscheme", true }, { "forcescheme", "LIGHT" }, { "startcircle", true } };
+			var scheme = new Dictionary<string, object>(Phone.OldDesign) { { "menutype", "3" }, { "newmenuscheme", true }, { "forcescheme", "LIGHT" }, { "startcircle", true } };
 			using (var phone = new Phone(properties: scheme))
 			{
 				TapWhenShown(phone, "Войти в программу");
@@ -303,7 +302,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignCommandWordOpensItsSection()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Блокнот");
 				phone.Type("Артикул, название запчасти и т.д.", "баланс");
@@ -316,7 +315,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignPartNumberInTheSearchLineFindsTheMakersAndTheirOffers()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Блокнот");
 				phone.Type("Артикул, название запчасти и т.д.", "OC90");
@@ -332,7 +331,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignOtherOfficesOffersListThePointsAndTheShopsOwnPointSellsThroughTheBasket()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Блокнот");
 				phone.Type("Артикул, название запчасти и т.д.", "OC90");
@@ -358,7 +357,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignPartPageShowsPricesParametersApplicabilityAndMaker()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				phone.Until("Блокнот");
 				phone.Type("Артикул, название запчасти и т.д.", "GDB1550");
@@ -376,7 +375,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void OldDesignBarcodeSearchScansOrTakesTheTypedBarcode()
 		{
-			using (var phone = new Phone(properties: OldDesign))
+			using (var phone = new Phone(properties: Phone.OldDesign))
 			{
 				TapWhenShown(phone, "Узнать цену артикула");
 				phone.Until("Поиск артикула");
