@@ -39,6 +39,18 @@ namespace Xamarin.Forms
                 AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToLongClick) : null;
                 return view != null ? () => view.PerformLongClick() : null;
             };
+            // A finger drawn along the points (screen pixels, density 1): down at the first, moves, up at the last.
+            Screen.NativeDrag = e =>
+            {
+                AView view = renderer(e) is Platform.Android.IVisualElementRenderer r ? Listening(r.View, v => v.ListensToTouch) : null;
+                if (view == null) return null;
+                return points =>
+                {
+                    for (int i = 0; i < points.Count; i++)
+                        view.PerformTouch(i == 0 ? global::Android.Views.MotionEventActions.Down : global::Android.Views.MotionEventActions.Move, points[i].X, points[i].Y);
+                    view.PerformTouch(global::Android.Views.MotionEventActions.Up, points[points.Count - 1].X, points[points.Count - 1].Y);
+                };
+            };
             // A swipe on a native list: it scrolls one screen further.
             Screen.NativeScroll = e =>
             {

@@ -56,6 +56,13 @@ namespace Android.Views
         public event EventHandler<ScrollChangeEventArgs> ScrollChange;
         public bool HasOnClickListeners => Click != null;
         internal bool ListensToLongClick => LongClick != null;
+        internal bool ListensToTouch => Touch != null;
+
+        // A finger put down, moved or lifted at a point of the screen, as the system gives it to the view.
+        internal void PerformTouch(MotionEventActions action, double x, double y)
+        {
+            Touch?.Invoke(this, new TouchEventArgs { Event = new MotionEvent { Action = action, RawX = (float)x, RawY = (float)y } });
+        }
 
         protected void OnScrollChanged(int l, int t, int oldl, int oldt)
         {

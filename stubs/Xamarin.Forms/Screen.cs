@@ -1,7 +1,7 @@
 // Stand-in of the phone's display and touch (part of the Xamarin.Forms stand-in, in place of its renderers). It prints
 // the page on top (and an alert or action sheet over it) as indented text, with a number for each element that can be
 // tapped or typed into, and reads commands: tap N|ClassId, press N|ClassId (a long press), type N|ClassId text,
-// scroll [N|ClassId], back, answer text, wait ms, show, quit.
+// drag N|ClassId x1 x2, scroll [N|ClassId], back, answer text, wait ms, show, quit.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -56,6 +56,8 @@ namespace Xamarin.Forms
 		public static Func<Element, Action> NativeClick { get; set; }
 		// The long click the native view of a shown element listens to, null when none (the platform sets it).
 		public static Func<Element, Action> NativeLongClick { get; set; }
+		// The touch the native view of a shown element listens to: a finger drawn along screen points (the platform sets it).
+		public static Func<Element, Action<IList<Point>>> NativeDrag { get; set; }
 		// The scroll of the element's native list, null when it is none (the platform sets it).
 		public static Func<Element, Action> NativeScroll { get; set; }
 
@@ -124,6 +126,11 @@ namespace Xamarin.Forms
 				case "press":
 					note = OnUiThread(() => Press(Find(rest)));
 					break;
+				case "drag":
+					string[] along = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+					if (along.Length != 3) throw new ArgumentException("drag N|ClassId x1 x2: from x1 to x2 across the element");
+					note = OnUiThread(() => Drag(Find(along[0]), double.Parse(along[1], CultureInfo.InvariantCulture), double.Parse(along[2], CultureInfo.InvariantCulture)));
+					break;
 				case "type":
 					string[] args = rest.Split(new[] { ' ' }, 2);
 					OnUiThread(() => Type(Find(args[0]), args.Length > 1 ? args[1] : ""));
@@ -148,7 +155,7 @@ namespace Xamarin.Forms
 					});
 					break;
 				default:
-					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, scroll, back, answer, wait, show, quit)");
+					throw new ArgumentException("unknown command \"" + verb + "\" (tap, press, type, drag, scroll, back, answer, wait, show, quit)");
 			}
 			return (note == null ? "" : note + "\n") + Show();
 		}
@@ -250,6 +257,27 @@ namespace Xamarin.Forms
 			return "! nothing there reacts to a long press";
 		}
 
+		// A finger put on the element at x1 (from its left edge, at its middle height), drawn to x2 and lifted.
+		static string Drag(object target, double x1, double x2)
+		{
+			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
+			for (Element e = (Element)target; e != null; e = e.Parent)
+			{
+				if (!(NativeDrag?.Invoke(e) is Action<IList<Point>> drag)) continue;
+				var v = (VisualElement)e;
+				double left = 0, top = 0;
+				for (Element a = v; a is VisualElement av; a = a.Parent)
+				{
+					left += av.X + av.TranslationX - (a is ScrollView s ? s.ScrollX : 0);
+					top += av.Y + av.TranslationY - (a is ScrollView s2 ? s2.ScrollY : 0);
+				}
+				var points = Enumerable.Range(0, 6).Select(i => new Point(left + x1 + (x2 - x1) * i / 5, top + v.Height / 2)).ToList();
+				AppCode(() => drag(points));
+				return null;
+			}
+			return "! nothing there follows a finger";
+		}
+
 		static void Type(object target, string text)
 		{
 			if (Dialog.Current != null) throw new InvalidOperationException("an alert is open: answer it");
@@ -267,7 +295,7 @@ namespace Xamarin.Forms
 
 		static bool Tappable(Element e) =>
 			e is Button || e is InputView || e is WebView || e is MenuItem || e is Cell c && c.CanTap ||
-			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || NativeClick?.Invoke(e) != null;
+			e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any() || NativeClick?.Invoke(e) != null || NativeDrag?.Invoke(e) != null;
 
 		static string Render()
 		{

@@ -400,10 +400,13 @@ namespace Brinovo.Tests
 				phone.Tap("Город");
 				phone.Until("Города");
 				phone.Tap("Санкт-Петербург");
-				phone.Tap("Продолжить");
-				phone.Until("Подтвердить");
 				string code;
-				lock (Phone.SignInLock) code = Brinovo.Server.Sms.Last(Phone.User);
+				lock (Phone.SignInLock)   // the code goes to the user's phone, as sign-in codes of other tests do
+				{
+					phone.Tap("Продолжить");
+					phone.Until("Подтвердить");
+					code = Brinovo.Server.Sms.Last(Phone.User);
+				}
 				phone.Do("type " + phone.NumberOf("Entry") + " " + code);
 				phone.Tap("Подтвердить");
 				phone.Until("Домашний регион изменен");

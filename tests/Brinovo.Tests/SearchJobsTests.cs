@@ -63,6 +63,19 @@ namespace Brinovo.Tests
 			return int.Parse(m[m.Count - 1].Groups[1].Value);
 		}
 
+		// The number of the slider of the range named by its caption (its track follows a finger: "drag N x1 x2").
+		static int Slider(Phone phone, string caption)
+		{
+			string[] lines = phone.Display.Split('\n');
+			for (int i = Array.FindIndex(lines, l => l.Contains("\"" + caption + "\"")); i >= 0 && i < lines.Length; i++)
+			{
+				Match m = Regex.Match(lines[i], @"^\s*\[(\d+)\] LPLabel$");
+				if (m.Success) return int.Parse(m.Groups[1].Value);
+			}
+			Assert.Fail("no range \"" + caption + "\":\n" + phone.Display);
+			return 0;
+		}
+
 		// J8: the home page shows the server's banners, tiles and selections; a banner opens its catalogue, a selection's
 		// product its popup and, from there, its prices.
 		[Fact]
@@ -198,6 +211,31 @@ namespace Brinovo.Tests
 				phone.Type("OC90", "GDB1550");
 				phone.Tap("Искать");
 				Before(phone.Until("TRW GDB1550"), "2300 руб.", "1990 руб.");
+			}
+		}
+
+		// J13: the ranges of "Фильтры": a price from the top of the range leaves only the dearest offer; a delivery term
+		// of none then leaves nothing, and the page says so.
+		[Fact]
+		public void PriceAndDeliveryRangesLeaveOnlyTheOffersInsideThem()
+		{
+			using (var phone = new Phone())
+			{
+				Search(phone, "OC90");
+				TapWhenShown(phone, "Выбрать");
+				phone.Until("Аналоги");
+				phone.Tap("Фильтры");
+				phone.Do("drag " + Slider(phone, "цена от") + " 30 400");
+				phone.Tap("Фильтровать");
+				string seen = Seen(phone.Display);
+				Assert.Contains("\"VAG 03C115561H\"", seen);
+				Assert.DoesNotContain("OC90\"", seen);
+				Assert.DoesNotContain("\"MANN-FILTER W712/73\"", seen);
+
+				phone.Tap("Фильтры");
+				phone.Do("drag " + Slider(phone, "доставка от") + " 320 0");
+				phone.Tap("Фильтровать");
+				phone.Until("Ни один товар не прошел через установленный вами фильтр");
 			}
 		}
 
