@@ -400,16 +400,14 @@ namespace Brinovo.Tests
 				phone.Tap("Город");
 				phone.Until("Города");
 				phone.Tap("Санкт-Петербург");
-				string code;
-				lock (Phone.SignInLock)   // the code goes to the user's phone, as sign-in codes of other tests do
+				lock (Phone.SignInLock)   // the code goes to the user's phone, as the sign-in codes of other tests do
 				{
 					phone.Tap("Продолжить");
 					phone.Until("Подтвердить");
-					code = Brinovo.Server.Sms.Last(Phone.User);
+					phone.Do("type " + phone.NumberOf("Entry") + " " + Brinovo.Server.Sms.Last(Phone.User));
+					phone.Tap("Подтвердить");
+					phone.Until("Домашний регион изменен");
 				}
-				phone.Do("type " + phone.NumberOf("Entry") + " " + code);
-				phone.Tap("Подтвердить");
-				phone.Until("Домашний регион изменен");
 				phone.Do("answer OK");
 				phone.Until("\"Санкт-Петербург\"");
 			}
