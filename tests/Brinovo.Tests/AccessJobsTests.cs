@@ -138,7 +138,7 @@ namespace Brinovo.Tests
 		[Fact]
 		public void NewPhoneRegistersThroughTheQuestionnaireAndSignsInWithTheSmsCode()
 		{
-			using (var phone = new Phone(signedIn: false))
+			using (var phone = new Phone(signedIn: false, location: "55.7065,37.5932"))
 			{
 				phone.Type("номер телефона", "9995550011");
 				phone.Do("tap BTN1");
@@ -148,7 +148,7 @@ namespace Brinovo.Tests
 				phone.Do("type " + Field(phone, "\"фамилия\"") + " Сидоров");
 				phone.Do("type " + Field(phone, "\"имя\"") + " Пётр");
 				phone.Do("type " + Field(phone, "\"отчество\"") + " Ильич");
-				foreach (var pick in new[] { new[] { "страна", "Россия" }, new[] { "регион", "Санкт-Петербург" }, new[] { "город", "Санкт-Петербург" }, new[] { "офис", "Санкт-Петербург, Невский проспект" } })
+				foreach (var pick in new[] { new[] { "страна", "Казахстан" }, new[] { "регион", "Алматинская область" }, new[] { "город", "Алматы" }, new[] { "офис", "Санкт-Петербург, Невский проспект" } })
 				{
 					phone.Do("tap " + Field(phone, "\"" + pick[0] + "\""));
 					Tap(phone, pick[1]);

@@ -1399,7 +1399,7 @@ namespace Brinovo
                         TornevioTools.TornevioPopupList(this, "Страна", App.CountryList, "Id", "Name", Tools.DicValueString(gDic, "CountryId"), (Dictionary<string, object> di) =>
                         {
                             gDic["country"] = Tools.DicValueString(di, "Name");
-                            gDic["countryId"] = Tools.DicValueString(di, "Id");
+                            gDic["countryid"] = Tools.DicValueString(di, "Id");
                             gDic["region"] = "";
                             gDic["regionid"] = "";
                             regE.Edit1.Text = "";
