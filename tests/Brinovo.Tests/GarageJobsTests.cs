@@ -118,17 +118,17 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J29 in the old design: CarAdd's checks, then POST Car/Create.
+		// J29 in the old design: the car dialog's new-car tile opens CarAdd; its checks, then POST Car/Create.
 		[Fact]
 		public void OldDesignCarAddWantsAValidVinAndAWholePower()
 		{
 			using (var phone = new Phone(properties: new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } }))
 			{
-				phone.Tap("profil");
-				phone.Until("Гараж");
-				phone.Tap("Гараж");
-				phone.Until("Ваш гараж");
-				phone.Tap("right");
+				phone.Tap("catalog");
+				phone.Until("Запчасти для ТО");
+				phone.Tap("Volkswagen Polo седан 1.6 MPI МКПП 2014");
+				phone.Until("Отменить");
+				phone.Tap("NEW");
 				phone.Until("Добавить автомобиль");
 				Assert.Contains("Вы не указали VIN транспортного средства", phone.Tap("Добавить автомобиль"));
 				phone.Do("answer OK");
@@ -141,7 +141,6 @@ namespace Brinovo.Tests
 				phone.Do("answer OK");
 				phone.Type("106.5", "106");
 				phone.Tap("Добавить автомобиль");
-				phone.Until("Ваш гараж");
 				phone.Until("LADA Vesta 1.6 2017");
 			}
 		}

@@ -425,6 +425,11 @@ namespace Brinovo
                 ReloadCars(pg, () => {
                     PopupMenuCar(pg, new Action<Dictionary<string, object>>((dc) =>
                         {
+                            if (Tools.DicValueString(dc, "CarId") == "NEW")
+                            {
+                                StartSubPage(pg, null, "newcar");
+                                return;
+                            }
                             if (App.Car != null)
                             {
                                 if (Tools.DicValueString(App.Car, "CarId") == Tools.DicValueString(dc, "CarId"))
