@@ -231,11 +231,13 @@ namespace Brinovo.Server
             JObject last = events.Where(e => Json.V(e, "EventTypeId") == "5" && Json.B(e, "IncludePlanningTo")).OrderByDescending(e => Json.V(e, "DateEvent")).FirstOrDefault();
             double expected = last != null ? EventKm(last) + step : (Math.Floor(now.km / step) + 1) * step;
             int next = (int)Math.Ceiling(expected / step);
+            // The next TO's date at the interval's pace (EveryKm in ToMonths) from the last TO, else from the mileage's date.
+            var from = last == null ? now : (km: EventKm(last), date: Json.Date(last, "DateEvent"));
             return new JObject
             {
                 ["ActualMileage"] = now.km > 0 ? KmText(now.km) : "", ["BlogDate"] = Day(now.date),
                 ["LastToMileage"] = last == null ? "" : KmText(EventKm(last)), ["LastToDate"] = last == null ? "" : Day(Json.Date(last, "DateEvent")),
-                ["ExpectedToMileage"] = KmText(expected), ["ExpectedToDate"] = last == null ? "" : Day(Json.Date(last, "DateEvent").AddMonths((int)Json.D(S.D, "ToMonths"))),
+                ["ExpectedToMileage"] = KmText(expected), ["ExpectedToDate"] = from.date == DateTime.MinValue ? "" : Day(from.date.AddMonths((int)Math.Round((expected - from.km) / step * Json.D(S.D, "ToMonths")))),
                 ["Items"] = new JArray(Enumerable.Range(1, Math.Max(10, next + 2)).Select(k => new JObject { ["Name"] = "ТО-" + k + ": " + KmText(k * step), ["Mileage"] = (int)(k * step), ["Selected"] = k == next }))
             };
         }

@@ -114,7 +114,8 @@ namespace Brinovo.Server
             {
                 ["CarId"] = S.Next(), ["UserId"] = user["UserId"], ["CarType"] = model["CarType"], ["Year"] = Json.V(b, "Year"), ["Vin"] = Json.V(b, "Vin").ToUpperInvariant(),
                 ["ProducerId"] = model["ProducerId"], ["ModelId"] = model["ModelId"], ["ModelTypeId"] = mt?["ModelTypeId"] ?? "", ["EngineId"] = mt == null ? "" : Json.V(b, "EngineId"),
-                ["HP"] = Json.V(b, "HP") != "" ? Json.V(b, "HP") : Json.V(mt, "HorsePower"), ["Mileage"] = Json.V(b, "Mileage")
+                ["HP"] = Json.V(b, "HP") != "" ? Json.V(b, "HP") : Json.V(mt, "HorsePower"), ["Mileage"] = Json.V(b, "Mileage"),
+                ["MileageDate"] = Json.V(b, "Mileage") == "" ? "" : Json.Iso(DateTime.Now)
             };
             S.A("Cars").Add(car);
             return car;

@@ -212,14 +212,18 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J33: the mileage; "Сохранить" stays off until the mileage is above zero. The phone has no current car yet: the
-		// calendar waits for the garage.
+		// J33: a new car's calendar gives its mileage with the day it was entered and the next TO with its date; the mileage;
+		// "Сохранить" stays off until the mileage is above zero. The phone has no current car yet: the calendar waits for the garage.
 		[Fact]
 		public void GarageSavesTheMileageOnceItIsAboveZero()
 		{
 			using (var phone = new Phone())
 			{
+				Garage(phone, HttpMethod.Delete, "Car", "{\"CarId\":\"700\"}");
+				Garage(phone, HttpMethod.Post, "Car/Create", Lada.Replace("}", ",\"Mileage\":\"54000\"}"));
 				OpenGarage(phone, "Редактировать пробег");
+				Assert.Matches(@"""54 000 км\s*\\n" + System.DateTime.Today.ToString("dd.MM.yyyy") + @"""", phone.Display);
+				Assert.Matches(@"""60 000 км\s*\\n\d\d\.\d\d\.\d{4}""", phone.Display);
 				phone.Tap("Редактировать пробег");
 				phone.Until("Пробег в км.");
 				int field = phone.NumberOf("Пробег в км.") + 1;
