@@ -84,7 +84,6 @@ namespace Brinovo.Server
         {
             var r = Json.Pick(p, "ProductId", "PartNumber", "Description", "AbsoluteRating", "IsOriginal", "Image");
             r["ProductGroupID"] = group == "Аналоги" ? 2 : 1;
-            r["ProductGroupName"] = group;
             r["CatalogName"] = Brand(p);
             r["SupplierID"] = p["SupplierId"];
             var prices = new JArray(Offers(Json.V(p, "ProductId"), Json.V(user, "OfficeId")).OrderBy(o => Json.D(o, "Price")).Select(o =>

@@ -361,6 +361,7 @@ namespace Brinovo.Tests
 				phone.Tap("KNECHT OC90");
 				Before(phone.Until("Аналоги"), "410 руб.", "Минимальная цена", "450 руб.", "Минимальное время доставки", "от 350 руб.", "В других офисах",
 					"Аналоги", "MAHLE OC90");
+				Assert.Single(Regex.Matches(Seen(phone.Display), "\"Аналоги\""));
 			}
 		}
 
