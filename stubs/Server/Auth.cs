@@ -123,7 +123,7 @@ namespace Brinovo.Server
                 ["FirstName"] = q["FirstName"], ["LastName"] = q["LastName"], ["FamilyName"] = q["FamilyName"],
                 ["DisplayName"] = q["FirstName"] + " " + q["LastName"], ["PhoneMobile"] = phone,
                 ["RegionId"] = q["RegionId"], ["CityId"] = q["CityId"], ["UserCity"] = city != null ? Json.V(city, "Name") : q["CityName"],
-                ["OfficeId"] = office["Id"], ["DomainId"] = office["DomainId"], ["PriceLevel"] = "Розница", ["Bonus"] = 0
+                ["OfficeId"] = office["Id"], ["DomainId"] = office["DomainId"], ["PriceLevel"] = "Интернет", ["Bonus"] = 0
             };
             S.A("Users").Add(u);
             Sms.Send(phone, "логин " + email + ", пароль " + Json.V(u, "Password"));

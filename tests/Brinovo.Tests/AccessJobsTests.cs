@@ -164,6 +164,7 @@ namespace Brinovo.Tests
 				phone.Until("TornevioStart");
 				phone.Tap("profil");
 				phone.Until("Пётр Сидоров");
+				phone.Until("\"Интернет\"");
 			}
 		}
 

@@ -10,8 +10,6 @@ namespace Brinovo.Tests
 {
 	public class ProfileJobsTests
 	{
-		const string Petrov = "+79997654321";
-
 		// The old design (the menu of Search(18)), with the user's car chosen before.
 		static Phone OldDesign() => new Phone(properties: new Dictionary<string, object>(Phone.OldDesign) { { "CarId", "700" } });
 
@@ -209,15 +207,15 @@ namespace Brinovo.Tests
 		[Fact]
 		public void BuyerStatusMarksTheUsersPriceLevel()
 		{
-			using (var phone = new Phone(phone: Petrov))
+			using (var phone = new Phone())
 			{
 				OpenProfile(phone, "Личные данные");
-				phone.Until("\"Опт\"");
-				phone.Tap("Опт");
+				phone.Until("\"Интернет\"");
+				phone.Tap("Интернет");
 				phone.Until("Статус покупателя");
 				string[] levels = phone.Display.Split('\n').Where(l => l.Contains("font-family:Arial")).ToArray();
 				Assert.Equal(4, levels.Length);
-				Assert.Contains("color:#0C22ED; font-size: 14\">Опт<", levels[2]);
+				Assert.Contains("color:#0C22ED; font-size: 14\">Интернет<", levels[0]);
 				Assert.Equal(1, levels.Count(l => l.Contains("#0C22ED")));
 			}
 		}
