@@ -276,7 +276,7 @@ namespace Brinovo.Server
             var order = new JObject
             {
                 ["OrderId"] = S.Next(), ["UserId"] = q.U["UserId"], ["OfficeId"] = office, ["OrderDate"] = Json.Iso(DateTime.Now),
-                ["DeliveryId"] = d["DeliveryID"], ["DeliveryName"] = d["DeliveryName"], ["DeliveryPrice"] = d["Price"], ["Address"] = a["Address"],
+                ["DeliveryId"] = d["DeliveryID"], ["DeliveryName"] = d["DeliveryName"], ["Address"] = a["Address"],
                 ["CarId"] = q["CarId"], ["Comments"] = q["Comments"], ["InsureDelivery"] = Json.B(q.B, "InsureDelivery"), ["DeliveryDate"] = q["DeliveryDate"], ["Bonus"] = bonus,
                 ["Lines"] = new JArray(lines.Select(l => new JObject
                 {
@@ -284,6 +284,8 @@ namespace Brinovo.Server
                     ["DeliveryDays"] = Json.D(S.Find("Offers", "RowId", Json.V(l, "RowId")), "DeliveryDays")
                 }))
             };
+            // A paid delivery is a line of the order, as the shop keeps it.
+            if (Json.D(d, "Price") > 0) ((JArray)order["Lines"]).Add(new JObject { ["RowID"] = S.Next(), ["Count"] = 1, ["Total"] = d["Price"], ["ActionId"] = "1" });
             S.A("Orders").Add(order);
             lines.ForEach(l => l.Remove());
             (q.U["Checkout"] as JObject)?.Remove(office);
@@ -297,7 +299,7 @@ namespace Brinovo.Server
             return new JObject
             {
                 ["OrderID"] = order["OrderId"], ["IsNewOrder"] = true,
-                ["Reserves"] = new JArray(order["Lines"].Where(l => Json.D(l, "DeliveryDays") == 0).Select(l => new JObject { ["ExpiredDate"] = Json.Iso(DateTime.Now.AddDays(2)) }))
+                ["Reserves"] = new JArray(order["Lines"].Where(l => Json.V(l, "ProductId") != "" && Json.D(l, "DeliveryDays") == 0).Select(l => new JObject { ["ExpiredDate"] = Json.Iso(DateTime.Now.AddDays(2)) }))
             };
         }
     }

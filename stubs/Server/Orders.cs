@@ -20,6 +20,8 @@ namespace Brinovo.Server
                     if (Json.V(l, "ActionId") != "1") return Error(400, "Эту позицию уже нельзя отменить");
                     l["ActionId"] = "5";
                     l["ActionComments"] = "Отменено покупателем";
+                    // An order with no part left: its delivery goes too.
+                    if (o["Lines"].All(x => Json.V(x, "ActionId") == "5" || Json.V(x, "ProductId") == "")) foreach (var x in o["Lines"]) x["ActionId"] = "5";
                 }
                 else if (Json.B(q.B, "DelayOrderConfirm"))
                 {
@@ -141,7 +143,7 @@ namespace Brinovo.Server
 
         static JObject RowView(JObject u, JObject o, JObject l)
         {
-            JObject p = S.Find("Products", "ProductId", Json.V(l, "ProductId")), a = S.Find("Actions", "ActionId", Json.V(l, "ActionId"));
+            JObject p = S.Find("Products", "ProductId", Json.V(l, "ProductId")) ?? new JObject { ["PartNumber"] = "Доставка", ["Description"] = o["DeliveryName"] }, a = S.Find("Actions", "ActionId", Json.V(l, "ActionId"));
             var (orders, paid) = Sums(u, Json.V(o, "OfficeId"));
             int flags = (Json.V(l, "ActionId") == "1" ? 1 : 0) | (Json.B(l, "NeedConfirm") ? 2 : 0) | (!Final(l) && orders > paid ? 8 : 0);
             return new JObject
@@ -168,7 +170,7 @@ namespace Brinovo.Server
             double orders = S.Mine("Orders", u).Where(o => Json.V(o, "OfficeId") == office).Sum(o =>
             {
                 var live = o["Lines"].Where(l => Json.V(l, "ActionId") != "5").ToList();
-                return live.Count == 0 ? 0 : live.Sum(l => Json.D(l, "Total")) + Json.D(o, "DeliveryPrice") - Json.D(o, "Bonus");
+                return live.Count == 0 ? 0 : live.Sum(l => Json.D(l, "Total")) - Json.D(o, "Bonus");
             });
             double paid = S.All("Payments").Where(p => Json.B(p, "Done") && Json.V(p, "ContractId") == ContractId(u, office)).Sum(p => Json.D(p, "Amount"));
             return (orders, paid);

@@ -97,7 +97,8 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J19: a car to check the order for, bonuses and a comment; the order is placed and the orders page opens.
+		// J19: a car to check the order for, bonuses, a comment and a pickup point; the order is placed and the orders page
+		// opens, the paid delivery in the order's sum.
 		[Fact]
 		public void PlaceAnOrder_WithACarBonusesAndAComment()
 		{
@@ -118,12 +119,18 @@ namespace Brinovo.Tests
 				phone.Do("type " + Next(phone, "Укажите комментарий к заказу", "REntry") + " Позвоните заранее");
 				Press(phone, "Сохранить");
 				phone.Until("\"Позвоните заранее\"");
+				Delivery(phone, "Пункт выдачи заказов");
+				phone.Tap("Не выбран");
+				phone.Until("ПВЗ Boxberry");
+				phone.Tap("ПВЗ Boxberry");
+				phone.Until("\"1 224 руб.\"");
 				Press(phone, "Оформить заказ");
 				phone.Until("успешно создан");
 				Assert.Matches("Заказ \\d+ успешно создан\\. Заказ необходимо оплатить до \\d\\d\\.\\d\\d\\.\\d{4}", phone.Display);
 				phone.Tap("OK");
 				phone.Until("TornevioOrder (stack: TornevioOrder)");
 				phone.Until("NGK BKR6E");
+				Assert.Contains("\" 1 224,00 руб.\"", phone.Until("Сумма заказа"));
 			}
 		}
 
