@@ -165,11 +165,11 @@ namespace Brinovo.Server
                 .OrderByDescending(d => Json.V(d, "AddedDate")).Select(d => Json.Pick(d, "Title", "AddedDate", "UriLite", "Uri")))
         };
 
-        // Laximo.json: hex of IV(16) + AES-CBC/PKCS7 of the credentials, keyed by the ASCII bytes of the app's constant,
-        // the form AService.DecodeMessage reads.
+        // Laximo.json: hex of IV(16) + AES-CBC/PKCS7 of the credentials, keyed by the ASCII bytes of the app's key
+        // (BRINOVO_CATALOG_KEY, else its constant, data.json's LaximoKey), the form AService.DecodeMessage reads.
         static object Laximo()
         {
-            byte[] key = Encoding.ASCII.GetBytes(Json.V(S.D, "LaximoKey"));
+            byte[] key = Encoding.ASCII.GetBytes(Environment.GetEnvironmentVariable("BRINOVO_CATALOG_KEY") ?? Json.V(S.D, "LaximoKey"));
             if (key.Length != 16 && key.Length != 24 && key.Length != 32)
                 return Error(404, "Каталог Laximo недоступен: ключ приложения не подходит для AES");
             using var aes = Aes.Create();

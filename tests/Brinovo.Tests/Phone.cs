@@ -23,6 +23,9 @@ namespace Brinovo.Tests
 		// The SMS of every server started in this process is one list: one sign-in at a time.
 		public static readonly object SignInLock = new object();
 
+		// The original catalogue's key of our own, for the server here and the app the Launcher starts (the real one is not in the source).
+		static Phone() => Environment.SetEnvironmentVariable("BRINOVO_CATALOG_KEY", "BrinovoCatalogKeyOfOurOwn0123456");
+
 		readonly Microsoft.AspNetCore.Builder.WebApplication shop;
 		public string Server => shop.Urls.First();
 		readonly Process process;

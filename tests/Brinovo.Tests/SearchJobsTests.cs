@@ -299,7 +299,7 @@ namespace Brinovo.Tests
 		}
 
 		// J16: whether an original part fits the car: the car is chosen from the garage and its VIN is looked up in the
-		// original catalogue, which refuses the app (its credentials can't be decoded, README), so the job ends in the error.
+		// original catalogue (Laximo), which answers whether the part applies to that vehicle.
 		[Fact]
 		public void CheckingAnOriginalPartAgainstTheCarsVinAsksTheOriginalCatalogue()
 		{
@@ -310,7 +310,7 @@ namespace Brinovo.Tests
 				TapWhenShown(phone, "Подходит ли к VIN?");
 				phone.Until("Выбор автомобиля");
 				phone.Tap("XW8ZZZ61ZEG012345");
-				phone.Until("Некорректный ответ сервера (500). Повторите операцию через пару минут.");
+				phone.Until("Данный артикул ПОДХОДИТ к указанному автомобилю");
 			}
 		}
 

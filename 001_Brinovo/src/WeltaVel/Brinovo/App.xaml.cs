@@ -505,7 +505,8 @@ namespace Brinovo
         {
             Utils.GetUrlContent(Tools.urlroot2 + "Laximo.json", new Action<string>(message =>
             {
-                message = PlatformApp.DecodeMessage("YOUR_CATALOG_DECODE_KEY", message);
+                // Ключ из настройки BRINOVO_CATALOG_KEY, без неё константа
+                message = PlatformApp.DecodeMessage(Environment.GetEnvironmentVariable("BRINOVO_CATALOG_KEY") ?? "YOUR_CATALOG_DECODE_KEY", message);
                 LaximoDic = Utils.DictFromString(message);
                 gPreloadLaximo = true;
                 PreloadMenuUpdate();
