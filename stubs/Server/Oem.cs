@@ -166,7 +166,7 @@ namespace Brinovo.Server
             var units = m == null ? new List<JObject>() : OemUnits(m).ToList();
             var groups = S.D["Oem"]["Groups"].OfType<JObject>().Where(g => units.Any(u => OemUnder(Json.V(u, "GroupId"), Json.V(g, "Id")))).ToList();
             Func<JObject, XElement> unit = u => Row("row", Attrs(("unitid", u["UnitId"]), ("code", u["Code"]), ("name", u["Name"]), ("note", u["Note"]),
-                ("largeimageurl", host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png"), ("ssd", a("ssd"))));
+                ("imageurl", host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png"), ("largeimageurl", host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png"), ("ssd", a("ssd"))));
             switch (method)
             {
                 case "FindVehicle":
