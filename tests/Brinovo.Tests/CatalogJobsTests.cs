@@ -124,6 +124,31 @@ namespace Brinovo.Tests
 			}
 		}
 
+		// The Laximo catalogue of a car without ElCats (the LADA), found by its VIN: the car's card, group, unit picture, the
+		// part on it, its prices.
+		[Fact]
+		public void LaximoCatalogLeadsFromUnitPictureToPrices()
+		{
+			using (var phone = new Phone(properties: new Dictionary<string, object> { { "CarId", "701" } }, data: d => ((JArray)d["Cars"]).Add(JObject.Parse(
+				"{ 'CarId': '701', 'UserId': '1', 'CarType': '1', 'Year': '2017', 'Vin': 'XTAGFL110HY012345', 'ProducerId': '12', 'ModelId': '120', 'ModelTypeId': '1200', 'EngineId': '6200' }"))))
+			{
+				phone.Tap("Оригинальные");
+				phone.Until("Выбрать");
+				phone.Tap("Выбрать");
+				phone.Until("LPLabel \"Двигатель\"");
+				phone.Tap("Двигатель");
+				phone.Tap("Система смазки");
+				phone.Until(phone.Server + "/laximo/image/611/250.png");
+				phone.Tap(phone.Server + "/laximo/image/611/250.png");
+				phone.Until("labelpoint1|1");
+				phone.Tap("labelpoint1|1");
+				phone.Until("Перейти к товару");
+				phone.Tap("Перейти к товару");
+				phone.Until("BOSCH 0986452041");
+				Assert.StartsWith("TornevioPrice", phone.Display);
+			}
+		}
+
 		// Without a car in the garage the car's catalogues say so; an office with nothing of a category says it is empty.
 		[Fact]
 		public void CatalogsSayWhyTheyAreEmpty()
