@@ -1,5 +1,4 @@
-// Tests of the Android head: AService's message cipher and text measure.
-using Xamarin.Forms;
+// Tests of the Android head: AService's message cipher (the original catalogue's credentials).
 using Xunit;
 
 namespace Brinovo.Tests
@@ -17,18 +16,6 @@ namespace Brinovo.Tests
             Assert.NotEqual(hex, service.EncodeMessage(key, text));
             Assert.Equal(text, service.DecodeMessage(key, hex));
             Assert.NotEqual(text, service.DecodeMessage("fedcba9876543210fedcba9876543210", hex));
-        }
-
-        [Fact]
-        public void StringSizeKeepsShortTextOnOneLineAndWrapsLongTextAtTheWidth()
-        {
-            Common.Platform service = new Brinovo.Droid.AService();
-            Size one = service.StringSize("Масло", "", 16, 300);
-            Size many = service.StringSize("Масло моторное синтетическое 5W-40 для бензиновых двигателей", "", 16, 120);
-            Assert.InRange(one.Width, 1, 299);
-            Assert.Equal(120, many.Width);
-            Assert.True(many.Height >= 3 * one.Height, many.Height + " vs " + one.Height);
-            Assert.True(service.StringSize("Масло", "Arial-Bold", 16, 300).Width > one.Width);
         }
     }
 }

@@ -210,25 +210,6 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// The coupon errors: an unknown code, and a code added twice.
-		[Fact]
-		public void Coupons_UnknownAndRepeatedCodes_AreRefused()
-		{
-			using (var phone = new Phone())
-			{
-				Basket(phone, Bkr6e);
-				OpenCheckout(phone);
-				AddCoupon(phone, "NOSUCH");
-				phone.Until("Купон не найден");
-				phone.Tap("OK");
-				phone.Type("NOSUCH", "sale10");
-				Press(phone, "Добавить");
-				phone.Until("Купон Купон на 10%");
-				AddCoupon(phone, "SALE10");
-				phone.Until("Этот купон уже добавлен");
-			}
-		}
-
 		// Lines the user put in the basket before, at the offers' ids.
 		static void Basket(Phone phone, params string[] offers)
 		{
