@@ -196,6 +196,8 @@ namespace Brinovo.Server
 
         static string Day(DateTime d) => d == DateTime.MinValue ? "" : d.ToString("dd.MM.yyyy");
 
+        static double EventKm(JObject e) => Json.D(e, "Mileage");
+
         // The parts of each TO work for the car, the original or best rated first.
         static IEnumerable<(JObject work, JObject grp, List<JObject> parts)> ToParts(JObject car) => S.All("ToWorks")
             .SelectMany(w => w["Groups"].OfType<JObject>().Select(g => (w, g, Fitting(car, Json.V(g, "UCatGroupId"))

@@ -1,6 +1,6 @@
 // Stand-in of the reverse geocoder behind App.MapAddress (the map service that tells the address at a point), over
 // the places of the store: GET /geocode?lon=..&lat=.. (open, no token) answers a JSON array, nearest first, of the
-// addresses the store knows (offices, pickup points, shops, the journal's places) within 1 km of the point, then the
+// addresses the store knows (offices, pickup points, shops) within 1 km of the point, then the
 // nearest city within 100 km: [{country, region, city, pos: "lon lat", street, house, index, adrs}]; [] when none.
 using System.Globalization;
 using Microsoft.AspNetCore.Builder;
@@ -20,7 +20,7 @@ namespace Brinovo.Server
                 var res = new JArray();
                 if (city == null) return Ok(res);
                 var seen = new HashSet<string>();
-                foreach (JObject p in new[] { "Offices", "Points", "Shops", "AutoPoints" }.SelectMany(S.All).Where(p => Json.V(p, "Address") != "" && Distance(lat, lon, p) <= 1).OrderBy(p => Distance(lat, lon, p)))
+                foreach (JObject p in new[] { "Offices", "Points", "Shops" }.SelectMany(S.All).Where(p => Json.V(p, "Address") != "" && Distance(lat, lon, p) <= 1).OrderBy(p => Distance(lat, lon, p)))
                     if (seen.Add(Json.V(p, "Address"))) res.Add(Address(Json.V(p, "Address"), p, city));
                 res.Add(Address("г. " + Json.V(city, "Name"), city, city));
                 return Ok(res);

@@ -73,7 +73,6 @@ namespace Brinovo.Server
             MapOrders(api);
             MapCatalogs(api);
             MapVin(api);
-            MapBlog(api);
             MapOem(app);
             MapGeocoder(app);
             return app;
