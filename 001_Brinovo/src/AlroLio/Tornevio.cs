@@ -355,17 +355,14 @@ namespace Brinovo
 				return;
 			}
 			exp.MainScroll.ChildClear();
+			qf q = new qf { parent = parent, exp = exp, ac = ac };
 			var eVin = new TornevioEdit
 			(
 				TornevioEditType.Edit,
 				"Vin №",
 				Tools.DicValueString(gDic, "NewCarVin"),
 				Tools.Width - 40,
-				(i, s, e) =>
-				{
-					gDic["NewCarVin"] = e.GetValue(1);
-					e.RightButton.SetType(Tools.DicValueString(gDic, "NewCarVin").Length == 17 ? TornevioButtonType.Blue : TornevioButtonType.DisabledSmall);
-				},
+				q.OnVinExecute,
 				true,
 				"Найти"
 			);
@@ -670,6 +667,7 @@ namespace Brinovo
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
 									NewCarUpdate2(parent, exp, ac);
+									q.OnYearExecute(i, s, e);
 								}
 							);
 					exp.MainScroll.ChildAdd(EYear, 20);
@@ -686,6 +684,7 @@ namespace Brinovo
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
 									NewCarUpdate2(parent, exp, ac);
+									q.OnProducerExecute(i, s, e);
 								}
 							);
 					exp.MainScroll.ChildAdd(EProducer, 20);
@@ -701,6 +700,7 @@ namespace Brinovo
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
 									NewCarUpdate2(parent, exp, ac);
+									q.OnModelExecute(i, s, e);
 								}
 							);
 					exp.MainScroll.ChildAdd(EModel, 20);
@@ -715,6 +715,7 @@ namespace Brinovo
 									gDic["NewCarModelTypeId"] = "";
 									gDic["NewCarEngineId"] = "";
 									NewCarUpdate2(parent, exp, ac);
+									q.OnModificationExecute(i, s, e);
 								}
 							);
 					exp.MainScroll.ChildAdd(EType, 20);
@@ -728,6 +729,7 @@ namespace Brinovo
 								{
 									gDic["NewCarEngineId"] = "";
 									NewCarUpdate2(parent, exp, ac);
+									q.OnEngineExecute(i, s, e);
 								}
 							);
 					exp.MainScroll.ChildAdd(EEngine, 20);
@@ -966,15 +968,7 @@ namespace Brinovo
 							TornevioButtonType.Blue,
 							"Добавить",
 							Tools.Width - 40,
-							(o, e) =>
-							{
-								NewCarLoadData2
-								(
-									parent,
-									NewCarRequest(),
-									ac
-								);
-							}
+							q.OnApplyClick
 						),
 						20
 					);

@@ -122,15 +122,14 @@ namespace Brinovo
 			if (Tools.TornevioPopupCheck((AbsoluteLayout)parent.Content, "NewCar"))
 				return;
 			gDic = new Dictionary<string, object>();
-			qf q = new qf { parent = parent, ac = ac };
 			Tools.Waiting(parent, true);
 			Utils.GetUrlContent(Tools.urlroot2 + "Car/Create", (string st) =>
 			{
 				Tools.Waiting(parent, false);
 				gNewCarTypeList = Utils.DatasetFromString(Tools.DicValueString(Utils.DictFromString(st), "CarType"));
-				q.exp = new TornevioPopup("NewCar", (AbsoluteLayout)parent.Content, "Новый автомобиль", Tools.ColorRenlevexFrame, true, true, false);
-				q.Update();
-				q.exp.Show();
+				TornevioPopup exp = new TornevioPopup("NewCar", (AbsoluteLayout)parent.Content, "Новый автомобиль", Tools.ColorRenlevexFrame, true, true, false);
+				NewCarUpdate2(parent, exp, ac);
+				exp.Show();
 			}, Error, App.Maintoken);
 		}
 
@@ -158,14 +157,13 @@ namespace Brinovo
 				}
 				NewCarLoadData2(parent, NewCarRequest(), (d) =>
 				{
-					gDic["NewCarCheckVin"] = true;
 					if (d == null)
 					{
 						// автомобиль не определен: данные вводятся вручную и уходят на обработку
 						gDic["NewCarRegim"] = "TRACE";
 						Tools.MessageDialog(MessageDialogType.Warning, "Новый автомобиль", NewCarCheckVinMessage(Tools.DicValueString(gDic, "NewCarVin")), "OK", "", null);
 					}
-					Update();
+					NewCarUpdate2(parent, exp, ac);
 					exp.Realigh();
 					if (Tools.DicValueBoolean(d, "IsSuccess"))
 					{
@@ -173,76 +171,6 @@ namespace Brinovo
 						ac(d);
 					}
 				});
-			}
-
-			void AddEdit(TornevioEditType type, string caption, string value, Action<int, string, TornevioEdit> act)
-			{
-				TornevioEdit e = new TornevioEdit(type, caption, value, Tools.Width - 40, act);
-				e.ParentTornevioPopup = exp;
-				exp.MainScroll.ChildAdd(e, 20);
-			}
-
-			void AddField(string caption, string key)
-			{
-				AddEdit(TornevioEditType.Edit, caption, Tools.DicValueString(gDic, key), (i, s, e) => { gDic[key] = e.GetValue(1); });
-			}
-
-			internal void Update()
-			{
-				exp.MainScroll.ChildClear();
-				TornevioEdit eVin = new TornevioEdit(TornevioEditType.Edit, "Vin №", Tools.DicValueString(gDic, "NewCarVin"), Tools.Width - 40, OnVinExecute, true, "Найти");
-				eVin.RightButton.SetType(Tools.DicValueString(gDic, "NewCarVin").Length >= 5 ? TornevioButtonType.BlueSmall : TornevioButtonType.DisabledSmall);
-				exp.MainScroll.ChildAddSpace(10);
-				exp.MainScroll.ChildAdd(eVin, 20);
-				if (!Tools.DicValueBoolean(gDic, "NewCarCheckVin"))
-				{
-					exp.MainScroll.ChildAddSpace(Tools.Height - 50);
-					return;
-				}
-				if (Tools.DicValueString(gDic, "NewCarRegim") == "TRACE")
-				{
-					AddEdit(TornevioEditType.Combo, "Тип ТС", Tools.DicValueString(gDic, "NewCarTypeName"), OnCarTypeExecute);
-					AddEdit(TornevioEditType.Combo, "Тип кузова", Tools.DicValueString(gDic, "NewCarKuzovName"), OnBodyTypeExecute);
-					AddEdit(TornevioEditType.Combo, "Тип топлива", Tools.DicValueString(gDic, "NewCarFuelName"), OnFuelTypeExecute);
-					AddEdit(TornevioEditType.Combo, "Привод", Tools.DicValueString(gDic, "NewCarPrivodName"), OnDriveTypeExecute);
-					AddField("Год выпуска", "NewCarYear");
-					AddField("Марка", "NewCarProducerName");
-					AddField("Модель", "NewCarModelName");
-					AddField("Модель двигателя", "NewCarEngineName");
-					AddField("Мощность двигателя (л.с.)", "NewCarPower");
-					AddField("Объем двигателя (куб.см.)", "NewCarVolume");
-					exp.MainScroll.ChildAddSpace(10);
-					exp.MainScroll.ChildAdd(new TornevioButton(TornevioButtonType.Blue, "Отправить", Tools.Width - 40, OnSendClick), 20);
-				}
-				else
-				{
-					AddEdit(TornevioEditType.Combo, "Год выпуска", Tools.DicValueString(gDic, "NewCarYear"), OnYearExecute);
-					AddEdit(TornevioEditType.Combo, "Марка", Tools.DicValueString(gDic, "NewCarProducerName"), OnProducerExecute);
-					AddEdit(TornevioEditType.Combo, "Модель", Tools.DicValueString(gDic, "NewCarModelName"), OnModelExecute);
-					AddEdit(TornevioEditType.Combo, "Модификация", Tools.DicValueString(gDic, "NewCarModelTypeName"), OnModificationExecute);
-					AddEdit(TornevioEditType.Combo, "Модель двигателя", Tools.DicValueString(gDic, "NewCarEngineName"), OnEngineExecute);
-					NewCarFieldsScope fs = new NewCarFieldsScope { fields = Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarFields")), popupScope = this };
-					foreach (Dictionary<string, object> f in fs.fields)
-					{
-						NewCarFieldScope c = new NewCarFieldScope { f = f, fieldsScope = fs };
-						int type = Tools.DicValueInt(f, "ControlType");
-						if (type == 1 || type == 6)
-							AddEdit(TornevioEditType.Edit, Tools.DicValueString(f, "CarFieldName"), Tools.DicValueString(f, "NewCarValue"), c.OnTextExecute);
-						if (type == 2)
-							AddEdit(TornevioEditType.Edit, Tools.DicValueString(f, "CarFieldName"), Tools.DicValueString(f, "NewCarValue"), c.OnNumberExecute);
-						if (type == 3 || type == 4)
-							AddEdit(TornevioEditType.Combo, Tools.DicValueString(f, "CarFieldName"), Tools.DicValueString(f, "NewCarValueName"), c.OnListExecute);
-						if (type == 5 && Tools.DicValueInt(f, "CarFieldType") == 39)
-							exp.MainScroll.ChildAdd(OvalTable((AbsoluteLayout)parent.Content, f, c.OnListChanged), 20);
-						else if (type == 5 && Tools.DicValueInt(f, "CarFieldType") == 89)
-							AddEdit(TornevioEditType.Edit, Tools.DicValueString(f, "CarFieldName"), Tools.DicValueString(f, "NewCarValueName"), c.OnSingleValueExecute);
-						else if (type == 5)
-							AddEdit(TornevioEditType.Combo, Tools.DicValueString(f, "CarFieldName"), Tools.DicValueString(f, "NewCarValueName"), c.OnMultiValueExecute);
-					}
-					exp.MainScroll.ChildAddSpace(10);
-					exp.MainScroll.ChildAdd(new TornevioButton(TornevioButtonType.Blue, "Добавить", Tools.Width - 40, OnApplyClick), 20);
-				}
-				exp.MainScroll.ChildAddSpace(20);
 			}
 		}
 

@@ -197,7 +197,7 @@ namespace Brinovo
                           e.SetValue(1, Common.Tools.DicValueString(d, "year"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
                             ces ?? (ces = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
-                                Update(); exp.Realigh();
+                                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
                       })
@@ -217,7 +217,7 @@ namespace Brinovo
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
                             cet ?? (cet = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
-                                Update(); exp.Realigh();
+                                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
                       })
@@ -239,7 +239,7 @@ namespace Brinovo
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
                             ceu ?? (ceu = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
-                                Update(); exp.Realigh();
+                                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
                       }), null,
@@ -282,7 +282,7 @@ namespace Brinovo
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
                             cev ?? (cev = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
-                                Update(); exp.Realigh();
+                                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
                       }), null,
@@ -313,7 +313,7 @@ namespace Brinovo
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
                             cew ?? (cew = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
-                                Update(); exp.Realigh();
+                                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
                       })
@@ -342,7 +342,7 @@ namespace Brinovo
 
             internal void OnApplyLoaded(System.Collections.Generic.Dictionary<string, object> dic)
             {
-                Update(); exp.Realigh();
+                TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                 if (Common.Tools.DicValueBoolean(dic, "IsSuccess"))
                 {
                     exp.Close();
