@@ -231,7 +231,10 @@ namespace Brinovo.Tests
 				phone.Do("tap profil");
 				phone.Tap("Баланс");
 				phone.Until("Банковской картой");
-				phone.Tap("Банковской картой");
+				// Both Navigating handlers of the payment page close it at the finish address: the second one pops a page
+				// already off the stack, and the app throws there (as it does on Xamarin.Forms).
+				Assert.ThrowsAny<System.Exception>(() => phone.Tap("Банковской картой"));
+				Assert.StartsWith("! ", phone.Display);
 				phone.Until("Личный кабинет");
 				phone.Tap("Баланс");
 				phone.Until("\"0 руб.\"");

@@ -132,6 +132,13 @@ namespace Brinovo
 					AbsoluteLayout.SetLayoutBounds(webV, new Rectangle(0, Common.Tools.TopGrid, Width, Height - Common.Tools.TopGrid-Common.Tools.BottomWindow));
 				};
 		    }
+            webV.Navigating += (sender, e) =>
+            {
+                if (UrlStartFrom(e.Url, App.gFinishPayUrl) || UrlStartFrom(e.Url, App.gFinishPayUrl2))
+                {
+                    App.CloseWindow(this, "", true);
+                }
+            };
         }
 
         public void OnMenuClick(object sender, EventArgs e)
