@@ -70,7 +70,7 @@ namespace Brinovo
 
             if (DicValueString(App.Car, "CarId") == "")
             {
-                gNoteList = null;
+                gNoteList = new List<Dictionary<string, object>>();
                 fin();
                 return;
             }
@@ -109,6 +109,7 @@ namespace Brinovo
                 TornevioTools.ReloadCars(() =>
                 {
                     App.CurrentCar(App.CarList);
+                    gNoteList = null;
                     fincount++;
                     CheckFin();
                 }, (string st) =>
