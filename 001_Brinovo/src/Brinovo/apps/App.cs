@@ -596,9 +596,4 @@ namespace Brinovo
 
         }
     }
-
-    // настройки сервера: ServerCarSelect, SaveToUserSettings, RenderCarData, RenderStrings
-    public static partial class config
-    {
-    }
 }
