@@ -45,7 +45,7 @@ public partial class App : Application
         public static string Pushtoken;
         public static object AndroidMainActivity = null;
         public static object AndroidBundle;
-        // The MAUI generation's names for what stands in Tools.
+        // имена MAUI-версии для Tools
         public static string urlroot2 { get { return Common.Tools.urlroot2; } }
         public static void ToEvent(string st, Dictionary<string, string> dic) { Common.Tools.ToEvent(st, dic); }
         static Action gAuthAfter = null;

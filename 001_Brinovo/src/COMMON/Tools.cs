@@ -78,8 +78,7 @@ namespace Common
 
 		public static string[] MyColor = { "C0392B", "9B59B6", "F1C40F", "3498DB", "D35400", "27AE60", "E74C3C" };
 
-		// The MAUI generation's names for what stands here already: a chart's i-th colour goes round MyColor,
-		// popups are as wide as the screen, the timer and the main thread are the Device's, debug lines the platform's.
+		// имена MAUI-версии: цвет графика по кругу MyColor, popup во всю ширину, таймер и поток - Device
 		public static string NextColor(int i)
 		{
 			return MyColor[i % MyColor.Length];

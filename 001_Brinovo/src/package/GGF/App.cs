@@ -26,7 +26,7 @@ using Plugin.Media.Abstractions;
 
 namespace Common
 {
-#if BRINOVO_SECOND_COPIES // second copies of Common.PlatformApp, TouchHandler, ITouchService, ILocationEventArgs, IKeyboardService: out of the build (README)
+#if BRINOVO_SECOND_COPIES // вторые копии PlatformApp, TouchHandler, ITouchService, ILocationEventArgs, IKeyboardService - не собираются
     public class PlatformApp
     {
         static Platform dservice;
@@ -729,14 +729,13 @@ namespace Common
             return new Xamarin.Forms.Point(x, y);
         }
 
-        // The MAUI generation's Utils also checks a typed date and places a view.
+        // из MAUI-версии: проверка даты, размещение элемента
         public static bool IsValidDate(string st) { return DateTime.TryParseExact(st, "dd.MM.yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out _); }
         public static void SetLayoutBounds(BindableObject view, Rectangle bounds) { AbsoluteLayout.SetLayoutBounds(view, bounds); }
 
     }
 
-    // The MAUI generation reads the server's dictionaries as Utils.X: the readers that stand in Tools. Extension members
-    // of Utils, so that they answer only to "Utils." and files importing both classes statically keep binding to Tools.
+    // MAUI-версия читает словари как Utils.X: расширения Utils, вызывают Tools
     public static class UtilsReaders
     {
         extension(Utils)
