@@ -601,9 +601,4 @@ namespace Brinovo
 
         }
     }
-
-    // настройки сервера: ServerCarSelect, SaveToUserSettings, RenderCarData, RenderStrings
-    public static partial class config
-    {
-    }
 }
