@@ -309,6 +309,7 @@ namespace Brinovo
                 if (Tools.DicValueString(drr, "Items") != "")
                 {
 
+                    // без поля даты: ConvertDates делает из AddedDate строку, а DicValueDate читает только DateTime
                     List<Dictionary<string, object>> ld = Utils.DatasetFromString(Tools.DicValueString(drr, "Items"));
 
                     if (ld.Count == 0)
