@@ -1,4 +1,5 @@
-// Jobs of access and account, and the app's settings (jobs.md §3 J1, J2, J4–J7, J49–J51): each test starts the app with
+// Jobs of access and account (the PIN lock, sign-in, registration, log-out, deleting the profile) and the app's
+// settings (appearance, the car-selection mode, the diagnostics log): each test starts the app with
 // the Launcher against a server of its own (Phone) and drives it through the screen as its user does.
 using System;
 using System.Collections.Generic;
@@ -16,25 +17,6 @@ namespace Brinovo.Tests
 	public class AccessJobsTests
 	{
 		const string NewPhone = "+79995550011";
-
-		// The number a tap on the text (or ClassId) reaches where it is drawn last (on top): the line's own, else the
-		// first tappable one among the lines it holds and its later siblings (a cell's tap is taken by a label drawn beside
-		// its text), else its holder's.
-		static string Number(Phone phone, string text)
-		{
-			string[] lines = phone.Display.Split('\n');
-			int at = Array.FindLastIndex(lines, l => l.Contains("\"" + text + "\"") || l.Contains("#" + text + " ") || l.EndsWith("#" + text));
-			Assert.True(at >= 0, "no \"" + text + "\" on the display:\n" + phone.Display);
-			Func<int, int> indent = i => lines[i].Length - lines[i].TrimStart().Length;
-			Func<int, string> number = i => Regex.Match(lines[i], @"^\s*\[(\d+)\]").Groups[1].Value;
-			for (int i = at; i < lines.Length && (i == at || indent(i) >= indent(at)); i++)
-				if (number(i) != "") return number(i);
-			for (int i = at - 1; i >= 0; i--)
-				if (indent(i) < indent(at) && number(i) != "") return number(i);
-			throw new InvalidOperationException("\"" + text + "\" can't be tapped");
-		}
-
-		static string Tap(Phone phone, string text) => phone.Do("tap " + Number(phone, text));
 
 		// The number of the first element of this kind (" REntry", " RSwitch") shown after the text.
 		static string After(Phone phone, string text, string kind)
@@ -92,9 +74,9 @@ namespace Brinovo.Tests
 				phone.Until("Search (");
 				phone.Tap("profil");
 				Assert.Contains("\"right\": \"включен\"", phone.Until("Вход по паролю"));
-				Assert.Contains("\"right\": \"отключен\"", Tap(phone, "Вход по паролю"));
+				Assert.Contains("\"right\": \"отключен\"", phone.Tap("Вход по паролю", true));
 
-				Assert.StartsWith("Pass", Tap(phone, "Вход по паролю"));
+				Assert.StartsWith("Pass", phone.Tap("Вход по паролю", true));
 				Pin(phone, "54321");
 				Assert.Contains("\"Введите пароль еще раз\"", phone.Display);
 				Pin(phone, "11111");
@@ -114,7 +96,7 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone(signedIn: false))
 			{
-				Tap(phone, "Вход по логину и паролю");
+				phone.Tap("Вход по логину и паролю", true);
 				phone.Do("type AuthWebWW login=ivanov&password=123456");
 				phone.Until("TornevioStart");
 				Assert.Matches("\\[\"token\",\"String\",\"[0-9a-f]{48}\"\\]", Properties(phone));
@@ -126,12 +108,36 @@ namespace Brinovo.Tests
 		{
 			using (var phone = new Phone(signedIn: false))
 			{
-				Tap(phone, "Вход по логину и паролю");
+				phone.Tap("Вход по логину и паролю", true);
 				phone.Do("type AuthWebWW oob://autoparts#access_token=0123456789abcdef&token_type=Bearer&state=0123456789abcdef");
 				Assert.Contains("\"Не удалось авторизоваться (1)\"", phone.Display);
 				Assert.StartsWith("Pass", phone.Display);
 				Assert.DoesNotContain("\"token\"", Properties(phone));
-				Assert.Contains("/connect/authorize?client_id=", Tap(phone, "AuthWebHeader"));
+				Assert.Contains("/connect/authorize?client_id=", phone.Tap("b_cap_back.png", true));
+			}
+		}
+
+		// The SMS code of a known phone: a wrong one is refused and no token is kept; the right one keeps the service's token.
+		[Fact]
+		public void SignInBySmsCodeRefusesAWrongCodeAndKeepsTheTokenOfTheService()
+		{
+			using (var phone = new Phone(signedIn: false))
+			{
+				phone.Type("номер телефона", "9991234567");
+				lock (Phone.SignInLock)
+				{
+					phone.Do("tap BTN1");
+					string code = Sms.Last(Phone.User);
+					int field = phone.NumberOf("код");
+					phone.Do("type " + field + " " + (code == "1111" ? "2222" : "1111"));
+					Assert.Contains("\"Неверный код\"", phone.Tap("Дальше"));
+					Assert.DoesNotContain("\"token\"", Properties(phone));
+					phone.Tap("OK");
+					phone.Do("type " + field + " " + code);
+					phone.Tap("Дальше");
+				}
+				phone.Until("TornevioStart");
+				Assert.Matches("\\[\"token\",\"String\",\"[0-9a-f]{48}\"\\]", Properties(phone));
 			}
 		}
 
@@ -143,7 +149,7 @@ namespace Brinovo.Tests
 				phone.Type("номер телефона", "9995550011");
 				phone.Do("tap BTN1");
 				Assert.Contains("Для завершения регистрации пожалуйста заполните анкету", phone.Display);
-				Tap(phone, "Дальше");
+				phone.Tap("Дальше", true);
 				phone.Do("type " + Field(phone, "\"EMail\"") + " sidorov@example.com");
 				phone.Do("type " + Field(phone, "\"фамилия\"") + " Сидоров");
 				phone.Do("type " + Field(phone, "\"имя\"") + " Пётр");
@@ -151,16 +157,16 @@ namespace Brinovo.Tests
 				foreach (var pick in new[] { new[] { "страна", "Казахстан" }, new[] { "регион", "Алматинская область" }, new[] { "город", "Алматы" }, new[] { "офис", "Санкт-Петербург, Невский проспект" } })
 				{
 					phone.Do("tap " + Field(phone, "\"" + pick[0] + "\""));
-					Tap(phone, pick[1]);
+					phone.Tap(pick[1], true);
 				}
 				lock (Phone.SignInLock)
 				{
-					Tap(phone, "Отправить");
+					phone.Tap("Отправить", true);
 					Assert.Contains("Настройка учетной записи прошла успешно", phone.Display);
-					Tap(phone, "ОК");
+					phone.Tap("ОК", true);
 					phone.Type("код", Sms.Last(NewPhone));
 				}
-				Tap(phone, "Дальше");
+				phone.Tap("Дальше", true);
 				phone.Until("TornevioStart");
 				phone.Tap("profil");
 				phone.Until("Пётр Сидоров");
@@ -175,14 +181,14 @@ namespace Brinovo.Tests
 			{
 				phone.Type("номер телефона", "9995550011");
 				phone.Do("tap BTN1");
-				Tap(phone, "Дальше");
-				Assert.Contains("\"Вы не указали адрес электронной почты\"", Tap(phone, "Отправить"));
-				Tap(phone, "OK");
+				phone.Tap("Дальше", true);
+				Assert.Contains("\"Вы не указали адрес электронной почты\"", phone.Tap("Отправить", true));
+				phone.Tap("OK", true);
 				phone.Do("type " + Field(phone, "\"EMail\"") + " sidorov@example.com");
 				phone.Do("type " + Field(phone, "\"фамилия\"") + " Сидоров");
 				phone.Do("type " + Field(phone, "\"имя\"") + " Пётр");
 				phone.Do("type " + Field(phone, "\"отчество\"") + " Ильич");
-				Assert.Contains("\"Вы не указали страну\"", Tap(phone, "Отправить"));
+				Assert.Contains("\"Вы не указали страну\"", phone.Tap("Отправить", true));
 			}
 		}
 
@@ -193,9 +199,9 @@ namespace Brinovo.Tests
 			{
 				phone.Tap("profil");
 				phone.Until("Выйти из профиля");
-				Tap(phone, "Выйти из профиля");
+				phone.Tap("Выйти из профиля", true);
 				Assert.Contains("Вы действительно хотите выйти из вашего профиля?", phone.Display);
-				Tap(phone, "Да");
+				phone.Tap("Да", true);
 				phone.Until("Для авторизации или регистрации");
 				Assert.DoesNotContain("\"token\"", Properties(phone));
 			}
@@ -208,9 +214,9 @@ namespace Brinovo.Tests
 			{
 				phone.Tap("profil");
 				phone.Until("Удалить профиль");
-				Tap(phone, "Удалить профиль");
+				phone.Tap("Удалить профиль", true);
 				phone.Do("type " + Field(phone, "Для удаления профиля укажите пароль") + " 123456");
-				Tap(phone, "Удалить");
+				phone.Tap("Удалить", true);
 				phone.Until("Для авторизации или регистрации");
 				Assert.Equal(403, (int)Post(phone.Server + "/Mobile/v232/Login/Phone", "{\"PhoneMobile\":\"" + Phone.User + "\"}").StatusCode);
 			}
@@ -223,18 +229,18 @@ namespace Brinovo.Tests
 			{
 				phone.Tap("profil");
 				phone.Until("Настройки");
-				Tap(phone, "Настройки");
+				phone.Tap("Настройки", true);
 				phone.Do("tap " + After(phone, "Темная тема", " RSwitch"));
 				Assert.Contains("\"caption\": \"Темная тема\", \"captioncolor\": \"FFFFFF\"", phone.Display);
 				Assert.Contains("[\"RenlevexDarkTheme\",\"Boolean\",\"True\"]", Properties(phone));
 				phone.Do("tap right_pic");
 				Assert.Contains("[\"RenlevexDoubleCard\",\"Boolean\",\"False\"]", Properties(phone));
 
-				Tap(phone, "Старый дизайн приложения");
+				phone.Tap("Старый дизайн приложения", true);
 				phone.Until("Search (");
 				phone.Tap("profil");
 				phone.Until("Новый дизайн приложения");
-				Tap(phone, "Новый дизайн приложения");
+				phone.Tap("Новый дизайн приложения", true);
 				phone.Until("TornevioStart");
 			}
 		}
@@ -247,10 +253,10 @@ namespace Brinovo.Tests
 				phone.Until("Search (");
 				phone.Tap("profil");
 				phone.Until("Внешний вид");
-				Tap(phone, "Внешний вид");
-				Tap(phone, "3");
+				phone.Tap("Внешний вид", true);
+				phone.Tap("3", true);
 				phone.Until("Войти в программу");
-				Tap(phone, "Войти в программу");
+				phone.Tap("Войти в программу", true);
 				phone.Until("StartPage1 (");
 				Assert.Contains("[\"menutype\",\"String\",\"3\"]", Properties(phone));
 			}
@@ -265,10 +271,10 @@ namespace Brinovo.Tests
 				phone.Until("Search (");
 				phone.Tap("profil");
 				phone.Until("Режим выбора транспортного средства");
-				Assert.Contains("\"right\": \"гараж\"", Tap(phone, "Режим выбора транспортного средства"));
+				Assert.Contains("\"right\": \"гараж\"", phone.Tap("Режим выбора транспортного средства", true));
 				phone.Tap("search");
 				phone.Until("Volkswagen Polo");
-				Tap(phone, "Volkswagen Polo седан 1.6 MPI МКПП 2014");
+				phone.Tap("Volkswagen Polo седан 1.6 MPI МКПП 2014", true);
 				phone.Until("CarSelect (");
 			}
 		}
@@ -280,7 +286,7 @@ namespace Brinovo.Tests
 			{
 				phone.Tap("profil");
 				phone.Until("Настройки");
-				Tap(phone, "Настройки");
+				phone.Tap("Настройки", true);
 				string version = After(phone, "Версия приложения", " RLabel");
 				for (int i = 0; i < 4; i++) phone.Do("tap " + version);
 				Assert.DoesNotContain("Лог успешно отправлен.", phone.Display);

@@ -1,6 +1,6 @@
-// Tests of the basket and checkout jobs (jobs.md §3 J17-J20, J27): the app started by the Launcher, driven through the
-// screen against a server of its own, and the rules these jobs rest on (the totals, the checks before ordering, the
-// coupon errors).
+// Tests of the basket and checkout jobs (adding to the basket, the basket, the checkout, the delivery addresses, the
+// coupons): the app started by the Launcher, driven through the screen against a server of its own, and the rules these
+// jobs rest on (the totals, the checks before ordering).
 using System;
 using System.Linq;
 using System.Net.Http;
@@ -16,27 +16,27 @@ namespace Brinovo.Tests
 		// Offers of office 1 (stubs/Server/data.json): NGK BKR6E at 320 руб., sold by 4; KNECHT OC90 at 450 руб.
 		const string Bkr6e = "5011", Oc90 = "5001";
 
-		// J17: the basket icon of a price adds one pack and a second tap takes it out; the product card adds its count.
+		// Adding to the basket: the basket icon of a price adds one pack and a second tap takes it out; the product card adds its count.
 		[Fact]
 		public void AddToBasket_FromThePricesAndTheProductCard_ByPacks()
 		{
 			using (var phone = new Phone())
 			{
 				phone.Until("b_renlevex_search.png");
-				Press(phone, "b_renlevex_search.png");
+				phone.Tap("b_renlevex_search.png", true);
 				phone.Until("Артикул товара ...");
 				phone.Type("Артикул товара ...", "BKR6E");
 				phone.Tap("Искать");
 				phone.Until("b_renlevex_basket_gray.png");
-				Press(phone, "b_renlevex_basket_gray.png");
+				phone.Tap("b_renlevex_basket_gray.png", true);
 				phone.Until("b_renlevex_basket_blue.png");
-				Press(phone, "b_renlevex_basket_blue.png");
+				phone.Tap("b_renlevex_basket_blue.png", true);
 				phone.Until("b_renlevex_basket_gray.png");
-				Press(phone, "b_renlevex_basket_gray.png");
+				phone.Tap("b_renlevex_basket_gray.png", true);
 				phone.Until("b_renlevex_basket_blue.png");
 				phone.Tap("NGK BKR6E");
 				phone.Until("В корзину");
-				Press(phone, "В корзину");
+				phone.Tap("В корзину", true);
 				phone.Tap("basket");
 				phone.Until("Сумма заказа");
 				Assert.Contains("#VALUE \"8\"", phone.Display);
@@ -44,7 +44,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J18: the count goes by packs, an unchecked line leaves the total, and "К заказу" takes only the checked lines.
+		// The basket: the count goes by packs, an unchecked line leaves the total, and "К заказу" takes only the checked lines.
 		[Fact]
 		public void ReviewTheBasket_CountsAndChecks_ThenOrderTheCheckedLines()
 		{
@@ -58,7 +58,7 @@ namespace Brinovo.Tests
 				Assert.Contains("#VALUE \"8\"", phone.Display);
 				phone.Do("tap " + Next(phone, "KNECHT OC90", "b_renlevex_check_on.png"));
 				phone.Until("\"2 560 руб.\"");
-				Press(phone, "К заказу");
+				phone.Tap("К заказу", true);
 				phone.Until("Оформить заказ");
 				Assert.Contains("NGK BKR6E", phone.Display);
 				Assert.DoesNotContain("KNECHT OC90", phone.Display);
@@ -75,7 +75,7 @@ namespace Brinovo.Tests
 				phone.Until("Цена на товар изменилась");
 				Assert.Contains("\"2290 руб.\"", phone.Display);
 				Assert.Contains("\" 0 \"", phone.Display);
-				Press(phone, "Обновить цену");
+				phone.Tap("Обновить цену", true);
 				phone.Until("\"2 350 руб.\"");
 				Assert.DoesNotContain("Цена на товар изменилась", phone.Display);
 			}
@@ -90,14 +90,14 @@ namespace Brinovo.Tests
 				Basket(phone, Bkr6e, Oc90);
 				phone.Tap("basket");
 				phone.Until("\"1 730 руб.\"");
-				Press(phone, "b_renlevex_delete.png");
+				phone.Tap("b_renlevex_delete.png", true);
 				phone.Until("Вы действительно хотите удалить выделенные позиции?");
 				phone.Tap("Да");
 				phone.Until("Ваша корзина пуста");
 			}
 		}
 
-		// J19: a car to check the order for, bonuses, a comment and a pickup point; the order is placed and the orders page
+		// The checkout: a car to check the order for, bonuses, a comment and a pickup point; the order is placed and the orders page
 		// opens, the paid delivery in the order's sum.
 		[Fact]
 		public void PlaceAnOrder_WithACarBonusesAndAComment()
@@ -110,21 +110,21 @@ namespace Brinovo.Tests
 				phone.Until("Выбор автомобиля");
 				phone.Tap("Volkswagen Polo седан 1.6 MPI МКПП 2014");
 				phone.Do("wait 300");
-				Press(phone, "Использовать бонусы");
+				phone.Tap("Использовать бонусы", true);
 				phone.Until("максимум 256");
-				Press(phone, "Применить");
+				phone.Tap("Применить", true);
 				phone.Until("\"1 024 руб.\"");
-				Press(phone, "Добавить комментарий к заказу");
+				phone.Tap("Добавить комментарий к заказу", true);
 				phone.Until("Укажите комментарий к заказу");
 				phone.Do("type " + Next(phone, "Укажите комментарий к заказу", "REntry") + " Позвоните заранее");
-				Press(phone, "Сохранить");
+				phone.Tap("Сохранить", true);
 				phone.Until("\"Позвоните заранее\"");
 				Delivery(phone, "Пункт выдачи заказов");
 				phone.Tap("Не выбран");
 				phone.Until("ПВЗ Boxberry");
 				phone.Tap("ПВЗ Boxberry");
 				phone.Until("\"1 224 руб.\"");
-				Press(phone, "Оформить заказ");
+				phone.Tap("Оформить заказ", true);
 				phone.Until("успешно создан");
 				Assert.Matches("Заказ \\d+ успешно создан\\. Заказ необходимо оплатить до \\d\\d\\.\\d\\d\\.\\d{4}", phone.Display);
 				phone.Tap("OK");
@@ -143,23 +143,23 @@ namespace Brinovo.Tests
 				Basket(phone, Bkr6e);
 				OpenCheckout(phone);
 				Delivery(phone, "Курьерская доставка");
-				Press(phone, "Выбрать");
+				phone.Tap("Выбрать", true);
 				phone.Until("Адрес не указан");
-				Press(phone, "Оформить заказ");
+				phone.Tap("Оформить заказ", true);
 				phone.Until("Необходимо указать место получения заказа.");
 				phone.Tap("OK");
 				Delivery(phone, "Курьерская доставка");
-				Press(phone, "Добавить новый адрес");
+				phone.Tap("Добавить новый адрес", true);
 				phone.Until("ExPopup_back_mapCard");
-				Press(phone, "Map");
+				phone.Tap("Map", true);
 				phone.Until("Сохранить адрес");
 				phone.Type("ул. Вавилова", "");
-				Press(phone, "Сохранить адрес");
+				phone.Tap("Сохранить адрес", true);
 				phone.Until("Улица не указана");
 			}
 		}
 
-		// J20: a new address from the map (its price from the delivery zone), then a pickup point in its place, then the
+		// The delivery addresses: a new address from the map (its price from the delivery zone), then a pickup point in its place, then the
 		// address deleted.
 		[Fact]
 		public void DeliveryPlaces_ANewAddressFromTheMap_APickupPoint_Delete()
@@ -169,15 +169,15 @@ namespace Brinovo.Tests
 				Basket(phone, Bkr6e);
 				OpenCheckout(phone);
 				Delivery(phone, "Курьерская доставка");
-				Press(phone, "Добавить новый адрес");
+				phone.Tap("Добавить новый адрес", true);
 				phone.Until("ExPopup_back_mapCard");
-				Press(phone, "Map");
+				phone.Tap("Map", true);
 				phone.Until("Сохранить адрес");
 				Assert.Contains("\"350\"", phone.Display);
 				phone.Do("type " + Next(phone, "кв", "REntry") + " 15");
-				Press(phone, "Сохранить адрес");
+				phone.Tap("Сохранить адрес", true);
 				phone.Until("101000, Москва, ул. Вавилова, д. 3, кв. 15");
-				Press(phone, "Выбрать");
+				phone.Tap("Выбрать", true);
 				phone.Until("\"1 630 руб.\"");
 				Delivery(phone, "Пункт выдачи заказов");
 				phone.Tap("Не выбран");
@@ -187,13 +187,13 @@ namespace Brinovo.Tests
 				Delivery(phone, "Курьерская доставка");
 				phone.Tap("101000, Москва, ул. Вавилова, д. 3, кв. 15");
 				phone.Until("Удалить адрес");
-				Press(phone, "Удалить адрес");
+				phone.Tap("Удалить адрес", true);
 				for (int i = 0; i < 30 && phone.Display.Contains("кв. 15"); i++) phone.Do("wait 300");
 				Assert.DoesNotContain("кв. 15", phone.Display);
 			}
 		}
 
-		// J27: the coupon SALE10 added in checkout and applied: its discount comes off the order.
+		// The coupons: the coupon SALE10 added in checkout and applied: its discount comes off the order.
 		[Fact]
 		public void Coupons_AddSale10AndApplyIt()
 		{
@@ -204,7 +204,7 @@ namespace Brinovo.Tests
 				AddCoupon(phone, "SALE10");
 				phone.Until("Купон Купон на 10%");
 				phone.Tap("Купон Купон на 10%");
-				Press(phone, "Сохранить");
+				phone.Tap("Сохранить", true);
 				phone.Until("\"- 128 руб.\"");
 				Assert.Contains("\"1 152 руб.\"", phone.Display);
 			}
@@ -225,14 +225,14 @@ namespace Brinovo.Tests
 		{
 			phone.Tap("basket");
 			phone.Until("К заказу");
-			Press(phone, "К заказу");
+			phone.Tap("К заказу", true);
 			phone.Until("Оформить заказ");
 		}
 
 		// The delivery variants of the checkout, with the kind chosen.
 		static void Delivery(Phone phone, string kind)
 		{
-			Press(phone, phone.Display.Contains("\"Выбрать другой вариант доставки\"") ? "Выбрать другой вариант доставки" : "Выбрать вариант доставки");
+			phone.Tap(phone.Display.Contains("\"Выбрать другой вариант доставки\"") ? "Выбрать другой вариант доставки" : "Выбрать вариант доставки", true);
 			phone.Until("Варианты доставки");
 			phone.Tap(kind);
 			phone.Do("wait 300");
@@ -242,32 +242,13 @@ namespace Brinovo.Tests
 		{
 			if (!phone.Display.Contains("#ExPopup_back_CuponCard"))
 			{
-				Press(phone, "Применить скидочный купон");
+				phone.Tap("Применить скидочный купон", true);
 				phone.Until("Добавить купон");
 			}
-			Press(phone, "Добавить купон");
+			phone.Tap("Добавить купон", true);
 			phone.Until("новый промокод");
 			phone.Type("новый промокод", code);
-			Press(phone, "Добавить");
-		}
-
-		// Taps the last element that shows the text itself (a caption, or an image's name), not one that holds it only in
-		// its ClassId; or the nearest tappable element holding it.
-		static string Press(Phone phone, string text)
-		{
-			string[] lines = phone.Display.Split('\n');
-			int at = Array.FindLastIndex(lines, l => !l.Contains("#{") && Regex.IsMatch(l, "[ \"]" + Regex.Escape(text) + "\"?( \\(disabled\\))?$"));
-			Assert.True(at >= 0, "nothing shows \"" + text + "\":\n" + phone.Display);
-			for (int j = at, depth = int.MaxValue; j >= 0; j--)
-			{
-				int d = lines[j].Length - lines[j].TrimStart().Length;
-				if (d >= depth) continue;
-				Match m = Regex.Match(lines[j], @"^\s*\[(\d+)\]");
-				if (m.Success) return phone.Do("tap " + m.Groups[1].Value);
-				depth = d;
-			}
-			Assert.Fail("nothing to tap shows \"" + text + "\":\n" + phone.Display);
-			return null;
+			phone.Tap("Добавить", true);
 		}
 
 		// The number of the first element that can be tapped or typed into (and shows what) after the one showing the text.

@@ -1,4 +1,4 @@
-// The catalogue jobs (jobs.md §3 J34–J38) as the user does them on the phone: the substitutes, accessory, oil,
+// The catalogue jobs as the user does them on the phone: the substitutes, accessory, oil,
 // universal and original catalogues of the new design, and the old design's catalogues from its "Каталоги" tab.
 using System.Collections.Generic;
 using System.Linq;
@@ -10,7 +10,7 @@ namespace Brinovo.Tests
 {
 	public class CatalogJobsTests
 	{
-		// J34: the substitutes catalogue of the car; the part name filters its groups, a group lists the parts that fit.
+		// The substitutes catalogue: the substitutes catalogue of the car; the part name filters its groups, a group lists the parts that fit.
 		[Fact]
 		public void SubstitutesCatalogFindsGroupByPartName()
 		{
@@ -29,7 +29,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J35: the accessory groups of the car, a group's products, one product's card.
+		// The accessories catalogue: the accessory groups of the car, a group's products, one product's card.
 		[Fact]
 		public void AccessoriesCatalogShowsGroupProducts()
 		{
@@ -45,7 +45,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J36: an oil of the car sold in two packs: the volume is chosen, then the chosen pack's prices.
+		// The oils catalogue: an oil of the car sold in two packs: the volume is chosen, then the chosen pack's prices.
 		[Fact]
 		public void OilCatalogAsksForTheVolume()
 		{
@@ -65,7 +65,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J37: a category of "ВСЕ КАТЕГОРИИ" in the universal catalogue, 50 to a page; a swipe at the end brings the rest.
+		// The universal catalogue: a category of "ВСЕ КАТЕГОРИИ" in the universal catalogue, 50 to a page; a swipe at the end brings the rest.
 		[Fact]
 		public void UniversalCatalogLoadsNextPageOnScroll()
 		{
@@ -78,7 +78,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J37: sorting starts the list again in the new order; a filter value keeps only what has it.
+		// The universal catalogue: sorting starts the list again in the new order; a filter value keeps only what has it.
 		[Fact]
 		public void UniversalCatalogSortsAndFilters()
 		{
@@ -103,7 +103,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J38: the ElCats catalogue of the car with its VIN: group, unit, the part on the unit's picture, its prices.
+		// The original catalogue: the ElCats catalogue of the car with its VIN: group, unit, the part on the unit's picture, its prices.
 		[Fact]
 		public void OriginalCatalogLeadsFromUnitPictureToPrices()
 		{
@@ -124,13 +124,15 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// The Laximo catalogue of a car without ElCats (the LADA), found by its VIN: the car's card, group, unit picture, the
-		// part on it, its prices.
+		// The user's LADA (a car without ElCats), the current car.
+		static Phone WithLada() => new Phone(properties: new Dictionary<string, object> { { "CarId", "701" } }, data: d => ((JArray)d["Cars"]).Add(JObject.Parse(
+			"{ 'CarId': '701', 'UserId': '1', 'CarType': '1', 'Year': '2017', 'Vin': 'XTAGFL110HY012345', 'ProducerId': '12', 'ModelId': '120', 'ModelTypeId': '1200', 'EngineId': '6200' }")));
+
+		// The Laximo catalogue of the LADA, found by its VIN: the car's card, group, unit picture, the part on it, its prices.
 		[Fact]
 		public void LaximoCatalogLeadsFromUnitPictureToPrices()
 		{
-			using (var phone = new Phone(properties: new Dictionary<string, object> { { "CarId", "701" } }, data: d => ((JArray)d["Cars"]).Add(JObject.Parse(
-				"{ 'CarId': '701', 'UserId': '1', 'CarType': '1', 'Year': '2017', 'Vin': 'XTAGFL110HY012345', 'ProducerId': '12', 'ModelId': '120', 'ModelTypeId': '1200', 'EngineId': '6200' }"))))
+			using (var phone = WithLada())
 			{
 				phone.Tap("Оригинальные");
 				phone.Until("Выбрать");
@@ -149,6 +151,25 @@ namespace Brinovo.Tests
 			}
 		}
 
+		// A VIN typed by hand on the car's card of the Laximo catalogue: small letters and Cyrillic look-alikes are read as
+		// Latin capitals, "Найти" waits for five signs, and the catalogue shows the car of that VIN.
+		[Fact]
+		public void LaximoCatalogFindsTheCarOfAVinTypedByHand()
+		{
+			using (var phone = WithLada())
+			{
+				phone.Tap("Оригинальные");
+				phone.Until("Ввести VIN вручную");
+				phone.Tap("Ввести VIN вручную");
+				int vin = phone.NumberOf("Vin №") + 1;
+				phone.Do("type " + vin + " хw8z");
+				Assert.Contains("#ExPopup_back_InputVin", phone.Tap("Найти"));
+				Assert.Contains("REntry \"XW8ZZZ61ZEG012345\"", phone.Do("type " + vin + " хw8zzz61zeg012345"));
+				phone.Tap("Найти");
+				phone.Until("Volkswagen Polo седан 1.6 MPI МКПП");
+			}
+		}
+
 		// Without a car in the garage the car's catalogues say so; an office with nothing of a category says it is empty.
 		[Fact]
 		public void CatalogsSayWhyTheyAreEmpty()
@@ -163,7 +184,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J34 in the old design: the catalogue tab, the car, the tree searched by a word, the group's parts, their prices.
+		// The substitutes catalogue in the old design: the catalogue tab, the car, the tree searched by a word, the group's parts, their prices.
 		[Fact]
 		public void OldDesignSubstitutesCatalogLeadsToPrices()
 		{
@@ -179,7 +200,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J36 in the old design: the oil's volume is asked in an action sheet, then the chosen pack's prices.
+		// The oils catalogue in the old design: the oil's volume is asked in an action sheet, then the chosen pack's prices.
 		[Fact]
 		public void OldDesignOilCatalogAsksForTheVolume()
 		{

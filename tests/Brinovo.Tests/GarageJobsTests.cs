@@ -1,4 +1,4 @@
-// The jobs of the car and garage (jobs.md J28-J33) as the user runs them on the phone: the app started by the Launcher
+// The jobs of the car and garage as the user runs them on the phone: the app started by the Launcher
 // against a shop's server of its own, driven through the screen.
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -37,7 +37,7 @@ namespace Brinovo.Tests
 			phone.Until(shown);
 		}
 
-		// J28
+		// The garage
 		[Fact]
 		public void CarMenuSwitchesTheCurrentCarOfTheGarage()
 		{
@@ -53,7 +53,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J28 in the old design: the car dialog of a page that shows the car; the page shows the car chosen.
+		// The garage in the old design: the car dialog of a page that shows the car; the page shows the car chosen.
 		[Fact]
 		public void OldDesignCarDialogSwitchesTheCarOfThePage()
 		{
@@ -75,7 +75,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J29
+		// Adding a car
 		[Fact]
 		public void NewCarFoundByItsVinJoinsTheGarageAsTheCurrentCar()
 		{
@@ -94,7 +94,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J29 step by step: a VIN the shop doesn't know; the year and the make are picked from lists, the rest follows.
+		// Adding a car step by step: a VIN the shop doesn't know; the year and the make are picked from lists, the rest follows.
 		[Fact]
 		public void NewCarOfAnUnknownVinIsPickedStepByStep()
 		{
@@ -118,7 +118,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J29 in the old design: the car dialog's new-car tile opens CarAdd; its checks, then POST Car/Create.
+		// Adding a car in the old design: the car dialog's new-car tile opens CarAdd; its checks, then POST Car/Create.
 		[Fact]
 		public void OldDesignCarAddWantsAValidVinAndAWholePower()
 		{
@@ -145,7 +145,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J30
+		// Removing a car
 		[Fact]
 		public void GarageRemovesTheCarOnlyOnceTheUserSaysYes()
 		{
@@ -167,7 +167,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J31
+		// The car's card
 		[Fact]
 		public void VinRowOpensTheCarSpecifications()
 		{
@@ -180,7 +180,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J32
+		// The maintenance parts
 		[Fact]
 		public void GarageShowsTheMaintenancePartsOfTheCar()
 		{
@@ -194,7 +194,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J32: no car in the garage, and a car the shop has no maintenance catalogue for (a KAMAZ truck).
+		// The maintenance parts: no car in the garage, and a car the shop has no maintenance catalogue for (a KAMAZ truck).
 		[Fact]
 		public void MaintenanceCatalogSaysSoWithoutACarOrACatalogForIt()
 		{
@@ -212,7 +212,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J33: a new car's calendar gives its mileage with the day it was entered and the next TO with its date; the mileage;
+		// The service calendar: a new car's calendar gives its mileage with the day it was entered and the next TO with its date; the mileage;
 		// "Сохранить" stays off until the mileage is above zero. The phone has no current car yet: the calendar waits for the garage.
 		[Fact]
 		public void GarageSavesTheMileageOnceItIsAboveZero()
@@ -234,7 +234,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J33 in the old design: the calendar of the maintenance catalogue, its car row asks the mileage (not zero).
+		// The service calendar in the old design: the calendar of the maintenance catalogue, its car row asks the mileage (not zero).
 		[Fact]
 		public void OldDesignServiceCalendarTakesTheMileageButNotZero()
 		{
@@ -256,7 +256,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J33: the service calendar, a service's works and the parts each needs.
+		// The service calendar: the service calendar, a service's works and the parts each needs.
 		[Fact]
 		public void ServiceCalendarShowsTheWorksAndPartsOfAService()
 		{

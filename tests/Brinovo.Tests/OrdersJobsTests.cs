@@ -1,7 +1,7 @@
-// Jobs of orders and money (jobs.md §3 J21–J26), each through the app as its user has it: the Launcher's phone against a
-// server of its own. ivanov (+7 999 123-45-67) has an active order 9600 waiting for his confirmation and a debt of 1990
-// roubles, a delivered order 9500, 300 bonuses and a linked card; petrov (+7 999 765-43-21) has an accepted order 9650
-// and an overpayment of 500 roubles.
+// Jobs of orders and money (the order list, an order line, payment, the balance, refund, linked cards), each through
+// the app as its user has it: the Launcher's phone against a server of its own. ivanov (+7 999 123-45-67) has an
+// active order 9600 waiting for his confirmation and a debt of 1990 roubles, a delivered order 9500, 300 bonuses and a
+// linked card; petrov (+7 999 765-43-21) has an accepted order 9650 and an overpayment of 500 roubles.
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
@@ -37,7 +37,7 @@ namespace Brinovo.Tests
 			.Select(l => l.Contains("<b>Заказ </b>") ? l.Split(new[] { "<b>" }, System.StringSplitOptions.None)[2].Substring(0, 4) : l.Trim().Substring(9).TrimEnd('"')));
 
 		[Fact]
-		public void J21_OrdersListActiveThenHistoryAndFilterByOfficeAndStatus()
+		public void OrdersListActiveThenHistoryAndFilterByOfficeAndStatus()
 		{
 			using (var phone = OnOrders())
 			{
@@ -82,7 +82,7 @@ namespace Brinovo.Tests
 		}
 
 		[Fact]
-		public void J22_ConfirmChangesOfAnOrderLine()
+		public void ConfirmChangesOfAnOrderLine()
 		{
 			using (var phone = OnOrders())
 			{
@@ -111,7 +111,7 @@ namespace Brinovo.Tests
 		}
 
 		[Fact]
-		public void J23_PayAnOrderByCardOnThePaymentPage()
+		public void PayAnOrderByCardOnThePaymentPage()
 		{
 			using (var phone = OnOrders())
 			{
@@ -122,7 +122,7 @@ namespace Brinovo.Tests
 				// The payment page records the payment and ends at the app's finish address, which closes it.
 				phone.Until("Уважаемый пользователь, команда Partsmart.example благодарит Вас за заказ.");
 				Assert.StartsWith("TornevioOrder (stack: TornevioOrder)", phone.Display);
-				Assert.Contains("/pay/", phone.Log);
+				phone.LogShows("/pay/");
 				Assert.DoesNotContain("Оплатить заказ", phone.Display);
 				Assert.DoesNotContain("Идет обработка предыдущей попытки платежа", phone.Display);
 			}
@@ -141,13 +141,13 @@ namespace Brinovo.Tests
 				phone.Tap("СБП");
 				phone.Tap("Оплатить");
 				phone.Until("Идет обработка предыдущей попытки платежа. Повтор оплаты возможен через пару минут.");
-				Assert.Contains("android.intent.action.VIEW " + phone.Server + "/pay/", phone.Log);
+				phone.LogShows("android.intent.action.VIEW " + phone.Server + "/pay/");
 				Assert.Matches(@"TornevioButton \(disabled\)\n.*\n\s*RLabel ""Оплатить заказ""", phone.Display);
 			}
 		}
 
 		[Fact]
-		public void J24_BalanceDebtsAndBonuses()
+		public void BalanceDebtsAndBonuses()
 		{
 			using (var phone = OnBalance())
 			{
@@ -162,7 +162,7 @@ namespace Brinovo.Tests
 		}
 
 		[Fact]
-		public void J25_RefundTheOverpaymentToTheCard()
+		public void RefundTheOverpaymentToTheCard()
 		{
 			using (var phone = OnBalance(Petrov))
 			{
@@ -186,12 +186,12 @@ namespace Brinovo.Tests
 				phone.Tap("Возврат безналом");
 				phone.Tap("Вернуть");
 				phone.Tap("Распечатать анкету");
-				Assert.Contains("android.intent.action.VIEW " + phone.Server + "/img/refund_claim.png", phone.Log);
+				phone.LogShows("android.intent.action.VIEW " + phone.Server + "/img/refund_claim.png");
 			}
 		}
 
 		[Fact]
-		public void J26_RemoveALinkedCard()
+		public void RemoveALinkedCard()
 		{
 			using (var phone = OnBalance())
 			{

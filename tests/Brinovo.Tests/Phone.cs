@@ -103,6 +103,13 @@ namespace Brinovo.Tests
 
 		public string Log { get { lock (log) return "\n--- log:\n" + log; } }
 
+		// Lets the app run until its log shows the text (what it handed to another app).
+		public void LogShows(string text)
+		{
+			for (int i = 0; i < 20 && !Log.Contains(text); i++) Do("wait 200");
+			Assert.Contains(text, Log);
+		}
+
 		// Lets the app run until the display shows the text (a page that loads from the server).
 		public string Until(string text, int seconds = 30)
 		{
@@ -121,28 +128,28 @@ namespace Brinovo.Tests
 			return Display;
 		}
 
-		// The number of the tappable element that shows this text (or this ClassId), the nearest one above it.
-		public int NumberOf(string text)
+		// The number of the element that shows this text (a caption, a ClassId, a picture's name, or its type's), or of its
+		// nearest tappable holder: the first one, or with top the last one (in the popup drawn on top); one that holds the
+		// text only in its ClassId's data comes after those that show it.
+		public int NumberOf(string text, bool top = false)
 		{
 			string[] lines = Display.Split('\n');
-			for (int i = 0; i < lines.Length; i++)
-			{
-				if (!lines[i].Contains("\"" + text + "\"") && !lines[i].Contains("#" + text + " ") && !lines[i].EndsWith("#" + text)) continue;
-				int depth = lines[i].Length - lines[i].TrimStart().Length;
-				for (int j = i; j >= 0; j--)
+			var shown = Enumerable.Range(0, lines.Length).Where(i => lines[i].Contains("\"" + text + "\"") || lines[i].Contains("#" + text + " ")
+				|| Regex.IsMatch(lines[i], "[ #]" + Regex.Escape(text) + "( \\(disabled\\))?$"));
+			foreach (int at in (top ? shown.Reverse() : shown).OrderBy(i => lines[i].Contains("#{")))
+				for (int j = at, depth = int.MaxValue; j >= 0; j--)
 				{
 					int d = lines[j].Length - lines[j].TrimStart().Length;
-					if (j < i && d >= depth) continue;
+					if (d >= depth) continue;
 					Match m = Regex.Match(lines[j], @"^\s*\[(\d+)\]");
 					if (m.Success) return int.Parse(m.Groups[1].Value);
 					depth = d;
 				}
-			}
 			Assert.Fail("nothing to tap shows \"" + text + "\":\n" + Display);
 			return 0;
 		}
 
-		public string Tap(string text) => Do("tap " + NumberOf(text));
+		public string Tap(string text, bool top = false) => Do("tap " + NumberOf(text, top));
 
 		public string Type(string field, string value) => Do("type " + NumberOf(field) + " " + value);
 

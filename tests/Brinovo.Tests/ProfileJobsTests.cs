@@ -1,4 +1,4 @@
-// Tests of the jobs of VIN requests, the notepad, offices and the profile (map/jobs.md J39-J48, J52): the app as the
+// Tests of the jobs of VIN requests, the notepad, offices, the profile, messages, news and dictation: the app as the
 // Launcher starts it, driven through its screen, against a shop's server of its own (Phone).
 using System;
 using System.Collections.Generic;
@@ -32,13 +32,6 @@ namespace Brinovo.Tests
 			return lines.Skip(at).First(l => l.Contains("_switch_")).Contains("_switch_on");
 		}
 
-		// Lets the app run until its log shows the text (what it handed to another app).
-		static void LogShows(Phone phone, string text)
-		{
-			for (int i = 0; i < 20 && !phone.Log.Contains(text); i++) phone.Do("wait 200");
-			Assert.Contains(text, phone.Log);
-		}
-
 		// The home page's tile "Поможем подобрать артикул": TornevioSearch(2) with the car's earlier requests.
 		static void OpenVinRequests(Phone phone)
 		{
@@ -68,7 +61,7 @@ namespace Brinovo.Tests
 			phone.Tap(tab);
 		}
 
-		// J39: the home page's tile leads to TornevioSearch(2); a part from the suggestions, its variants, the request sent
+		// The VIN requests: the home page's tile leads to TornevioSearch(2); a part from the suggestions, its variants, the request sent
 		// (POST Vin) shows under "Подбирали ранее" and is cancelled from its row (DELETE Vin {QueryId}).
 		[Fact]
 		public void VinRequestGoesToTheManagersAndCanBeCancelled()
@@ -105,7 +98,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J40: the garage's notepad of the car: a new entry found by its part number (PUT Notepad, the count as set), then
+		// The notepad: the garage's notepad of the car: a new entry found by its part number (PUT Notepad, the count as set), then
 		// deleted from its product popup (DELETE Notepad).
 		[Fact]
 		public void NotepadOfTheCarTakesAnEntryAndLetsItGo()
@@ -137,11 +130,11 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J41: the office card (GET Office/{Id}) with its phone to call, then another main office (POST Profile/Office).
+		// The office: the office card (GET Office/{Id}) with its phone to call, then another main office (POST Profile/Office).
 		[Fact]
 		public void OfficeCardShowsTheOfficeAndTheMainOfficeIsChanged()
 		{
-			using (var phone = new Phone())
+			using (var phone = new Phone(location: "59.93,30.36"))
 			{
 				OpenProfile(phone, "Офис и баланс");
 				phone.Until("Информация");
@@ -149,16 +142,19 @@ namespace Brinovo.Tests
 				phone.Until("г. Москва, Ленинский пр-т, д. 10");
 				Assert.Contains("Пн-Пт 9:00-20:00, Сб-Вс 10:00-18:00", phone.Display);
 				phone.Tap("+7 (495) 123-45-67");
-				LogShows(phone, "Launcher: open tel:+74951234567");
+				phone.LogShows("Launcher: open tel:+74951234567");
 
-				phone.Tap("Изменить основной офис");
+				// the list starts with the office nearest to the phone (in Saint Petersburg)
+				string offices = phone.Tap("Изменить основной офис");
+				offices = offices.Substring(offices.IndexOf("#ExPopup_back_ChangeOfficeCard"));
+				Assert.InRange(offices.IndexOf("Санкт-Петербург, Невский проспект"), 0, offices.IndexOf("Москва, Ленинский проспект"));
 				phone.Tap("Санкт-Петербург, Невский проспект");
 				phone.Until("office2.png");
 				Assert.DoesNotContain("office1.png", phone.Display);
 			}
 		}
 
-		// J43: a new phone number confirmed by the SMS code (POST Profile/Contact, PUT /Profile/Validate/Phone).
+		// The personal data: a new phone number confirmed by the SMS code (POST Profile/Contact, PUT /Profile/Validate/Phone).
 		[Fact]
 		public void PhoneNumberIsChangedWithTheCodeFromTheSms()
 		{
@@ -179,7 +175,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J43's rule: "Изменить" waits for an address with one @ and a dot after it; a new address waits for its confirmation.
+		// The new e-mail's rule: "Изменить" waits for an address with one @ and a dot after it; a new address waits for its confirmation.
 		[Fact]
 		public void NewEmailMustLookLikeOneAndWaitsForItsConfirmation()
 		{
@@ -203,7 +199,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J44: the buyer's status shows the user's price level among the four.
+		// The buyer's status: the buyer's status shows the user's price level among the four.
 		[Fact]
 		public void BuyerStatusMarksTheUsersPriceLevel()
 		{
@@ -220,7 +216,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J45: the personal data show the loyalty card's barcode (GET Profile/BarCode) to show in a shop.
+		// The loyalty barcode: the personal data show the loyalty card's barcode (GET Profile/BarCode) to show in a shop.
 		[Fact]
 		public void PersonalDataShowTheLoyaltyBarcode()
 		{
@@ -234,7 +230,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J46: a push the server holds is fetched at the start (GET Profile/Notifications/Push), kept in messages.jsn and read
+		// The messages: a push the server holds is fetched at the start (GET Profile/Notifications/Push), kept in messages.jsn and read
 		// in the inbox that the profile's "Сообщения" opens; "delete all" empties it. (No push can arrive here while the app
 		// runs: Firebase is a stand-in.)
 		[Fact]
@@ -259,7 +255,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J47: the switches of a notification are saved (POST Profile/Notifications) and come back from the server.
+		// The notification settings: the switches of a notification are saved (POST Profile/Notifications) and come back from the server.
 		[Fact]
 		public void NotificationSubscriptionIsSaved()
 		{
@@ -280,7 +276,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J48: the news of the main office (GET Document/{DomainId}/{OfficeId}) open in the browser; an office without news says so.
+		// The news: the news of the main office (GET Document/{DomainId}/{OfficeId}) open in the browser; an office without news says so.
 		[Fact]
 		public void OfficeNewsOpenInTheBrowser()
 		{
@@ -292,11 +288,11 @@ namespace Brinovo.Tests
 				phone.Until("Офис на Ленинском работает в праздники");
 				Assert.Contains("\"28.04.2025\"", phone.Display);
 				phone.Tap("Офис на Ленинском работает в праздники");
-				LogShows(phone, "android.intent.action.VIEW https://www.parts-shop.example/news/2");
+				phone.LogShows("android.intent.action.VIEW https://www.parts-shop.example/news/2");
 			}
 		}
 
-		// J48: the version file's news are shown once at the start (TornevioNews), then the home page.
+		// The news: the version file's news are shown once at the start (TornevioNews), then the home page.
 		[Fact]
 		public void WhatsNewOfTheVersionIsShownAtTheStart()
 		{
@@ -315,7 +311,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J39, old design: QVin lists the requests (GET Vin/{CarId}); the manager's question is answered with a comment
+		// The VIN requests, old design: QVin lists the requests (GET Vin/{CarId}); the manager's question is answered with a comment
 		// (Detail, POST Vin/Query), which may not be empty. The new design's "Ответить" only reloads the list.
 		[Fact]
 		public void ManagersQuestionIsAnsweredFromTheOldVinRequests()
@@ -336,7 +332,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J40, old design: the notepad Search(9) and its NoteDialog: no entry without a part number; the brand found by it
+		// The notepad, old design: the notepad Search(9) and its NoteDialog: no entry without a part number; the brand found by it
 		// (GET Price/Catalogs/{art}), the entry kept (PUT Notepad).
 		[Fact]
 		public void OldNotepadTakesAnEntryFoundByItsPartNumber()
@@ -359,7 +355,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J42 (old design only): "Ваш менеджер" (GET Profile/Manager/{OfficeId}), reached by the search line's keyword; its
+		// The manager (old design only): "Ваш менеджер" (GET Profile/Manager/{OfficeId}), reached by the search line's keyword; its
 		// e-mail and phone open the mail and the dialer.
 		[Fact]
 		public void ManagerIsWrittenToAndCalled()
@@ -370,13 +366,13 @@ namespace Brinovo.Tests
 				phone.Type("Артикул, название запчасти и т.д.", "менеджер");
 				phone.Until("Анна Смирнова");
 				phone.Tap("anna@parts-shop.example");
-				LogShows(phone, "Launcher: open mailto:anna@parts-shop.example");
+				phone.LogShows("Launcher: open mailto:anna@parts-shop.example");
 				phone.Tap("+7 (495) 123-45-68");
-				LogShows(phone, "Launcher: open tel:+74951234568");
+				phone.LogShows("Launcher: open tel:+74951234568");
 			}
 		}
 
-		// J43, old design: the home region Profile(6): a city is required, then the SMS code (POST Profile/City,
+		// The personal data, old design: the home region Profile(6): a city is required, then the SMS code (POST Profile/City,
 		// PUT /Profile/Validate/City).
 		[Fact]
 		public void HomeRegionIsChangedWithTheCodeFromTheSms()
@@ -411,7 +407,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J52 (old design only): the dictation button of the new request's part name (Search(3)) opens the listening popup;
+		// The dictation (old design only): the dictation button of the new request's part name (Search(3)) opens the listening popup;
 		// with no speech recognizer here nothing is heard, and a second tap closes it (the name is typed instead).
 		[Fact]
 		public void DictationOfThePartNameListensAndIsClosedAgain()

@@ -1,4 +1,4 @@
-// Tests of the jobs of home, search and prices (jobs.md §3 J8–J16): the app started by the Launcher against a shop's
+// Tests of the jobs of home, search and prices: the app started by the Launcher against a shop's
 // server of its own, signed in as +7 999 123-45-67, driven through the screen as its user does.
 using System;
 using System.Collections.Generic;
@@ -11,14 +11,6 @@ namespace Brinovo.Tests
 {
 	public class SearchJobsTests
 	{
-		// The number of a tappable picture (a button drawn as an image); the last one shown, that of the popup on top.
-		static int Picture(Phone phone, string image)
-		{
-			MatchCollection m = Regex.Matches(phone.Display, @"\[(\d+)\] Image " + Regex.Escape(image));
-			Assert.True(m.Count > 0, "no picture " + image + " to tap:\n" + phone.Display);
-			return int.Parse(m[m.Count - 1].Groups[1].Value);
-		}
-
 		// Lets the app run until the text shows, then taps it.
 		static string TapWhenShown(Phone phone, string text)
 		{
@@ -30,7 +22,7 @@ namespace Brinovo.Tests
 		static void OpenSearch(Phone phone)
 		{
 			phone.Until("ВСЕ КАТЕГОРИИ");
-			phone.Do("tap " + Picture(phone, "b_renlevex_search.png"));
+			phone.Tap("b_renlevex_search.png", true);
 			phone.Until("Искали ранее");
 		}
 
@@ -55,14 +47,6 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// The number of the last element that shows the text: in the popup on top.
-		static int Last(Phone phone, string text)
-		{
-			MatchCollection m = Regex.Matches(phone.Display, @"\[(\d+)\].*""" + Regex.Escape(text) + "\"");
-			Assert.True(m.Count > 0, "nothing to tap shows \"" + text + "\":\n" + phone.Display);
-			return int.Parse(m[m.Count - 1].Groups[1].Value);
-		}
-
 		// The number of the slider of the range named by its caption (its track follows a finger: "drag N x1 x2").
 		static int Slider(Phone phone, string caption)
 		{
@@ -76,7 +60,7 @@ namespace Brinovo.Tests
 			return 0;
 		}
 
-		// J8: the home page shows the server's banners, tiles and selections; a banner opens its catalogue, a selection's
+		// The home page: the home page shows the server's banners, tiles and selections; a banner opens its catalogue, a selection's
 		// product its popup and, from there, its prices.
 		[Fact]
 		public void HomeShowsTheServersBannersTilesAndSelectionsAndOpensThem()
@@ -85,7 +69,7 @@ namespace Brinovo.Tests
 			{
 				phone.Until("ЗАПЧАСТИ ДЛЯ ТО");
 				Assert.Contains("\"Поможем подобрать артикул по вашему запросу\"", phone.Display);
-				phone.Do("tap " + Picture(phone, phone.Server + "/img/banner_oil.png"));
+				phone.Tap(phone.Server + "/img/banner_oil.png", true);
 				Assert.StartsWith("TornevioCatalog", phone.Until("Моторные масла"));
 
 				phone.Do("back");
@@ -96,7 +80,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J8: "ВСЕ КАТЕГОРИИ" opens the server's category tree; a section unfolds its groups, a group opens its goods.
+		// The home page: "ВСЕ КАТЕГОРИИ" opens the server's category tree; a section unfolds its groups, a group opens its goods.
 		[Fact]
 		public void AllCategoriesOpenTheTreeOfSectionsDownToAGroup()
 		{
@@ -111,7 +95,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J10: a part number's prices, found from the search page; the search is then in the history ("Искали ранее"),
+		// The search by part number: a part number's prices, found from the search page; the search is then in the history ("Искали ранее"),
 		// which typing filters.
 		[Fact]
 		public void PartNumberSearchShowsItsPricesAndStaysInTheHistory()
@@ -129,12 +113,12 @@ namespace Brinovo.Tests
 				Assert.Contains("\"" + DateTime.Today.ToString("MM.yyyy") + "\"", phone.Display);
 				phone.Type("Артикул товара ...", "gdb");
 				Assert.Contains("RLabel \"G\"", phone.Display);
-				phone.Do("tap " + Last(phone, "GDB1550"));
+				phone.Do("tap " + phone.NumberOf("GDB1550", true));
 				Assert.StartsWith("TornevioPrice", phone.Until("TRW GDB1550"));
 			}
 		}
 
-		// J10: fewer than three characters are refused before the server is asked; a number nobody makes finds nothing.
+		// The search by part number: fewer than three characters are refused before the server is asked; a number nobody makes finds nothing.
 		[Fact]
 		public void ShortOrUnknownPartNumbersFindNothing()
 		{
@@ -151,7 +135,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J12: OC90 is made by two makers: the user picks one ("Уточните Ваш выбор"), and its prices come first.
+		// The maker's choice: OC90 is made by two makers: the user picks one ("Уточните Ваш выбор"), and its prices come first.
 		[Fact]
 		public void AnAmbiguousPartNumberAsksWhichMakersPartIsMeant()
 		{
@@ -166,7 +150,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J13: a part's prices with their delivery terms, the analogues under them, and the shops' offers; a price line
+		// The prices and analogues: a part's prices with their delivery terms, the analogues under them, and the shops' offers; a price line
 		// explains its colour.
 		[Fact]
 		public void PricesShowDeliveryTermsAnaloguesAndOtherShops()
@@ -182,7 +166,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J13: the prices follow the sort chosen ("Сортировка"), which is kept for the next search; "Фильтры" keeps the
+		// The prices and analogues: the prices follow the sort chosen ("Сортировка"), which is kept for the next search; "Фильтры" keeps the
 		// chosen makers only.
 		[Fact]
 		public void PricesFollowTheChosenSortAndTheMakersFilter()
@@ -201,7 +185,7 @@ namespace Brinovo.Tests
 				phone.Do("tap " + (phone.NumberOf("Производитель") + 1));
 				phone.Tap("KNECHT");
 				phone.Tap("MAHLE");
-				phone.Do("tap " + Picture(phone, "b_renlevex_popup_close.png"));
+				phone.Tap("b_renlevex_popup_close.png", true);
 				phone.Tap("Фильтровать");
 				Assert.DoesNotContain("\"KNECHT OC90\"", phone.Display);
 				Assert.DoesNotContain("\"MAHLE OC90\"", phone.Display);
@@ -214,7 +198,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J13: the ranges of "Фильтры": a price from the top of the range leaves only the dearest offer; a delivery term
+		// The prices and analogues: the ranges of "Фильтры": a price from the top of the range leaves only the dearest offer; a delivery term
 		// of none then leaves nothing, and the page says so.
 		[Fact]
 		public void PriceAndDeliveryRangesLeaveOnlyTheOffersInsideThem()
@@ -249,7 +233,7 @@ namespace Brinovo.Tests
 			phone.Until("В ДРУГИХ ОФИСАХ");
 		}
 
-		// J14: the offers of other shops list their points; a point of the shop's own network sells through the basket.
+		// Other shops' offers: the offers of other shops list their points; a point of the shop's own network sells through the basket.
 		[Fact]
 		public void OtherShopsOffersListThePointsAndTheShopsOwnPointSellsThroughTheBasket()
 		{
@@ -265,7 +249,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J14: a private person's offer shows how to reach them; a cheaper shop's offer opens that shop's site.
+		// Other shops' offers: a private person's offer shows how to reach them; a cheaper shop's offer opens that shop's site.
 		[Fact]
 		public void APrivateOfferShowsItsContactsAndACheaperShopOpensItsSite()
 		{
@@ -274,13 +258,13 @@ namespace Brinovo.Tests
 				OtherShops(phone);
 				phone.Tap("Частное лицо");
 				phone.Until("Телефон: +7 (916) 555-12-34");
-				phone.Do("tap " + Picture(phone, "b_renlevex_popup_close.png"));
+				phone.Tap("b_renlevex_popup_close.png", true);
 				phone.Tap("Автомагазин «Колесо»");
-				Assert.Contains("https://koleso.example/catalog/oc90", phone.Log);
+				phone.LogShows("https://koleso.example/catalog/oc90");
 			}
 		}
 
-		// J15: the product card of a part on its price page: name, parameters ("Доп. информация"), the prices to
+		// The product card: the product card of a part on its price page: name, parameters ("Доп. информация"), the prices to
 		// choose from and the way to the other offices' offers.
 		[Fact]
 		public void ProductCardShowsTheProductItsParametersAndItsPrices()
@@ -298,7 +282,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J16: whether an original part fits the car: the car is chosen from the garage and its VIN is looked up in the
+		// The fit check against the car's VIN: whether an original part fits the car: the car is chosen from the garage and its VIN is looked up in the
 		// original catalogue (Laximo), which answers whether the part applies to that vehicle.
 		[Fact]
 		public void CheckingAnOriginalPartAgainstTheCarsVinAsksTheOriginalCatalogue()
@@ -315,7 +299,7 @@ namespace Brinovo.Tests
 		}
 
 
-		// J8, old design: the home is the search hub (Search(18)) or, in the list scheme (menutype 1-3), the list of
+		// The home page, old design: the home is the search hub (Search(18)) or, in the list scheme (menutype 1-3), the list of
 		// sections after the version's news (StartPage1); a section opens its page.
 		[Fact]
 		public void OldDesignHomeIsTheSearchHubOrTheListOfSectionsByTheUsersScheme()
@@ -336,7 +320,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J9, old design: a command word typed in the search line opens its section ("Enter" takes the first suggestion).
+		// Command words of the search line, old design: a command word typed in the search line opens its section ("Enter" takes the first suggestion).
 		[Fact]
 		public void OldDesignCommandWordOpensItsSection()
 		{
@@ -348,7 +332,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J9, J12 and J13, old design: a text that is not Russian is a part number: its makers to choose from, then the
+		// Command words, the maker's choice and the prices, old design: a text that is not Russian is a part number: its makers to choose from, then the
 		// maker's offers named by what each is best at, the other offices' offer and the analogues.
 		[Fact]
 		public void OldDesignPartNumberInTheSearchLineFindsTheMakersAndTheirOffers()
@@ -365,7 +349,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J14, old design: the other offices' offers ("В других офисах") on the map and in a list; a point of the shop's own
+		// Other shops' offers, old design: the other offices' offers ("В других офисах") on the map and in a list; a point of the shop's own
 		// network sells through the basket.
 		[Fact]
 		public void OldDesignOtherOfficesOffersListThePointsAndTheShopsOwnPointSellsThroughTheBasket()
@@ -376,7 +360,7 @@ namespace Brinovo.Tests
 				phone.Type("Артикул, название запчасти и т.д.", "OC90");
 				TapWhenShown(phone, "KNECHT OC90");
 				phone.Until("В других офисах");
-				phone.Do("tap " + Picture(phone, "home.png"));
+				phone.Tap("home.png", true);
 				Assert.StartsWith("Map (modal)", phone.Until("В других офисах"));
 				phone.Do("tap right");
 				Before(phone.Until("Частное лицо"), "Автомагазин «Колесо»", "520 руб.", "Автодеталь, Невский проспект", "460 руб.", "Частное лицо", "350 руб.");
@@ -392,7 +376,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J15, old design: a part's page (Partno) unfolds its prices, parameters, applicability and maker.
+		// The product card, old design: a part's page (Partno) unfolds its prices, parameters, applicability and maker.
 		[Fact]
 		public void OldDesignPartPageShowsPricesParametersApplicabilityAndMaker()
 		{
@@ -409,7 +393,7 @@ namespace Brinovo.Tests
 			}
 		}
 
-		// J11, old design: the search line switches to barcodes ("Штрихкод"); the scanner shows its overlay and, with no
+		// The barcode search, old design: the search line switches to barcodes ("Штрихкод"); the scanner shows its overlay and, with no
 		// camera, comes back with nothing; a barcode typed in finds its part; an empty one is refused.
 		[Fact]
 		public void OldDesignBarcodeSearchScansOrTakesTheTypedBarcode()
