@@ -165,8 +165,11 @@ namespace Brinovo.Server
             if (cat == null || m == null || Json.V(m, "ProducerId") != Json.V(cat, "ProducerId")) m = null;
             var units = m == null ? new List<JObject>() : OemUnits(m).ToList();
             var groups = S.D["Oem"]["Groups"].OfType<JObject>().Where(g => units.Any(u => OemUnder(Json.V(u, "GroupId"), Json.V(g, "Id")))).ToList();
-            Func<JObject, XElement> unit = u => Row("row", Attrs(("unitid", u["UnitId"]), ("code", u["Code"]), ("name", u["Name"]), ("note", u["Note"]),
-                ("imageurl", host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png"), ("largeimageurl", host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png"), ("ssd", a("ssd"))));
+            Func<JObject, XElement> unit = u =>
+            {
+                string image = host + "/laximo/image/" + Json.V(u, "UnitId") + "/%size%.png";
+                return Row("row", Attrs(("unitid", u["UnitId"]), ("code", u["Code"]), ("name", u["Name"]), ("note", u["Note"]), ("imageurl", image), ("largeimageurl", image), ("ssd", a("ssd"))));
+            };
             switch (method)
             {
                 case "FindVehicle":
