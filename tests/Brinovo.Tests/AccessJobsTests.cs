@@ -18,15 +18,7 @@ namespace Brinovo.Tests
 	{
 		const string NewPhone = "+79995550011";
 
-		// The number of the first element of this kind (" REntry", " RSwitch") shown after the text.
-		static string After(Phone phone, string text, string kind)
-		{
-			string[] lines = phone.Display.Split('\n');
-			int at = Array.FindIndex(lines, l => l.Contains(text));
-			return Regex.Match(lines.Skip(at).First(l => Regex.IsMatch(l, @"^\s*\[\d+\]" + kind)), @"\[(\d+)\]").Groups[1].Value;
-		}
-
-		static string Field(Phone phone, string caption) => After(phone, caption, " REntry");
+		static int Field(Phone phone, string caption) => phone.NumberAfter(caption, " REntry");
 
 		static void Pin(Phone phone, string digits)
 		{
@@ -230,7 +222,7 @@ namespace Brinovo.Tests
 				phone.Tap("profil");
 				phone.Until("Настройки");
 				phone.Tap("Настройки", true);
-				phone.Do("tap " + After(phone, "Темная тема", " RSwitch"));
+				phone.Do("tap " + phone.NumberAfter("Темная тема", " RSwitch"));
 				Assert.Contains("\"caption\": \"Темная тема\", \"captioncolor\": \"FFFFFF\"", phone.Display);
 				Assert.Contains("[\"RenlevexDarkTheme\",\"Boolean\",\"True\"]", Properties(phone));
 				phone.Do("tap right_pic");
@@ -287,7 +279,7 @@ namespace Brinovo.Tests
 				phone.Tap("profil");
 				phone.Until("Настройки");
 				phone.Tap("Настройки", true);
-				string version = After(phone, "Версия приложения", " RLabel");
+				int version = phone.NumberAfter("Версия приложения", " RLabel");
 				for (int i = 0; i < 4; i++) phone.Do("tap " + version);
 				Assert.DoesNotContain("Лог успешно отправлен.", phone.Display);
 				Assert.Contains("\"Лог успешно отправлен.\"", phone.Do("tap " + version));

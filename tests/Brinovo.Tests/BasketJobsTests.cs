@@ -56,7 +56,7 @@ namespace Brinovo.Tests
 				phone.Tap("PLUS");
 				phone.Until("\"3 010 руб.\"");
 				Assert.Contains("#VALUE \"8\"", phone.Display);
-				phone.Do("tap " + Next(phone, "KNECHT OC90", "b_renlevex_check_on.png"));
+				phone.Do("tap " + phone.NumberAfter("\"KNECHT OC90\"", "b_renlevex_check_on.png", true));
 				phone.Until("\"2 560 руб.\"");
 				phone.Tap("К заказу", true);
 				phone.Until("Оформить заказ");
@@ -116,7 +116,7 @@ namespace Brinovo.Tests
 				phone.Until("\"1 024 руб.\"");
 				phone.Tap("Добавить комментарий к заказу", true);
 				phone.Until("Укажите комментарий к заказу");
-				phone.Do("type " + Next(phone, "Укажите комментарий к заказу", "REntry") + " Позвоните заранее");
+				phone.Do("type " + phone.NumberAfter("\"Укажите комментарий к заказу\"", "REntry", true) + " Позвоните заранее");
 				phone.Tap("Сохранить", true);
 				phone.Until("\"Позвоните заранее\"");
 				Delivery(phone, "Пункт выдачи заказов");
@@ -174,7 +174,7 @@ namespace Brinovo.Tests
 				phone.Tap("Map", true);
 				phone.Until("Сохранить адрес");
 				Assert.Contains("\"350\"", phone.Display);
-				phone.Do("type " + Next(phone, "кв", "REntry") + " 15");
+				phone.Do("type " + phone.NumberAfter("\"кв\"", "REntry", true) + " 15");
 				phone.Tap("Сохранить адрес", true);
 				phone.Until("101000, Москва, ул. Вавилова, д. 3, кв. 15");
 				phone.Tap("Выбрать", true);
@@ -249,16 +249,6 @@ namespace Brinovo.Tests
 			phone.Until("новый промокод");
 			phone.Type("новый промокод", code);
 			phone.Tap("Добавить", true);
-		}
-
-		// The number of the first element that can be tapped or typed into (and shows what) after the one showing the text.
-		static int Next(Phone phone, string text, string what)
-		{
-			string[] lines = phone.Display.Split('\n');
-			int at = Array.FindLastIndex(lines, l => l.Contains("\"" + text + "\"") && !l.Contains("#{"));
-			Match m = lines.Skip(at + 1).Where(l => l.Contains(what)).Select(l => Regex.Match(l, @"^\s*\[(\d+)\]")).FirstOrDefault(x => at >= 0 && x.Success);
-			Assert.True(m != null, "nothing to tap after \"" + text + "\":\n" + phone.Display);
-			return int.Parse(m.Groups[1].Value);
 		}
 	}
 }

@@ -149,6 +149,18 @@ namespace Brinovo.Tests
 			return 0;
 		}
 
+		// The number of the first element that can be tapped or typed into and shows what (its type, " REntry", or a picture),
+		// from the line that shows the text on: the first such line, or with top the last one.
+		public int NumberAfter(string text, string what, bool top = false)
+		{
+			string[] lines = Display.Split('\n');
+			Predicate<string> shows = l => l.Contains(text) && !l.Contains("#{");
+			int at = top ? Array.FindLastIndex(lines, shows) : Array.FindIndex(lines, shows);
+			Match m = lines.Skip(at).Where(l => l.Contains(what)).Select(l => Regex.Match(l, @"^\s*\[(\d+)\]")).FirstOrDefault(x => at >= 0 && x.Success);
+			Assert.True(m != null, "nothing to tap after \"" + text + "\":\n" + Display);
+			return int.Parse(m.Groups[1].Value);
+		}
+
 		public string Tap(string text, bool top = false) => Do("tap " + NumberOf(text, top));
 
 		public string Type(string field, string value) => Do("type " + NumberOf(field) + " " + value);
