@@ -79,7 +79,7 @@ namespace Brinovo.Server
             On(api, "GET", "Car/ModelTypes/{type}/{year}/{model}", q => new JArray(S.All("ModelTypes").Where(t => Json.V(t, "ModelId") == q.R("model"))
                 .Select(t => Json.Pick(t, "ModelTypeId", "Name", "HorsePower", "Litres", "EngineModel", "EngineType", "DriveType", "TransType"))));
             On(api, "GET", "Car/Engines/{type}/{year}/{modeltype}", q => new JArray(S.All("Engines").Where(e => Json.V(e, "ModelTypeId") == q.R("modeltype"))
-                .Select(e => Json.Pick(e, "EngineId", "Name"))));
+                .Select(e => Json.Pick(e, "EngineId", "Name", "HorsePower"))));
         }
 
         static JObject Option(string id, JToken value) => new JObject { ["OptionId"] = id, ["Value"] = value.ToString() };

@@ -43,7 +43,7 @@ namespace Brinovo.Server
                     })),
                     ["parts"] = new JArray(details.Where(d => Json.V(d, "Oem") != "").Select(d => new JObject
                     {
-                        ["pnc"] = d["Pnc"], ["pcode"] = d["Oem"], ["pid"] = OemProduct(Json.V(d, "Oem")), ["qty"] = d["Qty"], ["name"] = d["Name"]
+                        ["pnc"] = d["Pnc"], ["pcode"] = d["Oem"], ["pid"] = OemProduct(Json.V(d, "Oem")), ["qty"] = d["Qty"], ["descript"] = d["Name"]
                     }))
                 };
             }));

@@ -202,8 +202,9 @@ namespace Brinovo.Tests
 				Basket(phone, Bkr6e);
 				OpenCheckout(phone);
 				AddCoupon(phone, "SALE10");
-				phone.Until("Купон Купон на 10%");
-				phone.Tap("Купон Купон на 10%");
+				phone.Until("Купон на 10%");
+				Assert.Contains("\"Скидка постоянного покупателя\"", phone.Display);
+				phone.Tap("Купон на 10%");
 				phone.Tap("Сохранить", true);
 				phone.Until("\"- 128 руб.\"");
 				Assert.Contains("\"1 152 руб.\"", phone.Display);

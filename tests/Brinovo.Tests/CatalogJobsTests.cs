@@ -148,6 +148,10 @@ namespace Brinovo.Tests
 				phone.Tap("Перейти к товару");
 				phone.Until("BOSCH 0986452041");
 				Assert.StartsWith("TornevioPrice", phone.Display);
+				// back on the group tree, another group opens its own subgroups
+				for (int i = 0; i < 3; i++) phone.Do("back");
+				phone.Tap("Тормозная система");
+				phone.Until("Передние тормоза");
 			}
 		}
 

@@ -136,6 +136,8 @@ namespace Brinovo.Tests
 				phone.Do("answer OK");
 				phone.Type("№-№", "XTAGFL110HY012345");
 				phone.Until("ВАЗ-21129 1.6 106 л.с.");
+				phone.Tap("Модель двигателя");
+				phone.Tap("ВАЗ-21129 1.6 106 л.с.", true); // the engine's power with it
 				phone.Type("106", "106.5");
 				Assert.Contains("должно содержать ЦЕЛОЕ ЧИСЛО лошадиных сил", phone.Tap("Добавить автомобиль"));
 				phone.Do("answer OK");

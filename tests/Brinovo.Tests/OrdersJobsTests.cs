@@ -231,13 +231,11 @@ namespace Brinovo.Tests
 				phone.Do("tap profil");
 				phone.Tap("Баланс");
 				phone.Until("Банковской картой");
-				// Both Navigating handlers of the payment page close it at the finish address: the second one pops a page
-				// already off the stack, and the app throws there (as it does on Xamarin.Forms).
-				Assert.ThrowsAny<System.Exception>(() => phone.Tap("Банковской картой"));
-				Assert.StartsWith("! ", phone.Display);
+				phone.Tap("Банковской картой");
 				phone.Until("Личный кабинет");
 				phone.Tap("Баланс");
 				phone.Until("\"0 руб.\"");
+				Assert.DoesNotContain("Exception", phone.Log); // the payment page is closed once
 			}
 			using (var phone = new Phone(phone: Petrov, properties: Phone.OldDesign))
 			{

@@ -2,6 +2,7 @@
 // server of its own, signed in as +7 999 123-45-67, driven through the screen as its user does.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.RegularExpressions;
@@ -310,13 +311,41 @@ namespace Brinovo.Tests
 				phone.Tap("Узнать цену артикула");
 				Assert.StartsWith("Search (stack: Search > Search)", phone.Until("Поиск артикула"));
 			}
-			var scheme = new Dictionary<string, object>(Phone.OldDesign) { { "menutype", "3" }, { "newmenuscheme", true }, { "forcescheme", "LIGHT" }, { "startcircle", true } };
-			using (var phone = new Phone(properties: scheme))
+			using (var phone = new Phone(properties: ListScheme))
 			{
 				TapWhenShown(phone, "Войти в программу");
 				Before(phone.Until("Каталог оригинальных запчастей"), "Узнать цену артикула", "Запчасти для ТО", "Личный кабинет", "Мои заказы", "Баланс");
 				phone.Tap("Баланс");
 				Assert.StartsWith("Balance", phone.Until("К оплате"));
+			}
+		}
+
+		// The old design's list of sections (StartPage1) after the version's news.
+		static readonly Dictionary<string, object> ListScheme = new Dictionary<string, object>(Phone.OldDesign)
+			{ { "menutype", "3" }, { "newmenuscheme", true }, { "forcescheme", "LIGHT" }, { "startcircle", true } };
+
+		// The top menu of a section's page, old design: its caption opens the home and each section once; an item opens its
+		// section (the car's original catalogue, whose unit lists its parts by name).
+		[Fact]
+		public void OldDesignTopMenuOpensEverySectionOnce()
+		{
+			using (var phone = new Phone(properties: new Dictionary<string, object>(ListScheme) { { "CarId", "700" } }))
+			{
+				TapWhenShown(phone, "Войти в программу");
+				TapWhenShown(phone, "Баланс");
+				phone.Until("К оплате");
+				phone.Tap("Button"); // the caption
+				List<string> items = Regex.Matches(phone.Display, @"LPLabel #(?:start|sect\d+) ""([^""]+)""").Select(m => m.Groups[1].Value).ToList();
+				Assert.Equal(items.Distinct(), items);
+				Assert.Equal(13, items.Count);
+				phone.Tap("каталог оригинальных запчастей");
+				TapWhenShown(phone, "Двигатель");
+				phone.Tap("Система смазки");
+				TapWhenShown(phone, "Масляный фильтр, сливная пробка");
+				phone.Until("labelpoint1|1");
+				phone.Tap("b_cap_list.png");
+				phone.Until("Артикул: 03C115561H");
+				Before(phone.Display, "Фильтр масляный", "Артикул: 03C115561H", "Пробка сливная");
 			}
 		}
 

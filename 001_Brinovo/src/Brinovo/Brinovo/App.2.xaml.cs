@@ -158,7 +158,7 @@ namespace Brinovo
                         // Желтый контейнер
                         AbsoluteLayout startmenu = new AbsoluteLayout { BackgroundColor = Color.FromHex(Tools.ColorBackground) };
 
-                        int[] order = new int[] { 0, 3, 11, 7, 1, 9, 8, 2, 10, 12, 13, 15, 16, 4, 17, 6, 14, 5, 18, 19 };
+                        int[] order = new int[] { 0, 3, 11, 7, 1, 9, 8, 2, 10, 12, 13, 15, 16, 4, 17, 6, 14, 5, 18, 19 }.Where(i => i < menu.Count).ToArray(); // только пункты этого меню
                         int column = 0, row = 1;
                         double width4 = width / 4d; 
                         double width4lab = width4 * 1.2;

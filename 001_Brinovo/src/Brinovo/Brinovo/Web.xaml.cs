@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -134,7 +135,8 @@ namespace Brinovo
 		    }
             webV.Navigating += (sender, e) =>
             {
-                if (UrlStartFrom(e.Url, App.gFinishPayUrl) || UrlStartFrom(e.Url, App.gFinishPayUrl2))
+                // страницу мог уже закрыть первый обработчик
+                if (Navigation.NavigationStack.Contains(this) && (UrlStartFrom(e.Url, App.gFinishPayUrl) || UrlStartFrom(e.Url, App.gFinishPayUrl2)))
                 {
                     App.CloseWindow(this, "", true);
                 }

@@ -15,7 +15,7 @@ namespace Brinovo
     class TornevioLaximo
     {
         public ContentPage gPage;
-        static List<Dictionary<string, object>> gList;
+        List<Dictionary<string, object>> gList; // у каждой страницы свой список
         TornevioTableView gScrl;
 
         // Текущий автомобиль в выбранном каталоге
