@@ -886,6 +886,7 @@ namespace Brinovo
 										(li) =>
 										{
 											f["NewCarValue"] = Utils.JsonFromObject(li);
+											gDic["NewCarFields"] = Utils.JsonFromObject(fields);
 										}
 									)
 								);
