@@ -237,6 +237,7 @@ namespace Common
         else
         if (type != TornevioEditType.Counter) // default
         {
+          int idx = i;
           REntry e = new REntry();
           e.FontSize = Tools.FontSmall;
           e.TextColor = Color.FromHex(Tools.ColorRenlevexText);
@@ -260,10 +261,10 @@ namespace Common
           e.TextChanged += (o, ea) =>
           {
               if (DoMask(e) == false)
-                action(i, "TextChanged", this);
+                action(idx, "TextChanged", this);
           };
 
-          e.Completed += (o, ea) => { action(i, "TextCompleted", this); };
+          e.Completed += (o, ea) => { action(idx, "TextCompleted", this); };
 
           e.Focused += (o, ea) =>
           {
@@ -271,7 +272,7 @@ namespace Common
             ((RFrame)this.Children[0]).Refresh();
             AbsoluteLayout.SetLayoutBounds(this.Children[0], new Rectangle(0, 0, width, 50));
             DeselectOther();
-            action(i, "Focused", this);
+            action(idx, "Focused", this);
           };
 
           e.Unfocused += (o, ea) =>
@@ -279,7 +280,7 @@ namespace Common
             ((RFrame)this.Children[0]).BorderColor = Color.FromHex(Tools.ColorRenlevexGrayText);
             ((RFrame)this.Children[0]).Refresh();
             AbsoluteLayout.SetLayoutBounds(this.Children[0], new Rectangle(0, 0, width, 50));
-            action(i, "Unfocused", this);
+            action(idx, "Unfocused", this);
           };
 
           if (i == 1)
