@@ -142,6 +142,7 @@ namespace Brinovo
                 TornevioButton btn = null;
                 btn = new TornevioButton(TornevioButtonType.Blue, "Дальше", Tools.Width - 40, (o, e) =>
                 {
+                    if (curpos > gMds.Count) return;
                     curpos++;
                     gIndView.Position = curpos - 1;
                     if (curpos > gMds.Count)
