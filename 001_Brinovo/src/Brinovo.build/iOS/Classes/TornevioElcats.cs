@@ -596,7 +596,8 @@ namespace Brinovo
 
 		void Error(string st)
 		{
-
+			Tools.Waiting(gPage, false);
+			gPage.DisplayAlert("Ошибка", st, "OK");
 		}
 	}
 }
