@@ -55,7 +55,7 @@ namespace Brinovo
             String placehold = "Строка для поиска";
             int h = TopGrid;
             int bottom = 0;
-            if (gflag == 1)
+            if (gflag == 1 || gflag == 2)
             {
                 Url = urlroot2 + "Delivery/UserAddress/" + DicValueString(gDic, "OfficeId") + "/" + DicValueString(gDic, "DeliveryID");
 
