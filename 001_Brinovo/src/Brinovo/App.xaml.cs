@@ -316,7 +316,7 @@ public partial class App : Application
             var fr = Common.Utils.FindByClassName(ss, "frame");
             if (fr == null) fr = Common.Utils.FindByClassName(ss, "edit");
             AbsoluteLayout.SetLayoutBounds(s, new Rectangle(fr.X, top + ((pos - 1) * 60), osize.Width + 75, 55));
-            ma.Children.Add(s);
+            if (!t) ma.Children.Add(s);
             if (!t) { s.TranslateTo(0, 0, 250); s.FadeTo(1, 250); }
         }
         public static int CheckSearchAdd(string testword, string word, AbsoluteLayout ma, double top, ref int pos, string key, string tx, Action<string> act)
