@@ -1260,7 +1260,12 @@ namespace Brinovo
 
                             if (Tools.ToBoolean(Tools.DicValueString(l, "expanded")))
                             {
+                                int cnt = tableG.Root[1].Count;
                                 Flag4Folders(filter, Tools.DicValueString(l, catfield), level + 1, pos);
+                                if (pos >= 0)
+                                {
+                                    pos += tableG.Root[1].Count - cnt;
+                                }
                             }
 
                         }

@@ -1208,7 +1208,12 @@ namespace Brinovo
                             }
                             if (Tools.ToBoolean(Tools.DicValueString(l, "expanded")))
                             {
+                                int cnt = tableG.Root[1].Count;
                                 Flag4Folders(filter, Tools.DicValueString(l, it), level + 1, pos);
+                                if (pos >= 0)
+                                {
+                                    pos += tableG.Root[1].Count - cnt;
+                                }
                             }
                         }
                         else
@@ -1579,7 +1584,7 @@ namespace Brinovo
                 double zf = gMapSize.Width / (gimage.Width * gimage.Scale);
                 if (gMapSize.Height / (gimage.Height * gimage.Scale) > zf)
                 {
-                    zf = gMapSize.Height / gimage.Height;
+                    zf = gMapSize.Height / (gimage.Height * gimage.Scale);
                 }
 
                 Rectangle r1 = new Rectangle(gimage.X + (gimage.Width - gimage.Width * gimage.Scale) / 2 + (gimage.Width * gimage.Scale - gMapSize.Width / zf) / 2,
