@@ -52,6 +52,10 @@ namespace Brinovo
             Date = dat;
             MinDate = min;
             MaxDate = max;
+            if (Date!="" && Date!=null)
+            {
+                curMonth = new DateTime(App.ToDateTime(Date).Year, App.ToDateTime(Date).Month, 1);
+            }
             UpdateCal(al1);
         }
 
