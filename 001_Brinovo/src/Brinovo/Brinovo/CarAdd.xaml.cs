@@ -673,7 +673,7 @@ namespace Brinovo
                 {
                     foreach (string s in l2)
                     {
-                        if ((x2 < 0) || (x2 > Common.Tools.ToInt(s)))
+                        if ((x2 < 0) || (x2 < Common.Tools.ToInt(s)))
                         {
                             x2 = Common.Tools.ToInt(s);
                         }
