@@ -122,7 +122,8 @@ namespace Brinovo
             }
             if(words.IndexOf("да") >=0 || words.IndexOf("эта") >= 0 || st.IndexOf("выбрать")>=0) {
                 int ix = (int)(scroll.ScrollX / Width)+1;
-                OnButtonClick(Cars[ix-1]["view"],null);
+                if(ix >= 1 && ix <= Cars.Count && Cars[ix-1].ContainsKey("view"))
+                    OnButtonClick(Cars[ix-1]["view"],null);
                 return true;
             }
             if(st.IndexOf("добав") >=0 || words.IndexOf("новый")>=0) {
