@@ -201,7 +201,8 @@ namespace Brinovo
             }
             App.BottomTabBar = 65 + (int)y;
             AbsoluteLayout.SetLayoutBounds(menu, new Rectangle(0, Common.Tools.Height - App.BottomTabBar - Common.Tools.BottomWindow, Common.Tools.Width, App.BottomTabBar));
-            main.Children.Add(menu);
+            if (menu.Parent == null)
+                main.Children.Add(menu);
         }
 
         public static void ProfileRemove(AbsoluteLayout parent, Action fin)
