@@ -874,7 +874,7 @@ namespace Brinovo
                 for (int i = ipos + 2; i <= mainG.Root[0].Count; i++)
                 {
                     Dictionary<string, Object> dic = Utils.DictFromString(Tools.CellKey(mainG.Root[0][i - 1]), "", "");
-                    if (Tools.DicValueString(dic, "group") != "" || Tools.ToDouble(Tools.DicValueString(dic, "type")) == tp)
+                    if (Tools.DicValueString(dic, "group") != "" || (Tools.DicValueString(dic, "type") != "" && Tools.ToDouble(Tools.DicValueString(dic, "type")) <= tp))
                     {
                         cnt = i - 1;
                         break;
@@ -895,7 +895,7 @@ namespace Brinovo
                     Utils.GetUrlContent(Tools.urlroot2 + "Catalogs/Application/" + ProductId + "/" + Tools.DicValueString(dic2, "ProducerId") + "/1/90", (st =>
                     {
                         Dictionary<string, Object> asd = Utils.DictFromString(st, "", "");
-                        List<Dictionary<String, Object>> dt = Utils.DatasetFromString(Tools.DicValueString(ApplicDic, "Models"), "", "");
+                        List<Dictionary<String, Object>> dt = Utils.DatasetFromString(Tools.DicValueString(asd, "Models"), "", "");
                         foreach (Dictionary<String, Object> dic in dt)
                         {
                             AddApplicItem(ipos2, new Dictionary<string, object>() {
