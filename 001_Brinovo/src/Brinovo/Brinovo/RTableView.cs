@@ -38,6 +38,8 @@ namespace Brinovo
 
         public Rectangle RectForCell(int section,int row)
         {
+            sect = section;
+            ro = row;
             gOnRect.Invoke(this, null);
             return rc;
         }
