@@ -487,7 +487,7 @@ namespace Brinovo
         }
         private void OilFilterCard()
         {
-            if (App.Car == null) { return; }
+            if (App.Car == null || gList == null) { return; }
             List<string> cats = new List<string>();
             List<string> brends = new List<string>();
             foreach (Dictionary<string,object> d in gList)
