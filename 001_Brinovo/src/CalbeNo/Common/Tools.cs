@@ -161,8 +161,10 @@ namespace Common
                     }
                 }
                 if (maxkey > 0) maxkey += 5;
+                double kw = maxkey;
                 foreach (Dictionary<string, object> d in dl)
                 {
+                    textsize = new Size(0, 0);
                     if (Tools.DicValueString(d, "text") != "")
                     {
                         maxkey = 0;
@@ -175,6 +177,7 @@ namespace Common
                     }
                     if (Tools.DicValueString(d, "key") != "")
                     {
+                        maxkey = kw;
                         Size vs = PlatformApp.StringSize(DicValueString(d, "value"), "", FontSmall, w - maxkey - 20);
                         if (vs.Height < 30) vs.Height = 30;
                         if (vs.Height > textsize.Height) textsize.Height = vs.Height;
@@ -252,6 +255,7 @@ namespace Common
                     }
                     if (Tools.DicValueString(d, "key") != "")
                     {
+                        maxkey = kw;
                         textsize = PlatformApp.StringSize(DicValueString(d, "key"), "", FontSmall, w - 20);
                         LPLabel lblk = new LPLabel();
                         lblk.Text = Tools.DicValueString(d, "key");

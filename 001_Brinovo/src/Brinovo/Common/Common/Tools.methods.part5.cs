@@ -78,10 +78,12 @@ namespace Common
                 }
                 if (s1 > 0)
                     s1 = s1 + 5;
+                double kw = s1;
 
                 // цикл расчитывает высоту таблицы
                 foreach (var m in lw)
                 {
+                    s2c = new Size();
                     if (Tools.DicValueString(m, "text") != "")
                     {
                         {
@@ -99,6 +101,7 @@ namespace Common
 
                     if (Tools.DicValueString(m, "key") != "")
                     {
+                        s1 = kw;
                         Size s3c = PlatformApp.StringSize(Tools.DicValueString(m, "value"), "", Tools.FontSmall, popupwidth - s1 - 20);
                         if (s3c.Height < 30)
                             s3c.Height = 30;
@@ -176,6 +179,7 @@ namespace Common
                 // сообщение
                 foreach (var m in lw)
                 {
+                    s2c = new Size();
                     if (Tools.DicValueString(m, "text") != "")
                     {
                         s1 = 0;
@@ -213,6 +217,7 @@ namespace Common
 
                     if (Tools.DicValueString(m, "key") != "")
                     {
+                        s1 = kw;
                         Size s3c = PlatformApp.StringSize(Tools.DicValueString(m, "key"), "", Tools.FontSmall, popupwidth - 20);
 
                         LPLabel ll = new LPLabel
@@ -236,6 +241,12 @@ namespace Common
                         };
                         AbsoluteLayout.SetLayoutBounds(ll2, new Rectangle(rc.Left + 10 + s1, top, rc.Width - 20 - s1, s3c.Height + 5));
                         ma.Children.Add(ll2);
+
+                        Size rh = PlatformApp.StringSize(Tools.DicValueString(m, "value"), "", Tools.FontSmall, popupwidth - s1 - 20);
+                        if (rh.Height < 30)
+                            rh.Height = 30;
+                        if (rh.Height > s2c.Height)
+                            s2c.Height = rh.Height;
                     }
                     top = top + s2c.Height + 5;
                 }
