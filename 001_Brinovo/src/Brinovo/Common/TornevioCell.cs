@@ -109,6 +109,8 @@ namespace Common
     public void Check(bool value)
     {
       Content["checked"] = value;
+      if (Tools.DicValueString(Content, "radio") != "")
+        Content["radio"] = value;
       UpdateContent(Content);
     }
 
@@ -732,7 +734,7 @@ namespace Common
           l.Text = o.Text;
           l.BackgroundColor = Color.FromHex(Tools.ColorRight);
           l.TextColor = Color.White;
-          l.Clicked += (o1, e1) => { MainAction("COUNT", this, null); };
+          l.Clicked += (o1, e1) => { MainAction?.Invoke("COUNT", this, null); };
           AbsoluteLayout.SetLayoutBounds(l, o.Rect);
           Children.Add(l);
         }
@@ -744,7 +746,7 @@ namespace Common
         l.BackgroundColor = Color.FromHex(Tools.ColorRight);
         l.TextColor = Color.White;
         l.FontSize = Tools.lFontSmall;
-        l.Clicked += (o, e) => { MainAction("OTHER", this, "DETAIL"); };
+        l.Clicked += (o, e) => { MainAction?.Invoke("OTHER", this, "DETAIL"); };
         string s = Tools.DicValueString(field, "detailbutton");
         if (Tools.isAndroid)
           s = s.ToUpper();
@@ -772,7 +774,7 @@ namespace Common
         if (Tools.DicValueString(field, "rightbuttonbigstyle") == "GraySmall")
           a = TornevioButtonType.GraySmall;
 
-        TornevioButton l = new TornevioButton(a, Tools.DicValueString(field, "rightbuttonbig"), detailW, new EventHandler((o,e)=>{MainAction ("RIGHTBUTTON",this,Tools.DicValueString(field, "rightbuttonbig"));}), null, null, false);
+        TornevioButton l = new TornevioButton(a, Tools.DicValueString(field, "rightbuttonbig"), detailW, new EventHandler((o,e)=>{MainAction?.Invoke("RIGHTBUTTON",this,Tools.DicValueString(field, "rightbuttonbig"));}), null, null, false);
         Rectangle rr = new Rectangle(x, y, detailW, 50);
         AbsoluteLayout.SetLayoutBounds(l, rr);
         Children.Add(l);
@@ -780,7 +782,7 @@ namespace Common
       if (Tools.DicValueString(field,"rightcounter")!="")
       {
         TornevioCount l = null;
-        l = new TornevioCount(Tools.ToInt(Tools.DicValueString(field,"rightcounter")),(v)=>{MainAction ("RIGHTCOUNTER",this,v.ToString());},Tools.ToInt(Tools.DicValueString(field, "rightcountermin")),
+        l = new TornevioCount(Tools.ToInt(Tools.DicValueString(field,"rightcounter")),(v)=>{MainAction?.Invoke("RIGHTCOUNTER",this,v.ToString());},Tools.ToInt(Tools.DicValueString(field, "rightcountermin")),
           Tools.ToInt(Tools.DicValueString(field, "rightcountermax")),Tools.ToInt(Tools.DicValueString(field, "rightcounterstep")));
         Rectangle r = new Rectangle(x+detailW-l.WidthRequest, y, l.WidthRequest, 50);
         AbsoluteLayout.SetLayoutBounds(l, r);
@@ -792,7 +794,7 @@ namespace Common
         RSwitch s = new RSwitch(Tools.ColorRenlevexScheme
           + "renlevex_switch_off.png", Tools.ColorRenlevexScheme + "renlevex_switch_on.png", Tools.ColorRenlevexScheme + "renlevex_switch_thumb.png", sz.Width, sz.Height);
         s.SetToggle(Tools.DicValueBoolean(field, "switch"));
-        s.Toggled += (o, t) => { MainAction("SWITCH", this, t.ToString()); };
+        s.Toggled += (o, t) => { MainAction?.Invoke("SWITCH", this, t.ToString()); };
         Rectangle r = new Rectangle(x , y, sz.Width, sz.Height);
         AbsoluteLayout.SetLayoutBounds(s, r);
         Children.Add(s);
@@ -802,7 +804,7 @@ namespace Common
       if (Tools.DicValueString(field, "rightbutton") != "")
       {
         TapGestureRecognizer act = new TapGestureRecognizer();
-        act.Tapped += (sender, e) => { MainAction("RIGHTBUTTON", this, null); };
+        act.Tapped += (sender, e) => { MainAction?.Invoke("RIGHTBUTTON", this, null); };
         Image rightImg = new Image();
         rightImg.Source = Tools.DicValueString(field, "rightbutton");
         AbsoluteLayout.SetLayoutBounds(rightImg, rightRect);
@@ -834,7 +836,7 @@ namespace Common
         else
           nextImg.Source = "next.png";
         TapGestureRecognizer act = new TapGestureRecognizer();
-        act.Tapped += (sender, e) => { MainAction("CLICK", this, null); };
+        act.Tapped += (sender, e) => { MainAction?.Invoke("CLICK", this, null); };
         nextImg.GestureRecognizers.Add(act);
         AbsoluteLayout.SetLayoutBounds(nextImg, nextRect);
         nextImg.IsVisible = true;
@@ -892,7 +894,7 @@ namespace Common
         l.VerticalTextAlignment = TextAlignment.Center;
         AbsoluteLayout.SetLayoutBounds(l, rightRect);
         TapGestureRecognizer tap = new TapGestureRecognizer();
-        tap.Tapped += (o, e) => { MainAction("WARNING", this, null); };
+        tap.Tapped += (o, e) => { MainAction?.Invoke("WARNING", this, null); };
         l.GestureRecognizers.Add(tap);
         Children.Add(l);
       }
