@@ -115,12 +115,14 @@ namespace Common
                 fr2.BackgroundColor = Color.FromHex(Tools.ColorRenlevexBlue);
                 fr3.BackgroundColor = Color.FromHex(Tools.ColorRenlevexBlue);
                 active = 0;
-                if (Math.Abs((fr1.X + 10) - p.X) < 50)
+                double d1 = Math.Abs((fr1.X + 10) - p.X);
+                double d2 = Math.Abs((fr2.X + fr2.TranslationX + 10) - p.X);
+                if (d1 < 50 && (d1 < d2 || (d1 == d2 && fr1.X > 20)))
                 {
                     active = 1;
                     StartPosX = fr1.X;
                 }
-                if (Math.Abs((fr2.X + fr2.TranslationX + 10) - p.X) < 50)
+                else if (d2 < 50)
                 {
                     active = 2;
                     StartPosX = fr2.X;
