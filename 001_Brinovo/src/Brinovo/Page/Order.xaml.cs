@@ -232,7 +232,6 @@ namespace Brinovo
                 if (await App.CheckAuthorize(main, this))
                     return;
                 await DisplayAlert("Ошибка", App.Message(st), "OK");
-                App.ErrorCode = 32;
                 if (App.ErrorCode != 0)
                 {
                     if ((App.ErrorCode & 64) != 0)
