@@ -15,6 +15,7 @@ namespace Brinovo
     {
         int gFlag;
         int gFlag2;
+        int gTimerGen;
         bool init = false;
         string gPass = "";
         string rPass = "";
@@ -120,8 +121,10 @@ namespace Brinovo
                     authTime = (DateTime)Application.Current.Properties["authTime"];
                 }
 
+                int gen = ++gTimerGen;
                 Device.StartTimer(TimeSpan.FromSeconds(1), () =>
                 {
+                    if (gen != gTimerGen) return false;
                     //1-login 2-sms
                     if(gFlag2==1)
                     {
@@ -612,6 +615,7 @@ namespace Brinovo
                     {
                         gAfter();
                     }
+                    gTimerGen++;
                     await Navigation.PopModalAsync();
                 }
             });
@@ -925,6 +929,7 @@ namespace Brinovo
                         {
                             gAfter();
                         }
+                        gTimerGen++;
                         Navigation.PopModalAsync();
                         return false;
                     });
@@ -1308,7 +1313,7 @@ namespace Brinovo
 
             TornevioEdit e4 = new TornevioEdit(TornevioEditType.Edit, "телефон +7", "", Tools.Width - 40, (int i, string s, TornevioEdit e) =>
             {
-                gDic["tel"] = e.Edit1.Text;
+                gDic["tel"] = Utils.JustSignes(e.Edit1.Text, "01234567890");
             });
             e4.SetEditMask(TornevioEditMask.Phone);
             e4.Edit1.Placeholder = "(999) 999-99-99";
