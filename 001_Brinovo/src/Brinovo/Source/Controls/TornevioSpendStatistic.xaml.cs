@@ -17,6 +17,7 @@ public partial class TornevioSpendStatistic : ContentPage
 	int gflag = 1;
 	TornevioCarMenu gTornevioCarMenu;
 	Common.TornevioMenu topMenu;
+	TornevioCell gDateCell;
 	public TornevioSpendStatistic()
 	{
 		InitializeComponent();
@@ -157,6 +158,11 @@ public partial class TornevioSpendStatistic : ContentPage
     void UpdatePage(string st)
     {
         scrlG.ChildClear(true);
+        if (gDateCell != null)
+        {
+            main.Children.Remove(gDateCell);
+            gDateCell = null;
+        }
         List<Dictionary<string, object>> ds = new List<Dictionary<string, object>>();
         if (gflag==1)
         {
@@ -216,6 +222,7 @@ public partial class TornevioSpendStatistic : ContentPage
 
             });
             main.Children.Add(c);
+            gDateCell = c;
             AbsoluteLayout.SetLayoutBounds(c, new Rect(0, Common.Tools.TopGrid + 100, Common.Tools.Width, c.HeightRequest));
             AbsoluteLayout.SetLayoutBounds(scrlG, new Rect(0, Common.Tools.TopGrid + 150, Common.Tools.Width, Common.Tools.Height - Common.Tools.TopGrid - 150- App.BottomTabBar));
 
