@@ -56,6 +56,7 @@ namespace Brinovo
 							return;
 						}
 					}
+					Tools.Waiting(page, false);
 				}, Error, App.Maintoken);
 				return;
 			}
