@@ -419,7 +419,7 @@ namespace Brinovo
                     var so = "";
                     for (int j = 1; j <= s.Length; j++)
                     {
-                        if (Common.Utils.CharIsNumber(s[j - 1]))
+                        if (Common.Utils.CharIsNumber(s[j - 1]) || ((s[j - 1] == '.' || s[j - 1] == ',') && j < s.Length && Common.Utils.CharIsNumber(s[j])))
                             so += s[j - 1].ToString();
                     }
                     sumorder += Common.Tools.ToDouble(so);
@@ -591,6 +591,8 @@ namespace Brinovo
                     if (Common.Tools.DicValueString(d, "Message") != "")
                     {
                         Common.Tools.MessageDialog(Common.MessageDialogType.Warning, "Баланс клиента", Common.Tools.DicValueString(d, "Message"), "OK");
+                        gBalance = new List<Dictionary<string, object>>();
+                        AppearAfterSpeep();
                         return;
                     }
                     gBalance = Common.Utils.DatasetFromString(Common.Tools.DicValueString(d, "Items"));
@@ -697,6 +699,8 @@ namespace Brinovo
             {
                 if (Common.Tools.DicValueString(gDic, "curregim") == "1")
                     DownLoad(2, 1);
+                else if (ordersList.Count == 0)
+                    EmptyOrders();
                 return;
             }
             foreach (var d in ll)
