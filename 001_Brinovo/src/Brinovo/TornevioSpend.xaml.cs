@@ -152,6 +152,8 @@ public partial class TornevioSpend : ContentPage
 
 		UpdateSpendTypeMenu();
 
+		if (gTornevioCarMenu != null) main.Children.Remove(gTornevioCarMenu);
+		if (gAddBtn != null) main.Children.Remove(gAddBtn);
 		gTornevioCarMenu = new TornevioCarMenu(this, (d) => {
 			dlPage = 0;
 			ReloadTopMenu(() => {
@@ -584,7 +586,8 @@ public partial class TornevioSpend : ContentPage
 										ds3.RemoveAt(i - 1);
 									}
 								}
-								UpdatePopupBuy(flag, parent, tornevio, ds3, fin);
+								ds.AddRange(ds3);
+								UpdatePopupBuy(flag, parent, tornevio, ds, fin);
 								tornevio.Realigh();
 							});
 							lpp.Show();
@@ -603,7 +606,7 @@ public partial class TornevioSpend : ContentPage
 
 							d["caption"] = Utils.DicValueString(d, "CatalogName") + " " + Utils.DicValueString(d, "PartNumber");
 							d["detail"] = descr;
-							d["Cost"] = Utils.ToDouble(Utils.DicValueString(d, "Sum"));
+							d["Cost"] = Utils.ToDouble(Utils.DicValueString(d, "Price"));
 							ds.Add(d);
 							UpdatePopupBuy(flag, parent, tornevio, ds, fin);
 							tornevio.Realigh();
@@ -674,7 +677,7 @@ public partial class TornevioSpend : ContentPage
 				descr += "\r\nДата покупки: " + Utils.DicValueDate(d3, "OrderDate").ToString("dd.MM.yyyy HH:mm");
 
 				d3["Sum"] = Utils.DicValueString(d3, "PriceValue");
-				d3["Cost"] = Utils.DicValueString(d3, "PriceValue");
+				d3["Cost"] = Utils.DicValueDouble(d3, "PriceValue") / Utils.DicValueInt(d3, "Count");
 			}
 			d3["detail"] = descr;
 			d3["caption"] = Utils.DicValueString(d3, "CatalogName") + " " + Utils.DicValueString(d3, "PartName"); ;
@@ -1089,7 +1092,7 @@ public partial class TornevioSpend : ContentPage
 				gDic["spendfulltank"] = Utils.DicValueString(data, "IsFullTank");
 			}
 			if (Utils.DicValueInt(gDic, "spendtypeid") == 5) {
-				gDic["spendplanto"] = Utils.DicValueString(data, "IncludingPlanTO");
+				gDic["spendplanto"] = Utils.DicValueString(data, "IncludePlanningTo");
 			}
 			cap = "Редактирование записи";
 		}
