@@ -118,6 +118,7 @@ namespace Brinovo
         public static Image TapImage(string icon, string classid, Action<string> act, Thickness th, double size){
             Image im = new Image();
             im.ClassId = classid;
+            if (icon == null) icon = "";
             if (icon != "" && icon != null)
             {
                 if (icon.ToLower().Trim() == "null") icon = "";
@@ -214,6 +215,7 @@ namespace Brinovo
         public static void Menu(string active){
             Color cl1 = Color.FromHex(Common.Tools.ColorRenlevexFrame);
             Thickness th1 = new Thickness(5, 5, 5, 5);
+            EventHandler ac = null;
             Tools.gridmenu.Children.Clear();
             Grid gr = new Grid();
             gr.BackgroundColor = cl1;
@@ -233,7 +235,7 @@ namespace Brinovo
             gr.Children.Add(gr1, 0, 1 );
 
             StackLayout sl1 = new StackLayout() { Orientation = StackOrientation.Vertical, VerticalOptions = LayoutOptions.CenterAndExpand};
-            sl1.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-home", "main", () => {}).TornevioFrame);
+            sl1.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-home", "main", () => { ac(new Button() { ClassId = "main" }, EventArgs.Empty); }).TornevioFrame);
             sl1.Children.Add(new Label() { HorizontalTextAlignment = TextAlignment.Center,
                 Text = active == "main" ? "1" : "",
                 BackgroundColor = Color.FromHex(Common.Tools.ColorRenlevexGrayText),
@@ -247,7 +249,7 @@ namespace Brinovo
 
             StackLayout sl2 = new StackLayout() { Orientation = StackOrientation.Vertical, 
                 VerticalOptions = LayoutOptions.CenterAndExpand, BackgroundColor = Color.Transparent };
-            sl2.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-car", "garazh", () => { }).TornevioFrame);
+            sl2.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-car", "garazh", () => { ac(new Button() { ClassId = "garazh" }, EventArgs.Empty); }).TornevioFrame);
             sl2.Children.Add(new Label()
             {
                 HorizontalTextAlignment = TextAlignment.Center,
@@ -264,7 +266,7 @@ namespace Brinovo
 
             StackLayout sl3 = new StackLayout() { Orientation = StackOrientation.Vertical, 
                 VerticalOptions = LayoutOptions.CenterAndExpand, BackgroundColor = Color.Transparent };
-            sl3.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-shopping-basket", "basket", () => { }).TornevioFrame);
+            sl3.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-shopping-basket", "basket", () => { ac(new Button() { ClassId = "basket" }, EventArgs.Empty); }).TornevioFrame);
             sl3.Children.Add(new Label()
             {
                 HorizontalTextAlignment = TextAlignment.Center,
@@ -281,7 +283,7 @@ namespace Brinovo
 
             StackLayout sl5 = new StackLayout() { Orientation = StackOrientation.Vertical, 
                 VerticalOptions = LayoutOptions.CenterAndExpand, BackgroundColor = Color.Transparent };
-            sl5.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-history", "order", () => { }).TornevioFrame);
+            sl5.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-history", "order", () => { ac(new Button() { ClassId = "order" }, EventArgs.Empty); }).TornevioFrame);
             sl5.Children.Add(new Label()
             {
                 HorizontalTextAlignment = TextAlignment.Center,
@@ -298,7 +300,7 @@ namespace Brinovo
 
             StackLayout sl4 = new StackLayout() { Orientation = StackOrientation.Vertical, 
                 VerticalOptions = LayoutOptions.CenterAndExpand, BackgroundColor = Color.Transparent };
-            sl4.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-user", "profil", () => { }).TornevioFrame);
+            sl4.Children.Add(new Common.TornevioCircle(150, Common.Tools.ColorRenlevexRed, th1, "fa-user", "profil", () => { ac(new Button() { ClassId = "profil" }, EventArgs.Empty); }).TornevioFrame);
             sl4.Children.Add(new Label()
             {
                 HorizontalTextAlignment = TextAlignment.Center,
@@ -313,7 +315,7 @@ namespace Brinovo
                 Text = "Профиль" });
             gr1.Children.Add(sl4, 4, 0);
 
-            EventHandler ac = (sender, e) => {
+            ac = (sender, e) => {
                 string tag = ((Button)sender).ClassId;
                 if (tag == active){
                     return;}
