@@ -37,6 +37,8 @@ namespace Brinovo.Droid.Renderers
 
                 DisplayMetrics mtrs = base.Context.Resources.DisplayMetrics;
                 Microsoft.Maui.Graphics.Point pt = new Microsoft.Maui.Graphics.Point(e.Event.GetX() / mtrs.Density, e.Event.GetY() / mtrs.Density);
+                if (e.Event.Action == MotionEventActions.Down)
+                    Prev = new Microsoft.Maui.Graphics.Point(-10000, -10000);
                 if (e.Event.Action == MotionEventActions.Down && base.Element.OnTouchBegin != null)
                     base.Element.OnTouchBegin(base.Element, pt);
                 if (e.Event.Action == MotionEventActions.Up && base.Element.OnTouchEnd != null)
