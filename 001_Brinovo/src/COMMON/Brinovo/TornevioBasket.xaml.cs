@@ -79,7 +79,7 @@ namespace Brinovo
 		{
 			//ОБРАБОТКА ОШИБОК
 			if (Tools.DicValueString(App.BasketDic, "Message") != "")
-				if (Tools.DicValueString(App.BasketDic, "Message").Contains("корзина пуста"))
+				if (!Tools.DicValueString(App.BasketDic, "Message").ToLower().Contains("корзина пуста"))
 					Error(Tools.DicValueString(App.BasketDic, "Message"));
 
 			List<string> hideList = new List<string>();
