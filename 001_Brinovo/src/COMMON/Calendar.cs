@@ -66,6 +66,7 @@ namespace Common
             Date = dat;
             MinDate = min;
             MaxDate = max;
+            if(Date!=""&&Date!=null) curMonth = new DateTime(Tools.ToDateTime(Date).Year, Tools.ToDateTime(Date).Month, 1);
             UpdateCal(al1);
         }
 
