@@ -144,7 +144,7 @@ namespace Common
 							Tools.SpeechStart ((AbsoluteLayout)((Image)o).Parent, (st) => {
 								ImageR.Source = "text_speech.png";
 								if (st == "добавить" || st == "искать" || st == "найти" || st == "найди" || st == "ищи") {
-									complete.Invoke((Entry)Utils.FindByClassName ((AbsoluteLayout)((Image)o).Parent, "Entry"), null);
+									complete?.Invoke((Entry)Utils.FindByClassName ((AbsoluteLayout)((Image)o).Parent, flag == 5 ? key : "Entry"), null);
 								}
 							});
 						}
