@@ -236,7 +236,7 @@ public class SScrollView : ScrollView
         if (gList.Count <= firstShown) return false;
         if (gList.Count <= lastShown) return false;
 
-        if (((firstShown >= 0) && (gList[firstShown].rect.Y > downs) && (firstShown > 0)) || ((firstShownFrame >= 0) && (gListFrame[firstShownFrame].rect.Y > downs) && (firstShownFrame > 0)) || ((firstShownStatus >= 0) && (gListStatus[firstShownStatus].rect.Y > downs) && (firstShownStatus > 0)))
+        if (((firstShown >= 0) && (gList[firstShown].rect.Y > downs) && (firstShown > 0)) || ((firstShownFrame >= 0) && (firstShownFrame < gListFrame.Count) && (gListFrame[firstShownFrame].rect.Y > downs) && (firstShownFrame > 0)) || ((firstShownStatus >= 0) && (firstShownStatus < gListStatus.Count) && (gListStatus[firstShownStatus].rect.Y > downs) && (firstShownStatus > 0)))
         {
             return true;
         }
@@ -395,6 +395,7 @@ public class SScrollView : ScrollView
 
             if ((!gList[i].isAdded) && (!(gList[i].view is SScrollView) && (show)))
             {
+                if ((lastShown < 0) || (!gList[lastShown].isAdded)) lastShown = i;
                 prc(1, i, true);
             }
 
@@ -403,7 +404,7 @@ public class SScrollView : ScrollView
                 firstShown = i;
             }
 
-            if (!show)
+            if (gList[i].rect.Y + gList[i].rect.Height < downs)
             {
                 break;
             }
@@ -417,6 +418,7 @@ public class SScrollView : ScrollView
                                 
                 if ((!gListFrame[i].isAdded) && (!(gListFrame[i].view is SScrollView) && (show)))
                 {
+                    if ((lastShownFrame < 0) || (!gListFrame[lastShownFrame].isAdded)) lastShownFrame = i;
                     prc(2, i, true);
                 }
 
@@ -425,7 +427,7 @@ public class SScrollView : ScrollView
                     firstShownFrame = i;
                 }
 
-                if (!show)
+                if (gListFrame[i].rect.Y + gListFrame[i].rect.Height < downs)
                 {
                     break;
                 }
@@ -440,6 +442,7 @@ public class SScrollView : ScrollView
 
                 if ((!gListStatus[i].isAdded) && (!(gListStatus[i].view is SScrollView) && (show)))
                 {
+                    if ((lastShownStatus < 0) || (!gListStatus[lastShownStatus].isAdded)) lastShownStatus = i;
                     prc(3, i, true);
                 }
 
@@ -448,7 +451,7 @@ public class SScrollView : ScrollView
                     firstShownStatus = i;
                 }
 
-                if (!show)
+                if (gListStatus[i].rect.Y + gListStatus[i].rect.Height < downs)
                 {
                     break;
                 }
@@ -462,6 +465,7 @@ public class SScrollView : ScrollView
 
             if ((!gList[i].isAdded) && (!(gList[i].view is SScrollView) && (show)))
             {
+                if ((firstShown < 0) || (!gList[firstShown].isAdded)) firstShown = i;
                 lastShown = i;
                 prc(1, i, true);
             }
@@ -471,7 +475,7 @@ public class SScrollView : ScrollView
                 lastShown = i;
             }
 
-            if (!show)
+            if (gList[i].rect.Y > downe)
             {
                 break;
             }
@@ -485,6 +489,7 @@ public class SScrollView : ScrollView
 
                 if ((!gListFrame[i].isAdded) && (show))
                 {
+                    if (!gListFrame[firstShownFrame].isAdded) firstShownFrame = i;
                     lastShownFrame = i;
                     prc(2, i, true);
                 }
@@ -494,7 +499,7 @@ public class SScrollView : ScrollView
                     lastShownFrame = i;
                 }
 
-                if (!show)
+                if (gListFrame[i].rect.Y > downe)
                 {
                     break;
                 }
@@ -509,6 +514,7 @@ public class SScrollView : ScrollView
 
                 if ((!gListStatus[i].isAdded) && (show))
                 {
+                    if (!gListStatus[firstShownStatus].isAdded) firstShownStatus = i;
                     lastShownStatus = i;
                     prc(3, i, true);
                 }
@@ -518,7 +524,7 @@ public class SScrollView : ScrollView
                     lastShownStatus = i;
                 }
 
-                if (!show)
+                if (gListStatus[i].rect.Y > downe)
                 {
                     break;
                 }
@@ -712,7 +718,12 @@ public class SScrollView : ScrollView
 
             gListFrame.Add(new listItem { view = gFrameS, rect = trz2, isAdded = itemvisible });
 
-            if (!itemvisible)
+            if (itemvisible)
+            {
+                if (firstShownFrame < 0) firstShownFrame = gListFrame.Count - 1;
+                if (lastShownFrame < gListFrame.Count - 1) lastShownFrame = gListFrame.Count - 1;
+            }
+            else
             {
                 gFrameLayer.Remove(gFrameS);
             }
@@ -1178,6 +1189,18 @@ public class SScrollView : ScrollView
                     gList.RemoveAt(q - 1);
                 }
             }
+
+            gListFrame.Clear();
+            gListStatus.Clear();
+
+            firstShown = (gList.Count > 0) ? 0 : -1;
+            lastShown = gList.Count - 1;
+
+            firstShownFrame = -1;
+            lastShownFrame = -1;
+
+            firstShownStatus = -1;
+            lastShownStatus = -1;
         }
 
         ScrollToAsync(0, 0, false);
@@ -1204,7 +1227,10 @@ public class SScrollView : ScrollView
             {
                 if (item.isAdded)
                 {
-                    gMainLayer.Children.Remove(view);
+                    if (view is Xamarin.Forms.Frame)
+                        gFrameLayer.Children.Remove(view);
+                    else
+                        gMainLayer.Children.Remove(view);
 
                     if (Orientation == ScrollOrientation.Horizontal)
                     {
@@ -1259,7 +1285,7 @@ public class SScrollView : ScrollView
     {
         int radiogroup = Utils.DicValueInt(Utils.DictFromString(((TornevioCell)ce).ClassId, "", ""), "radiogroup");
 
-        foreach (View lc in gMainLayer.Children)
+        foreach (View lc in gList.ConvertAll(it => it.view))
         {
             if (lc is TornevioCell)
             {
