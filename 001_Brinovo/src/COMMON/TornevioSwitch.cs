@@ -519,6 +519,7 @@ internal class TornevioToolbar : AbsoluteLayout {
     public void Clear() {
         Children.Clear();
         Elements.Clear();
+        Buttons?.Clear();
         MaxHeight = 0;
     }
 
