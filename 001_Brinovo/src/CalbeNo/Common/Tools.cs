@@ -308,7 +308,7 @@ namespace Common
                     gb.Tapped += (object sender, EventArgs e) =>
                     {
                         main.Children.Remove(a);
-                        fin((string)(((Image)sender).ClassId));
+                        fin?.Invoke((string)(((Image)sender).ClassId));
                     };
                     //----
                     if (Tools.ToBoolean(Tools.DicValueString(dic, "nextbutton")) && Tools.ToBoolean(Tools.DicValueString(dic, "backbutton")))
@@ -351,7 +351,7 @@ namespace Common
                         if (ee != null)
                             st = ee.Text;
                         main.Children.Remove(a);
-                        fin(st);
+                        fin?.Invoke(st);
                     };
                     lab.GestureRecognizers.Add(gl);
                     AbsoluteLayout.SetLayoutBounds(lab, new Rectangle(l.Left + 10, l.Top + height - 60, (w - 20) / 2, 50));
@@ -368,7 +368,7 @@ namespace Common
                     {
                         string st = lab2.Text;
                         main.Children.Remove(a);
-                        fin(st);
+                        fin?.Invoke(st);
                     };
                     lab2.GestureRecognizers.Add(c);
                     lab2.VerticalTextAlignment = TextAlignment.Center;

@@ -295,7 +295,7 @@ namespace Common
                     TapGestureRecognizer t = new TapGestureRecognizer();
                     t.Tapped += delegate (object sender, EventArgs e) {
                         main.Children.Remove(ma);
-                        fin(((Image)sender).ClassId);
+                        fin?.Invoke(((Image)sender).ClassId);
                     };
 
                     if (Tools.ToBoolean(Tools.DicValueString(dic, "nextbutton")) && Tools.ToBoolean(Tools.DicValueString(dic, "backbutton")))
@@ -353,7 +353,7 @@ namespace Common
                         if (aske != null)
                             ks = aske.Text;
                         main.Children.Remove(ma);
-                        fin(ks);
+                        fin?.Invoke(ks);
                     };
                     okcb.GestureRecognizers.Add(tc);
                     AbsoluteLayout.SetLayoutBounds(okcb, new Rectangle(rc.Left + 10, rc.Top + ph - 60, ((popupwidth - 20) / 2), 50));
@@ -375,7 +375,7 @@ namespace Common
                     {
                         string ks = cancelcb.Text;
                         main.Children.Remove(ma);
-                        fin(ks);
+                        fin?.Invoke(ks);
                     };
                     cancelcb.GestureRecognizers.Add(tc2);
                     cancelcb.VerticalTextAlignment = TextAlignment.Center;
