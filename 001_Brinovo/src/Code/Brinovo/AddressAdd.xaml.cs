@@ -438,7 +438,7 @@ namespace Brinovo
 
             string ss = Utils.JsonFromObject(dic,false);
 
-            Utils.PostUrlContent(sUrl, (x) => { OnAddressAddOk(x); }, (y) => { Error(y); }, ss, App.Maintoken);
+            Utils.PostUrlContent(sUrl, (x) => { OnAddressAddOk(x); }, (y) => { IsEnabled = true; Error(y); }, ss, App.Maintoken);
 
         }
 
