@@ -533,10 +533,11 @@ namespace Brinovo
                                         }
                                         else
                                         {
-                                            d["catalog"] = Tools.DicValueString(gDic, "catalog");
-                                            d["activenum"] = Tools.DicValueString(gDic, "activenum");
+                                            l["catalog"] = Tools.DicValueString(gDic, "catalog");
+                                            l["activenum"] = Tools.DicValueString(gDic, "activenum");
+                                            l["hilitenum"] = new List<string> { Tools.DicValueString(d, "codeonimage") };
                                             l["IsLaximo"] = true;
-                                            gAction(d);
+                                            gAction(l);
                                         }
                                     };
 
@@ -745,7 +746,7 @@ namespace Brinovo
                                 }
                                 double z = gMapSize.Width / (gimage.Width * gimage.Scale);
                                 if (gMapSize.Height / (gimage.Height * gimage.Scale) > z)
-                                    z = gMapSize.Height / gimage.Height;
+                                    z = gMapSize.Height / (gimage.Height * gimage.Scale);
                                 Rectangle mainrect = new Rectangle(gimage.X + (gimage.Width - gimage.Width * gimage.Scale) / 2 + (gimage.Width * gimage.Scale - gMapSize.Width / z) / 2, gimage.Y + (gimage.Height - gimage.Height * gimage.Scale) / 2 + (gimage.Height * gimage.Scale - gMapSize.Height / z) / 2, gimage.Width * gimage.Scale, gimage.Height * gimage.Scale);
                                 Rectangle subrect = new Rectangle((double)Tools.ToInt(Tools.DicValueString(child, "x1")), (double)Tools.ToInt(Tools.DicValueString(child, "y1")), (double)(Tools.ToInt(Tools.DicValueString(child, "x2")) - Tools.ToInt(Tools.DicValueString(child, "x1"))), (double)(Tools.ToInt(Tools.DicValueString(child, "y2")) - Tools.ToInt(Tools.DicValueString(child, "y1"))));
                                 Rectangle rect = new Rectangle(mainrect.X + subrect.X / z, mainrect.Y + subrect.Y / z, subrect.Width / z, subrect.Height / z);
@@ -1182,7 +1183,10 @@ namespace Brinovo
                 List<Dictionary<string, object>> li = new List<Dictionary<string, object>>();
                 XElement node = MethodNode(st, "GetWizardNextStep2");
                 if (node == null)
+                {
+                    err("Произошла ошибка при обработке ответа");
                     return;
+                }
                 XElement previousStep = XmlGetNode(node, "previousStep");
                 if (previousStep != null)
                     li = ExtractList(previousStep, false, true);
