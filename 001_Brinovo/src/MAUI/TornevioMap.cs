@@ -236,6 +236,7 @@ namespace Brinovo
             else
             {
                 gGoogleMap.Pins.Clear();
+                gpin = null;
             }
         }
 

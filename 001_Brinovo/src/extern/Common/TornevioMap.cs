@@ -160,6 +160,7 @@ namespace Common
             }
 
             gGoogleMap.Pins.Clear();
+            gpin = null;
         }
 
         // ==================
