@@ -155,7 +155,7 @@ namespace Common
 				var img = PlatformApp.GetFramePart (frameStatus,Tools.ColorRenlevexScheme);
 				if (img != null) { imcenter.Source = ImageSource.FromStream (() => new MemoryStream (img)); }
 				imcenter.Aspect = Aspect.Fill;
-				AbsoluteLayout.SetLayoutBounds (imcenter,new Rectangle (0,top,Tools.Width,vi.HeightRequest + notchtop+1));
+				AbsoluteLayout.SetLayoutBounds (imcenter,new Rectangle (0,top,Tools.Width,(vi != null ? vi.HeightRequest : 0) + notchtop+1));
 				ccell.Children.Add (imcenter);
 				notchtop=0;
 			}
