@@ -15,6 +15,7 @@ namespace Brinovo
         Dictionary<string, object> gCarDic;
         List<Dictionary<string, object>> gList, gOList, gAList;
         Dictionary<string, object> tempDic;
+        Dictionary<string, string> gUrlQuery = new Dictionary<string, string>();
         int gflag;
         bool firststart = false;
 
@@ -222,6 +223,8 @@ namespace Brinovo
         public void OnDelRow2(object sender, EventArgs e)
         {
             string k = App.MenuCellKey(sender, true);
+            if (gUrlQuery.ContainsKey(k))
+                k = gUrlQuery[k];
             string[] arr = k.Split('|');
 
             tempDic["QueryId"] = arr[0];
@@ -382,7 +385,10 @@ namespace Brinovo
 
             Cell acell = null;
             if (isCancel)
+            {
+                gUrlQuery[buf] = queryid;
                 acell = App.NewCell(1, buf, dics, isline, true, isev,OnDelRow2,null);
+            }
             else
                 acell = App.NewCell(1, buf, dics, isline, true, isev);
 
