@@ -694,7 +694,11 @@ namespace Brinovo
                 List<Dictionary<string, object>> res = new List<Dictionary<string, object>>();
                 XElement node = MethodNode(st, "GetWizardNextStep2");
 
-                if (node == null) return;
+                if (node == null)
+                {
+                    ok(res);
+                    return;
+                }
 
                 XElement previousstep = XmlGetNode(node, "previousStep");
                 if (previousstep != null)
@@ -1630,7 +1634,7 @@ namespace Brinovo
 
                         double scale = gMapSize.Width / (gimage.Width * gimage.Scale);
                         if ((gMapSize.Height / (gimage.Height * gimage.Scale)) > scale)
-                            scale = gMapSize.Height / gimage.Height;
+                            scale = gMapSize.Height / (gimage.Height * gimage.Scale);
 
                         Rectangle ab = new Rectangle(gimage.X + (gimage.Width - gimage.Width * gimage.Scale) / 2 + (gimage.Width * gimage.Scale - gMapSize.Width / scale) / 2, gimage.Y + (gimage.Height - gimage.Height * gimage.Scale) / 2 + (gimage.Height * gimage.Scale - gMapSize.Height / scale) / 2, gimage.Width * gimage.Scale, gimage.Height * gimage.Scale);
                         Rectangle abb2 = new Rectangle(Tools.ToInt(Tools.DicValueString(abb, "x1")), Tools.ToInt(Tools.DicValueString(abb, "y1")), Tools.ToInt(Tools.DicValueString(abb, "x2")) - Tools.ToInt(Tools.DicValueString(abb, "x1")), Tools.ToInt(Tools.DicValueString(abb, "y2")) - Tools.ToInt(Tools.DicValueString(abb, "y1")));

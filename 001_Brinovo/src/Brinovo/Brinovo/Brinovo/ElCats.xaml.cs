@@ -671,6 +671,7 @@ namespace Brinovo
                 XElement node = MethodNode(st, "GetWizardNextStep2");
                 if (node == null)
                 {
+                    ok(li);
                     return;
                 }
                 XElement xe = XmlGetNode(node, "previousStep");
