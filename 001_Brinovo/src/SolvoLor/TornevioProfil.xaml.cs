@@ -773,7 +773,7 @@ namespace Brinovo
             gAuthPopup.MainScroll.ChildAddSpace(10);
 
 
-            if ((DateTime.Now - App.gRegisteredTime).TotalSeconds > 120 && (DateTime.Now - App.gRegisteredTime).TotalMinutes < 1000)
+            if ((DateTime.Now - App.gRegisteredTime).TotalSeconds > 120)
             {
                 gAuthPopup.MainScroll.ChildAdd(new TornevioButton(TornevioButtonType.DotPopup, "Отправить код повторно", Tools.Width - 40, (o2, e2) =>
                 {
