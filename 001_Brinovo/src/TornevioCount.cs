@@ -49,7 +49,7 @@ namespace Common
 			gmax = max;
 			TapGestureRecognizer tap = new TapGestureRecognizer();
 			tap.Tapped += (object o, EventArgs e) => {
-				if (((Image)o).ClassId == "MINUS" && Value > gmin)
+				if (((Element)o).ClassId == "MINUS" && Value > gmin)
 				{
 					// кнопка МИНУС
 					if (step == 0)
@@ -62,7 +62,7 @@ namespace Common
 					}
 					change(Value);
 				}
-				if (((Image)o).ClassId == "PLUS")
+				if (((Element)o).ClassId == "PLUS")
 				{
 					// кнопка ПЛЮС
 					if ((Value < gmax) || (gmax == 0))

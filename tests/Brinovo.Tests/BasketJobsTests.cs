@@ -56,6 +56,8 @@ namespace Brinovo.Tests
 				phone.Tap("PLUS");
 				phone.Until("\"3 010 руб.\"");
 				Assert.Contains("#VALUE \"8\"", phone.Display);
+				// the count between its buttons only shows it
+				Assert.Contains("#VALUE \"8\"", phone.Tap("VALUE"));
 				phone.Do("tap " + phone.NumberAfter("\"KNECHT OC90\"", "b_renlevex_check_on.png", true));
 				phone.Until("\"2 560 руб.\"");
 				phone.Tap("К заказу", true);
