@@ -61,6 +61,7 @@ namespace Brinovo
                     fin(d);
                 }, (string st) =>
                     {
+                        fin(null);
                     }, App.Maintoken);
         }
 
@@ -88,6 +89,8 @@ namespace Brinovo
                 }, (string st) =>
                 {
                     Error(st);
+                    gNoteList = new List<Dictionary<string, object>>();
+                    fin();
                 }, App.Maintoken);
         }
 
@@ -250,6 +253,7 @@ namespace Brinovo
                     {
                         TornevioTools.NewNoteCard(this, () =>
                             {
+                                gNoteList = null;
                                 FillCar();
                             });
                     }));
@@ -263,7 +267,7 @@ namespace Brinovo
 
             if (vl != "" && vl2 != "")
                 vl += "\r\n" + vl2;
-            else
+            else if (vl == "")
                 vl = vl2;
 
             return vl.Trim();

@@ -118,6 +118,23 @@ namespace Brinovo.Tests
 			}
 		}
 
+		// The garage of a car whose notepad is empty: the first entry, added from the garage page, opens the notepad there.
+		[Fact]
+		public void EmptyNotepadOfTheCarTakesItsFirstEntryFromTheGarage()
+		{
+			using (var phone = new Phone(data: d => ((JArray)d["Notepad"]).Clear()))
+			{
+				phone.Tap("garazh");
+				phone.Until("Добавить запись");
+				phone.Tap("Добавить запись");
+				phone.Do("type " + Entry(phone, "артикул") + " GDB1550");
+				phone.Tap("Найти");
+				phone.Until("\"TRW\"");
+				phone.Tap("Добавить");
+				phone.Until("Открыть блокнот");
+			}
+		}
+
 		[Fact]
 		public void NotepadEntryWithoutPartNumberIsRefused()
 		{
