@@ -16,6 +16,7 @@ namespace Brinovo
         List<Dictionary<string, object>> searchList;
         List<Dictionary<string, object>> searchListPopup;
         List<Dictionary<string, object>> searchVinPopup;
+        string searchVinPopupCarType;
         List<Dictionary<string, object>> variantsList;
         List<Dictionary<string, object>> vinSearchNewList;
         List<string> searchTab;
@@ -1218,9 +1219,10 @@ namespace Brinovo
             if (show)
             {
                 //загружаем список вариантов
-                if (searchVinPopup == null)
+                string carType = Tools.DicValueString(App.Car, "CarType");
+                if (searchVinPopup == null || searchVinPopupCarType != carType)
                 {
-                    string url = Tools.urlroot2 + "Vin/Create/Auto/" + Tools.DicValueString(App.Car, "CarType");
+                    string url = Tools.urlroot2 + "Vin/Create/Auto/" + carType;
 
                     Tools.Waiting(this, true);
                     Utils.GetUrlContent(url, (string st) =>
@@ -1230,6 +1232,7 @@ namespace Brinovo
                         Dictionary<string, object> d = Utils.DictFromString(st, "", "");
 
                         searchVinPopup = Utils.DatasetFromString(Tools.DicValueString(d, "Items"), "", "");
+                        searchVinPopupCarType = carType;
 
                         SearchListPopup(2, true, text);
 
