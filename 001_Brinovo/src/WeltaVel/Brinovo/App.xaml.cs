@@ -655,6 +655,8 @@ namespace Brinovo
             }), Maintoken);
         }
 
+        private static bool gBasketRetried = false;
+
         public static void DoStart(bool init = false)
         {
             if (init)
@@ -663,6 +665,7 @@ namespace Brinovo
                 gPreloadUser = false;
                 gPreloadOffice = false;
                 gPreloadBasket = false;
+                gBasketRetried = false;
             }
 
             if (!gPreloadPush)
@@ -722,8 +725,9 @@ namespace Brinovo
 
             gPreloadBasket = true;
 
-            if (BasketDic == null)
+            if (BasketDic == null && !gBasketRetried)
             {
+                gBasketRetried = true;
                 PreloadBasket(new Action(() =>
                 {
                     DoStart();
