@@ -250,14 +250,14 @@ namespace Common
             AbsoluteLayout.SetLayoutBounds(vi, new Rectangle(ChildX, ChildY, vi.WidthRequest, vi.HeightRequest));
 
             if (gList == null) gList = new System.Collections.Generic.List<listitem>();
-            bool _isAdded = true;
-            if (gChildScroll) _isAdded = ChildY < Height - ScrollY;
-            gList.Add(new listitem { view = vi, rect = new Rectangle(ChildX, ChildY, vi.WidthRequest, vi.HeightRequest), isAdded = _isAdded });
-
             double gHeight = Height;
             if (gHeight <= 0) gHeight = HeightRequest;
             if (gHeight <= 0) gHeight = Tools.Height;
-            if (!gChildScroll || (ChildY < gHeight - ScrollY || vi is RScrollView))
+            bool _isAdded = true;
+            if (gChildScroll) _isAdded = ChildY < gHeight + ScrollY || vi is RScrollView;
+            gList.Add(new listitem { view = vi, rect = new Rectangle(ChildX, ChildY, vi.WidthRequest, vi.HeightRequest), isAdded = _isAdded });
+
+            if (_isAdded)
             {
                 if (vi is Frame)
                     gFrameLayer.Children.Add(vi);
@@ -585,7 +585,10 @@ namespace Common
                 {
                     if (lItem.isAdded)
                     {
-                        gMainLayer.Children.Remove(view);
+                        if (view is Frame)
+                            gFrameLayer.Children.Remove(view);
+                        else
+                            gMainLayer.Children.Remove(view);
                         if (Orientation == ScrollOrientation.Horizontal)
                             ChildAddSpace(-lItem.rect.Width);
                         else
