@@ -752,7 +752,7 @@ namespace Brinovo
             {
                 Device.StartTimer(TimeSpan.FromMilliseconds(200), () =>
                 {
-                    if (App.ReloadSearchResult)
+                    if (App.ReloadSearchResult || App.PriceList == null)
                     {
                         App.ReloadSearchResult = false;
                         LoadAnalogs();
