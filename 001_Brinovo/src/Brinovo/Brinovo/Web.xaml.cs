@@ -62,7 +62,7 @@ namespace Brinovo
                 }
                 if (url.Length > 8 && url.Substring(0, 9) == "intent://")
                 {
-                    Common.PlatformApp.OpenUrl(e.Url.ToLower().Replace("intent:/", "https:/"));
+                    Common.PlatformApp.OpenUrl("https:/" + e.Url.Substring(8));
                     this.Navigation.PopToRootAsync();
                     e.Cancel = true;
                     return;

@@ -53,7 +53,7 @@ namespace Brinovo
 					}
 					if (sqm[0].ToLower() != "https" && sqm[0].ToLower() != "http")
 					{ //если попытка открывать внешней программой
-					    PlatformApp.OpenUrl(e.Url.ToLower().Replace(sqm[0] + @":/", "https:/"));
+					    PlatformApp.OpenUrl(url.StartsWith(sqm[0] + @":/", StringComparison.Ordinal) ? "https:/" + e.Url.Substring(sqm[0].Length + 2) : e.Url);
 						App.CloseWindow(this, "", true);
 						finish?.Invoke();
 						e.Cancel = true;
