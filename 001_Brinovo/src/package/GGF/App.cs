@@ -382,7 +382,7 @@ namespace Common
                         String[] parts = val.Split('-');
                         if (parts.Count() <= 1)
                             parts = val.Split('+');
-                        long ms = Tools.ToInt(parts[0]);
+                        long.TryParse(parts[0], out long ms);
                         DateTime dt = new DateTime(1970, 1, 1);
                         dt = dt.AddMilliseconds(ms);
                         dt = dt.ToLocalTime();
@@ -472,7 +472,7 @@ namespace Common
             if (cook == "NOCASH")
                 client.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue() { NoCache = true };
             client.BaseAddress = new Uri(url);
-            if (cook != "USE" && cook != "" && cook != null)
+            if (cook != "USE" && cook != "NOCASH" && cook != "" && cook != null)
                 client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", cook);
             client.DefaultRequestHeaders.Add("ClientVersion", PlatformApp.GetVersion() + " " + Device.RuntimePlatform.ToString());
             client.Timeout = TimeSpan.FromSeconds(15);
@@ -641,7 +641,7 @@ namespace Common
             {
                 if (e is HttpRequestException)
                 {
-                    err(HttpException((HttpRequestException)e, "<bytecontent>", url, "GET", "", start));
+                    err(HttpException((HttpRequestException)e, null, url, "GET", "", start));
                     return;
                 }
                 if (e is TaskCanceledException)
