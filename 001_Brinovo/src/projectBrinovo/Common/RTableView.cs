@@ -39,6 +39,8 @@ namespace Common
 
         public Rectangle RectForCell(int section, int row)
         {
+            sect = section;
+            ro = row;
             gOnRect(this, null);
             return rc;
         }
