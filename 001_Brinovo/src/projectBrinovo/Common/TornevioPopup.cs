@@ -183,6 +183,7 @@ namespace Common
 
         public void Show()
         {
+            if (gback == null) return;
             Realigh();
             double yy = Body.HeightRequest;
             gback.FadeTo(1, 250);
@@ -296,6 +297,7 @@ namespace Common
 
         public void Close()
         {
+            if (gback == null) return;
             PlatformApp.HideKeyboard();
             gback.FadeTo(0, 250);
 
