@@ -2150,6 +2150,10 @@ namespace Brinovo
                 if (filterbrand.Count <= 0 || filterbrand.IndexOf(Tools.DicValueString(p, "CatalogName")) >= 0)
                 {
                     ++pos;
+                    if (pos < rw)
+                    {
+                        continue;
+                    }
                     if (pos > rw + 29)
                     {
                         os.Add(App.NewCell(9, Utils.JsonFromObject(new Dictionary<string, object> { { "groupid", dic["groupid"] }, { "pos", pos }, { "section", dic["section"] } }, false), new Dictionary<string, object> { }, false, false, OnLoadNextOil));
@@ -2167,7 +2171,7 @@ namespace Brinovo
             {
                 w += "\r\n" + vl2;
             }
-            else
+            else if (w == "")
             {
                 w = vl2;
             }
