@@ -539,7 +539,7 @@ namespace Common
 				fc.BackgroundColor = Color.FromHex(ColorRight);
 				fc.TextColor = Color.White;
 				fc.FontSize = FontSmall;
-				fc.Clicked += (sender, e) => { other.Invoke(sender, "DETAIL"); };
+				fc.Clicked += (sender, e) => { if (other != null) { other.Invoke(sender, "DETAIL"); } };
 				string fcp = DicValueString(field, "detailbutton");
 				if (isAndroid) { fcp = fcp.ToUpper(); }
 				var siz = PlatformApp.StringSize(fcp, "", fc.FontSize, 1000);
@@ -560,14 +560,14 @@ namespace Common
 				if (DicValueString(field, "rightbuttonbigstyle") == "Blue")  { bb = TornevioButtonType.Blue; }
 				if (DicValueString(field, "rightbuttonbigstyle") == "BlueSmall")  { bb = TornevioButtonType.BlueSmall; }
 				if (DicValueString(field, "rightbuttonbigstyle") == "GraySmall")  { bb = TornevioButtonType.GraySmall; }
-				TornevioButton lbb = new TornevioButton(bb, DicValueString(field, "rightbuttonbig"), colls, (o,e)=>{other.Invoke(o, DicValueString(field, "rightbuttonbig"));}, null, null, false);
+				TornevioButton lbb = new TornevioButton(bb, DicValueString(field, "rightbuttonbig"), colls, (o,e)=>{ if (other != null) { other.Invoke(o, DicValueString(field, "rightbuttonbig")); } }, null, null, false);
 				var rbp = new Rectangle(cltw, colt, colls, 50); 
 				AbsoluteLayout.SetLayoutBounds(lbb, rbp);
 				al.Children.Add(lbb);
 			}
 			if (DicValueString(field, "rightcounter") != "") {
 				TornevioCount lbb = null;
-				lbb = new TornevioCount(ToInt(DicValueString(field, "rightcounter")), (v)=>{other.Invoke(lbb, v.ToString());}, ToInt(DicValueString(field, "rightcountermin")), ToInt(DicValueString(field, "rightcountermax")), ToInt(DicValueString(field, "rightcounterstep")));
+				lbb = new TornevioCount(ToInt(DicValueString(field, "rightcounter")), (v)=>{ if (other != null) { other.Invoke(lbb, v.ToString()); } }, ToInt(DicValueString(field, "rightcountermin")), ToInt(DicValueString(field, "rightcountermax")), ToInt(DicValueString(field, "rightcounterstep")));
 				var rbp = new Rectangle(cltw+colls-lbb.WidthRequest, colt, lbb.WidthRequest, 50); 
 				AbsoluteLayout.SetLayoutBounds(lbb, rbp);
 				al.Children.Add(lbb);
@@ -585,7 +585,7 @@ namespace Common
 			if (DicValueString(field, "rightbutton") != "") {
 				Image img = new Image();
 				TapGestureRecognizer tap1 = new TapGestureRecognizer();
-				tap1.Tapped += (sender, e) => { other.Invoke(sender, "RIGHTBUTTON"); };
+				tap1.Tapped += (sender, e) => { if (other != null) { other.Invoke(sender, "RIGHTBUTTON"); } };
 				img.Source = (ImageSource)DicValueString(field, "rightbutton");
 				img.GestureRecognizers.Add(tap1);
 				AbsoluteLayout.SetLayoutBounds(img, rdel);
