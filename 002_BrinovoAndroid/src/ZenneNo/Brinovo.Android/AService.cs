@@ -376,7 +376,7 @@ namespace Brinovo.Droid {
         
         public string ClipboardGet() {
           Android.Content.ClipboardManager clipboard = (Android.Content.ClipboardManager)Android.App.Application.Context.GetSystemService(Android.App.Application.ClipboardService);
-          return clipboard.PrimaryClip.ItemCount > 0 ? clipboard.PrimaryClip.GetItemAt(0).Text : "";
+          return clipboard.PrimaryClip != null && clipboard.PrimaryClip.ItemCount > 0 ? clipboard.PrimaryClip.GetItemAt(0).Text : "";
         }
         
 
@@ -612,10 +612,14 @@ namespace Brinovo.Droid {
             try {
               Activity activity = App.AndroidMainActivity as Activity;
               EditText vw = activity.CurrentFocus as EditText;
-              vw.InputType = Android.Text.InputTypes.Null;
+              Android.Text.InputTypes oldInputType = vw != null ? vw.InputType : Android.Text.InputTypes.Null;
+              if (vw != null)
+                vw.InputType = Android.Text.InputTypes.Null;
               IBinder inputToken  = activity.CurrentFocus == null ? null : activity.CurrentFocus.WindowToken;
               Android.Views.InputMethods.InputMethodManager inputMethodManager = Android.App.Application.Context.GetSystemService(Context.InputMethodService) as Android.Views.InputMethods.InputMethodManager;
               inputMethodManager.HideSoftInputFromWindow(inputToken, Android.Views.InputMethods.HideSoftInputFlags.None);
+              if (vw != null)
+                vw.InputType = oldInputType;
             }
             catch {
               
@@ -848,6 +852,8 @@ namespace Brinovo.Droid {
         }
 
         public void OnInit([GeneratedEnum] OperationResult status) {
+          if (status == OperationResult.Success && speaker != null && toSpeak != null)
+            speaker.Speak(toSpeak, QueueMode.Flush, null, "asdfasdfasdfasdf");
         }
         #region DocIcon
         public async Task<byte[]> CreateDocIcon(int flag, string img) {
@@ -929,6 +935,8 @@ namespace Brinovo.Droid {
             catch (Exception er) {
               System.Console.WriteLine(er.Message);
             }
+            if (tempBitmap == null)
+              return null;
             var msF = new MemoryStream();
             tempBitmap.Compress(Bitmap.CompressFormat.Png, 80, msF);
             return msF.ToArray();
@@ -944,6 +952,7 @@ namespace Brinovo.Droid {
           email.PutExtra(Android.Content.Intent.ExtraText, body);
 		      email.PutExtra(Android.Content.Intent.ExtraHtmlText, true);
           email.SetType("message/rfc822");
+          (App.AndroidMainActivity as Android.App.Activity).StartActivity(email);
         }
         
         
@@ -1054,11 +1063,13 @@ namespace Brinovo.Droid {
         }
         
         public void OnMapReady(GoogleMap map) {
+          bool firstReady = Gmap != map;
           Gmap = map;
           Gmap.UiSettings.ZoomControlsEnabled = true;
           Gmap.UiSettings.CompassEnabled = true;
           Gmap.MyLocationEnabled = true;
           f = true;
+          if (firstReady)
           Gmap.MyLocationChange += (s, e) => {  if (f) { 
               if (gMapDic == null || App.DicValueString(gMapDic, "LatitudeOpen") == "" || App.DicValueString(gMapDic, "LongitudeOpen") == "") {
                   CameraUpdate cameraUpdate = CameraUpdateFactory.NewLatLng(new LatLng(e.Location.Latitude, e.Location.Longitude));
@@ -1076,8 +1087,10 @@ namespace Brinovo.Droid {
           Datalist = new Dictionary<string, Marker>();
           Gmap.MapType = GoogleMap.MapTypeHybrid;
           
-          Gmap.MapClick += Gmap_MapClick;
-          Gmap.MarkerClick += Gmap_MarkerClick;
+          if (firstReady) {
+            Gmap.MapClick += Gmap_MapClick;
+            Gmap.MarkerClick += Gmap_MarkerClick;
+          }
           if (gflag == 2) {
             MapPoints(gMarkerList);
           }
@@ -1159,9 +1172,11 @@ namespace Brinovo.Droid {
     private SpeechRecognizer SpeechRec;
     private Intent SpeechIntent;
     private string SpeechRes;
+    private Action<string, bool> SpeechOnRec;
 
     public void SpeachStart(Action<string, bool> OnRec) {
         Activity activity = App.AndroidMainActivity as Activity;
+        SpeechOnRec = OnRec;
         if (SpeechRec == null) {
             if (ContextCompat.CheckSelfPermission(Android.App.Application.Context, Android.Manifest.Permission.Internet) != (int)Android.Content.PM.Permission.Granted) {
               ActivityCompat.RequestPermissions(activity, new string[]{Android.Manifest.Permission.Internet}, 99);
@@ -1185,15 +1200,15 @@ namespace Brinovo.Droid {
             SpeechRec.Results += (sender, e) => {
             var str = "";
             var res = e.Results.GetStringArrayList(Android.Speech.SpeechRecognizer.ResultsRecognition);
-            if (res.Count > 0)
+            if (res != null && res.Count > 0)
                 str = res[0];
             OutputDebugString("***EVENT:Results " + str);
             SpeechRes = str.Trim();
-            OnRec(str.Trim(), false);
-            OnRec("отменить", false);
+            SpeechOnRec(str.Trim(), false);
+            SpeechOnRec("отменить", false);
             };
 
-            SpeechRec.EndOfSpeech +=(sender, e) => OnRec("отменить", false);
+            SpeechRec.EndOfSpeech +=(sender, e) => SpeechOnRec("отменить", false);
         }
         SpeechRec.StartListening(SpeechIntent);
     }
