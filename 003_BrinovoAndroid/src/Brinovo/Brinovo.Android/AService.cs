@@ -407,7 +407,7 @@ namespace Brinovo.Droid
         public string ClipboardGet()
         {
             ClipboardManager cbm = (ClipboardManager) Android.App.Application.Context.GetSystemService(Context.ClipboardService);
-            if (cbm.PrimaryClip.ItemCount > 0)
+            if (cbm.PrimaryClip != null && cbm.PrimaryClip.ItemCount > 0)
             {
                 ClipData.Item item = cbm.PrimaryClip.GetItemAt(0);
                 return item.Text;
@@ -603,8 +603,11 @@ namespace Brinovo.Droid
             {
                 Activity activity = App.AndroidMainActivity as Activity;
                 Android.Widget.EditText vw = activity.CurrentFocus as Android.Widget.EditText;
-                gOldInputType = (int)vw.InputType;
-                vw.InputType = Android.Text.InputTypes.Null;
+                if (vw != null)
+                {
+                    gOldInputType = (int)vw.InputType;
+                    vw.InputType = Android.Text.InputTypes.Null;
+                }
                 Android.OS.IBinder inputToken = activity.CurrentFocus == null ? null : activity.CurrentFocus.WindowToken;
                 InputMethodManager inputMethodManager = Android.App.Application.Context.GetSystemService(Context.InputMethodService) as InputMethodManager;
                 inputMethodManager.HideSoftInputFromWindow(inputToken, HideSoftInputFlags.None);
@@ -939,6 +942,7 @@ namespace Brinovo.Droid
         {
             if (status.Equals(OperationResult.Success))
             {
+                speaker.Speak(toSpeak, QueueMode.Flush, null, "asdfasdfasdfasdf");
             }
         }
 
@@ -1030,6 +1034,10 @@ namespace Brinovo.Droid
             {
                 System.Console.WriteLine(ex.Message);
             }
+            if (tempBitmap == null)
+            {
+                return null;
+            }
 
             MemoryStream stream = new MemoryStream();
             tempBitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 80, stream);
@@ -1050,6 +1058,7 @@ namespace Brinovo.Droid
             intent.PutExtra(Intent.ExtraText, body);
             intent.PutExtra(Intent.ExtraHtmlText, true);
             intent.SetType("message/rfc822");
+            (App.AndroidMainActivity as Activity).StartActivity(intent);
         }
         public void MapPermission(Action<bool> result)
         {
@@ -1375,9 +1384,11 @@ namespace Brinovo.Droid
         private global::Android.Speech.SpeechRecognizer SpeechRec;
         private Android.Content.Intent SpeechIntent;
         string SpeechRes;
+        private Action<string, bool> SpeechOnRec;
         public void SpeachStart( Action<string, bool> OnRec)
         {
             var activity = App.AndroidMainActivity as Activity;
+            SpeechOnRec = OnRec;
             if (SpeechRec == null)
             {
                 if (ContextCompat.CheckSelfPermission(Android.App.Application.Context, Android.Manifest.Permission.Internet) != Android.Content.PM.Permission.Granted)
@@ -1411,19 +1422,19 @@ namespace Brinovo.Droid
 
                     var matches = e.Results;
                     var res1 = matches.GetStringArrayList("results_recognition");
-                    if (res1.Count > 0)
+                    if (res1 != null && res1.Count > 0)
                     {
                         res = res1[0];
                     }
                     OutputDebugString("***EVENT:Results " + res);
                     SpeechRes = res.Trim();
-                    OnRec(res.Trim(), false);
-                    OnRec("отменить", false);
+                    SpeechOnRec(res.Trim(), false);
+                    SpeechOnRec("отменить", false);
                 };
 
                 SpeechRec.EndOfSpeech += (sender, e) =>
                 {
-                    OnRec("отменить", false);
+                    SpeechOnRec("отменить", false);
                 };
             }
 
@@ -1517,6 +1528,7 @@ namespace Brinovo.Droid
 
             if (!System.IO.File.Exists(file))
             {
+                var requested = file;
                 var activity = Android.App.Application.Context;
                 int width = (int)DpToPixels(activity, Tools.Width);
                 int height = (int)DpToPixels(activity, 90);
@@ -1578,6 +1590,7 @@ namespace Brinovo.Droid
                 bitmapEnd.Compress(Bitmap.CompressFormat.Png, 80, streamEnd);
                 System.IO.File.WriteAllBytes(file, streamEnd.ToArray());
                 streamEnd.Close();
+                file = requested;
 
             }
             var dat = System.IO.File.ReadAllBytes(file);
