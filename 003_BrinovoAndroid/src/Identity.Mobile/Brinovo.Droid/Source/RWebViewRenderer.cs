@@ -173,7 +173,7 @@ namespace Brinovo.Droid
 
             if (rootView.Uppercase)
             {
-                Control.InputType = Android.Text.InputTypes.TextFlagCapCharacters;
+                Control.InputType = Android.Text.InputTypes.ClassText | Android.Text.InputTypes.TextFlagCapCharacters;
             }
 
         }
@@ -518,7 +518,7 @@ namespace Brinovo.Droid
             Common.PlatformApp.OutputDebugString("SPEECH: OnPartialResults");
             string sm = "";
             IList<string> matches = partialResults.GetStringArrayList(Android.Speech.SpeechRecognizer.ResultsRecognition);
-            foreach (String result in matches)
+            if (matches != null) foreach (String result in matches)
             {
                 sm = sm + " " + result;
             }
