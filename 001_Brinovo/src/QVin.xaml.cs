@@ -43,7 +43,7 @@ namespace Brinovo
 
             AbsoluteLayout.SetLayoutBounds(searchG, new Rectangle(0, Tools.TopGrid, Width, Height - Tools.TopGrid - Tools.BottomWindow));
 
-            AbsoluteLayout.SetLayoutBounds(main2, new Rectangle(0, Height - 50 - Tools.BottomWindow, Width, 50 + (int)Tools.BottomWindow));
+            AbsoluteLayout.SetLayoutBounds(main2, new Rectangle(0, Height - 50 - Tools.BottomWindow, Width, 50 + Tools.BottomWindow));
 
             App.ImageButton(main2, "btn", "Отправить запрос", Tools.FontMedium, new Rectangle(10, 5, Width - 20, 40), OnCommit, true);
 

@@ -270,7 +270,7 @@ namespace Brinovo
                 {
                     if (s1 == "TextCompleted")
                     {
-                        gFilter = ((Entry)l1.Edit1).Text;
+                        gFilter = l1.Edit1.Text;
                         TornevioPopupListUpdate(gFilter, lpp, list, keyfield, capfield, value, ac, askdetail, asksubdetail);
                     }
                 });

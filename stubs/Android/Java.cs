@@ -10,7 +10,7 @@ namespace Java.Lang
     {
         bool disposed;
 
-        public IntPtr Handle => disposed ? IntPtr.Zero : (IntPtr)1;
+        public IntPtr Handle => disposed ? IntPtr.Zero : 1;
 
         public void Dispose()
         {

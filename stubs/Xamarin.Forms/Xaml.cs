@@ -168,7 +168,7 @@ namespace Xamarin.Forms.Xaml
 		static double[] Numbers(string s) => s.Split(',').Select(x => double.Parse(x.Trim(), CultureInfo.InvariantCulture)).ToArray();
 
 		static object Static(Type t, string name) =>
-			(object)t.GetField(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) ?? t.GetProperty(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
+			t.GetField(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) ?? t.GetProperty(name, BindingFlags.Public | BindingFlags.Static)?.GetValue(null);
 
 		// The type converters of the attribute values.
 		static object Convert(string s, Type t, string property)

@@ -86,7 +86,7 @@ namespace Brinovo
 						}
 						if (Tools.DicValueString(gDic, "NewCarProducerId") == "")
 						{
-							var li = (List<Dictionary<string, object>>)Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarProducers"));
+							var li = Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarProducers"));
 							if (li != null)
 							{
 								if (li.Count == 1)
@@ -99,7 +99,7 @@ namespace Brinovo
 						}
 						if (Tools.DicValueString(gDic, "NewCarModelId") == "")
 						{
-							var li = (List<Dictionary<string, object>>)Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarModels"));
+							var li = Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarModels"));
 							if (li != null)
 							{
 								if (li.Count == 1)
@@ -113,7 +113,7 @@ namespace Brinovo
 						}
 						if (Tools.DicValueString(gDic, "NewCarModelTypeId") == "")
 						{
-							var li = (List<Dictionary<string, object>>)Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarModelTypes"));
+							var li = Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarModelTypes"));
 							if (li != null)
 							{
 								if (li.Count == 1)
@@ -130,7 +130,7 @@ namespace Brinovo
 						}
 						if (Tools.DicValueString(gDic, "NewCarEngineId") == "")
 						{
-							var li = (List<Dictionary<string, object>>)Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarEngines"));
+							var li = Utils.DatasetFromString(Tools.DicValueString(gDic, "NewCarEngines"));
 							if (li != null)
 							{
 								if (li.Count == 1)
@@ -775,7 +775,7 @@ namespace Brinovo
 									gDic["NewCarFields"] = Utils.JsonFromObject(fields);
 								}
 							);
-							(ef.Edit1 as Xamarin.Forms.InputView).Keyboard = Xamarin.Forms.Keyboard.Numeric;
+							ef.Edit1.Keyboard = Xamarin.Forms.Keyboard.Numeric;
 							exp.MainScroll.ChildAdd(ef, 20);
 						}
 						if (Tools.DicValueInt(f, "ControlType") == 4 || Tools.DicValueInt(f, "ControlType") == 3)
@@ -1018,16 +1018,16 @@ namespace Brinovo
 								s = s.Substring(0, len);
 							}
 						}
-						if ((e2.Edit1 as InputView).Text != s)
+						if (e2.Edit1.Text != s)
 						{
-							(e2.Edit1 as InputView).Text = s;
+							e2.Edit1.Text = s;
 						}
 					}
 				}
 			);
 			if (dt == AskDialogType.Number)
 			{
-				(e1.Edit1 as InputView).Keyboard = Xamarin.Forms.Keyboard.Numeric;
+				e1.Edit1.Keyboard = Xamarin.Forms.Keyboard.Numeric;
 			}
 			var lpp = new TornevioPopup("newline", parent, cap, Tools.ColorRenlevexFrame, true, true, false);
 			lpp.MainScroll.ChildAdd(e1, 20);

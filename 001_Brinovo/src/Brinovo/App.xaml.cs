@@ -263,7 +263,7 @@ public partial class App : Application
             {
                 ch.TranslateTo(0, -(pos - 1) * 55 - Tools.EntryHeight, 250);
                 ch.FadeTo(0, 250);
-                Device.StartTimer(TimeSpan.FromMilliseconds(300), () => { var x = (View)Common.Utils.FindByClassName(ma, className); if (x != null) ma.Children.Remove(x); return false; });
+                Device.StartTimer(TimeSpan.FromMilliseconds(300), () => { var x = Common.Utils.FindByClassName(ma, className); if (x != null) ma.Children.Remove(x); return false; });
             }
         }
         public static void SearchAdd(AbsoluteLayout ma, double top, int pos, string key, string tx, Action<string> act)

@@ -42,7 +42,7 @@ namespace Brinovo
         {
             Tools.ToLogString("Sleep Pass Start");
             double w = Tools.Width * 0.9;
-            if ((double)Tools.Width / (double)Tools.Height > 0.66)
+            if ((double)Tools.Width / Tools.Height > 0.66)
             {
                 w = Tools.Width * 0.7;
             }
@@ -375,7 +375,7 @@ namespace Brinovo
             main.BackgroundColor = Color.FromHex(Tools.ColorRenlevexBackground);
             init = true;
             double w = Tools.Width * 0.9;
-            if ((double)Tools.Width / (double)Tools.Height > 0.66)
+            if ((double)Tools.Width / Tools.Height > 0.66)
             {
                 w = Tools.Width * 0.7;
             }
@@ -1005,7 +1005,7 @@ namespace Brinovo
                 init = true;
                 #region pass
                 double w = Tools.Width * 0.9;
-                if ((double)Tools.Width / (double)Tools.Height > 0.66)
+                if ((double)Tools.Width / Tools.Height > 0.66)
                 {
                     w = Tools.Width * 0.7;
                 }

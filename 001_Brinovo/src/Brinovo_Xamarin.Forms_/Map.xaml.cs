@@ -141,7 +141,7 @@ namespace Brinovo
                 }
                 mp.PinClicked += (sender, e) =>
                 {
-                    OnMapClick((Dictionary<string, object>)(object)e.Pin.Tag);
+                    OnMapClick((Dictionary<string, object>)e.Pin.Tag);
                 };
             }
             if (gflag == 1)

@@ -739,7 +739,7 @@ public class SScrollView : ScrollView
 
     private void ChildInit()
     {
-        PreloadSpace = (int)Tools.Height;
+        PreloadSpace = Tools.Height;
 
         if (gList == null) gList = new List<listItem>();
         if (gListFrame == null) gListFrame = new List<listItem>();

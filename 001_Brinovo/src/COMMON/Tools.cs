@@ -231,7 +231,7 @@ namespace Common
 		/// <returns></returns>
 		public static bool TornevioPopupCheck(AbsoluteLayout parent, string classid)
 		{
-			if (Utils.FindByClassName((AbsoluteLayout)parent, "ExPopup_back_" + classid) != null)
+			if (Utils.FindByClassName(parent, "ExPopup_back_" + classid) != null)
 				return (true);
 			return (false);
 		}
@@ -291,7 +291,7 @@ namespace Common
 				if (main == null)
 					return;
 
-				View vw = Utils.FindByClassName((AbsoluteLayout)main, "WaitingMain");
+				View vw = Utils.FindByClassName(main, "WaitingMain");
 				if (show)
 				{
 					if (vw != null)
@@ -364,7 +364,7 @@ namespace Common
 			Action<Dictionary<string, object>> fin, string value = null)
 		{
 			AbsoluteLayout main = (AbsoluteLayout)pg.Content;
-			var pop = new TornevioPopup("picker", (AbsoluteLayout)main, caption, "FFFFFF", true, true, false);
+			var pop = new TornevioPopup("picker", main, caption, "FFFFFF", true, true, false);
 			foreach (var dic in list)
 			{
 				bool ck = value == Tools.DicValueString(dic, keyfield);
@@ -446,8 +446,8 @@ namespace Common
 
 			EntryHeight = PlatformApp.EntryHeight();
 
-			isIphoneX = ((double)Width / (double)Height) < 0.66 && isIOS;
-			isPad = ((double)Width / (double)Height) > 0.66;
+			isIphoneX = ((double)Width / Height) < 0.66 && isIOS;
+			isPad = ((double)Width / Height) > 0.66;
 			ScreenStatusHeight = PlatformApp.ScreenStatusHeight();
 
 			TopWindow = 10;
@@ -455,7 +455,7 @@ namespace Common
 			if (Device.RuntimePlatform =="iOS")	// задумка для того, чтоб в .Net картинка меню была на 20 пиксилей выше
 			{
 				TopWindow = 20;
-				if (((double)Width / (double)Height) < 0.56)
+				if (((double)Width / Height) < 0.56)
 				{
 					TopWindow = 40;
 					BottomWindow = 20;

@@ -1496,11 +1496,11 @@ namespace Brinovo
                         {
                             if (v is TornevioCell)
                             {
-                                ((TornevioCell)v).Content["radio"] = (o1 == (object)v);
+                                ((TornevioCell)v).Content["radio"] = (o1 == v);
                                 ((TornevioCell)v).UpdateContent(((TornevioCell)v).Content);
                                 
 
-                                if (o1 == (object)v)
+                                if (o1 == v)
                                 {
                                     gCell = Utils.DictFromString(((TornevioCell)v).ClassId, "");
 

@@ -183,7 +183,7 @@ namespace Brinovo.Droid
 						res.Add(new Dictionary<string, object> { { "name", permissions[i - 1] }, { "result", grantResults[i - 1] == Android.Content.PM.Permission.Granted } });
 					};
 
-					((Action<List<Dictionary<string, object>>>)App.OnRequestPermission)(res);
+					App.OnRequestPermission(res);
 				};
 			};
 			base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
@@ -198,7 +198,7 @@ namespace Brinovo.Droid
 		{
 			if (requestCode == 998)
 			{
-				((Action<object, object>)App.OnPayActivityResult)(resultCode, data);
+				App.OnPayActivityResult(resultCode, data);
 			}
 		}
 

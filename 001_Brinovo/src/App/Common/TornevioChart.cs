@@ -68,7 +68,7 @@ namespace Common
                 float y1 = (float)(height / 2 - radius); 
                 float x2 = (float)(width / 2 + radius);
                 float y2 = (float)(height / 2 + radius);
-                path.AddArc(x1, y1, x2, y2, (float)angel, angel + partAngel, false);
+                path.AddArc(x1, y1, x2, y2, angel, angel + partAngel, false);
                 path.LineTo((float)width / 2, (float)height / 2);
                 path.Close();
                 canvas.FillPath(path);

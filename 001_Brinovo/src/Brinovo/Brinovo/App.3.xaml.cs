@@ -241,7 +241,7 @@ namespace Brinovo
 
         static void SeachCnt(LPElement f, string key, Action<string> act)
         {
-            AbsoluteLayout ma = (AbsoluteLayout)(LPElement)((LPElement)f).Parent.Parent.Parent.Parent.Parent.Parent;
+            AbsoluteLayout ma = (AbsoluteLayout)f.Parent.Parent.Parent.Parent.Parent.Parent;
             Common.REntry re =(Common.REntry)Common.Utils.FindByClassName((AbsoluteLayout)Common.Utils.FindByClassName(ma, "searchpan"), "edit");
             re.TextChanged += (o, e) => {
                 App.gSearchString = ((Common.REntry)Common.Utils.FindByClassName((AbsoluteLayout)Common.Utils.FindByClassName(ma, "searchpan"), "edit")).Text;

@@ -816,7 +816,7 @@ namespace Common
           double cx = rightRect.X;
           int w1 = 0;
           if (Tools.DicValueString(field, "rightbuttonarea").Contains("%"))
-            w1 = (int)(Tools.Width / 100 * Tools.ToInt(Tools.DicValueString(field, "rightbuttonarea").Replace("%", "")));
+            w1 = Tools.Width / 100 * Tools.ToInt(Tools.DicValueString(field, "rightbuttonarea").Replace("%", ""));
           else
             w1 = Tools.DicValueInt(field, "rightbuttonarea");
           cx = rightRect.X + rightRect.Width- w1;

@@ -369,7 +369,7 @@ namespace Brinovo
             {
                 if (e1 != null)
                 {
-                    cup = (e1.Edit1 as Entry).Text;
+                    cup = e1.Edit1.Text;
                 }
                 if (cup != "" && cup != null)
                 {
@@ -380,8 +380,8 @@ namespace Brinovo
                     btn.SetType(TornevioButtonType.Disabled);
                 }
             });
-            (cd.Edit1 as Entry).Placeholder = "новый промокод";
-            (cd.Edit1 as Entry).PlaceholderColor = Color.FromHex(Tools.ColorRenlevexGrayText);
+            cd.Edit1.Placeholder = "новый промокод";
+            cd.Edit1.PlaceholderColor = Color.FromHex(Tools.ColorRenlevexGrayText);
             cd.EditMask = TornevioEditMask.Upper;
             pop.MainScroll.ChildAdd(cd, 20);
 

@@ -80,7 +80,7 @@ namespace Common
             int pos1 = 20;
             if ((max - min) > 0)
             {
-                pos1 = (int)(((double)(valueFrom - min) / (double)(max - min)) * (width - 60) + 20);
+                pos1 = (int)(((double)(valueFrom - min) / (max - min)) * (width - 60) + 20);
             }
             AbsoluteLayout.SetLayoutBounds(fr1, new Rectangle(pos1, 40, 20, 20));
             Children.Add(fr1);
@@ -92,7 +92,7 @@ namespace Common
             int pos2 = width - 40;
             if ((max - min) > 0)
             {
-                pos2 = (int)(((double)(valueTo - min) / (double)(max - min)) * (width - 60) + 20);
+                pos2 = (int)(((double)(valueTo - min) / (max - min)) * (width - 60) + 20);
             }
             AbsoluteLayout.SetLayoutBounds(fr2, new Rectangle(pos2, 40, 20, 20));
             Children.Add(fr2);
@@ -145,8 +145,8 @@ namespace Common
                 }
                 AbsoluteLayout.SetLayoutBounds(fr3, new Rectangle(fr1.X + 10, 48, fr2.X - fr1.X, 4));
 
-                int from = (int)(((double)(max - min) / (double)(width - 60)) * (fr1.X - 20) + min);
-                int to = (int)(((double)(max - min) / (double)(width - 60)) * (fr2.X - 20) + min);
+                int from = (int)(((double)(max - min) / (width - 60)) * (fr1.X - 20) + min);
+                int to = (int)(((double)(max - min) / (width - 60)) * (fr2.X - 20) + min);
 
                 Label1.Text = from.ToString();
                 Label2.Text = to.ToString();

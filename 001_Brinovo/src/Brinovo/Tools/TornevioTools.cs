@@ -500,7 +500,7 @@ namespace Brinovo
 							return;
 						}
 
-						TornevioPopup lpp1 = new TornevioPopup("popupmsg", (AbsoluteLayout)lpp.Parent, s2, Tools.ColorRenlevexFrame, true, true, false);
+						TornevioPopup lpp1 = new TornevioPopup("popupmsg", lpp.Parent, s2, Tools.ColorRenlevexFrame, true, true, false);
 						lpp1.SetCaption(s2);
 						int mf1=Tools.ToInt(Tools.DicValueString(dc, "MessengerFlags"));
 						lpp1.MainScroll.ChildAdd(new TornevioButton(TornevioButtonType.Blue,"Позвонить",Tools.Width-20, (object o4, EventArgs e4) =>

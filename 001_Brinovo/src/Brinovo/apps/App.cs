@@ -41,9 +41,9 @@ namespace Brinovo
             ma.BackgroundColor = Color.FromRgba(0, 0, 0, 60);
             var fr = new Frame();
             AbsoluteLayout.SetLayoutBounds(ma, new Rectangle(0, 0, Tools.Width, Tools.Height));
-            int cww = (int)Tools.Width - 40;
-            int chh = (int)cww + 60;
-            var re = new Rectangle((Tools.Width - cww) / 2, (Tools.Height - chh) / 2, (int)cww, (int)chh);
+            int cww = Tools.Width - 40;
+            int chh = cww + 60;
+            var re = new Rectangle((Tools.Width - cww) / 2, (Tools.Height - chh) / 2, cww, chh);
             AbsoluteLayout.SetLayoutBounds(fr, re);
             fr.BackgroundColor = Color.FromHex(ColorPopup);
             fr.HasShadow = true;
@@ -245,7 +245,7 @@ namespace Brinovo
             var fr = new Frame();
 
             AbsoluteLayout.SetLayoutBounds(ma, new Rectangle(0, 0, Tools.Width, Tools.Height));
-            int cww = (int)Tools.Width - 40;
+            int cww = Tools.Width - 40;
             var maxside = (cww / 3) * 0.7;
             int colcount = (int)Math.Floor((decimal)cscount / 3);
             if ((cscount % 3) > 0)
@@ -254,7 +254,7 @@ namespace Brinovo
             }
             double chh = 80 + ((maxside + 40) * colcount);
 
-            var re = new Rectangle((Tools.Width - cww) / 2, (Tools.Height - chh) / 2, (int)cww, chh);
+            var re = new Rectangle((Tools.Width - cww) / 2, (Tools.Height - chh) / 2, cww, chh);
             if (cs.Count > mcount)
             {
                 AbsoluteLayout.SetLayoutBounds(grd, new Rectangle(re.Left + 10, re.Top + 10, cww - 20, chh - 70));

@@ -472,11 +472,11 @@ namespace Common
 			Frame fr = new Frame ();
 			fr.BackgroundColor = Color.White;
 			fr.BorderColor = Color.FromHex ("AAAAAA");
-			AbsoluteLayout.SetLayoutBounds (fr, new Rectangle (20, (int)((Height - Width - 20) / 2), Width - 40, Width + 15));
+			AbsoluteLayout.SetLayoutBounds (fr, new Rectangle (20, (Height - Width - 20) / 2, Width - 40, Width + 15));
 			al.Children.Add (fr);
 			Image im2 = new Image ();
 			im2.Source = st;
-			AbsoluteLayout.SetLayoutBounds (im2, new Rectangle (30, (int)((Height - Width - 15) / 2) + 60, Width - 60, Width - 60));
+			AbsoluteLayout.SetLayoutBounds (im2, new Rectangle (30, (Height - Width - 15) / 2 + 60, Width - 60, Width - 60));
 			al.Children.Add (im2);
 			TapGestureRecognizer tgr = new TapGestureRecognizer ();
 			tgr.Tapped += delegate(object sender, EventArgs e) {
@@ -490,7 +490,7 @@ namespace Common
 			};
 			Image im = new Image ();
 			im.Source = "b_cap_close.png";
-			AbsoluteLayout.SetLayoutBounds (im, new Rectangle (Width - 65, (int)((Height - Width - 15) / 2) + 10, 35, 35));
+			AbsoluteLayout.SetLayoutBounds (im, new Rectangle (Width - 65, (Height - Width - 15) / 2 + 10, 35, 35));
 			im.GestureRecognizers.Add (tgr);
 			al.Children.Add (im);
 			main.Children.Add (al);

@@ -201,7 +201,7 @@ namespace Common
                 if (Tools.DicValueString(dic, "image") != "")
                 {
                     Image img = new Image();
-                    img.Source = (string)Tools.DicValueString(dic, "image");
+                    img.Source = Tools.DicValueString(dic, "image");
                     AbsoluteLayout.SetLayoutBounds(img, new Rectangle(l.Left + (w - imagesize) / 2, l.Top + 20, imagesize, imagesize));
                     a.Children.Add(img);
                     top += imagesize + 5;
@@ -235,7 +235,7 @@ namespace Common
                         if (Tools.DicValueString(d, "image") != "")
                         {
                             Image img = new Image();
-                            img.Source = (string)Tools.DicValueString(d, "image");
+                            img.Source = Tools.DicValueString(d, "image");
                             AbsoluteLayout.SetLayoutBounds(img, new Rectangle(l.Left + 10, top, 30, 30));
                             a.Children.Add(img);
                             maxkey = 35;
@@ -308,7 +308,7 @@ namespace Common
                     gb.Tapped += (object sender, EventArgs e) =>
                     {
                         main.Children.Remove(a);
-                        fin?.Invoke((string)(((Image)sender).ClassId));
+                        fin?.Invoke(((Image)sender).ClassId);
                     };
                     //----
                     if (Tools.ToBoolean(Tools.DicValueString(dic, "nextbutton")) && Tools.ToBoolean(Tools.DicValueString(dic, "backbutton")))
@@ -378,9 +378,9 @@ namespace Common
                 }
                 else
                 {
-                    string ok = (string)Tools.DicValueString(dic, "ok");
+                    string ok = Tools.DicValueString(dic, "ok");
                     if (Tools.DicValueString(dic, "cancel") != "")
-                        ok = (string)Tools.DicValueString(dic, "cancel");
+                        ok = Tools.DicValueString(dic, "cancel");
                     TapGestureRecognizer g = new TapGestureRecognizer();
                     RLabel lab = new RLabel();
                     lab.Text = ok;

@@ -375,7 +375,7 @@ namespace Brinovo
 
         private string GV(int r, int p)
         {
-            return((Entry)((AbsoluteLayout)((ViewCell)((TableSection)addressG.Root[r])[1]).View).Children[p]).Text;
+            return((Entry)((AbsoluteLayout)((ViewCell)addressG.Root[r][1]).View).Children[p]).Text;
         }
 
         private void UpdateData()

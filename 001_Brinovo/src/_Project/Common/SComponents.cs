@@ -238,7 +238,7 @@ internal class SLabelDraw : IDrawable
         if (text != "")
         {
             canvas.FontColor = Color.FromArgb(textcolor);
-            canvas.FontSize = (float)textsize;
+            canvas.FontSize = textsize;
             canvas.Font = Microsoft.Maui.Graphics.Font.Default;
             canvas.DrawString(text, dirtyRect.X, dirtyRect.Y , dirtyRect.Width, dirtyRect.Height, HorizontalAlignment.Left, VerticalAlignment.Top);
         }

@@ -589,7 +589,7 @@ namespace Brinovo.Droid
             ActivityManager.MemoryInfo mi = new ActivityManager.MemoryInfo();
             am.GetMemoryInfo(mi);
 
-            return (mi.AvailMem / 1024.0f / 1024.0f) + "/" + (mi.TotalMem / 1024.0f / 1024.0f) + "/" + ((float)mi.AvailMem / (float)mi.TotalMem * 100f) + "/" + mi.LowMemory;
+            return (mi.AvailMem / 1024.0f / 1024.0f) + "/" + (mi.TotalMem / 1024.0f / 1024.0f) + "/" + ((float)mi.AvailMem / mi.TotalMem * 100f) + "/" + mi.LowMemory;
         }
 
         public int EntryHeight()

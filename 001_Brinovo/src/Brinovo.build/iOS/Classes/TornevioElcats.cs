@@ -50,9 +50,9 @@ namespace Brinovo
 			{
 				if (s == "Button")
 				{
-					((Xamarin.Forms.Entry)o.Edit1).Text = "";
+					o.Edit1.Text = "";
 				}
-				gFilter = ((Xamarin.Forms.Entry)o.Edit1).Text;
+				gFilter = o.Edit1.Text;
 				return;
 			});
 			ed.ClassId = "searchEdit";

@@ -730,7 +730,7 @@ namespace Brinovo
                 {
                     foreach (XElement xn in xn1.Elements())
                     {
-                        Dictionary<string, object> dic = (Dictionary<string, object>)ExtractDic(xn, false, false, false);
+                        Dictionary<string, object> dic = ExtractDic(xn, false, false, false);
                         var lst = new List<Dictionary<string, object>>();
                         foreach (XElement x in xn.Elements())
                         {
@@ -815,7 +815,7 @@ namespace Brinovo
         }
         public void OnPhotoClick(Object sender, EventArgs e)
         {
-            PlatformApp.CamPermission((Action<bool>)((bool result) =>
+            PlatformApp.CamPermission((bool result) =>
             {
                 if (result)
                 {
@@ -836,7 +836,7 @@ namespace Brinovo
                 {
                     Tools.CurrentPage().DisplayAlert("Камера", "Не удалось получить разрешение на работу с камерой. Проверьте разрешения в программе Настройка!", "OK");
                 }
-            }));
+            });
         }
 
         // flag1 = 1 - список каталогов (марок)
@@ -1821,7 +1821,7 @@ namespace Brinovo
                     // выбор авто из гаража
                     App.CarSelectPopup(2, this, (cs) =>
                     {
-                        ((Entry)Tools.EditCellEntry(tableG, 1, "vin")).Text = Tools.DicValueString(cs, "vin");
+                        Tools.EditCellEntry(tableG, 1, "vin").Text = Tools.DicValueString(cs, "vin");
                     }, PlatformApp.ScreenShot());
                 }
                 if (key == "catalog")

@@ -446,7 +446,7 @@ namespace Common
 
                 int ww = Tools.Width - 40;
 
-                int summ1 = (int)(ww / 3);
+                int summ1 = ww / 3;
                 double summ2 = (ww / 3) * 0.7;
 
                 int cc = mnu.Count / 3;

@@ -748,7 +748,7 @@ namespace Brinovo
                                 if (gMapSize.Height / (gimage.Height * gimage.Scale) > z)
                                     z = gMapSize.Height / (gimage.Height * gimage.Scale);
                                 Rectangle mainrect = new Rectangle(gimage.X + (gimage.Width - gimage.Width * gimage.Scale) / 2 + (gimage.Width * gimage.Scale - gMapSize.Width / z) / 2, gimage.Y + (gimage.Height - gimage.Height * gimage.Scale) / 2 + (gimage.Height * gimage.Scale - gMapSize.Height / z) / 2, gimage.Width * gimage.Scale, gimage.Height * gimage.Scale);
-                                Rectangle subrect = new Rectangle((double)Tools.ToInt(Tools.DicValueString(child, "x1")), (double)Tools.ToInt(Tools.DicValueString(child, "y1")), (double)(Tools.ToInt(Tools.DicValueString(child, "x2")) - Tools.ToInt(Tools.DicValueString(child, "x1"))), (double)(Tools.ToInt(Tools.DicValueString(child, "y2")) - Tools.ToInt(Tools.DicValueString(child, "y1"))));
+                                Rectangle subrect = new Rectangle(Tools.ToInt(Tools.DicValueString(child, "x1")), Tools.ToInt(Tools.DicValueString(child, "y1")), Tools.ToInt(Tools.DicValueString(child, "x2")) - Tools.ToInt(Tools.DicValueString(child, "x1")), Tools.ToInt(Tools.DicValueString(child, "y2")) - Tools.ToInt(Tools.DicValueString(child, "y1")));
                                 Rectangle rect = new Rectangle(mainrect.X + subrect.X / z, mainrect.Y + subrect.Y / z, subrect.Width / z, subrect.Height / z);
                                 AbsoluteLayout.SetLayoutBounds(fr, rect);
                                 AbsoluteLayout.SetLayoutBounds(lbl, rect);

@@ -320,7 +320,7 @@ class TornevioCellQuickDraw : IDrawable
             {
                 Rect r = new Microsoft.Maui.Graphics.Rect(leftMargin, (gHeight - 25) / 2, 25, 25);
                 IImage gImage = null;
-                gImage = (IImage)img.Resize((float)r.Width, (float)r.Height, ResizeMode.Stretch, false);
+                gImage = img.Resize((float)r.Width, (float)r.Height, ResizeMode.Stretch, false);
                 canvas.DrawImage(gImage, (float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
             };
 
@@ -334,7 +334,7 @@ class TornevioCellQuickDraw : IDrawable
             {
                 Rect r = new Microsoft.Maui.Graphics.Rect(gWidth - x - 25, (gHeight - 25) / 2, 25, 25);
                 IImage gImage = null;
-                gImage = (IImage)img.Resize((float)r.Width, (float)r.Height, ResizeMode.Stretch, false);
+                gImage = img.Resize((float)r.Width, (float)r.Height, ResizeMode.Stretch, false);
                 canvas.DrawImage(gImage, (float)r.X, (float)r.Y, (float)r.Width, (float)r.Height);
             };
 
@@ -349,7 +349,7 @@ class TornevioCellQuickDraw : IDrawable
             canvas.FontColor = Color.FromArgb(o.Color);
             canvas.FontSize = (float)o.FontSize;
             canvas.Font = Microsoft.Maui.Graphics.Font.Default;
-            canvas.DrawString(o.Text, (float)y, (float)top, (float)(o.Size.Width + 5), (float)o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
+            canvas.DrawString(o.Text, (float)y, (float)top, o.Size.Width + 5, o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
 
             top += o.Size.Height;
         };
@@ -360,12 +360,12 @@ class TornevioCellQuickDraw : IDrawable
             canvas.FontColor = Color.FromArgb(o.KeyColor);
             canvas.FontSize = (float)o.FontSize;
             canvas.Font = Microsoft.Maui.Graphics.Font.Default;
-            canvas.DrawString(o.Key, (float)y, (float)top, (float)(o.KeySize.Width + 5), (float)o.KeySize.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
+            canvas.DrawString(o.Key, (float)y, (float)top, o.KeySize.Width + 5, o.KeySize.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
 
             canvas.FontColor = Color.FromArgb(o.Color);
             canvas.FontSize = (float)o.FontSize;
             canvas.Font = Microsoft.Maui.Graphics.Font.Default;
-            canvas.DrawString(o.Text, (float)(y+o.KeySize.Width+5), (float)top, (float)(o.Size.Width + 5), (float)o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
+            canvas.DrawString(o.Text, (float)(y+o.KeySize.Width+5), (float)top, o.Size.Width + 5, o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
             
             top += Math.Max(o.Size.Height, o.KeySize.Height) ;
         };
@@ -378,7 +378,7 @@ class TornevioCellQuickDraw : IDrawable
             canvas.FontColor = Color.FromArgb(o.Color);
             canvas.FontSize = (float)o.FontSize;
             canvas.Font = Microsoft.Maui.Graphics.Font.Default;
-            canvas.DrawString(o.Text, (float)(gWidth - rSize.Width - x), (float)top, (float)(o.Size.Width + 5), (float)o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
+            canvas.DrawString(o.Text, (float)(gWidth - rSize.Width - x), (float)top, o.Size.Width + 5, o.Size.Height, Microsoft.Maui.Graphics.HorizontalAlignment.Left, Microsoft.Maui.Graphics.VerticalAlignment.Top, TextFlow.OverflowBounds);
 
             top += o.Size.Height;
         };

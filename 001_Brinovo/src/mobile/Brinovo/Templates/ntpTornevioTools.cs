@@ -29,7 +29,7 @@ namespace Brinovo
                 }
                 if (s == "Button")
                 {
-                    if (((Xamarin.Forms.InputView)e.Edit1).Text.Length < 5) return;
+                    if (e.Edit1.Text.Length < 5) return;
                     Common.PlatformApp.HideKeyboard();
                     OnSearchVin();
                 }
@@ -363,7 +363,7 @@ namespace Brinovo
                 if (maxLength.Count > 0 && value.Length > Common.Tools.ToInt(maxLength[0]))
                 {
                     value = value.Substring(0, Common.Tools.ToInt(maxLength[0]));
-                    ((Xamarin.Forms.InputView)e.Edit1).Text = value;
+                    e.Edit1.Text = value;
                 }
                 f["NewCarValue"] = value;
                 fieldsScope.popupScope.gDic["NewCarFields"] = Common.Utils.JsonFromObject(fieldsScope.fields, true);
@@ -402,9 +402,9 @@ namespace Brinovo
                 if (s == "TextChanged")
                 {
                     var values = new System.Collections.Generic.List<string>();
-                    values.Add(((Xamarin.Forms.InputView)e.Edit1).Text);
+                    values.Add(e.Edit1.Text);
                     f["NewCarValue"] = Common.Utils.JsonFromObject(values, true);
-                    f["NewCarValueName"] = ((Xamarin.Forms.InputView)e.Edit1).Text;
+                    f["NewCarValueName"] = e.Edit1.Text;
                     fieldsScope.popupScope.gDic["NewCarFields"] = Common.Utils.JsonFromObject(fieldsScope.fields, true);
                 }
             }

@@ -45,7 +45,7 @@ namespace Brinovo
    Frame frame = new Frame();
    frame.ClassId = "frame";
    frame.HasShadow = false;
-   frame.CornerRadius = (float)(sfs / 2);
+   frame.CornerRadius = sfs / 2;
    frame.BorderColor = Color.FromHex("12000000");
    frame.BackgroundColor = Color.FromHex("12000000");
    AbsoluteLayout.SetLayoutBounds(frame, rframe);
@@ -91,7 +91,7 @@ namespace Brinovo
     can.ClassId = "cancel";
     can.BackgroundColor = Color.FromHex("00000000");
     can.TextColor = Color.FromHex(Tools.DicValueString(opt, "cancelcolor"));
-    can.FontSize = (double)Tools.FontSmall;
+    can.FontSize = Tools.FontSmall;
     can.Text = "Отменить";
     can.IsVisible = false;
     can.Clicked += delegate
@@ -120,7 +120,7 @@ namespace Brinovo
    search.ClassId = "edit";
    search.TextColor = Color.FromHex(Tools.DicValueString(opt, "searchtextcolor"));
    search.PlaceholderColor = Color.FromHex("AA" + Tools.DicValueString(opt, "searchtextcolor"));
-   search.FontSize = (double)Tools.FontSmall;
+   search.FontSize = Tools.FontSmall;
    search.BackgroundColor = Color.FromHex("00FFFFFF");
    search.Placeholder = Tools.DicValueString(opt, "placeholder");
    search.Text = Tools.DicValueString(opt, "value");

@@ -103,7 +103,7 @@ namespace Brinovo.Droid
         private void OnTapClick(object sender, System.EventArgs e)
         {
             LPLabel rootView = (LPLabel)Element;
-            if (rootView.OnTap != null) rootView.OnTap((LPLabel)rootView, e);
+            if (rootView.OnTap != null) rootView.OnTap(rootView, e);
         }
 
         private void OnTouchEvent(object sender, Android.Views.View.TouchEventArgs e)
@@ -166,8 +166,8 @@ namespace Brinovo.Droid
 
             _gradientBackground = new Android.Graphics.Drawables.GradientDrawable();
             _gradientBackground.SetShape(Android.Graphics.Drawables.ShapeType.Rectangle);
-            _gradientBackground.SetColor(((Xamarin.Forms.Color)rootView.CurvedBackgroundColor).ToAndroid());
-            _gradientBackground.SetStroke(4, ((Xamarin.Forms.Color)rootView.CurvedBackgroundColor).ToAndroid());
+            _gradientBackground.SetColor(rootView.CurvedBackgroundColor.ToAndroid());
+            _gradientBackground.SetStroke(4, rootView.CurvedBackgroundColor.ToAndroid());
             _gradientBackground.SetCornerRadius(DpToPixels(this.Context, (int)rootView.CurvedCornerRadius));
             Control.SetBackground(_gradientBackground);
 
@@ -293,14 +293,14 @@ namespace Brinovo.Droid
                 dbv.AntiAlias = true;
                 dbv.SetStyle(Android.Graphics.Paint.Style.Stroke);
                 dbv.StrokeWidth = DpToPixels(this.Context, 2);
-                dbv.Color = ((Xamarin.Forms.Color)rootView.BackgroundColor).ToAndroid();
+                dbv.Color = rootView.BackgroundColor.ToAndroid();
                 //------Control Border
                 Android.Graphics.Paint dv = new Android.Graphics.Paint();
                 dv.AntiAlias = true;
                 dv.SetStyle(Android.Graphics.Paint.Style.Stroke);
                 dv.StrokeWidth = DpToPixels(this.Context, rootView.BorderWidth);
                 if (rootView.BorderStyle == "DOT") dv.SetPathEffect(new Android.Graphics.DashPathEffect(new float[] { DpToPixels(this.Context, rootView.BorderWidth), DpToPixels(this.Context, rootView.BorderWidth) * 3 }, 0));
-                dv.Color = ((Xamarin.Forms.Color)rootView.BorderColor).ToAndroid();
+                dv.Color = rootView.BorderColor.ToAndroid();
 
                 Android.Graphics.Rect r = new Android.Graphics.Rect();
                 canvas.GetClipBounds(r);
@@ -410,7 +410,7 @@ namespace Brinovo.Droid
                     int pos = 0;
                     for (int i=1; i<= tv.sect; i++)
                     {
-                        pos += ((TableSection)tv.Root[i - 1]).Count;
+                        pos += tv.Root[i - 1].Count;
                     }
                     Control.SetSelection(pos + tv.ro);
                 }

@@ -46,7 +46,7 @@ namespace Common
                         k1 = 1;
                         k2++;
                     }
-                    Rectangle rct = new Rectangle((double)(frl.Left + (w / 3) * (k1 - 1)), (double)(frl.Top + 20 + (k2 - 1) * (cs + 30)), (double)(w / 3), cs + 40);
+                    Rectangle rct = new Rectangle((double)(frl.Left + (w / 3) * (k1 - 1)), (double)(frl.Top + 20 + (k2 - 1) * (cs + 30)), w / 3, cs + 40);
                     Image img = new Image();
                     img.Source = (ImageSource)DicValueString(vr,"image");
                     AbsoluteLayout.SetLayoutBounds(img, new Rectangle(rct.Left + ((w / 3) - cs + 10) / 2, rct.Top + 5, cs - 10, cs - 10));
