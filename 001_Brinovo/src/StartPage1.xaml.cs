@@ -18,7 +18,7 @@ namespace Brinovo
         Common.RScrollView scrl;
         Action<string, string> gbtnclick;
         double lscrollY = 0;
-        double ulrot = 0;
+        double lastRotation = 0;
         double vheight = 0;
         double gtop = 0;
         public Boolean isdrawing = false;
@@ -219,16 +219,16 @@ namespace Brinovo
             {
                 if ((Math.Abs(this.lscrollY - this.scrl.ScrollY) > 30) && (!this.isscrolled))
                 {
-                    double urotto = ulrot - (this.lscrollY - this.scrl.ScrollY);
-                    urotto = (int)((double)(urotto / 30)) * 30;
+                    double rotation = lastRotation - (this.lscrollY - this.scrl.ScrollY);
+                    rotation = (int)((double)(rotation / 30)) * 30;
                     this.isscrolled = true;
                     var image3 = Utils.FindByClassName(main, "up");
                     if (image3 != null)
-                        image3.RotateTo(urotto, 200);
+                        image3.RotateTo(rotation, 200);
                     Device.StartTimer(TimeSpan.FromMilliseconds(200), () =>
                     {
                         this.isscrolled = false;
-                        this.ulrot = urotto;
+                        this.lastRotation = rotation;
                         this.lscrollY = this.scrl.ScrollY;
                         return false;
                     });

@@ -31,8 +31,8 @@ namespace Brinovo
                 }
             }
 
-            TapGestureRecognizer sender = new TapGestureRecognizer();
-            sender.Tapped += ((object o, EventArgs e) =>
+            TapGestureRecognizer tap = new TapGestureRecognizer();
+            tap.Tapped += ((object o, EventArgs e) =>
             {
                 int ind = Tools.ToInt(((Label)o).ClassId.Substring(2));
                 int cnt = 3;
@@ -45,18 +45,18 @@ namespace Brinovo
                 {
                     val = "";
                 }
-                String id = "Значение в поле";
-                if (ind == 1) { id = "Тип автомобиля"; }
-                if (ind == 2) { id = "Заводской номер"; }
-                if (ind == 3) { id = "Уровень электрооснащенности"; }
-                if (ind == 4 || ind == 5) { id = "Дополнительная комплектация"; }
-                if (ind == 6) { id = "Код краски"; }
-                if (ind == 7) { id = "Код краски"; }
-                if (ind == 8) { id = "Код обивки салона"; }
-                if (ind == 9) { id = "Технические характеристики"; }
-                if (ind == 10) { id = "Отделка сидений"; }
-                if (ind == 11) { id = "Вид внутренней отделки"; }
-                AskDialog(parent, id, AskDialogType.String, s =>
+                String caption = "Значение в поле";
+                if (ind == 1) { caption = "Тип автомобиля"; }
+                if (ind == 2) { caption = "Заводской номер"; }
+                if (ind == 3) { caption = "Уровень электрооснащенности"; }
+                if (ind == 4 || ind == 5) { caption = "Дополнительная комплектация"; }
+                if (ind == 6) { caption = "Код краски"; }
+                if (ind == 7) { caption = "Код краски"; }
+                if (ind == 8) { caption = "Код обивки салона"; }
+                if (ind == 9) { caption = "Технические характеристики"; }
+                if (ind == 10) { caption = "Отделка сидений"; }
+                if (ind == 11) { caption = "Вид внутренней отделки"; }
+                AskDialog(parent, caption, AskDialogType.String, s =>
                 {
                     if (s != "")
                     {
@@ -108,7 +108,7 @@ namespace Brinovo
                 l.HorizontalTextAlignment = TextAlignment.Center;
                 l.VerticalTextAlignment = TextAlignment.Center;
                 l.ClassId = "i_" + i.ToString();
-                l.GestureRecognizers.Add(sender);
+                l.GestureRecognizers.Add(tap);
                 p1.Children.Add(l);
             }
 

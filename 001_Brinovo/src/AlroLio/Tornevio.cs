@@ -355,7 +355,7 @@ namespace Brinovo
 				return;
 			}
 			exp.MainScroll.ChildClear();
-			qf q = new qf { parent = parent, exp = exp, ac = ac };
+			NewCarPopupScope q = new NewCarPopupScope { parent = parent, exp = exp, ac = ac };
 			var eVin = new TornevioEdit
 			(
 				TornevioEditType.Edit,

@@ -225,12 +225,12 @@ namespace Brinovo
                 return;
             OnRowDelete(sender, e);
         }
-        bool IsFilterOk(String cap, String desk)
+        bool IsFilterOk(String cap, String detail)
         {
             if (DicValueString(gDic, "search") == "")
                 return true;
             string s = DicValueString(gDic, "search").ToLower();
-            if (cap.ToLower().Contains(s) || desk.ToLower().Contains(s))
+            if (cap.ToLower().Contains(s) || detail.ToLower().Contains(s))
                 return true;
             return false;
         }
@@ -276,16 +276,16 @@ namespace Brinovo
                         for (int i = 1; i <= App.PointsList.Count; i++)
                         {
                             String worktime = DicValueString(App.PointsList[i - 1], "WorkTimeString");
-                            String server = DicValueString(App.PointsList[i - 1], "PointName");
-                            if (IsFilterOk(DicValueString(App.PointsList[i - 1], "Address"), server))
+                            String pointName = DicValueString(App.PointsList[i - 1], "PointName");
+                            if (IsFilterOk(DicValueString(App.PointsList[i - 1], "Address"), pointName))
                             {
                                 Dictionary<string, object> dic = new Dictionary<string, object>();
                                 dic["caption"] = DicValueString(App.PointsList[i - 1], "Address");
                                 dic["Image"] = DicValueString(App.PointsList[i - 1], "ImageUrl");
                                 if (worktime != "")
-                                    server = server + ", время работы: " + worktime;
-                                if (server != "")
-                                    dic["detail"] = server;
+                                    pointName = pointName + ", время работы: " + worktime;
+                                if (pointName != "")
+                                    dic["detail"] = pointName;
                                 dic["splitter"] = true;
                                 s.Add(App.NewCell(1, DicValueString(App.PointsList[i - 1], "PointId"), dic, true, true, OnPointClick, null, null, null));
                             }

@@ -1194,8 +1194,8 @@ namespace Brinovo
             }
 
             //Конвертируем в универсальный формат для сортировки
-            List<TreeItem> soin = new List<TreeItem>();
-            List<TreeItem> soout = new List<TreeItem>();
+            List<TreeItem> tree = new List<TreeItem>();
+            List<TreeItem> sort = new List<TreeItem>();
             Int32 rowpos = 0;
             foreach (Dictionary<string, object> dic in source)
             {
@@ -1205,13 +1205,13 @@ namespace Brinovo
                 k.parentid = Tools.DicValueString(dic, pcatfield);
                 k.rpos = rowpos-1;
                 k.childrens = Tools.ToBoolean(Tools.DicValueString(dic, "childrens"));
-                soin.Add(k);
+                tree.Add(k);
             }
 
-            SortTree_a(ref soin, ref soout, "0");
+            SortTree_a(ref tree, ref sort, "0");
 
 
-            foreach (TreeItem t in soout)
+            foreach (TreeItem t in sort)
             {
                 sorted.Add(source[t.rpos]);
             }
@@ -1447,14 +1447,14 @@ namespace Brinovo
         {
             List<Dictionary<string, object>> det = (List<Dictionary<string, object>>)Tools.DicValue(dic, "detail");
             if (det == null) return false;
-            Int32 itroz = 0;
+            Int32 i = 0;
             foreach (Dictionary<string, object> dicdet in det)
             {
-                itroz++;
+                i++;
                 if (Tools.DicValueString(dicdet, "nodename").ToLower() == "detail")
                 {
                     if (check) return true;
-                    Boolean splitter = (itroz == det.Count);
+                    Boolean splitter = (i == det.Count);
                     s2.Add(Flag7Item(dicdet, "", splitter, parentrow, null));
                 }
             }
@@ -1775,17 +1775,17 @@ namespace Brinovo
             if (attr0 != null)
             {
 
-                List<Dictionary<string, object>> toranslat = new List<Dictionary<string, object>>();
+                List<Dictionary<string, object>> toTranslate = new List<Dictionary<string, object>>();
 
                 foreach (Dictionary<string, object> d in attr0)
                 {
-                    string key = Translate(Tools.DicValueString(d, "name"), Tools.DicValueString(d, "value"), ref toranslat, true, App.TransListDetail);
+                    string key = Translate(Tools.DicValueString(d, "name"), Tools.DicValueString(d, "value"), ref toTranslate, true, App.TransListDetail);
                     if (key != "")
                     {
                         attr.Add(new Dictionary<string, object> { { "key", key }, { "value", CorrectLaximo(Tools.DicValueString(d, "value")) }, { "catalog", Tools.DicValueString(gDic, "catalog") } });
                     }
                 }
-                TranslateSend(toranslat, "detail");
+                TranslateSend(toTranslate, "detail");
             }
 
             attr.Add(new Dictionary<string, object> { { "key", "Номер" }, { "value", Tools.DicValueString(l, "codeonimage") } });

@@ -1369,7 +1369,7 @@ namespace Brinovo
                 var lpp = new TornevioPopup("cards_link", main, of, Tools.ColorRenlevexFrame, true, true, false);
 
 
-                string rakeyg = Tools.DicValueString(la[0], "CardId");
+                string cardId = Tools.DicValueString(la[0], "CardId");
 
                 foreach (Dictionary<string, object> d2 in la)
                 {
@@ -1379,7 +1379,7 @@ namespace Brinovo
                         { "caption", Tools.DicValueString(d2, "CardTitle") },
                         { "captionstyle", "Bold" },
                         { "detail", "Действуйет до: " + Tools.DicValueString(d2, "Expirity") },
-                        { "radio", rakeyg == Tools.DicValueString(d2, "CardId") },
+                        { "radio", cardId == Tools.DicValueString(d2, "CardId") },
                         { "height", 40 },
                         { "radiogroup", 1 },
                         { "id", Tools.DicValueString(d2, "CardId") }
@@ -1390,7 +1390,7 @@ namespace Brinovo
                         {
                             if (b)
                             {
-                                rakeyg = Tools.DicValueString(d2, "CardId");
+                                cardId = Tools.DicValueString(d2, "CardId");
                             }
 
                         });
@@ -1408,7 +1408,7 @@ namespace Brinovo
 
                     Tools.Waiting(this, true);
                     string url1 = Tools.urlroot2 + "Balance/Bindings";
-                    string js1 = Utils.JsonFromObject(new Dictionary<string, Object>() { { "ContractId", Tools.DicValueString(d, "ContractId") }, { "CardId", rakeyg } }, false);
+                    string js1 = Utils.JsonFromObject(new Dictionary<string, Object>() { { "ContractId", Tools.DicValueString(d, "ContractId") }, { "CardId", cardId } }, false);
 
                     Utils.DeleteUrlContent(url1, (s) =>
                     {

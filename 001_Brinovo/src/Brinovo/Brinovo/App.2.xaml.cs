@@ -162,7 +162,7 @@ namespace Brinovo
                         int column = 0, row = 1;
                         double width4 = width / 4d; 
                         double width4lab = width4 * 1.2;
-                        double width4probable = width4 * 0.6;
+                        double iconSize = width4 * 0.6;
                         // Клик по закладке
                         TapGestureRecognizer tap = new TapGestureRecognizer();
                         tap.Tapped += (object sen, EventArgs ev) =>
@@ -190,13 +190,13 @@ namespace Brinovo
                             AbsoluteLayout.SetLayoutBounds(Utils.AddImage(startmenu, clid, imageresource, 1, (object sen, EventArgs ev) =>
                             {
                                 TopMenuClick(page, main, topmenulayer, (View)sen);
-                            }), new Rectangle(width4 * (column - 1) + (width4 - width4probable) / 2, Tools.TopGrid + width4lab * (row - 1) + width4 * 0.2, width4probable, width4probable));
+                            }), new Rectangle(width4 * (column - 1) + (width4 - iconSize) / 2, Tools.TopGrid + width4lab * (row - 1) + width4 * 0.2, iconSize, iconSize));
 
                             Label pick = Utils.AddLabel(startmenu, clid, Tools.ColorCaption, Tools.FontSmall2);
                             pick.Text = descr;
                             pick.GestureRecognizers.Add(tap);
                             AbsoluteLayout.SetLayoutBounds(pick,
-                                new Rectangle(width4 * (column - 1) + 5, Tools.TopGrid + width4lab * (row - 1) + width4probable + width4 * 0.2, width4 - 10, width4lab - width4probable));
+                                new Rectangle(width4 * (column - 1) + 5, Tools.TopGrid + width4lab * (row - 1) + iconSize + width4 * 0.2, width4 - 10, width4lab - iconSize));
                             pick.HorizontalTextAlignment = TextAlignment.Center;
                             pick.VerticalTextAlignment = TextAlignment.Start;
                         }
@@ -245,9 +245,9 @@ namespace Brinovo
             glocationstart = true;
             PlatformApp.GetService().locationObtained += (sender, e) =>
             {
-                double studlat = e.lat, studlng = e.lng;
-                Tools.gLatitude = studlat.ToString().Replace(",", ".");
-                Tools.gLongitude = studlng.ToString().Replace(",", ".");
+                double lat = e.lat, lng = e.lng;
+                Tools.gLatitude = lat.ToString().Replace(",", ".");
+                Tools.gLongitude = lng.ToString().Replace(",", ".");
             };
             PlatformApp.LocationObtain();
         }

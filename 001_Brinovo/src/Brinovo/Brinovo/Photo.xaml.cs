@@ -13,7 +13,7 @@ namespace Brinovo
         Platform dservice;
         Action<String, byte[]> gTakeVin = null;
 
-        bool hearing;
+        bool waitingVin;
         int gflag = 0;
 
         Image vinerrorI;
@@ -122,7 +122,7 @@ namespace Brinovo
         {
             if (gflag == 1)
             {
-                if (hearing)
+                if (waitingVin)
                 {
  
                     if (vin == null || vin.Length != 17)
@@ -137,7 +137,7 @@ namespace Brinovo
                     }
                     else
                     {
-                        hearing = false;
+                        waitingVin = false;
                         gTakeVin(vin, img);
                         this.Navigation.PopModalAsync();
 
@@ -159,7 +159,7 @@ namespace Brinovo
         {
             InitializeComponent();
             dservice = DependencyService.Get<Common.Platform>();
-            hearing = true;
+            waitingVin = true;
         }
 
         public void Prepare(int flag, Action<String, byte[]> tv)

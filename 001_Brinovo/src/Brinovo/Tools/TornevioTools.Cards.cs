@@ -106,7 +106,7 @@ namespace Brinovo
 			if (Tools.TornevioPopupCheck((AbsoluteLayout)page.Content, "InputVin"))
 				return;
 			gDic = new Dictionary<string, object>();
-			qf q = new qf { parent = page, vin = fin };
+			NewCarPopupScope q = new NewCarPopupScope { parent = page, vin = fin };
 			q.exp = new TornevioPopup("InputVin", (AbsoluteLayout)page.Content, "VIN автомобиля", Tools.ColorRenlevexFrame, true, true, false);
 			TornevioEdit e = new TornevioEdit(TornevioEditType.Edit, "Vin №", "", Tools.Width - 40, q.OnVinExecute, true, "Найти");
 			e.RightButton.SetType(TornevioButtonType.DisabledSmall);
@@ -133,14 +133,14 @@ namespace Brinovo
 			}, Error, App.Maintoken);
 		}
 
-		private sealed partial class qf
+		private sealed partial class NewCarPopupScope
 		{
 			internal ContentPage parent;
 			internal TornevioPopup exp;
 			internal Action<Dictionary<string, object>> ac;
 			internal Action<string> vin;
-			internal Action<string> cer;
-			internal Action<Dictionary<string, object>> ces, cet, ceu, cev, cew, cex;
+			internal Action<string> onSendDone;
+			internal Action<Dictionary<string, object>> onYearLoaded, onProducerLoaded, onModelLoaded, onModelTypeLoaded, onEngineLoaded, onApplyLoaded;
 
 			internal Dictionary<string, object> gDic
 			{

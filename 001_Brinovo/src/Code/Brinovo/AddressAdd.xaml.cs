@@ -81,11 +81,11 @@ namespace Brinovo
 
             if (flag == 1)
             {
-                string committee = Tools.DicValueString(gDicAddress, "country");
+                string name = Tools.DicValueString(gDicAddress, "country");
 
                 foreach (Dictionary<string, Object> aa in App.CountryList)
                 {
-                    if (aa["Name"].ToString() == committee)
+                    if (aa["Name"].ToString() == name)
                     {
                         sid = aa["Id"].ToString();
                         break;
@@ -98,11 +98,11 @@ namespace Brinovo
 
             if (flag == 2)
             {
-                string committee = Tools.DicValueString(gDicAddress, "region");
+                string name = Tools.DicValueString(gDicAddress, "region");
 
                 foreach (Dictionary<string, Object> aa in ds)
                 {
-                    if (aa["Name"].ToString() == committee)
+                    if (aa["Name"].ToString() == name)
                     {
                         sid = aa["Id"].ToString();
                         break;
@@ -115,11 +115,11 @@ namespace Brinovo
 
             if (flag == 3)
             {
-                string committee = Tools.DicValueString(gDicAddress, "city").ToLower();
+                string name = Tools.DicValueString(gDicAddress, "city").ToLower();
 
                 foreach (Dictionary<string, Object> aa in ds)
                 {
-                    if (aa["Name"].ToString().ToLower() == committee)
+                    if (aa["Name"].ToString().ToLower() == name)
                     {
                         sid = aa["CityId"].ToString();
                         break;

@@ -64,10 +64,10 @@ public class SProgress : GraphicsView
     public SProgress(string back, string fore)
     {
 
-        var drab = new SProgressDraw();
-        drab.backColor = back;
-        drab.foreColor = fore;
-        Drawable = drab;
+        var drawable = new SProgressDraw();
+        drawable.backColor = back;
+        drawable.foreColor = fore;
+        Drawable = drawable;
     }
 
     public void setProgress(double current, double max)
@@ -183,11 +183,11 @@ public class SFrame : GraphicsView
 
     public SFrame(int regim, int borderwidth=10, int cornerradius=20)
     {
-        var drab = new SFrameDraw();
-        drab.Regim = regim;
-        drab.BorderWidth = borderwidth;
-        drab.CornerRadius = cornerradius;
-        Drawable = drab;
+        var drawable = new SFrameDraw();
+        drawable.Regim = regim;
+        drawable.BorderWidth = borderwidth;
+        drawable.CornerRadius = cornerradius;
+        Drawable = drawable;
     }
 
 
@@ -259,13 +259,13 @@ public class SLabel : GraphicsView
 
     public SLabel(SLabelType type, string backcolor, string textcolor = "FFFFFF", string text = "", double textsize = 12, Action click=null)
     {
-        var drab = new SLabelDraw();
-        drab.backcolor = backcolor;
-        drab.textcolor = textcolor;
-        drab.text = text;
-        drab.textsize = (int)textsize;
-        drab.type = type;
-        Drawable = drab;
+        var drawable = new SLabelDraw();
+        drawable.backcolor = backcolor;
+        drawable.textcolor = textcolor;
+        drawable.text = text;
+        drawable.textsize = (int)textsize;
+        drawable.type = type;
+        Drawable = drawable;
 
         if (click != null)
         {
@@ -461,8 +461,8 @@ internal class TornevioButtonDraw : IDrawable
                 {
 
                 }
-                double mass = Math.Max(imsize.Width / picrect.Width, imsize.Height / picrect.Height);
-                picrect = new Rect(picrect.X + (picrect.Width - imsize.Width / mass) / 2, picrect.Y + (picrect.Height - imsize.Height / mass) / 2, imsize.Width / mass, imsize.Height / mass);
+                double scale = Math.Max(imsize.Width / picrect.Width, imsize.Height / picrect.Height);
+                picrect = new Rect(picrect.X + (picrect.Width - imsize.Width / scale) / 2, picrect.Y + (picrect.Height - imsize.Height / scale) / 2, imsize.Width / scale, imsize.Height / scale);
                 canvas.DrawImage(pic, (float)picrect.X, (float)picrect.Y, (float)picrect.Width, (float)picrect.Height);
             }
         }

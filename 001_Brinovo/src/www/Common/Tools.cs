@@ -432,21 +432,21 @@ namespace Common
 
 			double classno = colt;
 			//картинка низ
-			double yfand = tm+tyY*2+height+bm+tyD;
+			double bottomY = tm+tyY*2+height+bm+tyD;
 			//нижняя картинка
 			if (av > 0) {
 				Image img = new Image();
 				if (DicValueString(field, "downimage") != "") { img.Source = (ImageSource)CorrectUrl(DicValueString(field, "downimage"), true); }
-				AbsoluteLayout.SetLayoutBounds(img, new Rectangle(fm+tyM+(colw-av)/2,yfand-av-bm,av,av));
+				AbsoluteLayout.SetLayoutBounds(img, new Rectangle(fm+tyM+(colw-av)/2,bottomY-av-bm,av,av));
 				al.Children.Add(img);
 			}
 			//дополнительная сплошная линия по низу
 			if (DicValueString(field, "splitter") != "") {
 				AbsoluteLayout al1 = new AbsoluteLayout();
 				al1.BackgroundColor=Color.FromHex(ColorSplit);
-				AbsoluteLayout.SetLayoutBounds(al1, new Rectangle((Width-colw)/2,yfand-1,colw,0.5));
+				AbsoluteLayout.SetLayoutBounds(al1, new Rectangle((Width-colw)/2,bottomY-1,colw,0.5));
 				if (DicValueString(field, "splitter") == "long") {
-					AbsoluteLayout.SetLayoutBounds(al1, new Rectangle(0,yfand-1,Width,0.5));
+					AbsoluteLayout.SetLayoutBounds(al1, new Rectangle(0,bottomY-1,Width,0.5));
 				}
 				al.Children.Add(al1);
 			}
@@ -455,7 +455,7 @@ namespace Common
 			lyc.BackgroundColor=Color.Transparent; 
 			lyc.Text="";
 			lyc.ClassId = Utils.JsonFromObject(field, false);
-			AbsoluteLayout.SetLayoutBounds(lyc, new Rectangle(0,0,Width,yfand));
+			AbsoluteLayout.SetLayoutBounds(lyc, new Rectangle(0,0,Width,bottomY));
 			al.Children.Add(lyc);
 			//долгое нажатие
 			if ((DicValueString(field, "othercaption") != "" && other != null ||del != null && DicValueString(field, "rightbutton") == "") && isAndroid || DicValueString(field, "clipboard") != "") {

@@ -598,18 +598,18 @@ namespace Brinovo
             string pic = null;
             if (Tools.DicValueString(PartnoDic, "ImageUri") != "")
             {
-                JArray jacob = JArray.Parse(Tools.DicValueString(PartnoDic, "ImageUri"));
-                if (jacob.Count > 0)
+                JArray images = JArray.Parse(Tools.DicValueString(PartnoDic, "ImageUri"));
+                if (images.Count > 0)
                 {
-                    pic = jacob[0].ToString();
+                    pic = images[0].ToString();
                 }
             }
             if (pic == null && Tools.DicValueString(PartnoDic, "ThumbUri") != "")
             {
-                JArray jacobs = JArray.Parse(Tools.DicValueString(PartnoDic, "ThumbUri"));
-                if (jacobs.Count > 0)
+                JArray thumbs = JArray.Parse(Tools.DicValueString(PartnoDic, "ThumbUri"));
+                if (thumbs.Count > 0)
                 {
-                    pic = jacobs[0].ToString();
+                    pic = thumbs[0].ToString();
                 }
             }
             if (pic != null)

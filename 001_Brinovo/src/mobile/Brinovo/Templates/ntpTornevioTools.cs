@@ -4,7 +4,7 @@ namespace Brinovo
 
     internal partial class TornevioTools
     {
-        private sealed partial class qf
+        private sealed partial class NewCarPopupScope
         {
             internal void OnVinExecute(int i, string s, Common.TornevioEdit e)
             {
@@ -177,7 +177,7 @@ namespace Brinovo
                     return;
                 }
 
-                TornevioTools.SendTrace(2, dic, cer ?? (cer = new System.Action<string>(OnSendDone)));
+                TornevioTools.SendTrace(2, dic, onSendDone ?? (onSendDone = new System.Action<string>(OnSendDone)));
             }
 
             internal void OnSendDone(string s5)
@@ -196,7 +196,7 @@ namespace Brinovo
                           gDic["NewCarYear"] = Common.Tools.DicValueString(d, "year");
                           e.SetValue(1, Common.Tools.DicValueString(d, "year"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                            ces ?? (ces = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
+                            onYearLoaded ?? (onYearLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
                                 TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
@@ -216,7 +216,7 @@ namespace Brinovo
                           gDic["NewCarProducerName"] = Common.Tools.DicValueString(d, "Name");
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                            cet ?? (cet = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
+                            onProducerLoaded ?? (onProducerLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
                                 TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
@@ -238,7 +238,7 @@ namespace Brinovo
                           gDic["NewCarType"] = Common.Tools.DicValueString(d, "CarType");
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                            ceu ?? (ceu = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
+                            onModelLoaded ?? (onModelLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
                                 TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
@@ -281,7 +281,7 @@ namespace Brinovo
                               gDic["NewCarPower"] = Common.Utils.JustSignes(Common.Tools.DicValueString(d, "HorsePower"), "0123456789");
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                            cev ?? (cev = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
+                            onModelTypeLoaded ?? (onModelTypeLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
                                 TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
@@ -312,7 +312,7 @@ namespace Brinovo
                           gDic["NewCarEngineName"] = Common.Tools.DicValueString(d, "Name");
                           e.SetValue(1, Common.Tools.DicValueString(d, "Name"));
                           TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                            cew ?? (cew = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
+                            onEngineLoaded ?? (onEngineLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>((System.Collections.Generic.Dictionary<string, object> dic) => {
                                 TornevioTools.NewCarUpdate2(parent, exp, ac); exp.Realigh();
                             }))
                           );
@@ -336,7 +336,7 @@ namespace Brinovo
                     }
                 }
                 TornevioTools.NewCarLoadData2(parent, TornevioTools.NewCarRequest(),
-                  cex ?? (cex = new System.Action<System.Collections.Generic.Dictionary<string, object>>(OnApplyLoaded))
+                  onApplyLoaded ?? (onApplyLoaded = new System.Action<System.Collections.Generic.Dictionary<string, object>>(OnApplyLoaded))
                 );
             }
 
@@ -435,7 +435,7 @@ namespace Brinovo
         private sealed class NewCarFieldsScope
         {
             public System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> fields;
-            public TornevioTools.qf popupScope;
+            public TornevioTools.NewCarPopupScope popupScope;
         }
 
         private sealed class CodeLabelsScope

@@ -2823,11 +2823,11 @@ namespace Brinovo
                         topb = 65;                        
                     }
                 }
-                double veard = 0;
+                double bottomInset = 0;
                 if (main2.IsVisible) {
-                    veard = Tools.BottomWindow;
+                    bottomInset = Tools.BottomWindow;
                 }                
-                AbsoluteLayout.SetLayoutBounds(searchG, new Rectangle(0, vtop, Width, Height - vbottom - vtop- topb-veard));
+                AbsoluteLayout.SetLayoutBounds(searchG, new Rectangle(0, vtop, Width, Height - vbottom - vtop- topb-bottomInset));
 
                 if (gflag == 1 || gflag == 2)
                 {
