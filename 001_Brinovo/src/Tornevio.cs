@@ -135,7 +135,7 @@ namespace Brinovo
 							{
 								if (li.Count == 1)
 								{
-									gDic["NewCarEngineId"] = Tools.DicValueString(li[0], "NewCarEngineId");
+									gDic["NewCarEngineId"] = Tools.DicValueString(li[0], "EngineId");
 									gDic["NewCarEngineName"] = Tools.DicValueString(li[0], "Name");
 									needCoRecursy = false;
 								};

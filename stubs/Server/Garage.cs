@@ -156,7 +156,7 @@ namespace Brinovo.Server
                 ["LockedModels"] = new JArray(models.Where(x => !vin || x == m).Select(ModelView)),
                 ["LockedModelTypes"] = new JArray(S.All("ModelTypes").Where(t => model != "" && Json.V(t, "ModelId") == model && (!vin || Json.V(t, "ModelTypeId") == mt))
                     .Select(t => Json.Pick(t, "ModelTypeId", "Name", "HorsePower", "Litres", "EngineModel", "EngineType", "DriveType", "TransType"))),
-                ["LockedEngines"] = new JArray(engines.Where(e => !vin || Json.V(e, "EngineId") == eng).Select(e => new JObject { ["EngineId"] = e["EngineId"], ["NewCarEngineId"] = e["EngineId"], ["Id"] = e["EngineId"], ["Name"] = e["Name"] })),
+                ["LockedEngines"] = new JArray(engines.Where(e => !vin || Json.V(e, "EngineId") == eng).Select(e => new JObject { ["EngineId"] = e["EngineId"], ["Id"] = e["EngineId"], ["Name"] = e["Name"] })),
                 ["CarFields"] = fields, ["Cars"] = new JArray(), ["IsSuccess"] = false
             };
             bool complete = year != "" && m != null && mt != "" && (engines.Count == 0 || engines.Any(e => Json.V(e, "EngineId") == eng))

@@ -1460,7 +1460,7 @@ namespace Brinovo.Droid
 
         public byte[] GenerateBarcode(string st, BarcodeFormat type, Xamarin.Forms.Size size)
         {
-            var bitmap = new ZXing.MultiFormatWriter().encode(st, ZXing.BarcodeFormat.PDF_417, (int)size.Width, (int)size.Height);
+            var bitmap = new ZXing.MultiFormatWriter().encode(st, type, (int)size.Width, (int)size.Height);
 
             int bitmapWidth = bitmap.Width;
             int bitmapHeight = bitmap.Height;
